@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+
+
+namespace Pelreto.Shared.FileSystem
+{
+    /// <summary>
+    /// Equality uses the Windows path comparer while the hash is the plain string hash of FullPath;
+    /// a null FullPath makes GetHashCode throw.
+    /// </summary>
+    internal sealed class PelretoFolderInfoComparer: IEqualityComparer<PelretoFolderInfo>
+    {
+        private PelretoFolderInfoComparer()
+        { }
+
+        bool IEqualityComparer<PelretoFolderInfo>.Equals(PelretoFolderInfo f1, PelretoFolderInfo f2)
+        {
+            return PathUtils.WindowsComparer.Equals(f1.FullPath, f2.FullPath);
+        }
+
+        int IEqualityComparer<PelretoFolderInfo>.GetHashCode(PelretoFolderInfo f)
+        {
+            return f.FullPath.GetHashCode();
+        }
+
+
+        internal static readonly PelretoFolderInfoComparer Singleton = new PelretoFolderInfoComparer();
+    }
+}
