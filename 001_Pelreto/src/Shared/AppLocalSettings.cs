@@ -15,7 +15,7 @@ namespace Pelreto.Shared
         //-------------------------------------------------------------------------------------------------------------
         internal AppLocalSettings(bool roaming)
         {
-            var local = ThreadSafeStaticData.GetInstance<Properties.Settings>();
+            var local = ThreadSafeStaticData.GetInstance<Properties.Settings>(null);
             if (local != null)
             {
                 settings = local;
@@ -128,10 +128,10 @@ namespace Pelreto.Shared
             return false;
         }
         //-------------------------------------------------------------------------------------------------------------
-        internal void WriteProperty<T>(string propertyName, T propertyValue, bool forceSaveNow)
+        internal void WriteProperty<T>(string propertyName, T propertyValue, bool immediate = false)
         {
             settings[propertyName] = propertyValue;
-            if (forceSaveNow)
+            if (immediate)
             {
                 Save(true);
             }

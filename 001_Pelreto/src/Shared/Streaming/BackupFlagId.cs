@@ -123,6 +123,11 @@ namespace Pelreto.Shared.Streaming
         /// </summary>
         Types_MaskAll = Types_File | Types_Folder,
 
+        /// <summary>
+        /// The entry-type bits, masked out where only the kept properties are compared.
+        /// </summary>
+        ExcludeSubTypes = Types_MaskAll,
+
         #endregion
 
         #region Additional flags

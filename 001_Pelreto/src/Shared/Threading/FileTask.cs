@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Threading;
-using Pelreto.Shared.ShellLib;
 using System.Collections.Generic;
 using Pelreto.BackupExpert;
 using Pelreto.Shared.ErrorHandling;

@@ -11,10 +11,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
-using static Pelreto.Shared.ErrorHandling.ExceptionUtils;
-using static Pelreto.Shared.ErrorHandling.ValidArg;
-using static Pelreto.Shared.Threading.Threading;
-using static Pelreto.Shared.Misc.Converter;
 
 using RefInt = System.Int32;
 using uRefInt = System.UInt32;
