@@ -217,18 +217,18 @@ namespace Pelreto.Shared
         }
         //-------------------------------------------------------------------------------------------------------------
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        internal static Window GetWindow(Control ctrl)
+        internal static Window GetWindow(this Control ctrl)
         {
             return ctrl == null ? null : Window.GetWindow(ctrl);
         }
         //-------------------------------------------------------------------------------------------------------------
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        internal static Window GetWindow(Page page)
+        internal static Window GetWindow(this Page page)
         {
             return GetWindow(GetFirstControl(page.Content));
         }
         //-------------------------------------------------------------------------------------------------------------
-        internal static Page GetPage(Control ctrl)
+        internal static Page GetPage(this Control ctrl)
         {
             FrameworkElement Element = ctrl;
             while (true)
@@ -247,7 +247,7 @@ namespace Pelreto.Shared
             }
         }
         //-------------------------------------------------------------------------------------------------------------
-        internal static T GetParent<T>(Control ctrl) where T : FrameworkElement
+        internal static T GetParent<T>(this Control ctrl) where T : FrameworkElement
         {
             FrameworkElement Element = ctrl;
             while (true)
@@ -391,7 +391,7 @@ namespace Pelreto.Shared
             MsgBoxError(owner, message, title);
         }
         //-------------------------------------------------------------------------------------------------------------
-        internal static Dispatcher SafeGetDispatcher(DispatcherObject dobj = null)
+        internal static Dispatcher SafeGetDispatcher(this DispatcherObject dobj = null)
         {
             try
             {
@@ -634,7 +634,7 @@ namespace Pelreto.Shared
                 // take ownership to allow enabled UI and creation of new Dispatherframe
                 dispatcher.InvokeAsync(() =>
                 {
-                    DlgTaskProgress.Show(GetActiveWindow(), dispOper.Task);
+                    DlgTaskProgress.Show(GetActiveWindow(), dispOper.Task, null, null, 0);
                 }).Wait();
             }
         }

@@ -62,9 +62,9 @@ namespace Pelreto.Shared
 				{
 					try
 					{
-						FieldInfo field = typeof(HashAlgorithm).GetField("HashValue", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-						fieldInfo = field;
-						fldHashValue = field;
+						FieldInfo fieldFound = typeof(HashAlgorithm).GetField("HashValue", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+						fieldInfo = fieldFound;
+						fldHashValue = fieldFound;
 					}
 					catch (Exception ex)
 					{
@@ -464,7 +464,7 @@ namespace Pelreto.Shared
 			return num;
 		}
 
-		internal static int ParseHexChar(char hexChar)
+		internal static int ParseHexChar(this char hexChar)
 		{
 			if (hexChar is >= '0' and <= '9')
 			{
@@ -496,7 +496,7 @@ namespace Pelreto.Shared
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		internal static bool IsDigit(char wch)
+		internal static bool IsDigit(this char wch)
 		{
 			if (wch is >= '0' and <= '9')
 			{
@@ -506,7 +506,7 @@ namespace Pelreto.Shared
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		internal static bool IsLineEnd(char wch)
+		internal static bool IsLineEnd(this char wch)
 		{
 			return wch is '\r' or '\n';
 		}

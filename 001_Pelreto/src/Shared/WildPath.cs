@@ -1493,7 +1493,7 @@ namespace Pelreto.Shared {
 		/// base folders share. Unexpected errors are wrapped in a UserException that names the
 		/// original path.
 		/// </summary>
-		internal static int ProcessWildPath(PathUtil pathUtil, FlowController flowCtrl, string originalPath, bool includeSubFolders, bool includeFolders, bool emptyFoldersToo, DateTimePair dtpStart, FileSystem.DriveScanner.LazyResult<FileSystem.DriveScanner.Result> drives, Settings settings, List<PelretoItemInfo> lstResults, FilePos pos)
+		internal static int ProcessWildPath(PathUtil pathUtil, FlowController flowCtrl, string originalPath, bool includeSubFolders, bool includeFolders, bool emptyFoldersToo, DateTimePair dtpStart, FileSystem.DriveScanner.LazyResult<FileSystem.DriveScanner.Result> drives, Settings settings, List<PelretoItemInfo> lstResults, FilePos pos = default(FilePos))
 		{
 			try {
 				return Actual_ProcessWildPath(pathUtil, flowCtrl, originalPath, includeSubFolders, includeFolders, emptyFoldersToo, dtpStart, drives, settings, lstResults, pos);
@@ -1659,7 +1659,7 @@ namespace Pelreto.Shared {
 		}
 
 		
-		internal static string ResolveSingleWildPath(string originalPath, DateTimePair dtpStart, FileSystem.DriveScanner.LazyResult<FileSystem.DriveScanner.Result> drives, Settings settings, FilePos pos)
+		internal static string ResolveSingleWildPath(this string originalPath, DateTimePair dtpStart, FileSystem.DriveScanner.LazyResult<FileSystem.DriveScanner.Result> drives, Settings settings, FilePos pos = default(FilePos))
 		{
 			// This naming scheme was chosen to help distinguish it from the iterator version.
 			string[] sarr = ResolveMultipleWildPath(originalPath, dtpStart, drives, settings, pos);

@@ -524,7 +524,7 @@ namespace Pelreto.Shared.FileSystem
         /// checked and cleaned step by step, and each step relies on the shape the one before left
         /// behind.
         /// </summary>
-        internal string GetAbsolutePath(string path, bool useCurrentDirectory)
+        internal string GetAbsolutePath(string path, bool useCurrentDirectory = false)
         {
             if (useCurrentDirectory) { ShipAssert.TestCode(this.IsWin32, "ABXG"); }
 

@@ -486,7 +486,7 @@ namespace Pelreto.Shared.FileSystem
 			return new FileInfo(FullPath).Length;
 		}
 
-		internal DateTime GetLastWriteTimeUtc(DriveScanner.LazyResult<DriveScanner.Result> drives)
+		internal DateTime GetLastWriteTimeUtc(DriveScanner.LazyResult<DriveScanner.Result> drives = null)
 		{
 			ShipAssert.TestCode(!IsNull, "ABAC");
 

@@ -324,7 +324,7 @@ namespace Pelreto.Shared.FileSystem
 
             // The path is made absolute before classification, because the Win32Path tests below
             // expect the normalized form.
-            _fullPath = PathUtils.Windows.GetAbsolutePath(_fullPath, forUnc: false);
+            _fullPath = PathUtils.Windows.GetAbsolutePath(_fullPath, useCurrentDirectory: false);
 
             var flagIds = FlagIds.NONE;
 
@@ -395,7 +395,7 @@ namespace Pelreto.Shared.FileSystem
                 return default(PelretoItemInfo);
             }
 
-            _fullPath = PathUtils.Windows.GetAbsolutePath(_fullPath, forUnc: false);
+            _fullPath = PathUtils.Windows.GetAbsolutePath(_fullPath, useCurrentDirectory: false);
 
             var flagIds = FlagIds.NONE;
 

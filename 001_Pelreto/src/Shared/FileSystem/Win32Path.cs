@@ -715,9 +715,9 @@ namespace Pelreto.Shared.FileSystem
                 return;
 
             if (isFolder)
-                Directory.SetAccessControl(path, (DirectorySecurity)security);
+                new DirectoryInfo(path).SetAccessControl((DirectorySecurity)security);
             else
-                File.SetAccessControl(path, (FileSecurity)security);
+                new FileInfo(path).SetAccessControl((FileSecurity)security);
         }
 
         internal static void CheckAndApplyEncryption(string path, BackupFlags flags, FileAttributes attributes, bool forceEncrypt, bool isFolder)
@@ -908,7 +908,7 @@ namespace Pelreto.Shared.FileSystem
             if (flags.HasFlag_Rights_Any)
             {
                 CheckAndApplySecurity(strPathTrg, flags, (isFolder
-                    ? (FileSystemSecurity)Directory.GetAccessControl(strPathSrc, flags.Selected_Rights) : (FileSystemSecurity)File.GetAccessControl(strPathSrc, flags.Selected_Rights)), isFolder);
+                    ? (FileSystemSecurity)new DirectoryInfo(strPathSrc).GetAccessControl(flags.Selected_Rights) : (FileSystemSecurity)new FileInfo(strPathSrc).GetAccessControl(flags.Selected_Rights)), isFolder);
             }
 
             // When the source is still open, its times and attributes are not read here, so only

@@ -298,7 +298,7 @@ namespace Pelreto.Shared.Streaming
                             if (fileStreamForCreation != null || Exists_OfType(false))
                             {
                                 ShipAssert.TestCode(secFile != null, "ABDA");
-                                System.IO.File.SetAccessControl(Path, secFile);
+                                new FileInfo(Path).SetAccessControl(secFile);
                             }
                         }
                     }

@@ -134,6 +134,15 @@ namespace Pelreto.Shared.Streaming
             testPosition = position;
         }
 
+        /// <summary>
+        /// Takes the stream's own Position as the tracked position.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        protected void UpdateTestPosition()
+        {
+            testPosition = Position;
+        }
+
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         protected void Test_Reset()
         {
