@@ -87,6 +87,22 @@ namespace Pelreto.Shared
         #endregion
 
         //-----------------------------------------------------------------------------------------------------------------
+        #region Windows
+
+        [DllImport("user32.dll", EntryPoint = "PostMessageW", SetLastError = true, ExactSpelling = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        internal static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+        /// <summary>
+        /// processId -1 (ASFW_ANY) lets any process set the foreground window.
+        /// </summary>
+        [DllImport("user32.dll", SetLastError = true, ExactSpelling = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        internal static extern bool AllowSetForegroundWindow(int processId);
+
+        #endregion
+
+        //-----------------------------------------------------------------------------------------------------------------
         #region Files, mailslots and errors
 
         [Flags]

@@ -6,7 +6,7 @@ namespace Pelreto.Shared.ErrorHandling
   internal static class DebugAssert
   {
     [Conditional("DEBUG")]
-    internal static void TestCode(bool condition, string code)
+    internal static void TestCode(bool condition, string code = null)
     {
       if (!condition)
         throw new CodeException(code);

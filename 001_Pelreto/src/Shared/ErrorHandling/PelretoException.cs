@@ -12,7 +12,7 @@ namespace Pelreto.Shared.ErrorHandling
     internal readonly FilePos Pos;
 
     protected PelretoException(string resId, string param1, string param2, string param3, FilePos pos, Exception inner)
-      : base(Util.SafeFormatSimpleString(StringLoader.GetString(resId ?? string.Empty), param1, param2, param3), inner)
+      : base(resId == null ? null : Util.SafeFormatSimpleString(StringLoader.GetString(resId), param1, param2, param3), inner)
     {
       this.Pos = pos;
     }

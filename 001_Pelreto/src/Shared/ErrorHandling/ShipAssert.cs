@@ -8,7 +8,7 @@ namespace Pelreto.Shared.ErrorHandling
   {
     /// <summary>A broken rule of the program itself: throws CodeException with the check's code.</summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    internal static void TestCode(bool condition, string code)
+    internal static void TestCode(bool condition, string code = null)
     {
       if (!condition)
         throw new CodeException(code);

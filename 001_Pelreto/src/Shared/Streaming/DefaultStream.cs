@@ -27,6 +27,7 @@ namespace Pelreto.Shared.Streaming
         /// without an exception.
         /// </summary>
         protected volatile bool isDisposed, isDisposedOk;
+        private bool inDispose;
 
         /// <summary>
         /// Position counted from the reads, writes and seeks seen here; -1 when unknown.
@@ -109,11 +110,15 @@ namespace Pelreto.Shared.Streaming
             throw new NotSupportedException(cstrCannotSetLength);
         }
 
+        /// <summary>
+        /// GuardedDispose runs once, and may still read and write (a stream may finish its
+        /// content there); the stream counts as disposed when it returns.
+        /// </summary>
         protected override void Dispose(bool disposing)
         {
-            if (disposing && !isDisposed)
+            if (disposing && !isDisposed && !inDispose)
             {
-                isDisposed = true;
+                inDispose = true;
                 try
                 {
                     GuardedDispose();
@@ -121,6 +126,7 @@ namespace Pelreto.Shared.Streaming
                 }
                 finally
                 {
+                    isDisposed = true;
                     base.Dispose(disposing);
                 }
             }
