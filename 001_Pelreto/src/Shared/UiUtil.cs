@@ -391,7 +391,13 @@ namespace Pelreto.Shared
             MsgBoxError(owner, message, title);
         }
         //-------------------------------------------------------------------------------------------------------------
-        internal static Dispatcher SafeGetDispatcher(this DispatcherObject dobj = null)
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        internal static Dispatcher SafeGetDispatcher()
+        {
+            return SafeGetDispatcher(null);
+        }
+        //-------------------------------------------------------------------------------------------------------------
+        internal static Dispatcher SafeGetDispatcher(this DispatcherObject dobj)
         {
             try
             {
