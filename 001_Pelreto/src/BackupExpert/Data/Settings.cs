@@ -136,6 +136,54 @@ namespace Pelreto.BackupExpert.Data
         }
 
         /// <summary>
+        /// The settings of a first run: empty collections, logs kept for the default number of
+        /// days, AES256 for personal data, no encryption of the settings file.
+        /// </summary>
+        internal Settings()
+            : base(new SettingsNamedObject.IdManager(), SettingsNamedObjectType.SettingsRoot, string.Empty, string.Empty, DefaultGroups)
+        {
+            this.ShowHelpLink = true;
+            this.PersonalDataEncryption = EncRndStream.Encryption.AES256;
+            this.TaskMgrLogKeep = TimeSpan.FromDays(Settings.defaultLogKeepDays);
+            this.TaskRunLogKeep = TimeSpan.FromDays(Settings.defaultLogKeepDays);
+            this.UtcFirstRun = DateTime.UtcNow;
+
+            this.Sources = new RoArr<BackupSource>(new BackupSource[0]);
+            this.Tasks = new RoArr<BackupTask>(new BackupTask[0]);
+            this.Lists = new RoArr<PreDefList>(new PreDefList[0]);
+            this.FtpConnections = new RoArr<FtpConnection>(new FtpConnection[0]);
+            this.AwsS3Buckets = new RoArr<AwsS3Bucket>(new AwsS3Bucket[0]);
+            this.AzureStorages = new RoArr<AzureStorage>(new AzureStorage[0]);
+            this.SftpServers = new RoArr<SftpServer>(new SftpServer[0]);
+            this.EmailAccounts = new RoArr<EmailAccount>(new EmailAccount[0]);
+
+            this.UniqueIdManager = new SettingsNamedObject.IdManager();
+            this.TasksByUid = Settings.BuildRoDic(this.Tasks);
+            this.AllObjectsById = BuildRoDic(out this.AllObjectsByName, out this.MaximumInternalId);
+
+            DoAssertValid();
+        }
+
+        /// <summary>
+        /// The rules the basic-data constructor enforces, plus the collections every constructor
+        /// sets.
+        /// </summary>
+        protected override void AssertValid()
+        {
+            ShipAssert.TestCode(this.EncryptedByBakEx || !this.RememberPassword, "AADF");
+            ShipAssert.TestCode(
+                this.AppCulture.SafeLength() <= Settings.MaxLen_AppCulture &&
+                this.TempFolderPath.SafeLength() <= Settings.MaxLen_TempFolderPath &&
+                this.TaskMgrLogPath.SafeLength() <= Settings.MaxLen_TaskMgrLogPath &&
+                this.TaskRunLogPath.SafeLength() <= Settings.MaxLen_TaskRunLogPath, "AADE");
+            ShipAssert.TestCode((!this.EncryptByTheOsTempData || this.EncryptByTheOsPersData) &&
+                (!this.EncryptByBakExTempData || this.EncryptByBakExPersData), "ABQG");
+            ShipAssert.TestCode(!this.Sources.IsNull && !this.Tasks.IsNull && !this.Lists.IsNull &&
+                !this.FtpConnections.IsNull && !this.AwsS3Buckets.IsNull && !this.AzureStorages.IsNull &&
+                !this.SftpServers.IsNull && !this.EmailAccounts.IsNull, "AADD");
+        }
+
+        /// <summary>
         /// Loads the settings in exactly the order Save writes them: base data, version, flags,
         /// encryption, strings, times, placeholders, then the collections in the same sequence. Any
         /// change to one side must be mirrored on the other.

@@ -5,7 +5,6 @@ using Pelreto.Shared;
 using Pelreto.Shared.Context;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.Streaming;
-using Pelreto.Shared.Timing;
 
 namespace Pelreto.BackupExpert.Data
 {

@@ -5,9 +5,7 @@ using Renci.SshNet;
 using Pelreto.Shared;
 using Pelreto.Shared.Context;
 using Pelreto.Shared.ErrorHandling;
-using Pelreto.Shared.Text;
 using Pelreto.Shared.Streaming;
-using Pelreto.Shared.Timing;
 
 namespace Pelreto.BackupExpert.Data
 {

@@ -6,7 +6,7 @@ using Pelreto.Shared.Context;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
 using Pelreto.Shared.Streaming;
-using Pelreto.Shared.WildPath;
+using static Pelreto.Shared.WildPath;
 
 
 namespace Pelreto.BackupExpert.Data

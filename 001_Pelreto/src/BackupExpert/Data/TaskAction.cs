@@ -1,6 +1,6 @@
 using Pelreto.Shared.Context;
 using Pelreto.Shared.ErrorHandling;
-using Pelreto.Shared.Extensions;
+using static Pelreto.Shared.Extensions;
 using Pelreto.Shared.Streaming;
 using System;
 using System.IO;

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using Pelreto.Shared;
+using Pelreto.Shared.Context;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
 using Pelreto.Shared.Streaming;
@@ -111,7 +112,7 @@ namespace Pelreto.BackupExpert.Data
 			this.DoAssertValid();
         }
 
-		internal TaskTarget(Stream stream, StreamUtil streamUtil, Context.FilePos pos) : base(stream, streamUtil, pos)
+		internal TaskTarget(Stream stream, StreamUtil streamUtil, FilePos pos) : base(stream, streamUtil, pos)
 		{
 			ushort version = streamUtil.ReadUShort(stream);
 			ShipAssert.TestContent(version >= MaxLen_Name && version <= MaxLen_Name, "TaskTarget: Unsupported version.", pos);
