@@ -85,6 +85,7 @@ namespace Pelreto.BackupExpert
 
         private static void InitSettings(string password)
         {
+            SettingsProvider.SettingsChangedDelayed -= SettingsChanged;
             SettingsProvider.SettingsChangedDelayed += SettingsChanged;
             SettingsProvider.Load(password);
         }
@@ -492,7 +493,7 @@ namespace Pelreto.BackupExpert
             try
             {
                 using (stream = fiTemp.CreateNewStream(null, OverwritePolicy.Overwrite_All_All, encryptedByTheOs, false, true))
-                using (var encs = EncStream.CreateNew(null, EncStream.Encryption.Aes256, EncStream.Hashing.Sha256, stream, rgKeyIV.Key, rgKeyIV.Value))
+                using (var encs = EncStream.CreateNew(null, EncStream.Encryption.AES256, EncStream.Hashing.SHA2_256, stream, rgKeyIV.Key, rgKeyIV.Value))
                 {
                     state.Save(encs, new StreamUtil());
                 }

@@ -394,7 +394,7 @@ namespace Pelreto.BackupExpert.Data
 				ShipAssert.TestCode(_encIV == null, "ABQJ");
 
 			if (_password != null || _encKey != null)
-				ShipAssert.TestCode(_encAlgorithm > 0 && _encAlgorithm < EncStream.Encryption.Last && _hashAlgorithm > 0 && _hashAlgorithm < EncStream.Hashing.Last, "AAAW");
+				ShipAssert.TestCode(_encAlgorithm > 0 && _encAlgorithm < EncStream.Encryption._COUNT && _hashAlgorithm > 0 && _hashAlgorithm < EncStream.Hashing._COUNT, "AAAW");
 
 			if (_encKey != null)
 				ShipAssert.TestCode(_encKey.Length == EncStream.GetEncKeySize(_encAlgorithm) && _encIV!.Length == EncStream.GetEncIVSize(_encAlgorithm), "AAAV");
@@ -424,7 +424,7 @@ namespace Pelreto.BackupExpert.Data
 				ShipAssert.TestCode(TargetType != TargetType.Email, "ABSP");
 			}
 
-			ShipAssert.TestCode(TargetType > 0 && TargetType < TargetType.TargettypeArrayMax, "AANI");
+			ShipAssert.TestCode(TargetType > 0 && TargetType < TargetType._COUNT, "AANI");
 			ShipAssert.TestCode(PathFolder != null && PathFile != null && PathCc != null && PathBcc != null &&
 					PathFolder.Length <= MaxLen_PathFolder && PathFile.Length <= MaxLen_PathFile &&
 					PathCc.Length <= MaxLen_PathCc && PathBcc.Length <= MaxLen_PathBcc, "AANH");

@@ -79,5 +79,11 @@ namespace Pelreto.BackupExpert.Properties
     /// </summary>
     [UserScopedSetting, DefaultSettingValue("0")]
     public uint lastRatingAsk { get { return (uint)this["lastRatingAsk"]; } set { this["lastRatingAsk"] = value; } }
+
+    /// <summary>
+    /// The EULA version the user accepted; 0 means none.
+    /// </summary>
+    [UserScopedSetting, DefaultSettingValue("0")]
+    public int eulaAcceptedVersion { get { return (int)this["eulaAcceptedVersion"]; } set { this["eulaAcceptedVersion"] = value; } }
   }
 }

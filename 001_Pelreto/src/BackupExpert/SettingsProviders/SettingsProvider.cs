@@ -177,7 +177,7 @@ namespace Pelreto.BackupExpert.SettingsProviders
 			using (var encStream
 				= _rgSettKey == null
 				? GetDefaultSettingsEncStream (targetStream, FileAccess.Write)
-				: EncStream.CreateNew (null, EncStream.Encryption.AES256, EncStream.Hashing.SHA256, targetStream, _rgSettKey, _rgSettIV))
+				: EncStream.CreateNew (null, EncStream.Encryption.AES256, EncStream.Hashing.SHA2_256, targetStream, _rgSettKey, _rgSettIV))
 			{
 				_settings.Save (
 					encStream,
@@ -204,7 +204,7 @@ namespace Pelreto.BackupExpert.SettingsProviders
 			if (access == FileAccess.Read)
 				return EncStream.OpenForRead (null, baseStream, password, salt1, salt2, salt3, salt4);
 			if (access == FileAccess.Write)
-				return EncStream.CreateNew (null, EncStream.Encryption.AES256, EncStream.Hashing.SHA256, baseStream, password, salt1, salt2, salt3, salt4);
+				return EncStream.CreateNew (null, EncStream.Encryption.AES256, EncStream.Hashing.SHA2_256, baseStream, password, salt1, salt2, salt3, salt4);
 
 			throw new CodeException ("AATE");
 		}
@@ -229,9 +229,9 @@ namespace Pelreto.BackupExpert.SettingsProviders
 				out rgKey,
 				out rgIV);
 
-			// Only the key lengths are compared before the loops, so the IV loop assumes the
-			// derived IV is at least as long as the IV held in memory.
-			if (rgKey.Length != _rgSettKey.Length || rgKey.Length != _rgSettKey.Length)
+			// The lengths are compared before the loops, so both loops stay inside the arrays held
+			// in memory.
+			if (rgKey.Length != _rgSettKey.Length || rgIV.Length != _rgSettIV.Length)
 				return false;
 			for (int i = 0; i < rgKey.Length; ++i)
 				if (rgKey[i] != _rgSettKey[i])
@@ -302,8 +302,8 @@ namespace Pelreto.BackupExpert.SettingsProviders
 
 				if (!fiClear.IsNull && !fiEncr.IsNull)
 				{
-					DateTime dt = fiClear.GetLastWriteTimeUtc ();
-					DateTime dtEncr = fiEncr.GetLastWriteTimeUtc ();
+					DateTime dt = fiClear.GetLastWriteTimeUtc (null);
+					DateTime dtEncr = fiEncr.GetLastWriteTimeUtc (null);
 					// If the timestamps are equal, the encrypted file wins and the clear file is
 					// deleted.
 					if (dt > dtEncr)
@@ -379,7 +379,7 @@ namespace Pelreto.BackupExpert.SettingsProviders
 						Stream stream = null;
 						try
 						{
-							using (stream = fileInfo.CreateNewStream (null, OverwritePolicy.Overwrite_All_All, settings.EncryptedByTheOs))
+							using (stream = fileInfo.CreateNewStream (null, OverwritePolicy.Overwrite_All_All, settings.EncryptedByTheOs, false))
 							using (EncStream encStream = GetDefaultSettingsEncStream (stream, FileAccess.Write))
 								settings.Save (encStream, new StreamUtil ());
 							fileInfo.EncryptByTheOs (settings.EncryptedByTheOs);
@@ -496,7 +496,7 @@ namespace Pelreto.BackupExpert.SettingsProviders
 			Stream stream = null;
 			try
 			{
-				using (stream = fiSettings.CreateNewStream (null, OverwritePolicy.Overwrite_All_All, settings.EncryptedByTheOs))
+				using (stream = fiSettings.CreateNewStream (null, OverwritePolicy.Overwrite_All_All, settings.EncryptedByTheOs, false))
 				{
 					// If the stream overload returns null, this falls back to the currently
 					// published settings.
