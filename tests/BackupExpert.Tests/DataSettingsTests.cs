@@ -223,13 +223,13 @@ namespace Pelreto.BackupExpert.Tests
     [Fact]
     public void WindowRunsPastMidnight()
     {
-      // Mondays 23:00 for 3 hours every hour: Monday 23:00, Tuesday 00:00, 01:00, 02:00.
+      // Mondays 23:00 for 3 hours every hour: Monday 23:00, Tuesday 00:00 and 01:00.
       var interval = NewInterval(DaySelection.DaysOfWeek, TimeSpan.FromHours(23), TimeSpan.FromHours(3), TimeSpan.FromHours(1), (int)DayOfWeek.Monday);
       var tue1 = monday.AddDays(1).AddHours(1);
-      var tue3 = monday.AddDays(1).AddHours(3);
+      var tue2 = monday.AddDays(1).AddHours(2);
 
       Assert.Equal(tue1, interval.GetNextAlignedStart(DateTime.MinValue, tue1.AddMinutes(-1), tue1));
-      Assert.Null(interval.GetNextAlignedStart(DateTime.MinValue, tue3.AddMinutes(-1), tue3));
+      Assert.Null(interval.GetNextAlignedStart(DateTime.MinValue, tue2.AddMinutes(-1), tue2));
     }
 
     //~ licence
