@@ -7,7 +7,6 @@ using Pelreto.Shared.Context;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.Streaming;
 using Pelreto.BackupExpert.Data;
-using Pelreto.BackupExpert.FileSystem;
 
 namespace Pelreto.BackupExpert.TaskManagement;
 

@@ -4,12 +4,10 @@ using System.IO;
 using System.Linq;
 using Pelreto.BackupExpert.Data;
 using Pelreto.BackupExpert.Nmssl;
-using Pelreto.Logging;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
 using Pelreto.Shared.Streaming;
-using Pelreto.Shared.Streaming.Providers;
 using Pelreto.Shared.Streaming.Wrappers;
 
 namespace Pelreto.BackupExpert.TaskManagement {

@@ -568,10 +568,10 @@ namespace Pelreto.BackupExpert.TaskManagement
                             fullPath = puTarget.FastTrimSepEnd(subRoot) + "/" + puTarget.FastTrimSepStart(TargetFullPath);
                         }
 
-                        var lstSftp = new List<SftpFile>(256);
+                        var lstSftp = new List<ISftpFile>(256);
                         AppendSftpFilesAndFolders(lstSftp, fullPath);
 
-                        lstSftp.Sort((SftpFile f1, SftpFile f2)
+                        lstSftp.Sort((ISftpFile f1, ISftpFile f2)
                             => Pelreto.Shared.FileSystem.PelretoItemInfo.ComparePathsByLen(f2.FullName, f1.FullName));
 
                         for (int i = 0; i < lstSftp.Count; i++)

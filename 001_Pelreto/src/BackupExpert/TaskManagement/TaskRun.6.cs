@@ -11,10 +11,7 @@ using Amazon;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;
-using Pelreto.BackupExpert.Cloud;
 using Pelreto.BackupExpert.Data;
-using Pelreto.BackupExpert.Managers;
-using Pelreto.BackupExpert.Services;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
@@ -356,7 +353,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
                                 ShipAssert.TestCode(!kvp.Value.ExistsAny);
                                 // Object is expected to be the SftpFile captured when the target
                                 // was listed.
-                                this.TryDeleteSftpFile((SftpFile)kvp.Value.Object);
+                                this.TryDeleteSftpFile((ISftpFile)kvp.Value.Object);
                             }
                         }
                     }

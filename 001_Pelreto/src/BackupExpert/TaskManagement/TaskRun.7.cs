@@ -7,12 +7,9 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using Pelreto.BackupExpert.Data;
-using Pelreto.BackupExpert.HelperClasses;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.FileSystem.DataLossTriggering;
-using Pelreto.Shared.FileSystem.PathUtils;
 using Renci.SshNet.Sftp;
 using SD = System.Diagnostics;
 
@@ -836,7 +833,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                 }
             }
 
-            private void AppendSftpFilesAndFolders(List<SftpFile> lstResults, string folder, bool ignoreErrors)
+            private void AppendSftpFilesAndFolders(List<ISftpFile> lstResults, string folder, bool ignoreErrors)
             {
                 try
                 {

@@ -161,7 +161,7 @@ namespace Pelreto.BackupExpert.TaskManagement
 				}
 			}
 
-			private void TryDeleteSftpFile(SftpFile file)
+			private void TryDeleteSftpFile(ISftpFile file)
 			{
 				try { file.Delete(); }
 				catch(Exception ex)
