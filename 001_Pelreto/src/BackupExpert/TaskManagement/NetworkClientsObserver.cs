@@ -322,7 +322,7 @@ namespace Pelreto.BackupExpert.TaskManagement
 		    {
 				    if (strComputerName.Length > maxComputerName)
 				    {
-						    TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.FileSystemMonitor, null, String.Format(BakExApplication.GetLocStr("TaskMgr_errCompNameTooLong"), strComputerName)), false);
+						    TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.Error, null, String.Format(BakExApplication.GetLocStr("TaskMgr_errCompNameTooLong"), strComputerName)), false);
 						    strComputerName = strComputerName.Substring(0, maxComputerName);
 				    }
 
@@ -332,7 +332,7 @@ namespace Pelreto.BackupExpert.TaskManagement
 
 				    if (pu.GetIndexOfFirstSeparator(strComputerName, 0) >= 0)
 				    {
-						    TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.FileSystemMonitor, null, String.Format(BakExApplication.GetLocStr("TaskMgr_errCompNameInvalid"), strComputerName)), false);
+						    TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.Error, null, String.Format(BakExApplication.GetLocStr("TaskMgr_errCompNameInvalid"), strComputerName)), false);
 						    // Embedded separators would break the name-only key, so they are
 						    // replaced rather than rejected.
 						    strComputerName = strComputerName.Replace(pu.SepMainChar, '_');

@@ -134,9 +134,9 @@ internal struct TaskMgrLogEntry
             // A missing task prints as "</>".
             id = Task?.Name ?? "</>";
         }
-        // Details serves as a format string with the task as argument {0}. That is why the
-        // constructor escapes it.
-        strb.AppendFormat(Details, id);
+        // Details holds the task's place as "{0}"; any other brace (in a path or an exception
+        // message) is kept as written.
+        strb.Append(Details.Replace("{0}", id));
     }
 }
 

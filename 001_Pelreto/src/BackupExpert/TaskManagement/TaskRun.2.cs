@@ -604,12 +604,12 @@ namespace Pelreto.BackupExpert.TaskManagement {
 
 		private void FlowCtrl_Paused(object sender, EventArgs e) {
 			isPaused = true;
-			TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.Paused, BakTask, BakExApplication.GetLocStr("TaskMgr_msgPaused")), false);
+			TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.TaskPause, BakTask, BakExApplication.GetLocStr("TaskMgr_msgPaused")), false);
 		}
 
 		private void FlowCtrl_Resumed(object sender, EventArgs e) {
 			isPaused = false;
-			TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.Resumed, BakTask, BakExApplication.GetLocStr("TaskMgr_msgResumed")), false);
+			TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.TaskResume, BakTask, BakExApplication.GetLocStr("TaskMgr_msgResumed")), false);
 		}
 
 		/// <summary>

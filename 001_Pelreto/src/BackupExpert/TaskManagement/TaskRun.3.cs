@@ -82,7 +82,7 @@ namespace Pelreto.BackupExpert.TaskManagement
         {
           // An empty command stays empty instead of going through wildcard resolution.
           string actCmd = string.IsNullOrEmpty(action.Command) ? string.Empty
-            : WildPath.ResolveSingleWildPath(action.Command, start, Drives, settings);
+            : WildPath.ResolveSingleWildPath(action.Command, start, Drives, settings, Pelreto.Shared.Context.FilePos.None);
           ProcessStartInfo psi = null;
           if (action.ActionType == TaskAction.ActType.File)
           {
@@ -254,7 +254,7 @@ namespace Pelreto.BackupExpert.TaskManagement
           // Only WaitMaxTimeAndStop ends the action. WaitMaxTimeAndIgnore leaves it running and
           // returns.
           if (action.ActionType == TaskAction.ActType.Task)
-            TaskManager.StopTask(action.TaskId, runningAction.StartIdLo, runningAction.StartIdHi, waitTimeMs: 60000);
+            TaskManager.StopTask(action.TaskId, runningAction.StartIdLo, runningAction.StartIdHi, msWait: 60000);
           else  // if (action.ActionType == TaskAction.ActType.Exe || action.ActionType == TaskAction.ActType.File)
           {
             proc.Kill();
@@ -327,7 +327,7 @@ namespace Pelreto.BackupExpert.TaskManagement
         // The return value is only used for additive paths, where it must be non-negative.
         int targetIndexOfCommonPathEnd = WildPath.ProcessWildPath(
           puSource, this.flowCtrl, spPath, sp.Subfolders, sp.Subfolders, sp.Subfolders, start, Drives, settings,
-          lstNewItems);
+          lstNewItems, Pelreto.Shared.Context.FilePos.None);
         if (lstNewItems.Count <= 0)
           continue;
 

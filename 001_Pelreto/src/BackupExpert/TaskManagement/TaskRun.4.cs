@@ -283,7 +283,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                         throw new Shared.ErrorHandling.UserException(BakExApplication.GetLocStr("TaskMgr_errNoFtp"));
                     }
 
-                    ftpServer = Shared.WildPath.ResolveSingleWildPath(ftpConnection.Server, Start, Parent.Drives, Parent.settings);
+                    ftpServer = Shared.WildPath.ResolveSingleWildPath(ftpConnection.Server, Start, Parent.Drives, Parent.settings, Pelreto.Shared.Context.FilePos.None);
 
                     // The match is case-sensitive if either the target or the connection says so.
                     // A later false never turns it back off.
@@ -386,7 +386,7 @@ namespace Pelreto.BackupExpert.TaskManagement
 
                         do
                         {
-                            resp = awsS3Client.ListObjectsV2(req);
+                            resp = awsS3Client.ListObjectsV2Async(req).GetAwaiter().GetResult();
 
                             var s3os = resp.S3Objects;
 
@@ -407,7 +407,8 @@ namespace Pelreto.BackupExpert.TaskManagement
                                 if (IsTargetFileKeyOk(key))
                                 {
                                     // A key ending in a separator is an S3 folder marker and is
-                                    // recorded as a folder.
+                                    // recorded as a folder. It is stored trimmed, as MarkAsExisting
+                                    // looks it up, and carries its own key for the delete.
                                     bool isFolder = puTarget.IsSeparator(key.SafeLastOrZero());
 
                                     if (TaskTarget.WipeoutBeforeBackup)
@@ -416,7 +417,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                                     }
                                     else
                                     {
-                                        dicFiles[key] = (isFolder ? TargetItem.NewFolder() : TargetItem.NewFile());
+                                        dicFiles[puTarget.FastTrimSepEnd(key)] = (isFolder ? TargetItem.NewFolder(key) : TargetItem.NewFile(key));
                                     }
                                 }
                             }
@@ -569,7 +570,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                         }
 
                         var lstSftp = new List<ISftpFile>(256);
-                        AppendSftpFilesAndFolders(lstSftp, fullPath);
+                        AppendSftpFilesAndFolders(lstSftp, fullPath, ignoreErrors: true);
 
                         lstSftp.Sort((ISftpFile f1, ISftpFile f2)
                             => Pelreto.Shared.FileSystem.PelretoItemInfo.ComparePathsByLen(f2.FullName, f1.FullName));

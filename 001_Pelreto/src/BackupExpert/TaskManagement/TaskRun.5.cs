@@ -790,7 +790,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                                     ContentBody = string.Empty,
                                 };
 
-                                awsS3Client.PutObject(s3Request);
+                                awsS3Client.PutObjectAsync(s3Request).GetAwaiter().GetResult();
                             }
 
                             catch (Exception exc)

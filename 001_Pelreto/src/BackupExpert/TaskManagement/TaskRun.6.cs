@@ -177,7 +177,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
                             // Exceptions that must propagate unchanged are rethrown. Everything
                             // else is reported as an e-mail operation failure that keeps the
                             // original exception as its inner exception.
-                            throw new UserException(BakExApplication.GetLocStr("TaskMgr_errEmailOperation"), ex.GetType().Name, ex.Message, ex);
+                            throw new UserException(BakExApplication.GetLocStr("TaskMgr_errEmailOperation", ex.GetType().Name, ex.Message), ex);
                         }
                     }
                     else if (this.IsTargetFtp) {
@@ -264,7 +264,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
                                 // add to delete list
                                 KeyValuePair<string, TaskRun.TargetItem> kvp = lstItemsToDelete[i];
                                 ShipAssert.TestCode(!kvp.Value.ExistsAny);
-                                deleteRequest.Objects.Add(new KeyVersion() { Key = kvp.Key });
+                                deleteRequest.Objects.Add(new KeyVersion() { Key = (kvp.Value.Object as string) ?? kvp.Key });
 
                                 // to avoid deleting too many objects in a single request
                                 if (deleteRequest.Objects.Count >= 1000) {

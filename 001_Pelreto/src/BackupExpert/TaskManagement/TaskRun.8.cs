@@ -93,11 +93,11 @@ namespace Pelreto.BackupExpert.TaskManagement
 				{
 					bool result = false;
 					CloudBlob blobTyped = blob as CloudBlob;
-					if(blobTyped != null) result = blobTyped.DeleteIfExists(snapshotsOption: DeleteSnapshotsOption.None, accessCondition: null, options: null, operationContext: null);
+					if(blobTyped != null) result = blobTyped.DeleteIfExists(deleteSnapshotsOption: DeleteSnapshotsOption.None, accessCondition: null, options: null, operationContext: null);
 					else
 					{
 						ICloudBlob iBlob = blob as ICloudBlob;
-						if(iBlob != null) result = iBlob.DeleteIfExists(snapshotsOption: DeleteSnapshotsOption.None, accessCondition: null, options: null, operationContext: null);
+						if(iBlob != null) result = iBlob.DeleteIfExists(deleteSnapshotsOption: DeleteSnapshotsOption.None, accessCondition: null, options: null, operationContext: null);
 					}
 
 					// DeleteIfExists returning false, which also happens for an item that is
@@ -140,7 +140,7 @@ namespace Pelreto.BackupExpert.TaskManagement
 			{
 				try
 				{
-					DeleteObjectsResponse resp = awsS3Client.DeleteObjects(delReq);
+					DeleteObjectsResponse resp = awsS3Client.DeleteObjectsAsync(delReq).GetAwaiter().GetResult();
 					if(Parent.Log == null) { return; }
 					// Any 2xx status counts as success. Otherwise each per-key error is logged, or
 					// a single "*" entry with the status when no per-key errors came back. With no
@@ -172,7 +172,7 @@ namespace Pelreto.BackupExpert.TaskManagement
 			}
 
 			#region Common
-			private bool IsTargetFileKeyOk(string key, string selfPath)
+			private bool IsTargetFileKeyOk(string key, string selfPath = null)
 			{
 				if(string.IsNullOrEmpty(key)) { return false; }
 

@@ -49,7 +49,7 @@ namespace Pelreto.BackupExpert.TaskManagement
             StartIdLo = _startIdLo;
             StartIdHi = _startIdHi;
             License = BakExLicensing.GetCurrent();
-            Drives = DriveScanner.BuildLazyResult(DriveScannerFlags.Default);
+            Drives = DriveScanner.BuildLazyResult();
             Progress = new TaskProgress(accurateProg);
             // The run log exists only when a log path is configured; every later use of Log checks
             // for null.
@@ -307,7 +307,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                     if (Log != null)
                         Log.Start(settings, BakTask);
 
-                    TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.Started, BakTask, BakExApplication.GetLocStr("TaskMgr_msgStarted")), false);
+                    TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.TaskStart, BakTask, BakExApplication.GetLocStr("TaskMgr_msgStarted")), false);
                     if (BakTask.NotifOnStart.WillShowToastAlways)
                         ShowTaskNotification(BakTask, null, true, true, null);
 
@@ -349,7 +349,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                         Log.AddInfo(cachedLogMessage);
                     }
                     
-                    TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.Finished, BakTask, strMsg), false);
+                    TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.TaskComplete, BakTask, strMsg), false);
                     // The formatted message is built at most once and reused between the run log
                     // and the toast.
                     if (BakTask.NotifOnFinish.ShouldShowToast(true, lWarningsCached > 0, lErrorsCached > 0))
@@ -373,7 +373,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                         if (Log != null)
                             Log.AddResInfo("Log_msgTaskStopping");
 
-                        TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.Stopped, BakTask, BakExApplication.GetLocStr("TaskMgr_msgStopped")), false);
+                        TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.TaskStop, BakTask, BakExApplication.GetLocStr("TaskMgr_msgStopped")), false);
                     }
                     else
                     {
@@ -404,7 +404,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                         string strMsg = BuildMsgEx("TaskMgr_msgFailed", "{0}",
                             secs, lErrorsCached, lWarningsCached, lSuccessCached, lFailedsCached);
 
-                        TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.Stopped, BakTask, strMsg), false);
+                        TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.TaskStop, BakTask, strMsg), false);
                         if (BakTask.NotifOnFinish.ShouldShowToast(true, lWarningsCached > 0, lErrorsCached > 0))
                         {
                             string strMessage = string.Format(strMsg, BakTask.Name);

@@ -207,11 +207,11 @@ namespace Pelreto.BackupExpert.TaskManagement
         // ------------------------- ResolveSingleWildPath ------------------------- //
 
         string resolvedTargetFull = WildPath.ResolveSingleWildPath(target.BuildFullPath(_parent.settings),
-          start, _parent.Drives, _parent.settings);
+          start, _parent.Drives, _parent.settings, Pelreto.Shared.Context.FilePos.None);
         string resolvedTargetItemCc = isTargetEmail
-          ? WildPath.ResolveSingleWildPath(target.PathCc, start, _parent.Drives, _parent.settings) : string.Empty;
+          ? WildPath.ResolveSingleWildPath(target.PathCc, start, _parent.Drives, _parent.settings, Pelreto.Shared.Context.FilePos.None) : string.Empty;
         string resolvedTargetItemBcc = isTargetEmail
-          ? WildPath.ResolveSingleWildPath(target.PathBcc, start, _parent.Drives, _parent.settings) : string.Empty;
+          ? WildPath.ResolveSingleWildPath(target.PathBcc, start, _parent.Drives, _parent.settings, Pelreto.Shared.Context.FilePos.None) : string.Empty;
 
         // A null result here means a configured path did not resolve. Paths that are empty or null
         // are allowed.
