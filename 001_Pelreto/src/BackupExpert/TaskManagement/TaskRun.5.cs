@@ -949,9 +949,9 @@ namespace Pelreto.BackupExpert.TaskManagement
 
                     if (isEmail_Smtp)
                     {
-                        // Do not dispose this stream.
-                        var mailStream = srcStream;
-                        srcStream = null;
+                        // The caller disposes the item's stream (or the multi reader reuses it)
+                        // before the mail is sent, so the attachment keeps its own copy.
+                        var mailStream = new MemoryStream(ReadFileAsByteArray(srcStream), false);
 
                         this.mailAttachments.Add(mailStream);
                         this.mailMessage.Attachments.Add(new System.Net.Mail.Attachment(

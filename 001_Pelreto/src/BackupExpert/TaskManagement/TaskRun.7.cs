@@ -783,13 +783,11 @@ namespace Pelreto.BackupExpert.TaskManagement
                                             if (!isStageADone)
                                             {
                                                 // If either probe failed, or answered with a code of
-                                                // 300 or above, the entry is taken to be a folder.
-                                                // Only when both probes succeed without a usable
-                                                // status does the type stay unknown and isFolder
-                                                // stay false.
+                                                // 300 or above, the entry is listed as a folder, its
+                                                // type staying unknown. Only when both probes
+                                                // succeed without a usable status is it not listed.
                                                 if (!forcedResponse || !forcedResponse2)
                                                 {
-                                                    isStageADone = true;
                                                     isFolder = true;
                                                 }
                                             }
@@ -799,7 +797,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                                             // ignoreErrors on, so an entry that is really a file
                                             // just yields nothing instead of failing the whole
                                             // listing.
-                                            FtpFileWrapper wrapper = new FtpFileWrapper(relPathLei, isStageADone, isFolder);
+                                            FtpFileWrapper wrapper = new FtpFileWrapper(relPathLei, isStageADone, isFolder && isStageADone);
                                             lstResults.Add(wrapper);
                                             if (isFolder)
                                                 AppendFtpFilesAndFolders(lstResults, wrapper.AbsolutePath, useMlsd, !wrapper.IsTypeKnown);
