@@ -391,8 +391,8 @@ namespace Pelreto.BackupExpert.TaskManagement
     private static void ShowTaskNotification(BackupTask bakTask, string strNotification,
       bool started, bool success, Exception exception)
     {
-      // Builds the balloon text and puts the error cause in front. This method only composes the
-      // text.
+      // Builds the balloon text and puts the error cause in front, then hands it to the tray
+      // icon's balloon.
       string strBubble = started ? string.Format(BakExApplication.GetLocStr("TaskMgr_msgStarted"), bakTask.Name)
         : strNotification;
 
@@ -410,6 +410,9 @@ namespace Pelreto.BackupExpert.TaskManagement
       }
       else if (exception is UserException || exception is ContentException)
         strBubble = exception.Message + "\r\n" + strBubble;
+
+      // The main window owns the tray icon; the text is posted to the thread that owns the window.
+      UiUtil.SafeGetDispatcher(null).InvokeAsync(() => (System.Windows.Application.Current?.MainWindow as MainWindow)?.ShowSysTrayBalloon(strBubble, success));
     }
 
     private void ObserveAndCheckNetworkClients(List<PelretoItemInfo> lstNewItems)
