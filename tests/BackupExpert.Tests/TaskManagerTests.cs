@@ -7,6 +7,7 @@ using Pelreto.BackupExpert.Data;
 using Pelreto.BackupExpert.TaskManagement;
 using Pelreto.Shared;
 using Pelreto.Shared.Context;
+using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.Streaming;
 using Xunit;
 
@@ -178,7 +179,7 @@ namespace Pelreto.BackupExpert.Tests
     {
       var progress= new TaskProgress(true);
       progress.AddToTotal(long.MaxValue - 1);
-      Assert.ThrowsAny<Exception>(() => progress.AddToTotal(2));
+      Assert.Throws<CodeException>(() => progress.AddToTotal(2));
       Assert.Equal(0, progress.Total);
       Assert.Equal(3, progress.AddToTotal(3));
     }
