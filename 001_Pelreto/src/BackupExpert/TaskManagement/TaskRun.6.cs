@@ -103,7 +103,8 @@ namespace Pelreto.BackupExpert.TaskManagement {
                     this.fileTempEncZip = this.CreateEncryptedFinalTempFile(baseStreamForEncryption, this.TaskTarget.EncryptedByTheOs, false, this.TaskTarget.LockWhenWriting);
                 }
 
-                // get final stream for attachments and non-fs file
+                // get final stream for attachments and non-fs file; the temporary file is already
+                // encrypted, so only the plain archive is encrypted in flight below.
                 using (Stream finalStream = this.fileTempEncZip.IsNull ? null : this.fileTempEncZip.OpenStreamForReading(this.Parent.flowCtrl, true)) {
                     Stream finalBaseStream = finalStream ?? baseStreamForEncryption;
                     if (this.IsTargetEmail) {
@@ -111,7 +112,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
                             // The attachment, if any, must be added before the send below. When
                             // there is no archive data, the e-mail is still sent without an
                             // attachment.
-                            using (Stream stream = (finalBaseStream == null) ? null : this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
+                            using (Stream stream = (finalBaseStream == null || finalStream != null) ? null : this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
                                 if (baseStreamForEncryption != null) {
                                     string fileName = this.IsTargetEncryptedByBakEx ? defaultEncryptedArchiveFileName : defaultArchiveFileName;
 
@@ -232,7 +233,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
 
                             // upload stream
                             try {
-                                using (Stream stream = this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
+                                using (Stream stream = finalStream != null ? null : this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
                                     this.awsS3Trans.Upload(stream ?? finalBaseStream, this.awsS3Bucket.BucketName, this.TargetFullPath);
                                 }
                             }
@@ -290,7 +291,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
                             this.InitAzureConnectionIfNeeded();
 
                             // upload stream
-                            using (Stream stream = this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
+                            using (Stream stream = finalStream != null ? null : this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
                                 // Whether the target is a file share or a blob container is
                                 // decided by the storage settings and picks the matching upload
                                 // and delete helpers.
@@ -329,7 +330,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
 
                             // upload stream
                             try {
-                                using (Stream stream = this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
+                                using (Stream stream = finalStream != null ? null : this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
                                     this.UploadSftpFile(this.TargetFullPath, stream ?? finalBaseStream, false);
                                 }
                             }
