@@ -54,7 +54,7 @@ namespace Pelreto.BackupExpert.TaskManagement
         {
             PelretoFolderInfo dfiLog = BakExApplication.GetTasksRunLogFolderInfo(settings, true);
             string strFileName = "task-" + DateTime.UtcNow.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture) + "-" + bakTask.GetLogFileId() + ".log";
-            Stream fs = new FileStream(PathUtils.Windows.SafeConcat(dfiLog.FullPath, strFileName), FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
+            Stream fs = new FileStream(PathUtils.Windows.SafeConcat(dfiLog.FullPath, strFileName), FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
             try
             {
                 fs.Seek(0L, SeekOrigin.End);
