@@ -11,10 +11,10 @@ using System.Windows;
 using Forms = System.Windows.Forms;
 using System.Windows.Threading;
 using Pelreto.BackupExpert.Data;
-using Pelreto.BackupExpert.Data.Timing;
+using static Pelreto.BackupExpert.Data.Timing;
 using Pelreto.BackupExpert.Nmssl;
 using Pelreto.BackupExpert.TaskManagement;
-using Pelreto.BackupExpert.TaskManagement.TaskRun;
+using static Pelreto.BackupExpert.TaskManagement.TaskRun;
 using Pelreto.Shared;
 using Pelreto.Shared.FileSystem;
 

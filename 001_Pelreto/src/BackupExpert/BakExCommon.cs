@@ -40,12 +40,10 @@ namespace Pelreto.BackupExpert {
 		/// array or the new one, never a half-filled array.
 		/// </summary>
 		internal static void InitResources(BakExThemeId _themeId) {
-			ShipAssert.TestCode(themeId > BakExThemeId._INVALID && themeId >= BakExThemeId._MINIMUM
-							&& themeId < BakExThemeId._COUNT_AFTER_LAST && loadedThemeId > BakExThemeId._INVALID
-							&& loadedThemeId >= BakExThemeId._MINIMUM
-							&& loadedThemeId < BakExThemeId._COUNT_AFTER_LAST, "AAAR");
+			ShipAssert.TestCode(_themeId > BakExThemeId._INVALID && _themeId >= BakExThemeId._MINIMUM
+							&& _themeId < BakExThemeId._COUNT, "AAAR");
 
-			object[] result = new object[16];
+			object[] result = new object[(int)BakExResourceId._COUNT];
 			double dblBigScrollBar = 19;
 			double dblSmallScrollBar = 10;
 			double dblScaleFactor = LoadCurrentScaleFactor();
@@ -58,11 +56,12 @@ namespace Pelreto.BackupExpert {
 			// Any theme other than the two handled below falls back to _MINIMUM, so the throw
 			// after the branches is not reached for an unknown value.
 			if (_themeId != BakExThemeId._MINIMUM && _themeId != BakExThemeId.FixedWhiteOnBlack) { _themeId = BakExThemeId._MINIMUM; }
+			// FixedBlackOnWhite: black text on a white back.
 			if (_themeId == BakExThemeId._MINIMUM) {
 				dblBigScrollBar = 19;
 				dblSmallScrollBar = 10;
-				colForeInactiveBack = Color.FromArgb((byte) 255, (byte) 0, (byte) 0, (byte) 0);
-				colForeInactiveFore = Color.FromArgb((byte) 255, (byte) 255, (byte) 255, (byte) 255);
+				colForeInactiveBack = Color.FromArgb((byte) 255, (byte) 255, (byte) 255, (byte) 255);
+				colForeInactiveFore = Color.FromArgb((byte) 255, (byte) 0, (byte) 0, (byte) 0);
 				colForeInactiveBorder = Color.FromArgb((byte) 255, (byte) 127, (byte) 127, (byte) 127);
 				colAccent = Color.FromArgb((byte) 255, (byte) 0, (byte) 120, (byte) 215);
 				colCriticalText = Color.FromArgb((byte) 255, (byte) 255, (byte) 0, (byte) 0);
@@ -70,8 +69,8 @@ namespace Pelreto.BackupExpert {
 			else if (_themeId == BakExThemeId.FixedWhiteOnBlack) {
 				dblBigScrollBar = 19;
 				dblSmallScrollBar = 10;
-				colForeInactiveBack = Color.FromArgb((byte) 255, (byte) 255, (byte) 255, (byte) 255);
-				colForeInactiveFore = Color.FromArgb((byte) 255, (byte) 0, (byte) 0, (byte) 0);
+				colForeInactiveBack = Color.FromArgb((byte) 255, (byte) 0, (byte) 0, (byte) 0);
+				colForeInactiveFore = Color.FromArgb((byte) 255, (byte) 255, (byte) 255, (byte) 255);
 				colForeInactiveBorder = Color.FromArgb((byte) 255, (byte) 127, (byte) 127, (byte) 127);
 				colAccent = Color.FromArgb((byte) 255, (byte) 96, (byte) 96, (byte) 255);
 				colCriticalText = Color.FromArgb((byte) 255, (byte) 255, (byte) 0, (byte) 0);
@@ -100,15 +99,31 @@ namespace Pelreto.BackupExpert {
 			// (32,137,220).
 			Color colAccentHover = CombineColors(colAccent, 7, colForeInactiveFore, 1);
 			Color colAccentPress = CombineColors(colAccent, 1, colForeInactiveFore, 7);
+			// Control and button backs are the window back with a touch of the fore colour, and a
+			// selection is the back with a quarter of the accent.
+			Color colBackControl = CombineColors(colForeInactiveBack, 15, colForeInactiveFore, 1);
+			Color colBackButton = CombineColors(colForeInactiveBack, 7, colForeInactiveFore, 1);
+			Color colBackSelect = CombineColors(colForeInactiveBack, 3, colAccent, 1);
+			Color colForeLighterHighlight = CombineColors(colForeInactiveFore, 3, colAccent, 1);
 
-			// Brushes 1..5
+			// Window, accent and error brushes
 			result[(int)BakExResourceId.Brush_Back_Window] = brushForeInactiveBack;
 			result[(int)BakExResourceId.Brush_Fore_Window] = brushForeInactiveFore;
 			result[(int)BakExResourceId.Brush_Fore_HeaderBorder] = brushForeInactiveBorder;
 			result[(int)BakExResourceId.Brush_Fore_Accent] = new SolidColorBrush(colAccent);
-			result[(int)BakExResourceId.Brush_Fore_CriticalText] = brushCriticalText;
+			result[(int)BakExResourceId.Brush_Fore_Error] = brushCriticalText;
 
-			// Brushes 6..12
+			// Brushes of text, panels, selections and the file grids
+			result[(int)BakExResourceId.Brush_Fore_TextGray] = new SolidColorBrush(colForeInactiveIndeterminate);
+			result[(int)BakExResourceId.Brush_Back_Button] = new SolidColorBrush(colBackButton);
+			result[(int)BakExResourceId.Brush_Back_Control] = new SolidColorBrush(colBackControl);
+			result[(int)BakExResourceId.Brush_Back_HeaderSelect] = new SolidColorBrush(colBackSelect);
+			result[(int)BakExResourceId.Brush_Fore_DgvGridLines] = brushForeInactiveBorder;
+			result[(int)BakExResourceId.Brush_Fore_DgvChecked] = brushForeInactiveFore;
+			result[(int)BakExResourceId.Brush_Back_DgvChecked] = new SolidColorBrush(colBackSelect);
+			result[(int)BakExResourceId.Brush_Fore_LighterHighlight] = new SolidColorBrush(colForeLighterHighlight);
+
+			// Button state brushes
 			result[(int)BakExResourceId.Brush_Btn_HoverOver] = new SolidColorBrush(colForeInactiveHover);
 			result[(int)BakExResourceId.Brush_Btn_Pressed] = new SolidColorBrush(colForeInactivePress);
 			result[(int)BakExResourceId.Brush_Btn_ErrEnabled] = new SolidColorBrush(colForeInactiveErrEn);
@@ -117,10 +132,13 @@ namespace Pelreto.BackupExpert {
 			result[(int)BakExResourceId.Brush_Btn_AccentHover] = new SolidColorBrush(colAccentHover);
 			result[(int)BakExResourceId.Brush_Btn_AccentPress] = new SolidColorBrush(colAccentPress);
 
-			// Doubles 13..15
+			// Doubles; the text sizes are the page font made larger or smaller as SetLargerFont and
+			// SetSmallerFont do.
 			result[(int)BakExResourceId.Double_BigScrollBar] = dblBigScrollBar;
 			result[(int)BakExResourceId.Double_SmallScrollBar] = dblSmallScrollBar;
-			result[(int)BakExResourceId.Double_CurrentScaleFactor] = dblScaleFactor;
+			result[(int)BakExResourceId.Double_UiScale] = dblScaleFactor;
+			result[(int)BakExResourceId.Double_Text_Large] = Pages.BakExPage.PageFontSize * 1.33;
+			result[(int)BakExResourceId.Double_Text_Small] = Pages.BakExPage.PageFontSize * 0.75;
 			// A theme counts as light or dark by whether its foreground is within 32 per channel
 			// of white or of black. A foreground matching neither makes both flags false.
 			isLightTheme = AreColorsSimilar(colForeInactiveFore, Color.FromArgb((byte)255,(byte)255,(byte)255,(byte)255));
@@ -284,16 +302,71 @@ namespace Pelreto.BackupExpert {
 			btnTarget.FontSize = normalFontSize * 0.75;
 		}
 
+		/// <summary>
+		/// A panel inside a page gets the control back, a shade off the page back.
+		/// </summary>
 		internal static void SetDeepColorsCtrl(FrameworkElement target) {
+			SetDeepColors(target, (Brush)Get(BakExResourceId.Brush_Fore_Window)
+							, (Brush)Get(BakExResourceId.Brush_Back_Control));
 		}
 
 		internal static void SetDeepColorsWnd(Window target) {
+			SetDeepColors(target, (Brush)Get(BakExResourceId.Brush_Fore_Window)
+							, (Brush)Get(BakExResourceId.Brush_Back_Window));
 		}
 
 		internal static void SetDeepColorsDlg(Window target) {
+			SetDeepColors(target, (Brush)Get(BakExResourceId.Brush_Fore_Window)
+							, (Brush)Get(BakExResourceId.Brush_Back_Control));
 		}
 
 		internal static void SetDeepColors(Page target) {
+			SetDeepColors(target, (Brush)Get(BakExResourceId.Brush_Fore_Window)
+							, (Brush)Get(BakExResourceId.Brush_Back_Window));
+		}
+
+		/// <summary>
+		/// Walks the logical tree from target down. Controls, pages and panels get the back brush,
+		/// and controls, pages and text blocks the fore brush. A brush set on the element itself,
+		/// such as an error colour in the XAML, is kept; panels below the target keep their own
+		/// (usually transparent) back.
+		/// </summary>
+		private static void SetDeepColors(DependencyObject target, Brush brushFore, Brush brushBack) {
+			SetDeepColors(target, brushFore, brushBack, true);
+		}
+
+		private static void SetDeepColors(DependencyObject element, Brush brushFore, Brush brushBack
+						, bool isTarget) {
+			if (element is Control) {
+				SetBrushIfNotLocal(element, Control.ForegroundProperty, brushFore);
+				SetBrushIfNotLocal(element, Control.BackgroundProperty, brushBack);
+			}
+			else if (element is Page) {
+				SetBrushIfNotLocal(element, Page.ForegroundProperty, brushFore);
+				SetBrushIfNotLocal(element, Page.BackgroundProperty, brushBack);
+			}
+			else if (element is TextBlock) {
+				SetBrushIfNotLocal(element, TextBlock.ForegroundProperty, brushFore);
+			}
+			else if (isTarget && element is Panel) {
+				SetBrushIfNotLocal(element, Panel.BackgroundProperty, brushBack);
+			}
+			else if (isTarget && element is Border) {
+				SetBrushIfNotLocal(element, Border.BackgroundProperty, brushBack);
+			}
+			foreach (object child in LogicalTreeHelper.GetChildren(element)) {
+				DependencyObject depChild = child as DependencyObject;
+				if (depChild != null) {
+					SetDeepColors(depChild, brushFore, brushBack, false);
+				}
+			}
+		}
+
+		private static void SetBrushIfNotLocal(DependencyObject element, DependencyProperty property
+						, Brush brush) {
+			if (brush != null && element.ReadLocalValue(property) == DependencyProperty.UnsetValue) {
+				element.SetValue(property, brush);
+			}
 		}
 
 		/// <summary>
@@ -303,7 +376,7 @@ namespace Pelreto.BackupExpert {
 		internal static BakExThemeId GetCurrentThemeId() {
 			BakExThemeId result = themeId;
 			if (result >= BakExThemeId._MINIMUM
-							&& result < BakExThemeId._COUNT_AFTER_LAST) { return result; }
+							&& result < BakExThemeId._COUNT) { return result; }
 			ReadThemeId();
 			return themeId;
 		}
@@ -315,7 +388,7 @@ namespace Pelreto.BackupExpert {
 		internal static BakExThemeId GetLoadedThemeId() {
 			BakExThemeId result = loadedThemeId;
 			if (result >= BakExThemeId._MINIMUM
-							&& result < BakExThemeId._COUNT_AFTER_LAST) { return result; }
+							&& result < BakExThemeId._COUNT) { return result; }
 			ReadThemeId();
 			return loadedThemeId;
 		}
@@ -333,7 +406,7 @@ namespace Pelreto.BackupExpert {
 				if (index > 0) val = (BakExThemeId) index;
 			}
 			finally { Util.SafeReleaseMutex(ref mutex); }
-			if (val < BakExThemeId._MINIMUM || val >= BakExThemeId._COUNT_AFTER_LAST) {
+			if (val < BakExThemeId._MINIMUM || val >= BakExThemeId._COUNT) {
 				val = BakExThemeId._MINIMUM;
 			}
 			themeId = val;
@@ -363,7 +436,7 @@ namespace Pelreto.BackupExpert {
 		internal static void SetCurrentThemeIdAndScaleFactor(BakExThemeId _themeId
 						, float _scaleFactor) {
 			ShipAssert.TestCode(_themeId > BakExThemeId._INVALID && _themeId >= BakExThemeId._MINIMUM
-							&& _themeId < BakExThemeId._COUNT_AFTER_LAST
+							&& _themeId < BakExThemeId._COUNT
 							&& _scaleFactor >= ScaleMin && _scaleFactor <= ScaleMax, "AAAO");
 			Mutex mutex = null;
 			try {
@@ -388,7 +461,7 @@ namespace Pelreto.BackupExpert {
 			// factor without rebuilding brushes. Before the first build there is nothing to patch.
 			object[] objResourcesLocal = objResources;
 			if (objResourcesLocal != null) {
-				Volatile.Write(ref objResourcesLocal[(int)BakExResourceId.Double_CurrentScaleFactor],
+				Volatile.Write(ref objResourcesLocal[(int)BakExResourceId.Double_UiScale],
 								(object)(double)_scaleFactor);
 			}
 			// Only the current theme changes here. The loaded theme and the built brushes stay as

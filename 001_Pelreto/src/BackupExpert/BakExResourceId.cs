@@ -32,6 +32,22 @@ namespace Pelreto.BackupExpert
         Brush_Fore_DgvChecked,
 
         Brush_Back_DgvChecked,
+
+        Brush_Fore_LighterHighlight,
+
+        Brush_Btn_HoverOver,
+
+        Brush_Btn_Pressed,
+
+        Brush_Btn_ErrEnabled,
+
+        Brush_Btn_ErrInFocus,
+
+        Brush_Btn_ErrHover,
+
+        Brush_Btn_AccentHover,
+
+        Brush_Btn_AccentPress,
         
         #endregion
 
@@ -43,11 +59,15 @@ namespace Pelreto.BackupExpert
 
         Double_Text_Small,
 
+        Double_BigScrollBar,
+
+        Double_SmallScrollBar,
+
         #endregion
 
         /// <summary>
-        /// _COUNT is 16: twelve brushes (1 to 12) and three doubles (13 to 15). New members go
-        /// above it.
+        /// _COUNT is 26: twenty brushes (1 to 20) and five doubles (21 to 25). New members go
+        /// above it; BakExResources.InitResources sizes its array by it and fills every member.
         /// </summary>
         _COUNT
     }
