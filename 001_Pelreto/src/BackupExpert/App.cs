@@ -149,6 +149,51 @@ namespace Pelreto.BackupExpert
 			Thread.MemoryBarrier();
 		}
 
+		/// <summary>
+		/// A second instance hands its first /startTask: uid to the running instance through the
+		/// shared map and posts msgOpenTask (msgOpen when no task is given) to its main window, then
+		/// quits without a window. The first instance keeps its arguments for
+		/// BakExApplication.ProcessArguments, which runs once the settings are loaded.
+		/// </summary>
+		private void App_Startup(object sender, StartupEventArgs e)
+		{
+			AppArgs args = new AppArgs(e.Args);
+			if (!isFirstInstance)
+			{
+				Int32 msg = msgOpen;
+				IntPtr hwnd = IntPtr.Zero;
+				try
+				{
+					mtxWinHandle.WaitOne(1000);
+					hwnd = new IntPtr(mmfWinHandleAcc.ReadInt64(0));
+					if (args.StartTasks.SafeLength > 0)
+					{
+						// The same slots GetSharedTaskUid reads, at byte offsets 8, 16, 24 and 32.
+						BackupTask.Uid uid = new BackupTask.Uid(args.StartTasks[0], 0);
+						mmfWinHandleAcc.Write(1 * sizeof(UInt64), uid.ul00);
+						mmfWinHandleAcc.Write(2 * sizeof(UInt64), uid.ul01);
+						mmfWinHandleAcc.Write(3 * sizeof(UInt64), uid.ul10);
+						mmfWinHandleAcc.Write(4 * sizeof(UInt64), uid.ul11);
+						msg = msgOpenTask;
+					}
+				}
+				finally
+				{
+					Util.SafeReleaseMutex(mtxWinHandle);
+				}
+				// Lets the running instance bring its window to the front (-1 is ASFW_ANY).
+				Win32.AllowSetForegroundWindow(-1);
+				Win32.PostMessage(hwnd, (UInt32)msg, IntPtr.Zero, IntPtr.Zero);
+				// No main window is made for this instance.
+				StartupUri = null;
+				Shutdown();
+				return;
+			}
+			startMinimized = args.StartMinimized;
+			lock (lstArgs)
+				lstArgs.Add(args);
+		}
+
 		internal static void MainWindowWatchDog()
 		{
 			if (inShutdown) return;
@@ -249,7 +294,7 @@ namespace Pelreto.BackupExpert
 			MemoryMappedViewAccessor accessor = mmfWinHandleAcc; Util.VerySafeDispose(ref accessor);
 			MemoryMappedFile mapWinHandle = mmfWinHandle; Util.VerySafeDispose(ref mapWinHandle);
 			Mutex mutexWinHandle = mtxWinHandle; Util.VerySafeDispose(ref mutexWinHandle);
-			// Task work is stopped before worker threads are aborted. Settings are saved last,
+			// Task work is stopped before worker threads are let go. Settings are saved last,
 			// after the window is closed.
 			try { TaskManager.Stop(); } catch (Exception ex) { if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref ex)) throw; }
 			UiUtil.InvokeOnDispatcherIfNeeded(UiUtil.SafeGetDispatcher(null), () => Current?.MainWindow?.Close());
@@ -311,8 +356,10 @@ namespace Pelreto.BackupExpert
 		}
 
 		/// <summary>
-		/// Aborts every live thread and then empties the list. Only the last exception that must be
-		/// rethrown is kept, and it is thrown after the lock is released.
+		/// Thread.Abort is not supported on .NET 5 and later, so every live thread is made a
+		/// background thread instead, which ends with the process rather than keeping it alive. The
+		/// list is then emptied. Only the last exception that must be rethrown is kept, and it is
+		/// thrown after the lock is released.
 		/// </summary>
 		private void ForcefullyTerminateAllUnFinishedWorkerThreads()
 		{
@@ -325,7 +372,7 @@ namespace Pelreto.BackupExpert
 					Thread thread = lstWorkerThreads[i];
 					if (thread != null && thread.IsAlive)
 					{
-						try { thread.Abort(); }
+						try { thread.IsBackground = true; }
 						catch (Exception ex)
 						{
 							if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref ex))

@@ -161,8 +161,8 @@ public partial class MainWindow: Pages.BakExWindow
 
 		// Width and height are rounded to the nearest whole pixel before being stored, so 800.6
 		// becomes 801; "checked" throws rather than wrapping if the size exceeds int range.
-		settings.WriteProperty(prop_WindowWidth, checked( (int)(e.NewSize.Width + 0.5) ));
-		settings.WriteProperty(prop_WindowHeight, checked( (int)(e.NewSize.Height + 0.5) ));
+		settings.WriteProperty(prop_WindowWidth, checked( (int)(e.NewSize.Width + 0.5) ), false);
+		settings.WriteProperty(prop_WindowHeight, checked( (int)(e.NewSize.Height + 0.5) ), false);
 
 		if(actionSaveSettings != null)
 			{
@@ -189,7 +189,7 @@ public partial class MainWindow: Pages.BakExWindow
 		var wndState = this.WindowState;
 
 		if(wndState == WindowState.Normal || wndState == WindowState.Maximized)
-			settings.WriteProperty(prop_WindowState, (int)wndState, immediate: true);
+			settings.WriteProperty(prop_WindowState, (int)wndState, forceSaveNow: true);
 		}
 
 	/// <exclude />
@@ -428,7 +428,7 @@ public partial class MainWindow: Pages.BakExWindow
 				UiUtil.SafeGetDispatcher(this).InvokeAsync( delegate
 					{
 					if(!isUnloaded)
-						settings.Save(immediate: true);
+						settings.Save(forceSave: true);
 					} );
 
 				break;
@@ -517,28 +517,28 @@ public partial class MainWindow: Pages.BakExWindow
 
 		// The old menu is detached before disposal so the icon never points to a disposed menu;
 		// its items are copied out and cleared first so they can be disposed one by one.
-		syswf::ContextMenu? menu = this.systrayAgent.ContextMenu;
+		syswf::ContextMenuStrip? menu = this.systrayAgent.ContextMenuStrip;
 
-		this.systrayAgent.ContextMenu = BuildContextMenuItems(settings);
+		this.systrayAgent.ContextMenuStrip = BuildContextMenuItems(settings);
 
 		if(menu == null)
 			return;
 
-		var oldItemSet = new List<syswf::MenuItem>(menu.MenuItems.Count);
+		var oldItemSet = new List<syswf::ToolStripItem>(menu.Items.Count);
 
 		// (nullable)
-		foreach(syswf::MenuItem? menuItem in menu.MenuItems)
+		foreach(syswf::ToolStripItem? menuItem in menu.Items)
 			{
 			oldItemSet.Add(menuItem!);
 			}
 
-		menu.MenuItems.Clear();
+		menu.Items.Clear();
 
 		Util.VerySafeDispose(ref menu);
 
 		for(int i = 0; i < oldItemSet.Count; ++i)
 			{
-			syswf::MenuItem oldItem_i = oldItemSet[i];
+			syswf::ToolStripItem oldItem_i = oldItemSet[i];
 
 			Util.VerySafeDispose(ref oldItem_i);
 			}
@@ -552,12 +552,12 @@ public partial class MainWindow: Pages.BakExWindow
 			}
 		}
 
-	private syswf::ContextMenu? BuildContextMenuItems(Settings? settings)
+	private syswf::ContextMenuStrip? BuildContextMenuItems(Settings? settings)
 		{
-		List<syswf::MenuItem>? menuItems = null;
+		List<syswf::ToolStripItem>? menuItems = null;
 
-		syswf::MenuItem menuItem_About;
-		syswf::MenuItem menuItem_Exit;
+		syswf::ToolStripMenuItem menuItem_About;
+		syswf::ToolStripMenuItem menuItem_Exit;
 
 
 		// run task items (if there is an appointed settings data)
@@ -574,7 +574,7 @@ public partial class MainWindow: Pages.BakExWindow
 
 				// The capacity covers every task, the separator, and the regular items, although
 				// only jump-list tasks are added.
-				menuItems = new List<syswf::MenuItem>(settings.Tasks.Length + /*separator*/1 + /*regular*/3);
+				menuItems = new List<syswf::ToolStripItem>(settings.Tasks.Length + /*separator*/1 + /*regular*/3);
 
 
 				// add a "run task" item for each task in a "task jump list" 
@@ -584,30 +584,34 @@ public partial class MainWindow: Pages.BakExWindow
 				for(int i = 0; i < tasks.Count; ++i)
 					{if(tasks[i].InJumpList)
 						{
-						var menuItem_RunTask = new syswf::MenuItem(String.Format(BakExApplication.GetLocStr("App_SysTrayRunTask"), tasks[i].Name), menuItem_TaskClick);
+						var menuItem_RunTask = new syswf::ToolStripMenuItem(String.Format(BakExApplication.GetLocStr("App_SysTrayRunTask"), tasks[i].Name), null, menuItem_TaskClick);
 						menuItem_RunTask.Tag = tasks[i];
 
 						menuItems.Add(menuItem_RunTask);
 						}}
 
 
-				menuItems.Add( new syswf::MenuItem("-") );
+				menuItems.Add( new syswf::ToolStripSeparator() );
 				}}
 
 
-		menuItems = menuItems?? new List<syswf::MenuItem>(/*regular*/2);
+		menuItems = menuItems?? new List<syswf::ToolStripItem>(/*regular*/2);
 
 
 		// open and exit menu items
 
-		menuItem_About = new syswf::MenuItem(BakExApplication.GetLocStr("App_SysTrayOpenApp"), ShowMainWindow);
-		menuItem_Exit = new syswf::MenuItem(BakExApplication.GetLocStr("App_SysTrayCloseApp"), DoExitClick);
+		menuItem_About = new syswf::ToolStripMenuItem(BakExApplication.GetLocStr("App_SysTrayOpenApp"), null, ShowMainWindow);
+		menuItem_Exit = new syswf::ToolStripMenuItem(BakExApplication.GetLocStr("App_SysTrayCloseApp"), null, DoExitClick);
 
 		menuItems.Add(menuItem_About);
 		menuItems.Add(menuItem_Exit);
 
 
-		return new syswf::ContextMenu(menuItems.ToArray());
+		var menu = new syswf::ContextMenuStrip();
+
+		menu.Items.AddRange(menuItems.ToArray());
+
+		return menu;
 		}
 
 	internal void DoExitClick(object? sender, EventArgs ea)
@@ -623,7 +627,7 @@ public partial class MainWindow: Pages.BakExWindow
 
 	private void TaskMenuItem_Click(object? sender, EventArgs e)
 		{
-		var senderMenuItem = sender as syswf::MenuItem;
+		var senderMenuItem = sender as syswf::ToolStripMenuItem;
 
 		if(senderMenuItem != null)
 			{
