@@ -544,6 +544,14 @@ public partial class MainWindow: Pages.BakExWindow
 			}
 		}
 
+	/// <summary>Shows a task notification in the balloon of the "sys tray icon" (nothing when
+	/// there is no icon or no text).</summary>
+	internal void ShowSysTrayBalloon(string text, bool success)
+		{
+		if(this.systrayAgent != null && !string.IsNullOrEmpty(text))
+			this.systrayAgent.ShowBalloonTip(10000, string.Empty, text, success ? syswf::ToolTipIcon.Info : syswf::ToolTipIcon.Error);
+		}
+
 	internal bool IsSysTrayAgentVisible
 		{
 		get
