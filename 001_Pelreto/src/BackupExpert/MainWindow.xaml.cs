@@ -161,8 +161,8 @@ public partial class MainWindow: Pages.BakExWindow
 
 		// Width and height are rounded to the nearest whole pixel before being stored, so 800.6
 		// becomes 801; "checked" throws rather than wrapping if the size exceeds int range.
-		settings.WriteProperty(prop_WindowWidth, checked( (int)(e.NewSize.Width + 0.5) ), false);
-		settings.WriteProperty(prop_WindowHeight, checked( (int)(e.NewSize.Height + 0.5) ), false);
+		settings.WriteProperty(prop_WindowWidth, checked( (int)(e.NewSize.Width + 0.5) ));
+		settings.WriteProperty(prop_WindowHeight, checked( (int)(e.NewSize.Height + 0.5) ));
 
 		if(actionSaveSettings != null)
 			{
@@ -189,7 +189,7 @@ public partial class MainWindow: Pages.BakExWindow
 		var wndState = this.WindowState;
 
 		if(wndState == WindowState.Normal || wndState == WindowState.Maximized)
-			settings.WriteProperty(prop_WindowState, (int)wndState, forceSaveNow: true);
+			settings.WriteProperty(prop_WindowState, (int)wndState, immediate: true);
 		}
 
 	/// <exclude />
