@@ -184,8 +184,9 @@ namespace Pelreto.BackupExpert
 				// Lets the running instance bring its window to the front (-1 is ASFW_ANY).
 				Win32.AllowSetForegroundWindow(-1);
 				Win32.PostMessage(hwnd, (UInt32)msg, IntPtr.Zero, IntPtr.Zero);
-				// No main window is made for this instance.
-				StartupUri = null;
+				// No main window is made for this instance: the start-up navigation to StartupUri
+				// is cancelled.
+				Navigating += (s, ne) => ne.Cancel = true;
 				Shutdown();
 				return;
 			}
