@@ -10,9 +10,7 @@ using Pelreto.BackupExpert.UI;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.LogSupport;
-using Pelreto.Shared.UiSupport;
-using Pelreto.Shared.WildPath;
+using static Pelreto.Shared.WildPath;
 
 namespace Pelreto.BackupExpert.Pages
 {

@@ -6,7 +6,6 @@ using Pelreto.Shared;
 
 using Cb = System.Windows.Controls.CheckBox;
 using Rea = System.Windows.RoutedEventArgs;
-using Sm = Pelreto.Shared.Sm;
 using TextBox = System.Windows.Controls.TextBox;
 using Pelreto.Shared.ErrorHandling;
 using System.Runtime.CompilerServices;

@@ -7,7 +7,6 @@ using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 
 using Tb = System.Windows.Controls.TextBlock;
-using Sm = Pelreto.Shared.Sm;
 using System.Runtime.CompilerServices;
 
 namespace Pelreto.BackupExpert.Pages

@@ -8,7 +8,6 @@ using Pelreto.Shared;
 using Tb = System.Windows.Controls.TextBlock;
 using Rea = System.Windows.RoutedEventArgs;
 using Hl = System.Windows.Documents.Hyperlink;
-using Sm = Pelreto.Shared.Sm;
 using System.Runtime.CompilerServices;
 
 namespace Pelreto.BackupExpert.Pages

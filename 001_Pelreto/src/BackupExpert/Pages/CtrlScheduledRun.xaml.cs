@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Pelreto.BackupExpert.Data.Timing;
+using static Pelreto.BackupExpert.Data.Timing;
 using Pelreto.BackupExpert.UI;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;

@@ -19,7 +19,7 @@ using Pelreto.BackupExpert.TaskManagement;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.Streaming.EncStream;
+using static Pelreto.Shared.Streaming.EncStream;
 
 
 #endregion

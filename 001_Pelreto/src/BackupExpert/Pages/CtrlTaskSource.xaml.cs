@@ -8,7 +8,6 @@ namespace Pelreto.BackupExpert.Pages
     using Pelreto.Shared;
     using Pelreto.Shared.ErrorHandling;
     using Pelreto.Shared.FileSystem;
-    using Pelreto.Shared.Localization;
     using UI;
 
     public sealed partial class CtrlTaskSource : CtrlItemBase

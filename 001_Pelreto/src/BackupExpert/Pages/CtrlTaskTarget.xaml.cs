@@ -8,11 +8,9 @@ using Pelreto.BackupExpert.Data;
 using Pelreto.Shared.FileSystem;
 
 using Pelreto.Shared.ErrorHandling;
-using Pelreto.Shared.UI;
-using Pelreto.Shared.WildPath;
+using static Pelreto.Shared.WildPath;
 using Pelreto.Shared.Streaming;
 
-using Pelreto.BackupExpert.Renaming.PathMaker;
 using Pelreto.BackupExpert.UI;
 
 namespace Pelreto.BackupExpert.Pages
