@@ -57,7 +57,7 @@ namespace Pelreto.BackupExpert.Pages
                 // Page state is stored per page type, keyed by full type name and compared without
                 // regard to case. It outlives the page instances, which are recreated on each
                 // navigation.
-                BakExPage.PageData page = Singleton.TryGetValue(type.FullName);
+                BakExPage.PageData page = Singleton.TryGetValue(type.FullName, null);
                 if (page == null)
                 {
                     // page has been accessed for the first time, apply defaults
@@ -170,7 +170,7 @@ namespace Pelreto.BackupExpert.Pages
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        internal static void SetCtrlFocus(Control control, bool showError) => SetCtrlFocus(null, control, showError);
+        internal static void SetCtrlFocus(Control control, bool showError = true) => SetCtrlFocus(null, control, showError);
 
         // this must not be called under any lock (that includes any lock used throw averything including 
         // the "critical section" lock and "startup" lock (if not null)
@@ -257,7 +257,7 @@ namespace Pelreto.BackupExpert.Pages
         public static double UiScaleFactor_Content_800 => ((double)BakExResources.Get(BakExResourceId.Double_UiScale)) * 834;    // 834 for content 800
         public static double PageFontSize => 14.5;
 
-        protected RoutedEventArgs BuildEventArgs(object sender, RoutedEventArgs e) => e ?? new RoutedEventArgs(defaultEvent, sender ?? this);
+        protected RoutedEventArgs BuildEventArgs(object sender, RoutedEventArgs e = null) => e ?? new RoutedEventArgs(defaultEvent, sender ?? this);
 
         internal static void FixCtrlText(TextBlock textBlock) => textBlock.Text = BakExAppBuild.FixAppString(textBlock.Text, false);
         internal static void FixCtrlText(CheckBox checkBox) => checkBox.Content = BakExAppBuild.FixAppString((string)checkBox.Content, false);
@@ -793,7 +793,7 @@ namespace Pelreto.BackupExpert.Pages
 
             btnCustom.Visibility = (isVisibile ? Visibility.Visible : Visibility.Collapsed);
         }
-        protected void ShowCustomButton1(string resName, bool isVisibile) => ShowCustomButton(btnCustom1, resName, isVisibile);
+        protected void ShowCustomButton1(string resName, bool isVisibile = true) => ShowCustomButton(btnCustom1, resName, isVisibile);
         protected void ShowCustomButton2(string resName, bool isVisibile) => ShowCustomButton(btnCustom2, resName, isVisibile);
         protected void ShowCustomButton3(string resName, bool isVisibile) => ShowCustomButton(btnCustom3, resName, isVisibile);
         protected void ShowCustomButton4(string resName, bool isVisibile) => ShowCustomButton(btnCustom4, resName, isVisibile);

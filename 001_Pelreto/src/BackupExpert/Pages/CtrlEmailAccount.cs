@@ -19,6 +19,7 @@ namespace Pelreto.BackupExpert.Pages
 
         public CtrlEmailAccount()
         {
+            BottomButtons = ButtonIds.Duplicate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
             InitializeComponent();
             FixContent();
             // The list is filled here rather than in XAML so that the items are the shared static

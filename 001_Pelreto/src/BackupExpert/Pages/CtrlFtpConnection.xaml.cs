@@ -13,6 +13,7 @@ namespace Pelreto.BackupExpert.Pages {
   /// <summary>Interaction logic for CtrlFtpConnection.xaml</summary>
   public sealed partial class CtrlFtpConnection : CtrlItemBase {
     public CtrlFtpConnection() {
+      BottomButtons = ButtonIds.Duplicate | ButtonIds.Test | ButtonIds.Delete | ButtonIds.ALL_MOVE;
       InitializeComponent();
       FixContent();
     }
@@ -22,8 +23,8 @@ namespace Pelreto.BackupExpert.Pages {
       this.tbName.Text = f?.Name ?? string.Empty;
       this.tbDescription.Text = f?.Description ?? string.Empty;
       this.tbServer.Text = f?.Server ?? string.Empty;
-      // A new entry defaults the port to 22 and enables passive, SSL, binary and case sensitivity.
-      this.tbPort.Text = f!=null ? f.Port.ToStringInvariant() : "22";
+      // A new entry defaults the port to 21 and enables passive, SSL, binary and case sensitivity.
+      this.tbPort.Text = f!=null ? f.Port.ToStringInvariant() : "21";
       this.tbUsername.Text = f?.Username ?? string.Empty;
       this.tbPassword.Password = f?.Password ?? string.Empty;
       this.cbPassive.SafeSetChecked(f?.UsePassive ?? true);

@@ -392,7 +392,7 @@ namespace Pelreto.BackupExpert.Pages
 
         private void Item_BtnEdit_Click(object sender, RoutedEventArgs e)
         {
-            this.ItemBtnEditClick?.Invoke(this, e);
+            this.ItemBtnEditClick?.Invoke(sender, e);
 
             if (!CtrlItemBase.IsEventHandled(e))
             {

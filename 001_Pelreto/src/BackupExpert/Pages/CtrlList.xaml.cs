@@ -11,6 +11,7 @@ namespace Pelreto.BackupExpert.Pages
     {
         public CtrlList()
         {
+            this.BottomButtons = ButtonIds.Edit | ButtonIds.Duplicate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
             this.InitializeComponent();
             this.FixContent();
 

@@ -13,6 +13,7 @@ namespace Pelreto.BackupExpert.Pages
 	{
 		public CtrlPath()
 		{
+			this.BottomButtons = ButtonIds.Duplicate | ButtonIds.Simulate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
 			this.InitializeComponent();
 
 			this.FixContent();

@@ -16,6 +16,7 @@ namespace Pelreto.BackupExpert.Pages
     {
         public CtrlS3Bucket()
         {
+            this.BottomButtons = ButtonIds.Duplicate | ButtonIds.Test | ButtonIds.Delete | ButtonIds.ALL_MOVE;
             this.InitializeComponent();
             this.FixContent();
         }
@@ -90,7 +91,8 @@ namespace Pelreto.BackupExpert.Pages
                 // The entered credentials are used as they are; an empty or unknown region string
                 // makes GetBySystemName or the client fail, and that error is handled below.
                 using (var s3 = new AmazonS3Client(this.tbKeyName.Text, this.tbKeySecret.Password, RegionEndpoint.GetBySystemName(strRegion))) {
-                    var lstS3Buckets = s3.ListBuckets().Buckets;
+                    // Only the async form is offered on .NET; the call waits for it as the synchronous one did.
+                    var lstS3Buckets = s3.ListBucketsAsync().GetAwaiter().GetResult().Buckets;
                     // The list is cleared only after ListBuckets succeeds, so a failed refresh
                     // keeps the previous entries.
                     this.cmbBucket.Items.Clear();
@@ -120,7 +122,7 @@ namespace Pelreto.BackupExpert.Pages
             var strRegion = this.GetSelectedRegion();
             var strBucket = this.GetSelectedBucket();
             using (var s3 = new AmazonS3Client(this.tbKeyName.Text, this.tbKeySecret.Password, RegionEndpoint.GetBySystemName(strRegion))) {
-                var lstS3Buckets = s3.ListObjectsV2(new ListObjectsV2Request() { BucketName = strBucket, MaxKeys = 1 });
+                var lstS3Buckets = s3.ListObjectsV2Async(new ListObjectsV2Request() { BucketName = strBucket, MaxKeys = 1 }).GetAwaiter().GetResult();
             }
         }
         internal AwsS3Bucket TryBuildCurrentS3Bucket(Dictionary<string, bool> dicPreviousNames)

@@ -41,6 +41,7 @@ namespace Pelreto.BackupExpert.Pages
         {
             brSelect = (Brush)BakExResources.Get(BakExResourceId.Brush_Back_HeaderSelect);
 
+            BottomButtons = ButtonIds.Duplicate | ButtonIds.Simulate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
             InitializeComponent();
 
             FixContent();

@@ -14,6 +14,7 @@ namespace Pelreto.BackupExpert.Pages
     {
         public CtrlSource()
         {
+            BottomButtons = ButtonIds.Edit | ButtonIds.Duplicate | ButtonIds.Simulate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
             InitializeComponent();
             FixContent();
             BakExResources.SetLargerFont(txtName, txtDetails);

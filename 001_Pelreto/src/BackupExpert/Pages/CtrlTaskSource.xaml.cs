@@ -14,6 +14,7 @@ namespace Pelreto.BackupExpert.Pages
     {
         public CtrlTaskSource()
         {
+            BottomButtons = ButtonIds.Duplicate | ButtonIds.Simulate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
             InitializeComponent();
             FixContent();
             // Each details control receives the other one, so the file and folder parts are linked

@@ -42,6 +42,7 @@ namespace Pelreto.BackupExpert.Pages
 
         public CtrlTaskTarget()
         {
+            BottomButtons = ButtonIds.Duplicate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
             InitializeComponent();
             
             FixContent();

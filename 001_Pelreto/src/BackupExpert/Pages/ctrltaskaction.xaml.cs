@@ -27,6 +27,7 @@ namespace Pelreto.BackupExpert.Pages
 
         public CtrlTaskAction()
         {
+            this.BottomButtons = ButtonIds.Duplicate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
             this.InitializeComponent();
             this.FixContent();
         }
