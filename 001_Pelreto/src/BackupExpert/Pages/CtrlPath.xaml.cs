@@ -116,11 +116,11 @@ namespace Pelreto.BackupExpert.Pages
 			// from the current settings' UniqueIdManager.
 			if (base.OriginalObject == null)
 			{
-				return new SourcePath(((BakExPage)Shared.UiUtil.GetPage(this)).SettingsCurrent.UniqueIdManager, folderPath, filePattern, this.cbSubfolders.SafeGetChecked(false), this.cbEnabled.SafeGetChecked(false), this.cbSubtractive.SafeGetChecked(false));
+				return new SourcePath(((BakExPage)Shared.UiUtil.GetPage(this)).SettingsCurrent.UniqueIdManager, folderPath, filePattern, this.cbSubfolders.SafeGetChecked(false), this.cbEnabled.SafeGetChecked(false), this.cbSubtractive.SafeGetChecked(false), false);
 			}
 			else
 			{
-				return ((SourcePath)base.OriginalObject).SetData(folderPath, filePattern, this.cbSubfolders.SafeGetChecked(false), this.cbEnabled.SafeGetChecked(false), this.cbSubtractive.SafeGetChecked(false));
+				return ((SourcePath)base.OriginalObject).SetData(folderPath, filePattern, this.cbSubfolders.SafeGetChecked(false), this.cbEnabled.SafeGetChecked(false), this.cbSubtractive.SafeGetChecked(false), ((SourcePath)base.OriginalObject).Transactional);
 			}
 		}
 	}

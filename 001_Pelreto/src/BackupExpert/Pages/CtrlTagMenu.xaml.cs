@@ -23,6 +23,39 @@ namespace Pelreto.BackupExpert.Pages
         public CtrlTagMenu() : base()
         {
             InitializeComponent();
+
+            // The fixed items insert the placeholder their header names, as the items built on
+            // opening do: Windows folders are the Wf* placeholders, Store folders the Metro* ones,
+            // and file types insert their extension.
+            SetPlaceholderTags(itemTags_Main, string.Empty);
+            SetPlaceholderTags(itemTags_Escape, string.Empty);
+            SetPlaceholderTags(itemTags_LocalTime, string.Empty);
+            SetPlaceholderTags(itemTags_UtcTime, string.Empty);
+            SetPlaceholderTags(itemTags_WindowsFolders, "Wf");
+            SetPlaceholderTags(itemTags_WinMetroFolders, "Metro");
+            menuItemTag_Archive.Tag = FileExtensions.Archive;
+            menuItemTag_DecryptedFile.Tag = FileExtensions.DecryptedFile;
+            menuItemTag_EncryptedFile.Tag = FileExtensions.EncryptedFile;
+            menuItemTag_RawBakFile.Tag = FileExtensions.RawBakFile;
+            menuItemTag_RawBakFolder.Tag = FileExtensions.RawBakFolder;
+            menuItemTag_LogicalLgDrive.Tag = FileExtensions.LogicalLgDrive;
+            menuItemTag_LogicalExDrive.Tag = FileExtensions.LogicalExDrive;
+            menuItemTag_LogicalVssDrive.Tag = FileExtensions.LogicalVssDrive;
+            menuItemTag_LogicalPhDrive.Tag = FileExtensions.LogicalPhDrive;
+            menuItemTag_PhysicalDrive.Tag = FileExtensions.PhysicalDrive;
+            menuItemTag_BakExSettings.Tag = FileExtensions.BakExSettings;
+        }
+
+        /// <summary>
+        /// Gives each item of the group the tag of the placeholder named namePrefix + its header.
+        /// An item whose header names no placeholder keeps no tag and inserts its header.
+        /// </summary>
+        private static void SetPlaceholderTags(MenuItem group, string namePrefix)
+        {
+            foreach (MenuItem mi in group.Items)
+                foreach (WildPath.Placeholder p in WildPath.Placeholders.AllPlaceholders)
+                    if (string.Equals(p.Name, namePrefix + (string)mi.Header, WildPath.Placeholders.StrComparison))
+                        mi.Tag = p.NoWsInstance;
         }
 
         /// <summary>
@@ -320,8 +353,8 @@ namespace Pelreto.BackupExpert.Pages
             // text of 12 characters ends at 17.
             int pos = tbPath.SelectionStart;
             MenuItem mi = (MenuItem)_sender;
-            // Tag wins over Header. Static XAML items and list items carry no Tag, so their header
-            // text is inserted, while volume and drive items insert the encoded placeholder stored
+            // Tag wins over Header. List items carry no Tag, so their header text is inserted,
+            // while the fixed items and the volume and drive items insert the placeholder stored
             // in Tag.
             string tx = mi.Tag as string ?? mi.Header as string;
             // A header that is not a string (and no Tag) inserts nothing.

@@ -1233,7 +1233,7 @@ namespace Pelreto.BackupExpert.UI
 							doEnc = (dirFileInfo.Attributes & FileAttributes.Encrypted) != 0;
 							doZip = (dirFileInfo.Attributes & FileAttributes.Compressed) != 0;
 						}
-						Win32Path.CheckAndApplyFileSystemProperties(_source.FullPath, _target, _flags, isFolder: true, sourceIsStream: false, doEnc, doZip);
+						Win32Path.CheckAndApplyFileSystemProperties(_source.FullPath, _target, _flags, isFolder: true, isOpened: false, doEnc, doZip);
 					}
 					return;
 				}
@@ -1371,7 +1371,7 @@ namespace Pelreto.BackupExpert.UI
 							using (targetStream)
 							{
 								if (_isRestoring && _flags.HasFlag_UseBakFileFormat && !_source.IsFolder && _source.BasePath == null && rawSource == null && !srcIsOnVol && !trgIsOnVol)
-									Win32Path.CheckAndApplyFileSystemProperties(_source.FullPath, targetFile.FullPath, _flags, isFolder: false, sourceIsStream: true, doEnc: false, doZip: false);
+									Win32Path.CheckAndApplyFileSystemProperties(_source.FullPath, targetFile.FullPath, _flags, isFolder: false, isOpened: true, encryptedByTheOs: false, compressedByTheOs: false);
 
 								if (!_flags.HasFlag_UseBakFileFormat || _flags.HasFlag_FileContents)
 								{
@@ -1520,7 +1520,7 @@ namespace Pelreto.BackupExpert.UI
 						doEnc = (dirFileInfo.Attributes & FileAttributes.Encrypted) != 0;
 						doZip = (dirFileInfo.Attributes & FileAttributes.Compressed) != 0;
 					}
-					Win32Path.CheckAndApplyFileSystemProperties(_source.FullPath, targetFile.FullPath, _flags, isFolder: false, sourceIsStream: false, doEnc, doZip);
+					Win32Path.CheckAndApplyFileSystemProperties(_source.FullPath, targetFile.FullPath, _flags, isFolder: false, isOpened: false, doEnc, doZip);
 				}
 
 				targetStream = null;

@@ -617,7 +617,7 @@ namespace Pelreto.BackupExpert.UI
     {
       // wnd and page must not both be null, because the active window is taken from page when wnd
       // is missing.
-      ShipAssert.TestCode(!Util.EqualsEqNull(wnd: wnd, page: page), "ABYA");
+      ShipAssert.TestCode(!Util.EqualsEqNull(wnd, page), "ABYA");
 
       // Every check below is skipped once any bit of goOnThisWay has been cleared, so a single
       // "No" answer from the user stops all further prompts in this call and in later calls that
@@ -642,14 +642,14 @@ namespace Pelreto.BackupExpert.UI
           }
           if (askUser)
           {
-            if (!UiUtil.MsgBoxYesNo(wnd: wnd, res: BakExApplication.GetLocStr("App_warningWin32SectorLevelAsk")))
+            if (!UiUtil.MsgBoxYesNo(wnd, BakExApplication.GetLocStr("App_warningWin32SectorLevelAsk")))
             {
               goOnThisWay = goOnThisWay.Reset(UiNeedsId.Win32SectorLevel);
             }
           }
           else
           {
-            UiUtil.MsgBoxWarning(wnd: wnd, res: BakExApplication.GetLocStr("App_warningWin32SectorLevel"));
+            UiUtil.MsgBoxWarning(wnd, BakExApplication.GetLocStr("App_warningWin32SectorLevel"));
           }
           alreadyWarned = alreadyWarned.Set(UiNeedsId.Win32SectorLevel);
         }
@@ -670,14 +670,14 @@ namespace Pelreto.BackupExpert.UI
           }
           if (askUser)
           {
-            if (!UiUtil.MsgBoxYesNo(wnd: wnd, res: BakExApplication.GetLocStr("App_warningPelretoUfsUrlAsk")))
+            if (!UiUtil.MsgBoxYesNo(wnd, BakExApplication.GetLocStr("App_warningPelretoUfsUrlAsk")))
             {
               goOnThisWay = goOnThisWay.Reset(UiNeedsId.PelretoUfsUrlDirect);
             }
           }
           else
           {
-            UiUtil.MsgBoxWarning(wnd: wnd, res: BakExApplication.GetLocStr("App_warningPelretoUfsUrl"));
+            UiUtil.MsgBoxWarning(wnd, BakExApplication.GetLocStr("App_warningPelretoUfsUrl"));
           }
           alreadyWarned = alreadyWarned.Set(UiNeedsId.PelretoUfsUrlDirect);
         }
@@ -695,14 +695,14 @@ namespace Pelreto.BackupExpert.UI
           }
           if (askUser)
           {
-            if (!UiUtil.MsgBoxYesNo(wnd: wnd, res: BakExApplication.GetLocStr("TaskMgr_errNoBakDetailsDriveAsk")))
+            if (!UiUtil.MsgBoxYesNo(wnd, BakExApplication.GetLocStr("TaskMgr_errNoBakDetailsDriveAsk")))
             {
               goOnThisWay = goOnThisWay.Reset(UiNeedsId.HasSectorBakFlags);
             }
           }
           else
           {
-            UiUtil.MsgBoxWarning(wnd: wnd, res: BakExApplication.GetLocStr("TaskMgr_errNoBakDetailsDrive"));
+            UiUtil.MsgBoxWarning(wnd, BakExApplication.GetLocStr("TaskMgr_errNoBakDetailsDrive"));
           }
           alreadyWarned = alreadyWarned.Set(UiNeedsId.HasSectorBakFlags);
         }
@@ -724,14 +724,14 @@ namespace Pelreto.BackupExpert.UI
           }
           if (askUser)
           {
-            if (!UiUtil.MsgBoxYesNo(wnd: wnd, res: BakExApplication.GetLocStr("TaskMgr_errVssBitnessAsk")))
+            if (!UiUtil.MsgBoxYesNo(wnd, BakExApplication.GetLocStr("TaskMgr_errVssBitnessAsk")))
             {
               goOnThisWay = goOnThisWay.Reset(UiNeedsId.HasVssBitness);
             }
           }
           else
           {
-            UiUtil.MsgBoxWarning(wnd: wnd, res: BakExApplication.GetLocStr("TaskMgr_errVssBitness"));
+            UiUtil.MsgBoxWarning(wnd, BakExApplication.GetLocStr("TaskMgr_errVssBitness"));
           }
           alreadyWarned = alreadyWarned.Set(UiNeedsId.HasVssBitness);
         }
@@ -754,14 +754,14 @@ namespace Pelreto.BackupExpert.UI
           }
           if (askUser)
           {
-            if (!UiUtil.MsgBoxYesNo(wnd: wnd, res: BakExApplication.GetLocStr("TaskMgr_errSectorLevelTargetAsk")))
+            if (!UiUtil.MsgBoxYesNo(wnd, BakExApplication.GetLocStr("TaskMgr_errSectorLevelTargetAsk")))
             {
               goOnThisWay = goOnThisWay.Reset(UiNeedsId.HasSectorTarget);
             }
           }
           else
           {
-            UiUtil.MsgBoxWarning(wnd: wnd, res: BakExApplication.GetLocStr("TaskMgr_errSectorLevelTarget"));
+            UiUtil.MsgBoxWarning(wnd, BakExApplication.GetLocStr("TaskMgr_errSectorLevelTarget"));
           }
           alreadyWarned = alreadyWarned.Set(UiNeedsId.HasSectorTarget);
         }
@@ -786,14 +786,14 @@ namespace Pelreto.BackupExpert.UI
           }
           if (askUser)
           {
-            if (!UiUtil.MsgBoxYesNo(wnd: wnd, res: BakExApplication.GetLocStr("App_warningVolumeDriveAloneAsk")))
+            if (!UiUtil.MsgBoxYesNo(wnd, BakExApplication.GetLocStr("App_warningVolumeDriveAloneAsk")))
             {
               goOnThisWay = goOnThisWay.Reset(UiNeedsId.VolumeDriveAlone);
             }
           }
           else
           {
-            UiUtil.MsgBoxWarning(wnd: wnd, res: BakExApplication.GetLocStr("App_warningVolumeDriveAlone"));
+            UiUtil.MsgBoxWarning(wnd, BakExApplication.GetLocStr("App_warningVolumeDriveAlone"));
           }
           alreadyWarned = alreadyWarned.Set(UiNeedsId.VolumeDriveAlone);
         }
@@ -840,14 +840,14 @@ namespace Pelreto.BackupExpert.UI
             }
             if (askUser)
             {
-              if (!UiUtil.MsgBoxYesNo(wnd: wnd, res: BakExApplication.GetLocStr("App_warningVolumeDriveMatchAsk")))
+              if (!UiUtil.MsgBoxYesNo(wnd, BakExApplication.GetLocStr("App_warningVolumeDriveMatchAsk")))
               {
                 goOnThisWay = goOnThisWay.Reset(UiNeedsId.VolumeDriveMatch);
               }
             }
             else
             {
-              UiUtil.MsgBoxWarning(wnd: wnd, res: BakExApplication.GetLocStr("App_warningVolumeDriveMatch"));
+              UiUtil.MsgBoxWarning(wnd, BakExApplication.GetLocStr("App_warningVolumeDriveMatch"));
             }
             alreadyWarned = alreadyWarned.Set(UiNeedsId.VolumeDriveMatch);
           }
@@ -872,14 +872,14 @@ namespace Pelreto.BackupExpert.UI
             }
             if (askUser)
             {
-              if (!UiUtil.MsgBoxYesNo(wnd: wnd, res: BakExApplication.GetLocStr("App_warningOverwritePolicyAsk")))
+              if (!UiUtil.MsgBoxYesNo(wnd, BakExApplication.GetLocStr("App_warningOverwritePolicyAsk")))
               {
                 goOnThisWay = goOnThisWay.Reset(UiNeedsId.OverwritePolicy);
               }
             }
             else
             {
-              UiUtil.MsgBoxWarning(wnd: wnd, res: BakExApplication.GetLocStr("App_warningOverwritePolicy"));
+              UiUtil.MsgBoxWarning(wnd, BakExApplication.GetLocStr("App_warningOverwritePolicy"));
             }
             alreadyWarned = alreadyWarned.Set(UiNeedsId.OverwritePolicy);
           }
@@ -903,14 +903,14 @@ namespace Pelreto.BackupExpert.UI
           }
           if (askUser)
           {
-            if (!UiUtil.MsgBoxYesNo(wnd: wnd, res: BakExApplication.GetLocStr("App_warningMightRequireAdminAsk")))
+            if (!UiUtil.MsgBoxYesNo(wnd, BakExApplication.GetLocStr("App_warningMightRequireAdminAsk")))
             {
               goOnThisWay = goOnThisWay.Reset(UiNeedsId.AdminPrivileges);
             }
           }
           else
           {
-            UiUtil.MsgBoxWarning(wnd: wnd, res: BakExApplication.GetLocStr("App_warningMightRequireAdmin"));
+            UiUtil.MsgBoxWarning(wnd, BakExApplication.GetLocStr("App_warningMightRequireAdmin"));
           }
           alreadyWarned = alreadyWarned.Set(UiNeedsId.AdminPrivileges);
         }
@@ -942,7 +942,8 @@ namespace Pelreto.BackupExpert.UI
       // the caller must not proceed.
       if (!uiNeedsNext.HasALL)
       {
-        BakExPage.SetCtrlFocus(tb: tbSource, selectAll: true);
+        BakExPage.SetCtrlFocus(tbSource, false);
+        tbSource.SelectAll();
         return null;
       }
 
@@ -952,12 +953,13 @@ namespace Pelreto.BackupExpert.UI
       // directory.
       if (path.IndexOf('<') < 0)
       {
-        path = PathUtils.Windows.GetAbsolutePath(path);
+        path = PathUtils.Windows.GetAbsolutePath(path, true);
         if (!PathUtils.Windows.IsAbsolutePath(path))
         {
           path = null;
           UiUtil.MsgBoxError(wnd, BakExApplication.GetLocStr("Dlg_Err_InvalidPath"));
-          BakExPage.SetCtrlFocus(tb: tbSource, selectAll: true);
+          BakExPage.SetCtrlFocus(tbSource, false);
+          tbSource.SelectAll();
         }
         return path;
       }
@@ -966,16 +968,17 @@ namespace Pelreto.BackupExpert.UI
       {
         // The drive set is built lazily, so drives are only scanned if a placeholder actually
         // needs them.
-        LazyResult<IDrive> driveSet = DriveScanner.BuildLazyResult(BuildPhysicalDriveSetMode.CallOnFirstUse);
+        DriveScanner.LazyResult<DriveScanner.Result> driveSet = DriveScanner.BuildLazyResult();
 
-        path = WildPath.ResolveSingleWildPath(wildPath: path, only_plus_now: TaskManagement.DateTimePair.Now, driveSet: driveSet, settings: settings);
+        path = WildPath.ResolveSingleWildPath(path, TaskManagement.DateTimePair.Now, driveSet, settings, Pelreto.Shared.Context.FilePos.None);
 
-        path = PathUtils.Windows.GetAbsolutePath(path);
+        path = PathUtils.Windows.GetAbsolutePath(path, true);
         if (!PathUtils.Windows.IsAbsolutePath(path))
         {
           path = null;
           UiUtil.MsgBoxError(wnd, BakExApplication.GetLocStr("Dlg_Err_InvalidTags"));
-          BakExPage.SetCtrlFocus(tb: tbSource, selectAll: true);
+          BakExPage.SetCtrlFocus(tbSource, false);
+          tbSource.SelectAll();
         }
       }
       catch (Exception exc)
