@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Pelreto.BackupExpert.Data.Timing;
+using static Pelreto.BackupExpert.Data.Timing;
 using Pelreto.BackupExpert.UI;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
@@ -41,6 +41,7 @@ namespace Pelreto.BackupExpert.Pages
         {
             brSelect = (Brush)BakExResources.Get(BakExResourceId.Brush_Back_HeaderSelect);
 
+            BottomButtons = ButtonIds.Duplicate | ButtonIds.Simulate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
             InitializeComponent();
 
             FixContent();

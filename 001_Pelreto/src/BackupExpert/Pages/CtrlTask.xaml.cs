@@ -19,7 +19,7 @@ using Pelreto.BackupExpert.TaskManagement;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.Streaming.EncStream;
+using static Pelreto.Shared.Streaming.EncStream;
 
 
 #endregion
@@ -36,6 +36,8 @@ namespace Pelreto.BackupExpert.Pages
 
 		public CtrlTask()
 		{
+			// The button row is built with the content, so the buttons its page handles are set first.
+			this.BottomButtons = ButtonIds.Minus | ButtonIds.ALL_CONTROL | ButtonIds.Logs | ButtonIds.Edit | ButtonIds.Duplicate | ButtonIds.Simulate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
 			this.InitializeComponent();
 
 			this.FixContent();

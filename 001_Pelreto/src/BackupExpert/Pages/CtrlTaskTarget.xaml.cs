@@ -8,11 +8,9 @@ using Pelreto.BackupExpert.Data;
 using Pelreto.Shared.FileSystem;
 
 using Pelreto.Shared.ErrorHandling;
-using Pelreto.Shared.UI;
-using Pelreto.Shared.WildPath;
+using static Pelreto.Shared.WildPath;
 using Pelreto.Shared.Streaming;
 
-using Pelreto.BackupExpert.Renaming.PathMaker;
 using Pelreto.BackupExpert.UI;
 
 namespace Pelreto.BackupExpert.Pages
@@ -44,6 +42,7 @@ namespace Pelreto.BackupExpert.Pages
 
         public CtrlTaskTarget()
         {
+            BottomButtons = ButtonIds.Duplicate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
             InitializeComponent();
             
             FixContent();
