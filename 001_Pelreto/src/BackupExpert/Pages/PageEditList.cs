@@ -10,13 +10,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using Pelreto.BackupExpert.Data;
-using Pelreto.BackupExpert.UI.UiWarnings;
-using Pelreto.BackupExpert.UI.UiWarnings.Items;
 using Pelreto.Shared;
 using Pelreto.Shared.Context;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.Model;
-using Pelreto.Shared.RoDict;
 using Pelreto.Shared.Streaming;
 using Microsoft.Win32;
 

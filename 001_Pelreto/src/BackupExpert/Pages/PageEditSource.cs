@@ -5,14 +5,10 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 using Pelreto.BackupExpert.Data;
 using Pelreto.BackupExpert.TaskManagement;
-using Pelreto.BackupExpert.UI.UiWarnings;
-using Pelreto.BackupExpert.UI.UiWarnings.Items;
+using static Pelreto.BackupExpert.UI.UiWarnings;
 using Pelreto.Shared;
 using Pelreto.Shared.Context;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.Linked;
-using Pelreto.Shared.Model;
-using Pelreto.Shared.RoDict;
 using Pelreto.Shared.Streaming;
 using Microsoft.Win32;
 

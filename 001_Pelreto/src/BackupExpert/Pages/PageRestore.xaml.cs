@@ -13,11 +13,9 @@ using System.Threading;
 using Pelreto.BackupExpert;
 using Pelreto.BackupExpert.UI;
 using Pelreto.BackupExpert.TaskManagement;
-using Pelreto.BackupExpert.Model;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.Security;
 using Microsoft.VisualBasic.FileIO;
 
 namespace Pelreto.BackupExpert.Pages {

@@ -8,14 +8,12 @@ using System.IO;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.Resources;
 using Pelreto.Shared.Streaming;
 using Microsoft.Win32;
 using Panel = System.Windows.Controls.Panel;
 using TextBox = System.Windows.Controls.TextBox;
 using Pelreto.BackupExpert.UI;
 using Pelreto.BackupExpert.Help;
-using Pelreto.BackupExpert.Session;
 using Pelreto.BackupExpert.Data;
 using Pelreto.BackupExpert.Nmssl;
 
