@@ -1,0 +1,91 @@
+using Pelreto.BackupExpert.Data;
+using Pelreto.Shared;
+using Pelreto.Shared.FileSystem;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Pelreto.BackupExpert.Pages
+{
+	/// <summary>
+	/// Shows the log files: the run logs of one task ("task-yyyy-MM-dd-HH-mm-ss-{log id}.log" in the
+	/// task run log folder) or, with no task, the task manager's logs ("bkex-yyyy-MM-dd-HH-mm-ss.log"
+	/// in the application log folder). The newest file is shown first.
+	/// </summary>
+	public sealed partial class PageLogs : BakExPage
+	{
+		private readonly BackupTask task;
+
+		internal bool IsForTask => task != null;
+
+		public PageLogs() : this(null) { }
+
+		internal PageLogs(BackupTask task)
+		{
+			this.task = task;
+			InitializeComponent();
+			FixContent();
+		}
+
+		private void Page_Loaded(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				PelretoFolderInfo folder = IsForTask ? BakExApplication.GetTasksRunLogFolderInfo(SettingsCurrent, false)
+													: BakExApplication.GetBakExAppLogFolderInfo(SettingsCurrent, false);
+				List<PelretoFileInfo> files = new List<PelretoFileInfo>();
+				if (!folder.IsNull)
+				{
+					string prefix = IsForTask ? BakExApplication.LogPrefix_TaskRun : "bkex-";
+					string suffix = IsForTask ? "-" + task.GetLogFileId() + ".log" : ".log";
+					foreach (PelretoFileInfo fi in folder.SafeGetFilesInfo(false))
+					{
+						string name = fi.TryGetName();
+						if (name != null && name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+							files.Add(fi);
+					}
+				}
+				// The names start with the UTC time stamp, so a reverse name order puts the newest first.
+				files.Sort((a, b) => string.CompareOrdinal(b.TryGetName(), a.TryGetName()));
+				cbLogFiles.Items.Clear();
+				foreach (PelretoFileInfo fi in files)
+					cbLogFiles.Items.Add(new ComboBoxItem { Content = fi.TryGetName(), Tag = fi });
+				if (cbLogFiles.Items.Count > 0)
+					cbLogFiles.SelectedIndex = 0;
+			}
+			catch (Exception ex)
+			{
+				if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref ex))
+					throw;
+				UiUtil.MsgBoxException(UiUtil.GetWindow(this), ex);
+			}
+			IsPageLoaded = true;
+		}
+
+		private void CbLogFiles_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			tbLog.Text = string.Empty;
+			if (!(cbLogFiles.SelectedItem is ComboBoxItem item))
+				return;
+			try
+			{
+				// No lock: the task manager or a running task may still be writing the file.
+				using (Stream stm = ((PelretoFileInfo)item.Tag).OpenStreamForReading(null, false))
+				using (StreamReader rd = new StreamReader(stm, Encoding.UTF8, true))
+				{
+					tbLog.Text = rd.ReadToEnd();
+				}
+				tbLog.ScrollToEnd();
+			}
+			catch (Exception ex)
+			{
+				if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref ex))
+					throw;
+				UiUtil.MsgBoxException(UiUtil.GetWindow(this), ex);
+			}
+		}
+	} // class PageLogs
+}
