@@ -342,7 +342,7 @@ namespace Pelreto.BackupExpert.Pages
                         // The four salts are passed in the same order as in DlgSettingsImport;
                         // changing any value or the order makes files exported here unreadable by
                         // the import dialog.
-                        using (var encStream = EncStream.CreateNew(null, EncStream.Encryption.Aes256, EncStream.Hashing.Sha256, stream
+                        using (var encStream = EncStream.CreateNew(null, EncStream.Encryption.AES256, EncStream.Hashing.SHA2_256, stream
                                 , pwd1, EncSalting.GetSalt(3238237477506648368ul), EncSalting.GetSalt(2477628046588556305ul), EncSalting.GetSalt(16124095124643459342ul), EncSalting.GetSalt(8263987443829520301ul)))
                         {
                             // The exported copy is marked as not encrypted by BakEx; the import

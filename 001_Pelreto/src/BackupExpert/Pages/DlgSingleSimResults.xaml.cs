@@ -137,7 +137,7 @@ namespace Pelreto.BackupExpert.Pages
                 {
                     // The writer leaves the stream open; the outer using disposes it after the
                     // writer has flushed.
-                    using (stm = fi.CreateNewStream(null, write: true))
+                    using (stm = fi.CreateNewStream(null, OverwritePolicy.Overwrite_All_Wr, false, false, true))
                     using (StreamWriter writer = new StreamWriter(stm, Encoding.UTF8, 4096 * 4, true))
                     {
                         for (int i = 0; i < lstOrigItems.Count; ++i)

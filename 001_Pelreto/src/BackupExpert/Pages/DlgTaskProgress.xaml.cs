@@ -25,7 +25,7 @@ namespace Pelreto.BackupExpert.Pages
 
             // The dialog polls every 200 ms on the UI dispatcher instead of being signalled by the
             // work.
-            timer = new DispatcherTimer(TimeSpan.FromMilliseconds(200.0), DispatcherPriority.Normal, Timer_Tick, this.SafeGetDispatcher());
+            timer = new DispatcherTimer(TimeSpan.FromMilliseconds(200.0), DispatcherPriority.Normal, Timer_Tick, UiUtil.SafeGetDispatcher(this));
             timer.Start();
         }
 
@@ -194,6 +194,8 @@ namespace Pelreto.BackupExpert.Pages
 
             Pelreto.Shared.ErrorHandling.DebugAssert.TestCode(!thread.IsAlive, "ABYN");
         }
+
+        internal static void Show(Window owner, Task task) => Show(owner, task, null, null, 0);
 
         internal static void Show(Window owner, Task task, Thread thread, FileTask fileTask, int msWait, string waitText = null)
         {

@@ -50,13 +50,13 @@ namespace Pelreto.BackupExpert.Pages
             };
 
             // A cancelled dialog gives the default value, so nothing is written.
-            PelretoFileInfo fi = saveFileDialog.ShowDialog(this.GetWindow()) == true ? new PelretoFileInfo(saveFileDialog.FileName) : default;
+            PelretoFileInfo fi = saveFileDialog.ShowDialog(this) == true ? new PelretoFileInfo(saveFileDialog.FileName) : default;
             if (!fi.IsNull)
             {
                 Stream stm = null;
                 try
                 {
-                    using (stm = fi.CreateNewStream(null, write: true))
+                    using (stm = fi.CreateNewStream(null, OverwritePolicy.Overwrite_All_Wr, false, false, true))
                     using (StreamWriter writer = new StreamWriter(stm, Encoding.UTF8, 4096 * 4, true))
                     {
                         for (int i = 0; i < lstOrigItems.Count; ++i)

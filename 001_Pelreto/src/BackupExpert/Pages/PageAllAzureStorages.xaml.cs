@@ -32,7 +32,7 @@ namespace Pelreto.BackupExpert.Pages {
         }
 
         protected override void OnCustom1Click() {
-            this.lstStorage.Fire_AddItem(this, this.BuildEventArgs(this));
+            this.lstStorage.Fire_AddItem(this, this.BuildEventArgs(this, null));
         }
 
         private void BtnAzureStorageTest_Click(object sender, RoutedEventArgs e) {

@@ -30,7 +30,7 @@ namespace Pelreto.BackupExpert.Pages {
         }
 
         protected override void OnCustom1Click() {
-            this.lstEmails.Fire_AddItem(this, this.BuildEventArgs(this));
+            this.lstEmails.Fire_AddItem(this, this.BuildEventArgs(this, null));
         }
 
         private void BtnEmailDelete_Click(object sender, RoutedEventArgs e) {

@@ -32,7 +32,7 @@ namespace Pelreto.BackupExpert.Pages {
         }
 
         protected override void OnCustom1Click() {
-            this.lstFtps.Fire_AddItem(this, this.BuildEventArgs(this));
+            this.lstFtps.Fire_AddItem(this, this.BuildEventArgs(this, null));
         }
 
         private void BtnFtpTest_Click(object sender, RoutedEventArgs e) {

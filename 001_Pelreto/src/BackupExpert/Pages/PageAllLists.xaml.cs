@@ -19,7 +19,7 @@ namespace Pelreto.BackupExpert.Pages
 			}
 
 		private void Page_Loaded(object sender, RoutedEventArgs e) {
-			this.ShowCustomButton1("Page_Lists_txtBtnAddList");
+			this.ShowCustomButton1("Page_Lists_txtBtnAddList", true);
 
 			lstLists.Clear();
 			lstLists.Initialize(
@@ -34,7 +34,7 @@ namespace Pelreto.BackupExpert.Pages
 		}
 
 		protected override void OnCustom1Click() {
-			lstLists.Fire_AddItem(this, this.BuildEventArgs(this));
+			lstLists.Fire_AddItem(this, this.BuildEventArgs(this, null));
 		}
 
 		private void BtnListDelete_Click(object sender, RoutedEventArgs e) {

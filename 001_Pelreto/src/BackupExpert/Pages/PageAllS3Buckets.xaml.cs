@@ -32,7 +32,7 @@ namespace Pelreto.BackupExpert.Pages {
         }
 
         protected override void OnCustom1Click() {
-            this.lstBuckets.Fire_AddItem(this, this.BuildEventArgs(this));
+            this.lstBuckets.Fire_AddItem(this, this.BuildEventArgs(this, null));
         }
 
         private void BtnS3BucketTest_Click(object sender, RoutedEventArgs e) {

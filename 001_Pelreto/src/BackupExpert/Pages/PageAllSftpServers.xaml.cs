@@ -24,7 +24,7 @@ namespace Pelreto.BackupExpert.Pages
 		}
 
 		private void Page_Loaded(object sender, RoutedEventArgs e) {
-			this.ShowCustomButton1("Page_SftpServers_txtBtnAddSftpServer");
+			this.ShowCustomButton1("Page_SftpServers_txtBtnAddSftpServer", true);
 
 			lstServers.Clear();
 			lstServers.Initialize(
@@ -40,7 +40,7 @@ namespace Pelreto.BackupExpert.Pages
 
 		protected override void OnCustom1Click()
 		{
-			lstServers.Fire_AddItem(this, this.BuildEventArgs(this));
+			lstServers.Fire_AddItem(this, this.BuildEventArgs(this, null));
 		}
 
 		private void BtnSftpServerTest_Click(object sender, RoutedEventArgs e)

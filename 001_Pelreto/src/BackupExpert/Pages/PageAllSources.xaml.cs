@@ -28,7 +28,7 @@ namespace Pelreto.BackupExpert.Pages
 
 		private void Page_Loaded(object sender, RoutedEventArgs e)
 		{
-			this.ShowCustomButton1("Page_Sources_txtBtnAddSource");
+			this.ShowCustomButton1("Page_Sources_txtBtnAddSource", true);
 
 			lstBakSources.Clear();
 			lstBakSources.Initialize(
@@ -44,7 +44,7 @@ namespace Pelreto.BackupExpert.Pages
 
 		protected override void OnCustom1Click()
 		{
-			lstBakSources.Fire_AddItem(this, this.BuildEventArgs(this));
+			lstBakSources.Fire_AddItem(this, this.BuildEventArgs(this, null));
 		}
 
 

@@ -70,17 +70,17 @@ namespace Pelreto.BackupExpert.Pages
 
         protected override void OnCustom1Click()
         {
-            lstBakTasks.Fire_AddItem(this, BuildEventArgs(this));
+            lstBakTasks.Fire_AddItem(this, BuildEventArgs(this, null));
         }
 
         protected override void OnCustom2Click()
         {
-            lstBakTasks.Fire_ExpandAll(this, BuildEventArgs(this));
+            lstBakTasks.Fire_ExpandAll(this, BuildEventArgs(this, null));
         }
 
         protected override void OnCustom3Click()
         {
-            lstBakTasks.Fire_CollapseAll(this, BuildEventArgs(this));
+            lstBakTasks.Fire_CollapseAll(this, BuildEventArgs(this, null));
         }
 
         protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
@@ -129,6 +129,16 @@ namespace Pelreto.BackupExpert.Pages
             var b = lstBakTasks.ItemCount > 0;
             EnableCustom2Button(b);
             EnableCustom3Button(b);
+        }
+
+        // Starts a backup task, or resumes it when it is paused.
+        private void BtnTaskStart_Click(object sender, RoutedEventArgs e)
+        {
+            if (CtrlItemBase.CheckIsEventHandledAndSetIfNot(e))
+                return;
+
+            CtrlTask ctrlBakTask = (CtrlTask)sender;
+            ctrlBakTask.SetTaskStatus(TaskManager.StartTask(ctrlBakTask.OriginalObject.InternalId, true, 400).Status, true);
         }
 
         // Pauses a backup task's thread.

@@ -59,7 +59,7 @@ namespace Pelreto.BackupExpert.Pages
             tbDescription.TextChanged += BakExPage_Changed;
 
             // set focus to name control
-            SetCtrlFocus(tbName);
+            SetCtrlFocus(tbName, false);
 
             IsPageLoaded = true;
         }
@@ -166,7 +166,7 @@ namespace Pelreto.BackupExpert.Pages
             lstItems.Items.Add(tbNewItemValue.Text);
             LstItems_SelectionChanged(null, null);
 
-            SetCtrlFocus(tbNewItemValue);
+            SetCtrlFocus(tbNewItemValue, false);
             // Clearing the box after the selection refresh leaves it empty for the next entry even
             // if a single item is still selected.
             tbNewItemValue.Text = string.Empty;
@@ -181,7 +181,7 @@ namespace Pelreto.BackupExpert.Pages
             lstItems.Items[lstItems.SelectedIndex] = tbNewItemValue.Text;
             LstItems_SelectionChanged(null, null);
 
-            SetCtrlFocus(tbNewItemValue);
+            SetCtrlFocus(tbNewItemValue, false);
             tbNewItemValue.Text = string.Empty;
 
             BakExPage_Changed(sender, e);
@@ -292,7 +292,7 @@ namespace Pelreto.BackupExpert.Pages
             string desc = tbDescription.Text;
 
             // check name
-            if (!Util.IsIdValid(name, true))
+            if (!Util.IsIdValid(name, 1))
             {
                 UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_Item_errInvalidNameDetails"), BakExApplication.GetLocStr("Page_List_errInvalidName"));
                 SetCtrlFocus(tbName, true);

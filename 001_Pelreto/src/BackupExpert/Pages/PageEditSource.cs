@@ -135,7 +135,7 @@ namespace Pelreto.BackupExpert.Pages
             string desc = tbDescription.Text;
 
             // check name
-            if (!Util.IsIdValid(name, true))
+            if (!Util.IsIdValid(name, 1))
             {
                 UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_Item_errInvalidNameDetails"), BakExApplication.GetLocStr("Page_Source_errInvalidName"));
                 SetCtrlFocus(tbName, true);

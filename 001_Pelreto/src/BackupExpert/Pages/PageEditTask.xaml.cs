@@ -413,7 +413,7 @@ namespace Pelreto.BackupExpert.Pages {
       }
       else {
         // Although AFAIK TryBuild...() should take care of this alone...
-        this.GetWindow().MsgBoxError(BakExApplication.GetLocStr("Page_Task_errInvalidBackupSource"));
+        UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_Task_errInvalidBackupSource"));
       }
     }
 
@@ -446,7 +446,7 @@ namespace Pelreto.BackupExpert.Pages {
         dlg.SetData(dtSimStart, dtSimStop);
         // When the dialog is not accepted, nothing is simulated and the stored dates stay
         // unchanged.
-        if (!this.GetWindow().ShowDialog(dlg)) {
+        if (!UiUtil.ShowDialog(UiUtil.GetWindow(this), dlg)) {
           return; // Probably a cancel click on inputting the start and stop of the result...
         }
 
@@ -515,7 +515,7 @@ namespace Pelreto.BackupExpert.Pages {
           throw;
         }
 
-        this.GetWindow().MsgBoxException(ex);
+        UiUtil.MsgBoxException(UiUtil.GetWindow(this), ex);
       }
     }
 
@@ -531,7 +531,7 @@ namespace Pelreto.BackupExpert.Pages {
         var dlg = new DlgScheduleSimInput();
         dlg.SetData(dtSimStart, dtSimStop);
 
-        if (!this.GetWindow().ShowDialog(dlg)) {
+        if (!UiUtil.ShowDialog(UiUtil.GetWindow(this), dlg)) {
           return; // Probably a cancel click on inputting the start and stop of the result...
         }
 
@@ -576,14 +576,14 @@ namespace Pelreto.BackupExpert.Pages {
           throw;
         }
 
-        this.GetWindow().MsgBoxException(ex);
+        UiUtil.MsgBoxException(UiUtil.GetWindow(this), ex);
       }
     }
 
     private void ShowSimResults(List<DateTime> lstRuns) {
       var dlg = new DlgSingleSimResults();
       dlg.SetData(lstRuns, 1000);
-      this.GetWindow().ShowDialog(dlg);
+      UiUtil.ShowDialog(UiUtil.GetWindow(this), dlg);
     }
 
     #endregion
@@ -601,7 +601,7 @@ namespace Pelreto.BackupExpert.Pages {
 
       // Shareable functions to check a name is valid and does not exist already with at least 1 character...
       if (!Util.IsIdValid(reNameValue, 1)) {
-        this.GetWindow().MsgBoxError(BakExApplication.GetLocStr("Page_Item_errInvalidNameDetails"), BakExApplication.GetLocStr("Page_Task_errInvalidName"));
+        UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_Item_errInvalidNameDetails"), BakExApplication.GetLocStr("Page_Task_errInvalidName"));
         SetCtrlFocus(dlgTab_General, tbName, true);
         return false;
       }
@@ -620,7 +620,7 @@ namespace Pelreto.BackupExpert.Pages {
         //   in case the UI is not yet finished updating the name while we edit all the time (test lags somewhere else).
         if (taskParam == null || taskParam.InternalId != bnoOther.InternalId) {
           // Duplicate name error, do the usual...
-          this.GetWindow().MsgBoxError(BakExApplication.GetLocStr("Page_Task_errDuplicateName"), BakExApplication.GetLocStr("Page_Task_errInvalidName"));
+          UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_Task_errDuplicateName"), BakExApplication.GetLocStr("Page_Task_errInvalidName"));
           SetCtrlFocus(dlgTab_General, tbName, true);
           return false;
         }
@@ -704,7 +704,7 @@ namespace Pelreto.BackupExpert.Pages {
       // NumberStyles.Number accepts the group separators, so text like "10,000" round-trips.
       // Negative values are rejected and zero is accepted.
       if (!long.TryParse(tbMaxFailCount.Text, NumberStyles.Number, CultureInfo.CurrentUICulture, out var maxFail) || maxFail < 0) {
-        this.GetWindow().MsgBoxError(BakExApplication.GetLocStr("Page_Task_errInvalidMaxFailCountDetails"), BakExApplication.GetLocStr("Page_Task_errInvalidMaxFailCount"));
+        UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_Task_errInvalidMaxFailCountDetails"), BakExApplication.GetLocStr("Page_Task_errInvalidMaxFailCount"));
         SetCtrlFocus(dlgTab_General, tbMaxFailCount, true);
         return false;
       }
@@ -719,8 +719,8 @@ namespace Pelreto.BackupExpert.Pages {
       // Create/assign parameters and run or show error...
       var newScheduleData = new Timing(settingsTmp.UniqueIdManager, new RoArr<Interval>(interval));
 
-      var newNotifOnStart = new BackupTask.Notification(showNotifyOnStart ? BackupTask.NotificationFlags.WithToast : BackupTask.NotificationFlags.None, BackupTask.NotificationFlags.Never, BackupTask.NotificationFlags.Never, 0L, string.Empty, string.Empty, string.Empty, string.Empty);
-      var newNotifOnError = new BackupTask.Notification(showNotifyOnFinish ? BackupTask.NotificationFlags.WithToast : BackupTask.NotificationFlags.None, BackupTask.NotificationFlags.Never, BackupTask.NotificationFlags.Never, 0L, string.Empty, string.Empty, string.Empty, string.Empty);
+      var newNotifOnStart = new BackupTask.Notification(showNotifyOnStart ? BackupTask.NotificationFlags.AllTheTime : BackupTask.NotificationFlags.Never, BackupTask.NotificationFlags.Never, BackupTask.NotificationFlags.Never, 0L, string.Empty, string.Empty, string.Empty, string.Empty);
+      var newNotifOnError = new BackupTask.Notification(showNotifyOnFinish ? BackupTask.NotificationFlags.AllTheTime : BackupTask.NotificationFlags.Never, BackupTask.NotificationFlags.Never, BackupTask.NotificationFlags.Never, 0L, string.Empty, string.Empty, string.Empty, string.Empty);
 
       var reJumpCat = new[] {"/"};
 

@@ -472,7 +472,7 @@ namespace Pelreto.BackupExpert.Pages {
 				Control elem = (!this.filesCurrent.DataGrid.IsVisible ?
 					(Control)this.filesCurrent.ComboBox :
 					this.filesCurrent.DataGrid);
-				BakExPage.SetCtrlFocus(elem);
+				BakExPage.SetCtrlFocus(elem, false);
 				e.Handled = true;
 				return;
 			}
@@ -480,7 +480,7 @@ namespace Pelreto.BackupExpert.Pages {
 			// Return the control to the DataGrid from last control that got focus (combo box) in case there's none.
 			if (this.pathCurrent == null && this.filesCurrent == null && this.filesPrevious != null) {
 				this.filesCurrent = this.filesPrevious;
-				BakExPage.SetCtrlFocus(this.filesCurrent.DataGrid);
+				BakExPage.SetCtrlFocus(this.filesCurrent.DataGrid, false);
 			}
 
 			// Keys typed in a path box must reach the box itself, so they are never handled here.
@@ -921,13 +921,13 @@ namespace Pelreto.BackupExpert.Pages {
 			if (explored && String.Equals(newTxt, panel.Path, StringComparison.Ordinal) &&
 				String.Equals(newSubPath, panel.SubPath, StringComparison.Ordinal)) {
 				if (forceApplyFocus) {
-					BakExPage.SetCtrlFocus(panel.DataGrid);
+					BakExPage.SetCtrlFocus(panel.DataGrid, false);
 				}
 				return;
 			}
 
 			try {
-				newTxt = PathUtils.Windows.GetAbsolutePath(newTxt);
+				newTxt = PathUtils.Windows.GetAbsolutePath(newTxt, false);
 			} catch (Exception ex) {
 				if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref ex)) {
 					throw;
@@ -1000,7 +1000,7 @@ namespace Pelreto.BackupExpert.Pages {
 				}
 			}
 			if (forceApplyFocus) {
-				SetCtrlFocus(panel.DataGrid);
+				SetCtrlFocus(panel.DataGrid, false);
 			}
 		}
 
@@ -1040,7 +1040,7 @@ namespace Pelreto.BackupExpert.Pages {
 				// Uses filesCurrent rather than panel, so with a double click this relies on the
 				// clicked pane already having focus.
 				this.filesCurrent.ApplyParentPath();
-				BakExPage.SetCtrlFocus(panel.DataGrid);
+				BakExPage.SetCtrlFocus(panel.DataGrid, false);
 				return;
 			} else if (panel.SubPath != null) {	// Zip subfolders
 				newPath = panel.Path;

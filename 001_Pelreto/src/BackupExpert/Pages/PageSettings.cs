@@ -1365,7 +1365,7 @@ public sealed partial class PageSettings : BakExPage
     var lang = (LangItem)cmbLang.SelectedItem;
     // The culture is written to the local app settings as well as passed to SetBasicData below; an
     // empty name selects the default language.
-    App.AppSettLocal.WriteProperty("appCulture", lang.LangName);
+    App.AppSettLocal.WriteProperty("appCulture", lang.LangName, false);
 
     HelpManager.ResetAllHelpFiles(SettingsCurrent, lang.LangName, false);
 
@@ -1406,7 +1406,7 @@ public sealed partial class PageSettings : BakExPage
     {
       // Relative input is resolved first, and only a path that is absolute at file level is
       // accepted afterwards.
-      path2 = PathUtils.Windows.GetAbsolutePath(path2);
+      path2 = PathUtils.Windows.GetAbsolutePath(path2, false);
 
       if (!Win32Path.IsAbsolutePath_FileLevel(path2))
       {
@@ -1443,7 +1443,7 @@ public sealed partial class PageSettings : BakExPage
       }
       else
       {
-        path_log_manager_path = PathUtils.Windows.GetAbsolutePath(path_log_manager_path);
+        path_log_manager_path = PathUtils.Windows.GetAbsolutePath(path_log_manager_path, false);
 
         if (!Win32Path.IsAbsolutePath_FileLevel(path_log_manager_path))
         {
@@ -1481,7 +1481,7 @@ public sealed partial class PageSettings : BakExPage
       }
       else
       {
-        path_log_run_path = PathUtils.Windows.GetAbsolutePath(path_log_run_path);
+        path_log_run_path = PathUtils.Windows.GetAbsolutePath(path_log_run_path, false);
 
         if (!Win32Path.IsAbsolutePath_FileLevel(path_log_run_path))
         {
