@@ -66,7 +66,7 @@ namespace Pelreto.BackupExpert.Pages
 
             cbLockTarget.SafeSetChecked(true);
             cbLockSource.SafeSetChecked(true);
-            cbLockSource.IsEnabled = string.IsNullOrEmpty(SourcePath) && !_extracting;
+            cbLockSource.IsEnabled = !string.IsNullOrEmpty(_sourcePath) && !_extracting;
         }
 
         private void ContentDialog_PrimaryButtonClick(object sender, RoutedEventArgs e)

@@ -66,7 +66,7 @@ namespace Pelreto.BackupExpert.Pages
                             if (lstOrigItems[i].HasValue)
                             {
                                 KeyValuePair<string, string> kv = lstOrigItems[i].Value;
-                                writer.WriteLine("{0}|{1}", kv.Key, kv.Value);
+                                writer.WriteLine("{0}|{1}", kv.Value, kv.Key);
                             }
                         }
                     }

@@ -86,8 +86,11 @@ namespace Pelreto.BackupExpert.Pages
         protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
         {
             // The event is manual-reset, so it stays set from a previous close until reset here;
-            // otherwise the new thread would exit on its first wait.
+            // otherwise the new thread would exit on its first wait. A previous close disposed it,
+            // so the same instance coming back through the journal needs a new one.
+            eventPageClosing = eventPageClosing ?? new EventWaitHandle(false, EventResetMode.ManualReset);
             eventPageClosing.Reset();
+            stopNotifThread = false;
 
             // A new thread is started on each navigation to the page and stopped again in
             // Page_Unloaded.

@@ -127,10 +127,11 @@ namespace Pelreto.BackupExpert.Pages
         private void TbNewItemValue_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Return) return;
-            // Marked handled so Return adds the item without also reaching other handlers.
-            e.Handled = true;
 
             BtnAddNewItem_Click(sender, e);
+            // Marked handled after the add (which skips already handled events), so Return does
+            // not also reach other handlers.
+            e.Handled = true;
         }
 
         private void LstItems_SelectionChanged(object sender, SelectionChangedEventArgs e)

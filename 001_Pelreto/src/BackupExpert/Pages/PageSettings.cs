@@ -276,7 +276,7 @@ public sealed partial class PageSettings : BakExPage
     cbEncryptByTheOsPersData.AddEventHandlers(CbEncryptByTheOsPersData_CheckedChanged);
     cbEncryptByTheOsTempData.AddEventHandlers(BakExPage_Changed);
     cbEncryptByBakExPersData.AddEventHandlers(CbEncryptByBakExPersData_CheckedChanged);
-    cbEncryptByBakExTempData.AddEventHandlers(CbTaskMgrLog_CheckedChanged);
+    cbEncryptByBakExTempData.AddEventHandlers(BakExPage_Changed);
 
     cbTaskMgrLog.AddEventHandlers(CbTaskMgrLog_CheckedChanged);
     cbTaskRunLog.AddEventHandlers(CbTaskRunLog_CheckedChanged);
@@ -1337,7 +1337,12 @@ public sealed partial class PageSettings : BakExPage
     var dlg = new DlgSettingsImport();
     dlg.SetData(this);
 
-    UiUtil.ShowDialog(UiUtil.GetWindow(this), dlg);
+    // The import has saved new settings; the page reloads on them, so a later save does not
+    // write the old ones back.
+    if (UiUtil.ShowDialog(UiUtil.GetWindow(this), dlg))
+    {
+      NavigateTo(TypeThis, null, true);
+    }
   }
 
 
