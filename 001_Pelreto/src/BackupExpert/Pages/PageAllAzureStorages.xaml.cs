@@ -31,6 +31,23 @@ namespace Pelreto.BackupExpert.Pages {
             this.IsPageLoaded = true;
         }
 
+        // Builds every item from its editor (names checked there against the ones before it), then
+        // stores the whole list in the settings and saves.
+        internal override bool OnSave() {
+            var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+            var items = new List<AzureStorage>(this.lstStorage.ItemCount);
+            for (int i = 0; i < this.lstStorage.ItemCount; ++i) {
+                AzureStorage item = ((CtrlAzureStorage)this.lstStorage.GetItem(i)).TryBuildCurrentAzureStorage(names);
+                if (item == null) {
+                    return false;
+                }
+                names[item.Name] = true;
+                items.Add(item);
+            }
+            this.SettingsCurrent = this.SettingsCurrent.SetAllAzureStorages(items);
+            return base.OnSave();
+        }
+
         protected override void OnCustom1Click() {
             this.lstStorage.Fire_AddItem(this, this.BuildEventArgs(this, null));
         }

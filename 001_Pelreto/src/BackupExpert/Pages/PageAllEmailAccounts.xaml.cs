@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -27,6 +28,23 @@ namespace Pelreto.BackupExpert.Pages {
             this.lstEmails.Clear();
             this.lstEmails.Initialize(typeof(CtrlEmailAccount), null, null, null, "Page_Emails_txtBtnAddEmailAccount", this.SettingsCurrent.EmailAccounts);
             this.IsPageLoaded = true;
+        }
+
+        // Builds every item from its editor (names checked there against the ones before it), then
+        // stores the whole list in the settings and saves.
+        internal override bool OnSave() {
+            var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+            var items = new List<EmailAccount>(this.lstEmails.ItemCount);
+            for (int i = 0; i < this.lstEmails.ItemCount; ++i) {
+                EmailAccount item = ((CtrlEmailAccount)this.lstEmails.GetItem(i)).TryBuildCurrentEmail(names);
+                if (item == null) {
+                    return false;
+                }
+                names[item.Name] = true;
+                items.Add(item);
+            }
+            this.SettingsCurrent = this.SettingsCurrent.SetAllEmailAccounts(items);
+            return base.OnSave();
         }
 
         protected override void OnCustom1Click() {

@@ -31,6 +31,23 @@ namespace Pelreto.BackupExpert.Pages {
             this.IsPageLoaded = true;
         }
 
+        // Builds every item from its editor (names checked there against the ones before it), then
+        // stores the whole list in the settings and saves.
+        internal override bool OnSave() {
+            var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+            var items = new List<FtpConnection>(this.lstFtps.ItemCount);
+            for (int i = 0; i < this.lstFtps.ItemCount; ++i) {
+                FtpConnection item = ((CtrlFtpConnection)this.lstFtps.GetItem(i)).TryBuildCurrentFtp(names);
+                if (item == null) {
+                    return false;
+                }
+                names[item.Name] = true;
+                items.Add(item);
+            }
+            this.SettingsCurrent = this.SettingsCurrent.SetAllFtpConnections(items);
+            return base.OnSave();
+        }
+
         protected override void OnCustom1Click() {
             this.lstFtps.Fire_AddItem(this, this.BuildEventArgs(this, null));
         }

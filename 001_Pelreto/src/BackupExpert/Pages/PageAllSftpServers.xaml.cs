@@ -38,6 +38,23 @@ namespace Pelreto.BackupExpert.Pages
 			IsPageLoaded = true;
 		}
 
+		// Builds every item from its editor (names checked there against the ones before it), then
+		// stores the whole list in the settings and saves.
+		internal override bool OnSave() {
+			var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+			var items = new List<SftpServer>(lstServers.ItemCount);
+			for (int i = 0; i < lstServers.ItemCount; ++i) {
+				SftpServer item = ((CtrlSftpServer)lstServers.GetItem(i)).TryBuildCurrentSftpServer(names);
+				if (item == null) {
+					return false;
+				}
+				names[item.Name] = true;
+				items.Add(item);
+			}
+			SettingsCurrent = SettingsCurrent.SetAllSftpServers(items);
+			return base.OnSave();
+		}
+
 		protected override void OnCustom1Click()
 		{
 			lstServers.Fire_AddItem(this, this.BuildEventArgs(this, null));
