@@ -484,7 +484,7 @@ namespace Pelreto.BackupExpert.Pages {
         // minute up to dtSimPoint, against every interval. A start of 10:00 and a stop of 10:03
         // give four points, 10:00, 10:01, 10:02 and 10:03, because the stop is inclusive. A hit
         // records the slot end, not the aligned start that the interval returned.
-        while (dtSimPoint <= dtSimStop) {
+        while (dtSimPoint <= dtSimStop && lstRuns.Count <= 1000) {
           for (var ixInterval = 0; ixInterval < interval.Length; ixInterval++) {
             // Get the slot ending at dtSimPoint, and check if the interval has a run inside it...
             var lastSlotStart = dtSimPoint - tsSlotSize;
