@@ -27,6 +27,19 @@ namespace Pelreto.BackupExpert.Pages
 			IsPageLoaded = true;
 		}
 
+		protected override Size OnPageSizeChanged(SizeChangedEventArgs args)
+		{
+			Size size = base.OnPageSizeChanged(args);
+			// The page content sits in a scroll viewer, which would give the browser unlimited
+			// height; the browser is pinned to the visible area and scrolls the help itself.
+			if (size.Width > 0 && size.Height > 0)
+			{
+				webView.Width = size.Width;
+				webView.Height = size.Height;
+			}
+			return size;
+		}
+
 		internal void OnSaveAs()
 		{
 			SaveFileDialog saveFileDialog = new SaveFileDialog
