@@ -10,13 +10,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using Pelreto.BackupExpert.Data;
-using Pelreto.BackupExpert.UI.UiWarnings;
-using Pelreto.BackupExpert.UI.UiWarnings.Items;
 using Pelreto.Shared;
 using Pelreto.Shared.Context;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.Model;
-using Pelreto.Shared.RoDict;
 using Pelreto.Shared.Streaming;
 using Microsoft.Win32;
 
@@ -63,7 +59,7 @@ namespace Pelreto.BackupExpert.Pages
             tbDescription.TextChanged += BakExPage_Changed;
 
             // set focus to name control
-            SetCtrlFocus(tbName);
+            SetCtrlFocus(tbName, false);
 
             IsPageLoaded = true;
         }
@@ -131,10 +127,11 @@ namespace Pelreto.BackupExpert.Pages
         private void TbNewItemValue_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Return) return;
-            // Marked handled so Return adds the item without also reaching other handlers.
-            e.Handled = true;
 
             BtnAddNewItem_Click(sender, e);
+            // Marked handled after the add (which skips already handled events), so Return does
+            // not also reach other handlers.
+            e.Handled = true;
         }
 
         private void LstItems_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -170,7 +167,7 @@ namespace Pelreto.BackupExpert.Pages
             lstItems.Items.Add(tbNewItemValue.Text);
             LstItems_SelectionChanged(null, null);
 
-            SetCtrlFocus(tbNewItemValue);
+            SetCtrlFocus(tbNewItemValue, false);
             // Clearing the box after the selection refresh leaves it empty for the next entry even
             // if a single item is still selected.
             tbNewItemValue.Text = string.Empty;
@@ -185,7 +182,7 @@ namespace Pelreto.BackupExpert.Pages
             lstItems.Items[lstItems.SelectedIndex] = tbNewItemValue.Text;
             LstItems_SelectionChanged(null, null);
 
-            SetCtrlFocus(tbNewItemValue);
+            SetCtrlFocus(tbNewItemValue, false);
             tbNewItemValue.Text = string.Empty;
 
             BakExPage_Changed(sender, e);
@@ -296,7 +293,7 @@ namespace Pelreto.BackupExpert.Pages
             string desc = tbDescription.Text;
 
             // check name
-            if (!Util.IsIdValid(name, true))
+            if (!Util.IsIdValid(name, 1))
             {
                 UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_Item_errInvalidNameDetails"), BakExApplication.GetLocStr("Page_List_errInvalidName"));
                 SetCtrlFocus(tbName, true);

@@ -5,14 +5,10 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 using Pelreto.BackupExpert.Data;
 using Pelreto.BackupExpert.TaskManagement;
-using Pelreto.BackupExpert.UI.UiWarnings;
-using Pelreto.BackupExpert.UI.UiWarnings.Items;
+using static Pelreto.BackupExpert.UI.UiWarnings;
 using Pelreto.Shared;
 using Pelreto.Shared.Context;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.Linked;
-using Pelreto.Shared.Model;
-using Pelreto.Shared.RoDict;
 using Pelreto.Shared.Streaming;
 using Microsoft.Win32;
 
@@ -139,7 +135,7 @@ namespace Pelreto.BackupExpert.Pages
             string desc = tbDescription.Text;
 
             // check name
-            if (!Util.IsIdValid(name, true))
+            if (!Util.IsIdValid(name, 1))
             {
                 UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_Item_errInvalidNameDetails"), BakExApplication.GetLocStr("Page_Source_errInvalidName"));
                 SetCtrlFocus(tbName, true);
