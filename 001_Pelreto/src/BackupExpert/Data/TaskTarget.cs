@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using Pelreto.Shared;
+using Pelreto.Shared.Context;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
 using Pelreto.Shared.Streaming;
@@ -111,7 +112,7 @@ namespace Pelreto.BackupExpert.Data
 			this.DoAssertValid();
         }
 
-		internal TaskTarget(Stream stream, StreamUtil streamUtil, Context.FilePos pos) : base(stream, streamUtil, pos)
+		internal TaskTarget(Stream stream, StreamUtil streamUtil, FilePos pos) : base(stream, streamUtil, pos)
 		{
 			ushort version = streamUtil.ReadUShort(stream);
 			ShipAssert.TestContent(version >= MaxLen_Name && version <= MaxLen_Name, "TaskTarget: Unsupported version.", pos);
@@ -393,7 +394,7 @@ namespace Pelreto.BackupExpert.Data
 				ShipAssert.TestCode(_encIV == null, "ABQJ");
 
 			if (_password != null || _encKey != null)
-				ShipAssert.TestCode(_encAlgorithm > 0 && _encAlgorithm < EncStream.Encryption.Last && _hashAlgorithm > 0 && _hashAlgorithm < EncStream.Hashing.Last, "AAAW");
+				ShipAssert.TestCode(_encAlgorithm > 0 && _encAlgorithm < EncStream.Encryption._COUNT && _hashAlgorithm > 0 && _hashAlgorithm < EncStream.Hashing._COUNT, "AAAW");
 
 			if (_encKey != null)
 				ShipAssert.TestCode(_encKey.Length == EncStream.GetEncKeySize(_encAlgorithm) && _encIV!.Length == EncStream.GetEncIVSize(_encAlgorithm), "AAAV");
@@ -423,7 +424,7 @@ namespace Pelreto.BackupExpert.Data
 				ShipAssert.TestCode(TargetType != TargetType.Email, "ABSP");
 			}
 
-			ShipAssert.TestCode(TargetType > 0 && TargetType < TargetType.TargettypeArrayMax, "AANI");
+			ShipAssert.TestCode(TargetType > 0 && TargetType < TargetType._COUNT, "AANI");
 			ShipAssert.TestCode(PathFolder != null && PathFile != null && PathCc != null && PathBcc != null &&
 					PathFolder.Length <= MaxLen_PathFolder && PathFile.Length <= MaxLen_PathFile &&
 					PathCc.Length <= MaxLen_PathCc && PathBcc.Length <= MaxLen_PathBcc, "AANH");

@@ -8,13 +8,13 @@ namespace Pelreto.BackupExpert.Pages
     using Pelreto.Shared;
     using Pelreto.Shared.ErrorHandling;
     using Pelreto.Shared.FileSystem;
-    using Pelreto.Shared.Localization;
     using UI;
 
     public sealed partial class CtrlTaskSource : CtrlItemBase
     {
         public CtrlTaskSource()
         {
+            BottomButtons = ButtonIds.Duplicate | ButtonIds.Simulate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
             InitializeComponent();
             FixContent();
             // Each details control receives the other one, so the file and folder parts are linked

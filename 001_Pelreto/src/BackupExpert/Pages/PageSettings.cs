@@ -8,14 +8,12 @@ using System.IO;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.Resources;
 using Pelreto.Shared.Streaming;
 using Microsoft.Win32;
 using Panel = System.Windows.Controls.Panel;
 using TextBox = System.Windows.Controls.TextBox;
 using Pelreto.BackupExpert.UI;
 using Pelreto.BackupExpert.Help;
-using Pelreto.BackupExpert.Session;
 using Pelreto.BackupExpert.Data;
 using Pelreto.BackupExpert.Nmssl;
 
@@ -278,7 +276,7 @@ public sealed partial class PageSettings : BakExPage
     cbEncryptByTheOsPersData.AddEventHandlers(CbEncryptByTheOsPersData_CheckedChanged);
     cbEncryptByTheOsTempData.AddEventHandlers(BakExPage_Changed);
     cbEncryptByBakExPersData.AddEventHandlers(CbEncryptByBakExPersData_CheckedChanged);
-    cbEncryptByBakExTempData.AddEventHandlers(CbTaskMgrLog_CheckedChanged);
+    cbEncryptByBakExTempData.AddEventHandlers(BakExPage_Changed);
 
     cbTaskMgrLog.AddEventHandlers(CbTaskMgrLog_CheckedChanged);
     cbTaskRunLog.AddEventHandlers(CbTaskRunLog_CheckedChanged);
@@ -1339,7 +1337,12 @@ public sealed partial class PageSettings : BakExPage
     var dlg = new DlgSettingsImport();
     dlg.SetData(this);
 
-    UiUtil.ShowDialog(UiUtil.GetWindow(this), dlg);
+    // The import has saved new settings; the page reloads on them, so a later save does not
+    // write the old ones back.
+    if (UiUtil.ShowDialog(UiUtil.GetWindow(this), dlg))
+    {
+      NavigateTo(TypeThis, null, true);
+    }
   }
 
 
@@ -1367,7 +1370,7 @@ public sealed partial class PageSettings : BakExPage
     var lang = (LangItem)cmbLang.SelectedItem;
     // The culture is written to the local app settings as well as passed to SetBasicData below; an
     // empty name selects the default language.
-    App.AppSettLocal.WriteProperty("appCulture", lang.LangName);
+    App.AppSettLocal.WriteProperty("appCulture", lang.LangName, false);
 
     HelpManager.ResetAllHelpFiles(SettingsCurrent, lang.LangName, false);
 
@@ -1408,7 +1411,7 @@ public sealed partial class PageSettings : BakExPage
     {
       // Relative input is resolved first, and only a path that is absolute at file level is
       // accepted afterwards.
-      path2 = PathUtils.Windows.GetAbsolutePath(path2);
+      path2 = PathUtils.Windows.GetAbsolutePath(path2, false);
 
       if (!Win32Path.IsAbsolutePath_FileLevel(path2))
       {
@@ -1445,7 +1448,7 @@ public sealed partial class PageSettings : BakExPage
       }
       else
       {
-        path_log_manager_path = PathUtils.Windows.GetAbsolutePath(path_log_manager_path);
+        path_log_manager_path = PathUtils.Windows.GetAbsolutePath(path_log_manager_path, false);
 
         if (!Win32Path.IsAbsolutePath_FileLevel(path_log_manager_path))
         {
@@ -1483,7 +1486,7 @@ public sealed partial class PageSettings : BakExPage
       }
       else
       {
-        path_log_run_path = PathUtils.Windows.GetAbsolutePath(path_log_run_path);
+        path_log_run_path = PathUtils.Windows.GetAbsolutePath(path_log_run_path, false);
 
         if (!Win32Path.IsAbsolutePath_FileLevel(path_log_run_path))
         {

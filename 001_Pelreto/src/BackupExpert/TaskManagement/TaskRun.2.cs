@@ -4,12 +4,10 @@ using System.IO;
 using System.Linq;
 using Pelreto.BackupExpert.Data;
 using Pelreto.BackupExpert.Nmssl;
-using Pelreto.Logging;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
 using Pelreto.Shared.Streaming;
-using Pelreto.Shared.Streaming.Providers;
 using Pelreto.Shared.Streaming.Wrappers;
 
 namespace Pelreto.BackupExpert.TaskManagement {
@@ -606,12 +604,12 @@ namespace Pelreto.BackupExpert.TaskManagement {
 
 		private void FlowCtrl_Paused(object sender, EventArgs e) {
 			isPaused = true;
-			TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.Paused, BakTask, BakExApplication.GetLocStr("TaskMgr_msgPaused")), false);
+			TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.TaskPause, BakTask, BakExApplication.GetLocStr("TaskMgr_msgPaused")), false);
 		}
 
 		private void FlowCtrl_Resumed(object sender, EventArgs e) {
 			isPaused = false;
-			TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.Resumed, BakTask, BakExApplication.GetLocStr("TaskMgr_msgResumed")), false);
+			TaskManager.AddLogEntry(new TaskMgrLogEntry(TaskMgrLogEntryType.TaskResume, BakTask, BakExApplication.GetLocStr("TaskMgr_msgResumed")), false);
 		}
 
 		/// <summary>

@@ -82,7 +82,7 @@ namespace Pelreto.BackupExpert.TaskManagement
         {
           // An empty command stays empty instead of going through wildcard resolution.
           string actCmd = string.IsNullOrEmpty(action.Command) ? string.Empty
-            : WildPath.ResolveSingleWildPath(action.Command, start, Drives, settings);
+            : WildPath.ResolveSingleWildPath(action.Command, start, Drives, settings, Pelreto.Shared.Context.FilePos.None);
           ProcessStartInfo psi = null;
           if (action.ActionType == TaskAction.ActType.File)
           {
@@ -254,7 +254,7 @@ namespace Pelreto.BackupExpert.TaskManagement
           // Only WaitMaxTimeAndStop ends the action. WaitMaxTimeAndIgnore leaves it running and
           // returns.
           if (action.ActionType == TaskAction.ActType.Task)
-            TaskManager.StopTask(action.TaskId, runningAction.StartIdLo, runningAction.StartIdHi, waitTimeMs: 60000);
+            TaskManager.StopTask(action.TaskId, runningAction.StartIdLo, runningAction.StartIdHi, msWait: 60000);
           else  // if (action.ActionType == TaskAction.ActType.Exe || action.ActionType == TaskAction.ActType.File)
           {
             proc.Kill();
@@ -327,7 +327,7 @@ namespace Pelreto.BackupExpert.TaskManagement
         // The return value is only used for additive paths, where it must be non-negative.
         int targetIndexOfCommonPathEnd = WildPath.ProcessWildPath(
           puSource, this.flowCtrl, spPath, sp.Subfolders, sp.Subfolders, sp.Subfolders, start, Drives, settings,
-          lstNewItems);
+          lstNewItems, Pelreto.Shared.Context.FilePos.None);
         if (lstNewItems.Count <= 0)
           continue;
 
@@ -391,8 +391,8 @@ namespace Pelreto.BackupExpert.TaskManagement
     private static void ShowTaskNotification(BackupTask bakTask, string strNotification,
       bool started, bool success, Exception exception)
     {
-      // Builds the balloon text and puts the error cause in front. This method only composes the
-      // text.
+      // Builds the balloon text and puts the error cause in front, then hands it to the tray
+      // icon's balloon.
       string strBubble = started ? string.Format(BakExApplication.GetLocStr("TaskMgr_msgStarted"), bakTask.Name)
         : strNotification;
 
@@ -410,6 +410,9 @@ namespace Pelreto.BackupExpert.TaskManagement
       }
       else if (exception is UserException || exception is ContentException)
         strBubble = exception.Message + "\r\n" + strBubble;
+
+      // The main window owns the tray icon; the text is posted to the thread that owns the window.
+      UiUtil.SafeGetDispatcher(null).InvokeAsync(() => (System.Windows.Application.Current?.MainWindow as MainWindow)?.ShowSysTrayBalloon(strBubble, success));
     }
 
     private void ObserveAndCheckNetworkClients(List<PelretoItemInfo> lstNewItems)

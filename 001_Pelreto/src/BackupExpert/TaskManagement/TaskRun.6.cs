@@ -11,10 +11,7 @@ using Amazon;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;
-using Pelreto.BackupExpert.Cloud;
 using Pelreto.BackupExpert.Data;
-using Pelreto.BackupExpert.Managers;
-using Pelreto.BackupExpert.Services;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
@@ -106,7 +103,8 @@ namespace Pelreto.BackupExpert.TaskManagement {
                     this.fileTempEncZip = this.CreateEncryptedFinalTempFile(baseStreamForEncryption, this.TaskTarget.EncryptedByTheOs, false, this.TaskTarget.LockWhenWriting);
                 }
 
-                // get final stream for attachments and non-fs file
+                // get final stream for attachments and non-fs file; the temporary file is already
+                // encrypted, so only the plain archive is encrypted in flight below.
                 using (Stream finalStream = this.fileTempEncZip.IsNull ? null : this.fileTempEncZip.OpenStreamForReading(this.Parent.flowCtrl, true)) {
                     Stream finalBaseStream = finalStream ?? baseStreamForEncryption;
                     if (this.IsTargetEmail) {
@@ -114,7 +112,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
                             // The attachment, if any, must be added before the send below. When
                             // there is no archive data, the e-mail is still sent without an
                             // attachment.
-                            using (Stream stream = (finalBaseStream == null) ? null : this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
+                            using (Stream stream = (finalBaseStream == null || finalStream != null) ? null : this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
                                 if (baseStreamForEncryption != null) {
                                     string fileName = this.IsTargetEncryptedByBakEx ? defaultEncryptedArchiveFileName : defaultArchiveFileName;
 
@@ -180,7 +178,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
                             // Exceptions that must propagate unchanged are rethrown. Everything
                             // else is reported as an e-mail operation failure that keeps the
                             // original exception as its inner exception.
-                            throw new UserException(BakExApplication.GetLocStr("TaskMgr_errEmailOperation"), ex.GetType().Name, ex.Message, ex);
+                            throw new UserException(BakExApplication.GetLocStr("TaskMgr_errEmailOperation", ex.GetType().Name, ex.Message), ex);
                         }
                     }
                     else if (this.IsTargetFtp) {
@@ -235,7 +233,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
 
                             // upload stream
                             try {
-                                using (Stream stream = this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
+                                using (Stream stream = finalStream != null ? null : this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
                                     this.awsS3Trans.Upload(stream ?? finalBaseStream, this.awsS3Bucket.BucketName, this.TargetFullPath);
                                 }
                             }
@@ -267,7 +265,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
                                 // add to delete list
                                 KeyValuePair<string, TaskRun.TargetItem> kvp = lstItemsToDelete[i];
                                 ShipAssert.TestCode(!kvp.Value.ExistsAny);
-                                deleteRequest.Objects.Add(new KeyVersion() { Key = kvp.Key });
+                                deleteRequest.Objects.Add(new KeyVersion() { Key = (kvp.Value.Object as string) ?? kvp.Key });
 
                                 // to avoid deleting too many objects in a single request
                                 if (deleteRequest.Objects.Count >= 1000) {
@@ -293,7 +291,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
                             this.InitAzureConnectionIfNeeded();
 
                             // upload stream
-                            using (Stream stream = this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
+                            using (Stream stream = finalStream != null ? null : this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
                                 // Whether the target is a file share or a blob container is
                                 // decided by the storage settings and picks the matching upload
                                 // and delete helpers.
@@ -332,7 +330,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
 
                             // upload stream
                             try {
-                                using (Stream stream = this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
+                                using (Stream stream = finalStream != null ? null : this.GetSourceEncStreamWhenNeeded(finalBaseStream, true)) {
                                     this.UploadSftpFile(this.TargetFullPath, stream ?? finalBaseStream, false);
                                 }
                             }
@@ -356,7 +354,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
                                 ShipAssert.TestCode(!kvp.Value.ExistsAny);
                                 // Object is expected to be the SftpFile captured when the target
                                 // was listed.
-                                this.TryDeleteSftpFile((SftpFile)kvp.Value.Object);
+                                this.TryDeleteSftpFile((ISftpFile)kvp.Value.Object);
                             }
                         }
                     }

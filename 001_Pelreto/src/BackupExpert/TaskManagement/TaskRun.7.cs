@@ -7,12 +7,9 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using Pelreto.BackupExpert.Data;
-using Pelreto.BackupExpert.HelperClasses;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
-using Pelreto.Shared.FileSystem.DataLossTriggering;
-using Pelreto.Shared.FileSystem.PathUtils;
 using Renci.SshNet.Sftp;
 using SD = System.Diagnostics;
 
@@ -786,13 +783,11 @@ namespace Pelreto.BackupExpert.TaskManagement
                                             if (!isStageADone)
                                             {
                                                 // If either probe failed, or answered with a code of
-                                                // 300 or above, the entry is taken to be a folder.
-                                                // Only when both probes succeed without a usable
-                                                // status does the type stay unknown and isFolder
-                                                // stay false.
+                                                // 300 or above, the entry is listed as a folder, its
+                                                // type staying unknown. Only when both probes
+                                                // succeed without a usable status is it not listed.
                                                 if (!forcedResponse || !forcedResponse2)
                                                 {
-                                                    isStageADone = true;
                                                     isFolder = true;
                                                 }
                                             }
@@ -802,7 +797,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                                             // ignoreErrors on, so an entry that is really a file
                                             // just yields nothing instead of failing the whole
                                             // listing.
-                                            FtpFileWrapper wrapper = new FtpFileWrapper(relPathLei, isStageADone, isFolder);
+                                            FtpFileWrapper wrapper = new FtpFileWrapper(relPathLei, isStageADone, isFolder && isStageADone);
                                             lstResults.Add(wrapper);
                                             if (isFolder)
                                                 AppendFtpFilesAndFolders(lstResults, wrapper.AbsolutePath, useMlsd, !wrapper.IsTypeKnown);
@@ -836,7 +831,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                 }
             }
 
-            private void AppendSftpFilesAndFolders(List<SftpFile> lstResults, string folder, bool ignoreErrors)
+            private void AppendSftpFilesAndFolders(List<ISftpFile> lstResults, string folder, bool ignoreErrors)
             {
                 try
                 {
