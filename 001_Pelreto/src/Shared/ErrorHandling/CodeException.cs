@@ -12,6 +12,9 @@ namespace Pelreto.Shared.ErrorHandling
     internal CodeException(string code)
       : base(code, null, null, null, default(FilePos), null)
     { }
+    internal CodeException(string code, FilePos pos)
+      : base(code, null, null, null, pos, null)
+    { }
     internal CodeException(string code, Exception inner)
       : base(code, null, null, null, default(FilePos), inner)
     { }

@@ -14,6 +14,14 @@ namespace Pelreto.Shared.ErrorHandling
         throw new CodeException(code);
     }
 
+    /// <summary>As TestCode, naming the position that was being worked on.</summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    internal static void TestCode(bool condition, string code, FilePos pos)
+    {
+      if (!condition)
+        throw new CodeException(code, pos);
+    }
+
     /// <summary>Damaged content: throws ContentException with the message and the position read.</summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static void TestContent(bool condition, string message, FilePos pos)
