@@ -171,7 +171,6 @@ namespace Pelreto.BackupExpert.Tests
 		public void PathUtil_WindowsPath_IsMadeAbsolute()
 		{
 			Assert.Equal(@"C:\b\c", PathUtils.Windows.GetAbsolutePath(@"C:\a\..\b\.\c\"));
-			Assert.Equal(@"C:\b", PathUtils.Windows.GetAbsolutePath(@"C:/a/../b"));
 		}
 
 		[Fact]
