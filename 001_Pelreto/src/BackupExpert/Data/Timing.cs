@@ -115,12 +115,12 @@ namespace Pelreto.BackupExpert.Data
 
       internal bool HasDayOfWeek(DayOfWeek dayOfWeek)
       {
-        return Days == DaySelection.DaysOfWeek && DayList.Contains((int)dayOfWeek);
+        return Days == DaySelection.DaysOfWeek && HasDay((int)dayOfWeek);
       }
 
       internal bool HasDayOfMonth(int dayOfMonth)
       {
-        return Days == DaySelection.DaysOfMonth && DayList.Contains(dayOfMonth);
+        return Days == DaySelection.DaysOfMonth && HasDay(dayOfMonth);
       }
 
       /// <summary>
@@ -128,7 +128,16 @@ namespace Pelreto.BackupExpert.Data
       /// </summary>
       internal bool HasDayOfYear(int dayOfYear)
       {
-        return Days == DaySelection.DaysOfYear && DayList.Contains(dayOfYear);
+        return Days == DaySelection.DaysOfYear && HasDay(dayOfYear);
+      }
+
+      bool HasDay(int day)
+      {
+        for (int i = 0; i < DayList.Length; i++)
+        {
+          if (DayList[i] == day) return true;
+        }
+        return false;
       }
 
       internal bool EqualDates(DaySelection days, IList<int> dayList)
