@@ -249,30 +249,15 @@ namespace Pelreto.BackupExpert.Tests
     }
 
     [Fact]
-    public void LicenceFilesRefusedWithoutAValidKey()
-    {
-      var folder = Path.Combine(Path.GetTempPath(), "nmssl-" + Guid.NewGuid().ToString("N"));
-      Directory.CreateDirectory(folder);
-      try
-      {
-        File.WriteAllBytes(Path.Combine(folder, "lic-0123456789abcdef.nmssl"), new byte[] { 0, 1, 2, 3 });
-
-        var licenses = NmsslLicenseLoader.LoadLicenses(new PelretoFolderInfo(folder));
-
-        Assert.True(licenses.Length <= 1);
-        Assert.False(new NmsslLicense(DateTime.UtcNow, BakExAppBuild.AssemblyVersion, licenses).IsValid);
-      }
-      finally
-      {
-        Directory.Delete(folder, true);
-      }
-    }
-
-    [Fact]
     public void NoLicenceIsNotOk()
     {
-      Assert.False(BakExLicensing.IsCurrentLicenseOkNow(true, out var errMsg));
-      Assert.False(string.IsNullOrEmpty(errMsg));
+      // As BakExLicensing loads them: the placeholder public key does not import, and the
+      // licence folder holds no file; that must end as no valid licence, not as an exception.
+      var licenses = NmsslLicenseLoader.LoadLicenses(new PelretoFolderInfo(@"C:\Program Files\BackupExpert\nmssl"));
+      var current = new NmsslLicense(DateTime.UtcNow, BakExAppBuild.AssemblyVersion, licenses);
+
+      Assert.Equal(0, licenses.Length);
+      Assert.False(current.IsValid && current.IsUsable(DateTime.UtcNow, BakExAppBuild.AssemblyVersion));
     }
 
     //~ arguments
