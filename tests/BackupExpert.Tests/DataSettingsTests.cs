@@ -6,6 +6,7 @@ using Pelreto.BackupExpert.Nmssl;
 using Pelreto.BackupExpert.SettingsProviders;
 using Pelreto.Shared;
 using Pelreto.Shared.Context;
+using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
 using Pelreto.Shared.Streaming;
 using Xunit;
@@ -150,7 +151,11 @@ namespace Pelreto.BackupExpert.Tests
     {
       var file = Export(BuildSettings(), "Export-Pwd1");
 
-      Assert.ThrowsAny<Exception>(() => Import(file, "Export-Pwd2"));
+      var ex = Record.Exception(() => Import(file, "Export-Pwd2"));
+
+      // A wrong key fails the decryption or the stream's signature check, which the import
+      // dialog shows to the user; anything else would be a fault of the reader.
+      Assert.True(ex is CryptographicException || ex is EndOfStreamException || ex is UserException, ex?.ToString());
     }
 
     //~ schedules
