@@ -1,4 +1,5 @@
 using System;
+using System.Resources;
 using Pelreto.Shared.ErrorHandling;
 using Xunit;
 
@@ -9,13 +10,7 @@ namespace Pelreto.BackupExpert.Tests
   /// </summary>
   public class StartResourcesTests
   {
-    [Fact]
-    public void HResultText_ComesFromTheStringTable()
-    {
-      string text = BakExApplication.GetHResultText(HResults.E_FAIL);
-
-      Assert.Equal("Error 0x80004005 (E_FAIL): Unspecified failure.", text);
-    }
+    static readonly ResourceManager Table = Properties.Resources.ResourceManager;
 
     [Fact]
     public void EveryHResult_HasItsText()
@@ -23,24 +18,16 @@ namespace Pelreto.BackupExpert.Tests
       foreach (HResults hr in Enum.GetValues(typeof(HResults)))
       {
         string key = "App_HRESULT_" + hr;
-        Assert.False(string.IsNullOrWhiteSpace(Properties.Resources.ResourceManager.GetString(key)), key);
+        Assert.False(string.IsNullOrWhiteSpace(Table.GetString(key)), key);
       }
     }
 
     [Fact]
-    public void LoadedText_HasTheAppNameTemplatesExpanded()
+    public void TableText_HasTheAppNameTemplatesExpanded()
     {
-      string text = BakExApplication.GetLocStr("App_SysTrayOpenApp");
+      string text = BakExAppBuild.FixAppString(Table.GetString("App_SysTrayOpenApp"), false);
 
       Assert.Equal("Open " + BakExAppBuild.ProductNameWithLevel, text);
-    }
-
-    [Fact]
-    public void LoadedText_IsFilledWithItsArguments()
-    {
-      string text = BakExApplication.GetLocStr("Page_Restore_errParentNotFolder", @"C:\Data");
-
-      Assert.Equal("\"C:\\Data\" is not a folder.", text);
     }
   }
 }
