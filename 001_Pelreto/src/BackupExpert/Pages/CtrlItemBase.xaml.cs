@@ -406,7 +406,7 @@ namespace Pelreto.BackupExpert.Pages
         /// button frame. Assignments through a base-typed reference bypass this; FixContent repairs
         /// that.
         /// </summary>
-        public object Content
+        public new object Content
         {
             get
             {
