@@ -109,6 +109,8 @@ namespace Pelreto.BackupExpert.Pages
                 this.cmbTargetType.SelectedIndex = (int)origTarget.TargetType - 1;
                 this.tbTargetPathFolder.Text = origTarget.PathFolder;
                 this.tbTargetPathFile.Text = origTarget.PathFile;
+                this.tbTargetPathCc.Text = origTarget.PathCc;
+                this.tbTargetPathBcc.Text = origTarget.PathBcc;
                 this.cbSingleFile.SafeSetChecked(origTarget.SingleFile);
                 this.cbCompressedByBakEx.SafeSetChecked(origTarget.CompressedByBakEx);
                 this.cbUpdateMode.SafeSetChecked(origTarget.ZipUpdateMode);
