@@ -112,6 +112,21 @@ namespace Pelreto.BackupExpert.Tests
       Assert.Same(copy.Timing.Intervals[1], settings.TryGetObjectById<Interval>(copy.Timing.Intervals[1].InternalId));
     }
 
+    [Fact]
+    public void UnchangedScheduleKeepsTheTask()
+    {
+      // The task editor builds a new Timing on every save, around the intervals it kept.
+      var settings = BuildSettings();
+      var task = settings.Tasks[0];
+      BackupTask Save(Timing timing) => task.SetData(task.Name, task.Description, task.DateAndTime, task.MsKeepTryingFile, task.MsKeepTryingTotal,
+        task.MaxFailCount, task.Enabled, task.InJumpList, task.DeleteAfterBackup, task.AccurateProgress, timing, task.NotifOnStart, task.NotifOnFinish,
+        task.Groups, task.Sources, task.ActionsBefore, task.ActionsAfter, task.Targets);
+      var changed = new Interval(settings.UniqueIdManager, DaySelection.Everyday, Unit.Hour, Unit.Hour, false, TimeSpan.FromHours(3), TimeSpan.Zero, TimeSpan.Zero, new int[0]);
+
+      Assert.Same(task, Save(new Timing(settings.UniqueIdManager, task.Timing.Intervals)));
+      Assert.NotSame(task, Save(new Timing(settings.UniqueIdManager, task.Timing.Intervals.Replace(1, changed))));
+    }
+
     //~ export and import, as DlgSettingsExport and DlgSettingsImport do them
 
     static byte[] Export(Settings settings, string password)
