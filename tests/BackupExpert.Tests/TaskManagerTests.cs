@@ -41,11 +41,12 @@ namespace Pelreto.BackupExpert.Tests
         fiLog.SetValue(null, null);
       }
       string text= Encoding.UTF8.GetString(ms.ToArray());
-      Assert.EndsWith(Environment.NewLine, text);
+      // Ordinal checks: the culture test writes under other cultures.
+      Assert.EndsWith(Environment.NewLine, text, StringComparison.Ordinal);
       text= text.Substring(0, text.Length - Environment.NewLine.Length);
       // One entry is one physical line, whatever its details hold.
-      Assert.DoesNotContain("\n", text);
-      Assert.DoesNotContain("\r", text);
+      Assert.DoesNotContain('\n', text);
+      Assert.DoesNotContain('\r', text);
       return text;
     }
 
