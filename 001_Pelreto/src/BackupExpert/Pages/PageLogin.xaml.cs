@@ -51,9 +51,11 @@ namespace Pelreto.BackupExpert.Pages
 			}
 			catch (Exception ex)
 			{
-				// A wrong password yields a key that fails to decrypt, a stream that ends early or
-				// a signature that does not match; anything else is not a password matter.
-				if (password == null || !(ex is CryptographicException || ex is EndOfStreamException || ex is UserException))
+				// A wrong password yields a key whose data does not parse or ends early, padding
+				// that does not fit or a signature that does not match; anything else is not a
+				// password matter.
+				if (password == null || !(ex is CryptographicException || ex is EndOfStreamException
+								|| ex is ContentException || ex is UserException))
 					throw;
 			}
 
