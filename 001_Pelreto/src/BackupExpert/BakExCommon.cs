@@ -56,12 +56,11 @@ namespace Pelreto.BackupExpert {
 			// Any theme other than the two handled below falls back to _MINIMUM, so the throw
 			// after the branches is not reached for an unknown value.
 			if (_themeId != BakExThemeId._MINIMUM && _themeId != BakExThemeId.FixedWhiteOnBlack) { _themeId = BakExThemeId._MINIMUM; }
-			// FixedBlackOnWhite: black text on a white back.
 			if (_themeId == BakExThemeId._MINIMUM) {
 				dblBigScrollBar = 19;
 				dblSmallScrollBar = 10;
-				colForeInactiveBack = Color.FromArgb((byte) 255, (byte) 255, (byte) 255, (byte) 255);
-				colForeInactiveFore = Color.FromArgb((byte) 255, (byte) 0, (byte) 0, (byte) 0);
+				colForeInactiveBack = Color.FromArgb((byte) 255, (byte) 0, (byte) 0, (byte) 0);
+				colForeInactiveFore = Color.FromArgb((byte) 255, (byte) 255, (byte) 255, (byte) 255);
 				colForeInactiveBorder = Color.FromArgb((byte) 255, (byte) 127, (byte) 127, (byte) 127);
 				colAccent = Color.FromArgb((byte) 255, (byte) 0, (byte) 120, (byte) 215);
 				colCriticalText = Color.FromArgb((byte) 255, (byte) 255, (byte) 0, (byte) 0);
@@ -69,8 +68,8 @@ namespace Pelreto.BackupExpert {
 			else if (_themeId == BakExThemeId.FixedWhiteOnBlack) {
 				dblBigScrollBar = 19;
 				dblSmallScrollBar = 10;
-				colForeInactiveBack = Color.FromArgb((byte) 255, (byte) 0, (byte) 0, (byte) 0);
-				colForeInactiveFore = Color.FromArgb((byte) 255, (byte) 255, (byte) 255, (byte) 255);
+				colForeInactiveBack = Color.FromArgb((byte) 255, (byte) 255, (byte) 255, (byte) 255);
+				colForeInactiveFore = Color.FromArgb((byte) 255, (byte) 0, (byte) 0, (byte) 0);
 				colForeInactiveBorder = Color.FromArgb((byte) 255, (byte) 127, (byte) 127, (byte) 127);
 				colAccent = Color.FromArgb((byte) 255, (byte) 96, (byte) 96, (byte) 255);
 				colCriticalText = Color.FromArgb((byte) 255, (byte) 255, (byte) 0, (byte) 0);
