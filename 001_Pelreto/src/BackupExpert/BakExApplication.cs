@@ -531,7 +531,7 @@ namespace Pelreto.BackupExpert
             {
                 var task = tasks[i];
                 var jiShange = new JumpTask();
-                var pathOwn = typeof(BakExApplication).Assembly.Location;
+                var pathOwn = Environment.ProcessPath;
                 jiShange.ApplicationPath = pathOwn;
                 // Each entry restarts this executable with /startTask:<uid>, which
                 // ProcessArguments turns into a task start.

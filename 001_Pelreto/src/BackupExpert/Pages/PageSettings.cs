@@ -74,7 +74,7 @@ public sealed partial class PageSettings : BakExPage
     // The Run value is compared against this exact string, so any change to the quoting or the
     // switch makes existing entries look foreign: they are then treated as disabled and deleted on
     // the next load.
-    strExpectedLaunchCmd = '"' + GetType().Assembly.Location + "\" /startMinimized";
+    strExpectedLaunchCmd = '"' + Environment.ProcessPath + "\" /startMinimized";
   }
 
 
