@@ -643,7 +643,7 @@ namespace Pelreto.BackupExpert.Pages
         {
             // Unless exit is forced, the tray setting turns Close into a window close instead of
             // an exit.
-            if (!forceExit && SettingsCurrent.MoveToSysTrayOnClose)
+            if (!forceExit && SettingsCurrent?.MoveToSysTrayOnClose == true)
             {
                 MainWindow mw = Application.Current?.MainWindow as MainWindow;
                 if (mw != null)
