@@ -224,9 +224,8 @@ public partial class MainWindow: Pages.BakExWindow
 					{
 					try
 						{
-						// When OnLeave returns false the window stays open; no reset is needed
-						// there because the flags are cleared only in the inner finally or the
-						// catch blocks.
+						// When OnLeave returns false the window stays open and the flags are
+						// cleared, so the next close is decided again.
 						if(csPage.OnLeave()) //< may be slow or show modal dialog
 							{
 							UiUtil.SafeGetDispatcher(this)
@@ -266,6 +265,11 @@ public partial class MainWindow: Pages.BakExWindow
 										}
 									},
 									DispatcherPriority.Normal );
+							}
+						else
+							{
+							isInClosing = false;
+							forceClosing = false;
 							}
 						}
 					catch(Exception)
