@@ -328,6 +328,7 @@ namespace Pelreto.BackupExpert.Pages
             this.cmbIntervalSelection.SelectedIndex = o.cmbIntervalSelection.SelectedIndex;
             this.cmbDurationUnit.SelectedIndex = o.cmbDurationUnit.SelectedIndex;
             this.cmbRepeatUnit.SelectedIndex = o.cmbRepeatUnit.SelectedIndex;
+            this.cmbTimeZone.SelectedIndex = o.cmbTimeZone.SelectedIndex;
             
             this.tbDuration.Text = o.tbDuration.Text;
             this.tbRepeat.Text = o.tbRepeat.Text;
