@@ -34,6 +34,8 @@ namespace Pelreto.BackupExpert.Pages {
         // stores the whole list in the settings and saves.
         internal override bool OnSave() {
             var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+            // Names are unique across every kind of object in the settings, so the other kinds' names are taken too.
+            foreach (var kvp in this.SettingsCurrent.AllObjectsByName) if (!(kvp.Value is EmailAccount)) names[kvp.Key] = true;
             var items = new List<EmailAccount>(this.lstEmails.ItemCount);
             for (int i = 0; i < this.lstEmails.ItemCount; ++i) {
                 EmailAccount item = ((CtrlEmailAccount)this.lstEmails.GetItem(i)).TryBuildCurrentEmail(names);

@@ -35,6 +35,8 @@ namespace Pelreto.BackupExpert.Pages {
         // stores the whole list in the settings and saves.
         internal override bool OnSave() {
             var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+            // Names are unique across every kind of object in the settings, so the other kinds' names are taken too.
+            foreach (var kvp in this.SettingsCurrent.AllObjectsByName) if (!(kvp.Value is FtpConnection)) names[kvp.Key] = true;
             var items = new List<FtpConnection>(this.lstFtps.ItemCount);
             for (int i = 0; i < this.lstFtps.ItemCount; ++i) {
                 FtpConnection item = ((CtrlFtpConnection)this.lstFtps.GetItem(i)).TryBuildCurrentFtp(names);

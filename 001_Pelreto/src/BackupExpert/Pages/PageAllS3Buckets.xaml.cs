@@ -35,6 +35,8 @@ namespace Pelreto.BackupExpert.Pages {
         // stores the whole list in the settings and saves.
         internal override bool OnSave() {
             var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+            // Names are unique across every kind of object in the settings, so the other kinds' names are taken too.
+            foreach (var kvp in this.SettingsCurrent.AllObjectsByName) if (!(kvp.Value is AwsS3Bucket)) names[kvp.Key] = true;
             var items = new List<AwsS3Bucket>(this.lstBuckets.ItemCount);
             for (int i = 0; i < this.lstBuckets.ItemCount; ++i) {
                 AwsS3Bucket item = ((CtrlS3Bucket)this.lstBuckets.GetItem(i)).TryBuildCurrentS3Bucket(names);

@@ -42,6 +42,8 @@ namespace Pelreto.BackupExpert.Pages
 		// stores the whole list in the settings and saves.
 		internal override bool OnSave() {
 			var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+			// Names are unique across every kind of object in the settings, so the other kinds' names are taken too.
+			foreach (var kvp in SettingsCurrent.AllObjectsByName) if (!(kvp.Value is SftpServer)) names[kvp.Key] = true;
 			var items = new List<SftpServer>(lstServers.ItemCount);
 			for (int i = 0; i < lstServers.ItemCount; ++i) {
 				SftpServer item = ((CtrlSftpServer)lstServers.GetItem(i)).TryBuildCurrentSftpServer(names);
