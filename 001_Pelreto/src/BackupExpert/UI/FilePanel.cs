@@ -1448,7 +1448,7 @@ namespace Pelreto.BackupExpert.UI
 										int readNow = 0;
 										if (readNext > 0) // readNex can be 0 if the file is exactly large as the max stream length
 										{
-											readNow = srcStreamCrypto.Read(_buffer, 0, readNext);
+											readNow = srcStreamCrypto.ReadAtLeast(new Span<byte>(_buffer, 0, readNext), readNext, false);
 										}
 
 										if (readNow > 0)

@@ -778,7 +778,7 @@ namespace Pelreto.Shared.Streaming
 
         protected override int GuardedRead(byte[] buffer, int offset, int count)
         {
-            int ret = topStream.Read(buffer, offset, count);
+            int ret = topStream.ReadAtLeast(new Span<byte>(buffer, offset, count), count, false);
             position += ret;
             return ret;
         }
