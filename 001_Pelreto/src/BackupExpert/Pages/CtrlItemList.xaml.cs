@@ -463,12 +463,12 @@ namespace Pelreto.BackupExpert.Pages
                     {
                         // Candidate suffixes start at 2, so a copy of "Daily" becomes "Daily_2",
                         // then "Daily_3" if that is taken, and so on until a name is found in
-                        // neither the edited nor the saved names.
+                        // neither the edited nor the saved names, nor on any object in the settings.
                         for (int i = 2; i < 1073741824; i++)
                         {
                             string testName = string.Format("{0}_{1}", name, i.ToStringInvariant());
 
-                            if (!items.ContainsKey(testName))
+                            if (!items.ContainsKey(testName) && !parentPage.SettingsCurrent.AllObjectsByName.ContainsKey(testName))
                             {
                                 name = testName;
                                 break;
