@@ -1200,10 +1200,10 @@ namespace Pelreto.BackupExpert.TaskManagement
           if (strName.StartsWith(strPref, PathUtils.WindowsComparison) &&
             strName.Length >= iPref + 4 + 15 &&
             strName[iPref + 4] == '-' && strName[iPref + 7] == '-' && strName[iPref + 10] == '-' && strName[iPref + 13] == '-' && strName[iPref + 16] == '-' &&
-            Util.IsDigit(strName[iPref + 0]) && Util.IsDigit(strName[iPref + 1]) && Util.IsDigit(strName[iPref + 2]) && Util.IsDigit(strName[iPref + 3]) &&
-            Util.IsDigit(strName[iPref + 5]) && Util.IsDigit(strName[iPref + 6]) && Util.IsDigit(strName[iPref + 8]) && Util.IsDigit(strName[iPref + 9]) &&
-            Util.IsDigit(strName[iPref + 11]) && Util.IsDigit(strName[iPref + 12]) && Util.IsDigit(strName[iPref + 14]) && Util.IsDigit(strName[iPref + 15]) &&
-            Util.IsDigit(strName[iPref + 17]) && Util.IsDigit(strName[iPref + 18]))
+            strName[iPref + 0].IsDigit() && strName[iPref + 1].IsDigit() && strName[iPref + 2].IsDigit() && strName[iPref + 3].IsDigit() &&
+            strName[iPref + 5].IsDigit() && strName[iPref + 6].IsDigit() && strName[iPref + 8].IsDigit() && strName[iPref + 9].IsDigit() &&
+            strName[iPref + 11].IsDigit() && strName[iPref + 12].IsDigit() && strName[iPref + 14].IsDigit() && strName[iPref + 15].IsDigit() &&
+            strName[iPref + 17].IsDigit() && strName[iPref + 18].IsDigit())
           {
             int iYr= (strName[iPref + 0] - '0') * 1000 + (strName[iPref + 1] - '0') * 100 + (strName[iPref + 2] - '0') * 10 + (strName[iPref + 3] - '0');
             int iMon= (strName[iPref + 5] - '0') * 10 + (strName[iPref + 6] - '0');
@@ -1282,7 +1282,7 @@ namespace Pelreto.BackupExpert.TaskManagement
       ulong ulHashConverted= 0U;
       for (int i= iHashStart + strOpen.Length; i < iHashEnd; ++i)
       {
-        int iDigit= Util.ParseHexChar(strLine[i]);
+        int iDigit= strLine[i].ParseHexChar();
         if (iDigit < 0)
           return -1; // Not hex.
         // Each hex digit adds four bits, so "1f" becomes 0x1f = 31.
@@ -1305,11 +1305,11 @@ namespace Pelreto.BackupExpert.TaskManagement
       if (strLine.Length - iOffset < 24 || strLine[iOffset + 4] != '-' || strLine[iOffset + 7] != '-' ||
         strLine[iOffset + 10] != ' ' || strLine[iOffset + 13] != ':' || strLine[iOffset + 16] != ':' ||
         strLine[iOffset + 19] != '.' || strLine[iOffset + 23] != ' ' ||
-        !Util.IsDigit(strLine[iOffset + 0]) || !Util.IsDigit(strLine[iOffset + 1]) || !Util.IsDigit(strLine[iOffset + 2]) || !Util.IsDigit(strLine[iOffset + 3]) ||
-        !Util.IsDigit(strLine[iOffset + 5]) || !Util.IsDigit(strLine[iOffset + 6]) || !Util.IsDigit(strLine[iOffset + 8]) || !Util.IsDigit(strLine[iOffset + 9]) ||
-        !Util.IsDigit(strLine[iOffset + 11]) || !Util.IsDigit(strLine[iOffset + 12]) || !Util.IsDigit(strLine[iOffset + 14]) || !Util.IsDigit(strLine[iOffset + 15]) ||
-        !Util.IsDigit(strLine[iOffset + 17]) || !Util.IsDigit(strLine[iOffset + 18]) || !Util.IsDigit(strLine[iOffset + 20]) || !Util.IsDigit(strLine[iOffset + 21]) ||
-        !Util.IsDigit(strLine[iOffset + 22]))
+        !strLine[iOffset + 0].IsDigit() || !strLine[iOffset + 1].IsDigit() || !strLine[iOffset + 2].IsDigit() || !strLine[iOffset + 3].IsDigit() ||
+        !strLine[iOffset + 5].IsDigit() || !strLine[iOffset + 6].IsDigit() || !strLine[iOffset + 8].IsDigit() || !strLine[iOffset + 9].IsDigit() ||
+        !strLine[iOffset + 11].IsDigit() || !strLine[iOffset + 12].IsDigit() || !strLine[iOffset + 14].IsDigit() || !strLine[iOffset + 15].IsDigit() ||
+        !strLine[iOffset + 17].IsDigit() || !strLine[iOffset + 18].IsDigit() || !strLine[iOffset + 20].IsDigit() || !strLine[iOffset + 21].IsDigit() ||
+        !strLine[iOffset + 22].IsDigit())
       {
         return DateTime.MinValue;
       }

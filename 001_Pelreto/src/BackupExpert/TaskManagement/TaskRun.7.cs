@@ -785,7 +785,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                                                 // If either probe failed, or answered with a code of
                                                 // 300 or above, the entry is listed as a folder, its
                                                 // type staying unknown. Only when both probes
-                                                // succeed without a usable status is it not listed.
+                                                // succeed without a usable status is its content not listed.
                                                 if (!forcedResponse || !forcedResponse2)
                                                 {
                                                     isFolder = true;

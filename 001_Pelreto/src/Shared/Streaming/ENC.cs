@@ -195,9 +195,6 @@ namespace Pelreto.Shared.Streaming
             AES256 = 4,
             // Keeps count of real values. NOTE: must be last!!!
             _COUNT,
-            // Other names callers use: Aes256 for AES256, Last as the exclusive upper bound.
-            Aes256 = AES256,
-            Last = _COUNT,
         }
 
         /// <summary>
@@ -214,10 +211,6 @@ namespace Pelreto.Shared.Streaming
             SHA2_512 = 4,
             // Keeps count of real values. NOTE: must be last!!!
             _COUNT,
-            // Other names callers use: Sha256 and SHA256 for SHA2_256, Last as the exclusive upper bound.
-            Sha256 = SHA2_256,
-            SHA256 = SHA2_256,
-            Last = _COUNT,
         }
 
         internal const int HeaderSize = 8;
