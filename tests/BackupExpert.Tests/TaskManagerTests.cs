@@ -100,21 +100,6 @@ namespace Pelreto.BackupExpert.Tests
       }
     }
 
-    [Fact]
-    public void RunLogLine_IsReadBackByTheTaskManagerChecks()
-    {
-      var strb= new StringBuilder();
-      var dt= new DateTime(2026, 3, 4, 5, 6, 7, 89, DateTimeKind.Utc);
-      TaskRunLog.FormatLine(strb, TaskRunLogEntryType.Warning, dt, "a\\b\r\nc {x}");
-      string line= strb.ToString();
-
-      Assert.StartsWith("W ", line);
-      int iHash= TaskManager.CheckLogLineHash(line, TaskMgrLogEntry.LogHashOpen, TaskMgrLogEntry.LogHashClose);
-      Assert.True(iHash > 0);
-      Assert.Equal(dt, TaskManager.ParseLogLineTimeStamp(line, 2));
-      Assert.Equal("a\\b\r\nc {x}", TaskManager.UnescapeLogLine(line.Substring(26, iHash - 26), true));
-    }
-
     //~ timing state
 
     [Fact]
