@@ -969,6 +969,29 @@ namespace Pelreto.BackupExpert.Pages
                 return true;
             return AskSaveBeforeLeaving();
         }
+        /// <summary>
+        /// For the pages that list connections: builds every item from its editor (names checked
+        /// there against the other kinds' names and the items before it, as names are unique
+        /// across every kind of object in the settings) and stores the whole list in the settings.
+        /// False when an editor refused its input.
+        /// </summary>
+        internal bool SetAllFromEditors<TItem, TCtrl>(CtrlItemList list, Func<TCtrl, Dictionary<string, bool>, TItem> build, Func<Settings, List<TItem>, Settings> setAll)
+            where TItem : SettingsNamedObject where TCtrl : CtrlItemBase
+        {
+            var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+            foreach (var kvp in SettingsCurrent.AllObjectsByName) if (!(kvp.Value is TItem)) names[kvp.Key] = true;
+            var items = new List<TItem>(list.ItemCount);
+            for (int i = 0; i < list.ItemCount; ++i)
+            {
+                TItem item = build((TCtrl)list.GetItem(i), names);
+                if (item == null)
+                    return false;
+                names[item.Name] = true;
+                items.Add(item);
+            }
+            SettingsCurrent = setAll(SettingsCurrent, items);
+            return true;
+        }
         internal virtual bool OnSave()
         {
             // The first attempt passes the original settings so the provider can check them. If

@@ -31,23 +31,10 @@ namespace Pelreto.BackupExpert.Pages {
             this.IsPageLoaded = true;
         }
 
-        // Builds every item from its editor (names checked there against the ones before it), then
-        // stores the whole list in the settings and saves.
+        // Builds every item from its editor, stores the whole list in the settings and saves.
         internal override bool OnSave() {
-            var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
-            // Names are unique across every kind of object in the settings, so the other kinds' names are taken too.
-            foreach (var kvp in this.SettingsCurrent.AllObjectsByName) if (!(kvp.Value is AzureStorage)) names[kvp.Key] = true;
-            var items = new List<AzureStorage>(this.lstStorage.ItemCount);
-            for (int i = 0; i < this.lstStorage.ItemCount; ++i) {
-                AzureStorage item = ((CtrlAzureStorage)this.lstStorage.GetItem(i)).TryBuildCurrentAzureStorage(names);
-                if (item == null) {
-                    return false;
-                }
-                names[item.Name] = true;
-                items.Add(item);
-            }
-            this.SettingsCurrent = this.SettingsCurrent.SetAllAzureStorages(items);
-            return base.OnSave();
+            return this.SetAllFromEditors<AzureStorage, CtrlAzureStorage>(this.lstStorage, (ctrl, names) => ctrl.TryBuildCurrentAzureStorage(names), (settings, items) => settings.SetAllAzureStorages(items))
+                && base.OnSave();
         }
 
         protected override void OnCustom1Click() {

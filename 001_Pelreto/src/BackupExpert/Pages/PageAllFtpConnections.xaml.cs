@@ -31,23 +31,10 @@ namespace Pelreto.BackupExpert.Pages {
             this.IsPageLoaded = true;
         }
 
-        // Builds every item from its editor (names checked there against the ones before it), then
-        // stores the whole list in the settings and saves.
+        // Builds every item from its editor, stores the whole list in the settings and saves.
         internal override bool OnSave() {
-            var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
-            // Names are unique across every kind of object in the settings, so the other kinds' names are taken too.
-            foreach (var kvp in this.SettingsCurrent.AllObjectsByName) if (!(kvp.Value is FtpConnection)) names[kvp.Key] = true;
-            var items = new List<FtpConnection>(this.lstFtps.ItemCount);
-            for (int i = 0; i < this.lstFtps.ItemCount; ++i) {
-                FtpConnection item = ((CtrlFtpConnection)this.lstFtps.GetItem(i)).TryBuildCurrentFtp(names);
-                if (item == null) {
-                    return false;
-                }
-                names[item.Name] = true;
-                items.Add(item);
-            }
-            this.SettingsCurrent = this.SettingsCurrent.SetAllFtpConnections(items);
-            return base.OnSave();
+            return this.SetAllFromEditors<FtpConnection, CtrlFtpConnection>(this.lstFtps, (ctrl, names) => ctrl.TryBuildCurrentFtp(names), (settings, items) => settings.SetAllFtpConnections(items))
+                && base.OnSave();
         }
 
         protected override void OnCustom1Click() {

@@ -31,23 +31,10 @@ namespace Pelreto.BackupExpert.Pages {
             this.IsPageLoaded = true;
         }
 
-        // Builds every item from its editor (names checked there against the ones before it), then
-        // stores the whole list in the settings and saves.
+        // Builds every item from its editor, stores the whole list in the settings and saves.
         internal override bool OnSave() {
-            var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
-            // Names are unique across every kind of object in the settings, so the other kinds' names are taken too.
-            foreach (var kvp in this.SettingsCurrent.AllObjectsByName) if (!(kvp.Value is AwsS3Bucket)) names[kvp.Key] = true;
-            var items = new List<AwsS3Bucket>(this.lstBuckets.ItemCount);
-            for (int i = 0; i < this.lstBuckets.ItemCount; ++i) {
-                AwsS3Bucket item = ((CtrlS3Bucket)this.lstBuckets.GetItem(i)).TryBuildCurrentS3Bucket(names);
-                if (item == null) {
-                    return false;
-                }
-                names[item.Name] = true;
-                items.Add(item);
-            }
-            this.SettingsCurrent = this.SettingsCurrent.SetAllAwsS3Buckets(items);
-            return base.OnSave();
+            return this.SetAllFromEditors<AwsS3Bucket, CtrlS3Bucket>(this.lstBuckets, (ctrl, names) => ctrl.TryBuildCurrentS3Bucket(names), (settings, items) => settings.SetAllAwsS3Buckets(items))
+                && base.OnSave();
         }
 
         protected override void OnCustom1Click() {

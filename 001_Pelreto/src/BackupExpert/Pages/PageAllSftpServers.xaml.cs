@@ -38,23 +38,10 @@ namespace Pelreto.BackupExpert.Pages
 			IsPageLoaded = true;
 		}
 
-		// Builds every item from its editor (names checked there against the ones before it), then
-		// stores the whole list in the settings and saves.
+		// Builds every item from its editor, stores the whole list in the settings and saves.
 		internal override bool OnSave() {
-			var names = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
-			// Names are unique across every kind of object in the settings, so the other kinds' names are taken too.
-			foreach (var kvp in SettingsCurrent.AllObjectsByName) if (!(kvp.Value is SftpServer)) names[kvp.Key] = true;
-			var items = new List<SftpServer>(lstServers.ItemCount);
-			for (int i = 0; i < lstServers.ItemCount; ++i) {
-				SftpServer item = ((CtrlSftpServer)lstServers.GetItem(i)).TryBuildCurrentSftpServer(names);
-				if (item == null) {
-					return false;
-				}
-				names[item.Name] = true;
-				items.Add(item);
-			}
-			SettingsCurrent = SettingsCurrent.SetAllSftpServers(items);
-			return base.OnSave();
+			return SetAllFromEditors<SftpServer, CtrlSftpServer>(lstServers, (ctrl, names) => ctrl.TryBuildCurrentSftpServer(names), (settings, items) => settings.SetAllSftpServers(items))
+				&& base.OnSave();
 		}
 
 		protected override void OnCustom1Click()
