@@ -24,6 +24,7 @@ namespace Pelreto.BackupExpert.Tests
 				new StreamUtil().WriteLong(enc, plain.Length);
 				enc.Write(plain, 0, plain.Length);
 			}
+			Assert.NotEqual(plain, file.ToArray()[..plain.Length]);
 			file.Position = 0;
 
 			byte[] buffer = new byte[262144];

@@ -49,20 +49,6 @@ namespace Pelreto.BackupExpert.Tests
 		//~ EncStream ----------------------------------------------------------------------------
 
 		[Fact]
-		public void EncStream_WrittenAndReadBack_GivesTheSameBytes()
-		{
-			byte[] data = Data(10000, 1);
-			MemoryStream ms = WriteEncStream(data, "secret");
-			Assert.NotEqual(data, ms.ToArray()[..data.Length]);
-
-			byte[] read;
-			using (EncStream dec = EncStream.OpenForRead(null, ms, FilePos.None, true, "secret", 1, 2, 3, 4))
-				read = ReadExactly(dec, data.Length);
-
-			Assert.Equal(data, read);
-		}
-
-		[Fact]
 		public void EncStream_WrongPassword_IsRefused()
 		{
 			byte[] data = Data(3000, 2);
