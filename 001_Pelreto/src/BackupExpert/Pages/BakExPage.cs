@@ -501,8 +501,9 @@ namespace Pelreto.BackupExpert.Pages
             }
 
             // The licence is checked only when CheckLoadLicenseInfo returns true.
-            if (BakExLicensing.CheckLoadLicenseInfo())
-                CheckLicenseIsOk();
+            // A refused licence leaves at once: the shutdown is only queued, and nothing after it may run.
+            if (BakExLicensing.CheckLoadLicenseInfo() && !CheckLicenseIsOk())
+                return;
 
             // Declining the EULA exits without the usual exit confirmation.
             if (!Eula.HasEulaBeenAccepted(DlgEula.CurrentEulaVersion))
@@ -857,19 +858,19 @@ namespace Pelreto.BackupExpert.Pages
             }
             return false;
         }
-        protected void CheckLicenseIsOk()
+        protected bool CheckLicenseIsOk()
         {
-            // On failure the app shuts down through the Application when there is one.
-            // Environment.Exit is the fallback, and the throw after it is not expected to run.
+            // On failure the app shuts down through the Application when there is one, and false is
+            // returned. Environment.Exit is the fallback, and the throw after it is not expected to run.
             if (BakExLicensing.IsCurrentLicenseOkNow(false, out string msgError))
-                return;
+                return true;
             UiUtil.MsgBoxError(UiUtil.GetWindow(this), msgError);
 
             Application app = Application.Current;
             if (app != null)
             {
                 app.Shutdown();
-                return;
+                return false;
             }
             Environment.Exit(1);
             throw new CodeException("ACDF");
