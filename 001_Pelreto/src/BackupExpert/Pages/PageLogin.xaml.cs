@@ -71,6 +71,9 @@ namespace Pelreto.BackupExpert.Pages
 			}
 
 			ReLoadSettings();
+			// Closing to the tray needs the icon from the start, not only after a minimised start.
+			if (SettingsCurrent.MoveToSysTrayOnClose && Application.Current?.MainWindow is MainWindow mw)
+				mw.ShowSysTrayAgent(SettingsCurrent, false);
 			NavigateToDefaultStartPage();
 		}
 	}
