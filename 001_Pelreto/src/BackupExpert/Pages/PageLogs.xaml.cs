@@ -1,5 +1,8 @@
 using Pelreto.BackupExpert.Data;
+using Pelreto.BackupExpert.TaskManagement;
 using Pelreto.Shared;
+using Pelreto.Shared.Context;
+using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
 using System;
 using System.Collections.Generic;
@@ -76,7 +79,7 @@ namespace Pelreto.BackupExpert.Pages
 				using (Stream stm = ((PelretoFileInfo)item.Tag).OpenStreamForReading(null, false))
 				using (StreamReader rd = new StreamReader(stm, Encoding.UTF8, true))
 				{
-					tbLog.Text = rd.ReadToEnd();
+					tbLog.Text = IsForTask ? rd.ReadToEnd() : FormatAppLog(rd, new FilePos(item.Content.ToString()));
 				}
 				tbLog.ScrollToEnd();
 			}
@@ -86,6 +89,32 @@ namespace Pelreto.BackupExpert.Pages
 					throw;
 				UiUtil.MsgBoxException(UiUtil.GetWindow(this), ex);
 			}
+		}
+
+		/// <summary>
+		/// Reads each line of the application log back through its parser and gives its local time, type and
+		/// details; a line the parser refuses (changed, or not a log line) is given with the refusal's message.
+		/// </summary>
+		private string FormatAppLog(StreamReader rd, FilePos pos)
+		{
+			StringBuilder strb = new StringBuilder();
+			string line;
+			while ((line = rd.ReadLine()) != null)
+			{
+				try
+				{
+					TaskMgrLogEntry entry = new TaskMgrLogEntry(SettingsCurrent, line, pos);
+					strb.Append(entry.UtcTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss")).Append(' ').Append(entry.Type).Append(' ');
+					StringBuilder strbDetails = new StringBuilder();
+					entry.FormatDetails(strbDetails, false);
+					strb.AppendLine(TaskManager.UnescapeLogLine(strbDetails.ToString(), true));
+				}
+				catch (ContentException ex)
+				{
+					strb.Append(ex.Message).Append(": ").AppendLine(line);
+				}
+			}
+			return strb.ToString();
 		}
 	} // class PageLogs
 }
