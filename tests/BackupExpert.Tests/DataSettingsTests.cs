@@ -22,7 +22,7 @@ namespace Pelreto.BackupExpert.Tests
   {
     //~ settings
 
-    static Settings BuildSettings()
+    internal static Settings BuildSettings()
     {
       var settings = new Settings();
       var ids = settings.UniqueIdManager;

@@ -69,6 +69,19 @@ namespace Pelreto.BackupExpert.Tests
     }
 
     [Fact]
+    public void LogLine_OfAStartedTask_NamesTheTaskWhenReadBackWithTheSettings()
+    {
+      Settings settings= DataSettingsTests.BuildSettings();
+      BackupTask task= settings.Tasks[0];
+      string line= WriteLogLine(new TaskMgrLogEntry(TaskMgrLogEntryType.TaskStart, task, Properties.Resources.ResourceManager.GetString("TaskMgr_msgStarted")));
+
+      // As the application log page reads it: the uid marker becomes the task's name.
+      var strb= new StringBuilder();
+      new TaskMgrLogEntry(settings, line, FilePos.None).FormatDetails(strb, false);
+      Assert.Contains("\"Daily\"", strb.ToString());
+    }
+
+    [Fact]
     public void LogLine_WithAlteredText_IsRefusedByItsHash()
     {
       string line= WriteLogLine(new TaskMgrLogEntry(TaskMgrLogEntryType.TaskManager, null, "Task manager started"));
