@@ -115,7 +115,13 @@ namespace Pelreto.BackupExpert.TaskManagement
                         Microsoft.Azure.Storage.File.CloudFile azureCloudFile
                             = azureParentTypedRef.GetFileReference(finalName);
 
-                        azureCloudFile.UploadFromStream(srcStream, null, azureFileOptions);
+                        // UploadFromStream refuses a stream that can't seek (EncReader, MultiReader's
+                        // readers); such a stream is written through the file's own write stream.
+                        if (srcStream.CanSeek)
+                            azureCloudFile.UploadFromStream(srcStream, null, azureFileOptions);
+                        else
+                            using (Stream trgStream = azureCloudFile.OpenWrite(srcStream.Length, null, azureFileOptions))
+                                srcStream.CopyTo(trgStream);
                         return azureCloudFile;
                     }
                 }
