@@ -427,9 +427,9 @@ namespace Pelreto.BackupExpert.TaskManagement {
 									(lstFilesToDel ??= new List<PelretoItemInfo>(1024)).Add(item);
 								}
 
-								if (exThisTrgCount > 0) {
-									this.countFailed = checked(countFailed + 1);
-								} else if (totalTemporarySuccess > 0) {
+								// A failed item is counted once, by the catch below, which takes the exMulti
+								// thrown next.
+								if (exThisTrgCount <= 0 && totalTemporarySuccess > 0) {
 									this.countSuccess = checked(countSuccess + 1);
 								}
 
