@@ -806,7 +806,11 @@ namespace Pelreto.BackupExpert.TaskManagement
                         isEncrypted = true;
                     }
 
-                    zipFileStream = zipFileInfo.CreateNewStream(Parent.flowCtrl, TaskTarget.OverwritePolicy, isEncrypted,
+                    // In update mode an archive already there is opened for reading and writing, so its
+                    // entries stay; the temp archives (app-encrypted or remote targets) never exist here.
+                    zipFileStream = TaskTarget.ZipUpdateMode && zipFileInfo.Exists()
+                        ? zipFileInfo.OpenStreamForWriting(Parent.flowCtrl, IsTargetFileSystem && TaskTarget.LockWhenWriting)
+                        : zipFileInfo.CreateNewStream(Parent.flowCtrl, TaskTarget.OverwritePolicy, isEncrypted,
                         IsTargetFileSystem && TaskTarget.WriteThrough,
                         IsTargetFileSystem && TaskTarget.LockWhenWriting);
 
