@@ -1039,8 +1039,10 @@ namespace Pelreto.BackupExpert.UI
 							var name = entry.FullName;
 							// The separator check after the prefix keeps "docs2/x" from matching
 							// the folder "docs".
+							// Directory entries ("docs/sub/", in other tools' zips) have an empty Name and
+							// make no file row; the files below them are still taken with their paths.
 							if (name.Length > fileData.FullPath.Length && name.StartsWith(fileData.FullPath, PathUtils.WindowsComparison)
-								&& PathUtils.Windows.IsSeparator(name[fileData.FullPath.Length]))
+								&& PathUtils.Windows.IsSeparator(name[fileData.FullPath.Length]) && entry.Name.Length > 0)
 							{
 								lstSources.Add(new FileData(fileData.BasePath, name, fileBaseRootPath, entry.Name, string.Empty, string.Empty, entry, false));
 							}
