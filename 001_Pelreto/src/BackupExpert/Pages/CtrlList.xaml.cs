@@ -11,7 +11,7 @@ namespace Pelreto.BackupExpert.Pages
     {
         public CtrlList()
         {
-            this.BottomButtons = ButtonIds.Edit | ButtonIds.Duplicate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
+            this.BottomButtons = ButtonIds.Edit | ButtonIds.Duplicate | ButtonIds.Delete;
             this.InitializeComponent();
             this.FixContent();
 

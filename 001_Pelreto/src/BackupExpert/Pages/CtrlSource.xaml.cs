@@ -14,7 +14,7 @@ namespace Pelreto.BackupExpert.Pages
     {
         public CtrlSource()
         {
-            BottomButtons = ButtonIds.Edit | ButtonIds.Duplicate | ButtonIds.Simulate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
+            BottomButtons = ButtonIds.Edit | ButtonIds.Duplicate | ButtonIds.Simulate | ButtonIds.Delete;
             InitializeComponent();
             FixContent();
             BakExResources.SetLargerFont(txtName, txtDetails);

@@ -37,7 +37,7 @@ namespace Pelreto.BackupExpert.Pages
 		public CtrlTask()
 		{
 			// The button row is built with the content, so the buttons its page handles are set first.
-			this.BottomButtons = ButtonIds.Minus | ButtonIds.ALL_CONTROL | ButtonIds.Logs | ButtonIds.Edit | ButtonIds.Duplicate | ButtonIds.Simulate | ButtonIds.Delete | ButtonIds.ALL_MOVE;
+			this.BottomButtons = ButtonIds.Minus | ButtonIds.ALL_CONTROL | ButtonIds.Logs | ButtonIds.Edit | ButtonIds.Duplicate | ButtonIds.Simulate | ButtonIds.Delete;
 			this.InitializeComponent();
 
 			this.FixContent();
