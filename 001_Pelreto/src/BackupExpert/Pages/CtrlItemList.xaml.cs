@@ -93,7 +93,7 @@ namespace Pelreto.BackupExpert.Pages
 
         internal void RemoveItem(CtrlItemBase item)
         {
-            this.pnlItems.Children.Remove(item);
+            this.DeleteItem(item);
         }
 
         internal void RemoveItemAt(int index)
