@@ -316,7 +316,8 @@ namespace Pelreto.BackupExpert.Pages
 
         /// <summary>
         /// Copies the visible state of another CtrlScheduledRun into this one. Day selection is
-        /// read from the source's brush and then written with this control's own brush.
+        /// read from the source's brush and then written with this control's own brush through
+        /// SelectDay, which marks the copy changed where a day differs.
         /// </summary>
         protected override void CopyData(CtrlItemBase originalItemCtrl, String newName)
         {
@@ -339,10 +340,10 @@ namespace Pelreto.BackupExpert.Pages
                 allDaysOfWeek[i].SafeSetChecked(o.allDaysOfWeek[i].IsChecked);
 
             for (int i = 0; i < allDaysOfMonth.Length; i = unchecked(i + 1))
-                allDaysOfMonth[i].Background = o.IsDaySelected(o.allDaysOfMonth[i]) ? this.brSelect : null;
+                this.SelectDay(allDaysOfMonth[i], o.IsDaySelected(o.allDaysOfMonth[i]));
 
             for (int i = 0; i < allDaysOfYear.Length; i = unchecked(i + 1))
-                allDaysOfYear[i].Background = o.IsDaySelected(o.allDaysOfYear[i]) ? this.brSelect : null;
+                this.SelectDay(allDaysOfYear[i], o.IsDaySelected(o.allDaysOfYear[i]));
         }
 
         /// <summary>

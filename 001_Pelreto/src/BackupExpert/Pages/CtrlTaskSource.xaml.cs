@@ -160,8 +160,8 @@ namespace Pelreto.BackupExpert.Pages
         }
 
         /// <summary>
-        /// Only the source selection and the three text boxes are copied. The checkboxes and file
-        /// details keep the values this control already has.
+        /// Copies every value Initialize loads: the source selection, the three text boxes, the
+        /// checkboxes and the file details.
         /// </summary>
         protected override void CopyData(CtrlItemBase originalItemCtrl, string newName)
         {
@@ -173,6 +173,14 @@ namespace Pelreto.BackupExpert.Pages
             tbFolderPath.Text = original.tbFolderPath.Text;
             tbFilePattern.Text = original.tbFilePattern.Text;
             tbSubfolder.Text = original.tbSubfolder.Text;
+            cbComplex.SafeSetChecked(original.cbComplex.SafeGetChecked(false));
+            cbSubfolders.SafeSetChecked(original.cbSubfolders.SafeGetChecked(false));
+            bakDetailsFiles.CopyData(original.bakDetailsFiles);
+            bakDetailsFolders.CopyData(original.bakDetailsFolders);
+            // The flags are set again so the source values win over what the checkbox sync in
+            // CopyData changed.
+            bakDetailsFiles.BackupFlags = original.bakDetailsFiles.BackupFlags;
+            bakDetailsFolders.BackupFlags = original.bakDetailsFolders.BackupFlags;
         }
 
         internal BackupTask.Source TryBuildCurrentTaskSource(Action dlgShowTab)

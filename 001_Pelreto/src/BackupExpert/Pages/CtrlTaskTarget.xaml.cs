@@ -277,6 +277,11 @@ namespace Pelreto.BackupExpert.Pages
             this.cbCompressedByTheOs.SafeSetChecked(source.cbCompressedByTheOs.SafeGetChecked(false));
             this.cbWriteThrough.SafeSetChecked(source.cbWriteThrough.SafeGetChecked(false));
             this.cbLockWhenWriting.SafeSetChecked(source.cbLockWhenWriting.SafeGetChecked(false));
+            // The policy first: delete and wipeout are enabled only under it, and wipeout only
+            // with delete checked.
+            this.ctrlOverwritePolicy.OverwritePolicy = source.ctrlOverwritePolicy.OverwritePolicy;
+            this.cbDeleteNotInSource.SafeSetChecked(source.cbDeleteNotInSource.SafeGetChecked(false));
+            this.cbWipeoutBeforeBackup.SafeSetChecked(source.cbWipeoutBeforeBackup.SafeGetChecked(false));
 
             this.bakDetailsFiles.CopyData(source.bakDetailsFiles);
             this.bakDetailsFolders.CopyData(source.bakDetailsFolders);

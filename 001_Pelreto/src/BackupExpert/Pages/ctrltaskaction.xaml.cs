@@ -307,8 +307,7 @@ namespace Pelreto.BackupExpert.Pages
 
 
         /// <summary>
-        /// The task selection and action type are not copied. The new control keeps its own
-        /// defaults for these from Initialize.
+        /// Copies every value Initialize loads, so a duplicate equals the original.
         /// </summary>
         protected override void CopyData(CtrlItemBase originalItemCtrl, string newName)
         {
@@ -317,10 +316,13 @@ namespace Pelreto.BackupExpert.Pages
             CtrlTaskAction ct = (CtrlTaskAction)originalItemCtrl;
             // Copying by index depends on both controls having filled their combos in the same
             // order, which Initialize always does.
+            this.cmbActionType.SelectedIndex = ct.cmbActionType.SelectedIndex;
+            this.cmbTask.SelectedIndex = ct.cmbTask.SelectedIndex;
             this.cmbDateAndTime.SelectedIndex = ct.cmbDateAndTime.SelectedIndex;
             this.cmbBeforeRun.SelectedIndex = ct.cmbBeforeRun.SelectedIndex;
             this.cmbAfterRun.SelectedIndex = ct.cmbAfterRun.SelectedIndex;
             this.cmbMaxRunTimeUnit.SelectedIndex = ct.cmbMaxRunTimeUnit.SelectedIndex;
+            this.tbMaxRunTime.Text = ct.tbMaxRunTime.Text;
             this.tbCommand.Text = ct.tbCommand.Text;
             this.tbArguments.Text = ct.tbArguments.Text;
             this.tbEnvVariables.Text = ct.tbEnvVariables.Text;
