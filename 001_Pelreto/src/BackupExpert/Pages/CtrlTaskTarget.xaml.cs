@@ -642,6 +642,8 @@ namespace Pelreto.BackupExpert.Pages
                 {
                     Settings origSetup = this.ParentList.ParentPage.SettingsCurrent;
                     TaskTarget origTarget = (TaskTarget)this.OriginalObject;
+                    // The connection picked before the refill below is selected again after it.
+                    IUiItemWrapper<SettingsNamedObject> pickedItem = (IUiItemWrapper<SettingsNamedObject>)this.cmbTargetId.SelectedItem;
 
                     this.lblTargetId.Visibility = System.Windows.Visibility.Visible;
                     this.cmbTargetId.Visibility = System.Windows.Visibility.Visible;
@@ -672,10 +674,10 @@ namespace Pelreto.BackupExpert.Pages
                         this.lblTargetPathFile.Text = BakExApplication.GetLocStr("Page_Task_txtTargetPath_Ftp_File");
                         emailTarget = false;
 
-                        // The list is rebuilt on every call. The previous selection comes back
-                        // only when the original target has this type and its DbObjectId matches a
-                        // listed entry; otherwise nothing is selected and saving fails with the
-                        // type's error.
+                        // The list is rebuilt on every call. The original target's connection is
+                        // selected when it has this type; a connection picked before the refill
+                        // is selected again below, ahead of it. Otherwise nothing is selected and
+                        // saving fails with the type's error.
                         this.cmbTargetId.Items.Clear();
                         for (int i = 0; i < origSetup.FtpConnections.Length; i++)
                         {
@@ -778,6 +780,12 @@ namespace Pelreto.BackupExpert.Pages
                             }
                         }
                     } else throw new CodeException("AAGB");
+
+                    for (int i = 0; pickedItem != null && i < this.cmbTargetId.Items.Count; i++)
+                    {
+                        if (((IUiItemWrapper<SettingsNamedObject>)this.cmbTargetId.Items[i]).Value.InternalId == pickedItem.Value.InternalId)
+                            this.cmbTargetId.SelectedIndex = i;
+                    }
 
                     this.ctrlTagMenuPathFolder.Initialize(this.tbTargetPathFolder,
                         CtrlTagMenuOptions.Tags_Main | CtrlTagMenuOptions.Tags_Escape
