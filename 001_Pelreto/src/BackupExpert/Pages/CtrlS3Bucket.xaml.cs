@@ -51,6 +51,10 @@ namespace Pelreto.BackupExpert.Pages
             this.tbKeyName.TextChanged += this.Content_Changed;
             this.tbKeySecret.PasswordChanged += this.Content_Changed;
             this.cmbBucket.SelectionChanged += this.Content_Changed;
+            // A name typed into either editable box raises no SelectionChanged, so the text change
+            // of its edit box marks the entry changed as well.
+            this.cmbBucket.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler(this.Content_Changed));
+            this.cmbRegion.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler(this.Content_Changed));
             // A region change reloads the bucket list. The finally block still marks the content
             // changed when the reload throws.
             this.cmbRegion.SelectionChanged += this.CmbRegion_SelectionChanged;
