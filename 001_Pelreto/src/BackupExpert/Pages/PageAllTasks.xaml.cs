@@ -262,10 +262,15 @@ namespace Pelreto.BackupExpert.Pages
                 return;
 
             CtrlTask ctrlBakTask = (CtrlTask)sender;
+            // The other tasks' run-task actions that start this task are removed first, as the
+            // other pages do for the objects they delete.
+            List<BackupTask> allBakTasks = new List<BackupTask>(SettingsCurrent.Tasks);
+            for (int taskIndex = 0; taskIndex < allBakTasks.Count; taskIndex++)
+                allBakTasks[taskIndex] = allBakTasks[taskIndex].ClearDbObjectIdIfUsed(ctrlBakTask.OriginalObject);
             // The control is removed before the task is deleted from the settings; SettingsCurrent
             // is replaced with the returned settings rather than changed in place.
             lstBakTasks.RemoveItem(ctrlBakTask);
-            SettingsCurrent = SettingsCurrent.DeleteTaskById(ctrlBakTask.OriginalObject.InternalId);
+            SettingsCurrent = SettingsCurrent.SetAllTasks(allBakTasks).DeleteTaskById(ctrlBakTask.OriginalObject.InternalId);
         }
         #endregion
 
