@@ -491,7 +491,11 @@ namespace Pelreto.BackupExpert.Pages {
 
             // Each interval keeps its own last execution, so two intervals that hit the same slot
             // add the same time to the list twice.
-            var curStart = interval[ixInterval].GetNextAlignedStart(lastExecution[ixInterval], lastSlotStart, dtSimPoint);
+            // As in TaskManager's timing thread, an interval with UtcStart gets the slot in UTC;
+            // its last execution stays on that clock, and the run is listed in local time.
+            var curStart = interval[ixInterval].UtcStart
+              ? interval[ixInterval].GetNextAlignedStart(lastExecution[ixInterval], lastSlotStart.ToUniversalTime(), dtSimPoint.ToUniversalTime())
+              : interval[ixInterval].GetNextAlignedStart(lastExecution[ixInterval], lastSlotStart, dtSimPoint);
             if (curStart != null) {
               lastExecution[ixInterval] = (DateTime) curStart;
               lstRuns.Add(dtSimPoint);
@@ -556,7 +560,9 @@ namespace Pelreto.BackupExpert.Pages {
           // Get the slot ending at dtSimPoint, and check if the interval has a run inside it...
           var lastSlotStart = dtSimPoint - tsSlotSize;
 
-          var curStart = interval.GetNextAlignedStart(lastExecution, lastSlotStart, dtSimPoint);
+          var curStart = interval.UtcStart
+            ? interval.GetNextAlignedStart(lastExecution, lastSlotStart.ToUniversalTime(), dtSimPoint.ToUniversalTime())
+            : interval.GetNextAlignedStart(lastExecution, lastSlotStart, dtSimPoint);
           if (curStart != null) {
             lastExecution = (DateTime) curStart;
             lstRuns.Add(dtSimPoint);
