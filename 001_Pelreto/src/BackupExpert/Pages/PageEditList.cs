@@ -68,6 +68,10 @@ namespace Pelreto.BackupExpert.Pages
         {
             base.OnNavigatedTo(e);
             lstParam = (PreDefList)GetNavParameter(e);
+            // The list is taken as the settings this page loaded hold it: after "No" to the list
+            // page's save prompt an unsaved copy is not there, and the page opens as for a new
+            // list instead of on an object its Save cannot replace.
+            lstParam = SettingsCurrent.TryGetObjectById<PreDefList>(lstParam?.InternalId ?? 0);
             // A new list (no navigation parameter) may always be discarded; an existing one is
             // discarded only as the base page decides.
             canDiscardAlways = lstParam == null;

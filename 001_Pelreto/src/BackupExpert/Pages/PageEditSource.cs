@@ -76,6 +76,10 @@ namespace Pelreto.BackupExpert.Pages
         {
             base.OnNavigatedTo(e);
             srcParam = (BackupSource)GetNavParameter(e);
+            // The source is taken as the settings this page loaded hold it: after "No" to the
+            // list page's save prompt an unsaved copy is not there, and the page opens as for a
+            // new source instead of on an object its Save cannot replace.
+            srcParam = SettingsCurrent.TryGetObjectById<BackupSource>(srcParam?.InternalId ?? 0);
             canDiscardAlways = srcParam == null;
             CheckEnableDiscardButton();
         }

@@ -220,6 +220,10 @@ namespace Pelreto.BackupExpert.Pages {
       // A null parameter means a new task is being created. Page_Loaded relies on this having run
       // first.
       taskParam = (BackupTask) GetNavParameter(e);
+      // The task is taken as the settings this page loaded hold it: after "No" to the task list's
+      // save prompt an unsaved copy is not there, and the page opens as for a new task instead of
+      // on an object its Save cannot replace.
+      taskParam = SettingsCurrent.TryGetObjectById<BackupTask>(taskParam?.InternalId ?? 0);
       // A new task, with no navigation parameter, can always be discarded.
       canDiscardAlways = taskParam == null;
       CheckEnableDiscardButton();
