@@ -259,7 +259,8 @@ namespace Pelreto.BackupExpert.Pages
             try
             {
                 Key key = e.Delta > 0 ? Key.Up : Key.Down;
-                TextBox tb = ((Grid)sender).Children.OfType<TextBox>().FirstOrDefault();
+                // The handler sits on the two boxes (and the AM/PM combo, which is no TextBox).
+                TextBox tb = sender as TextBox;
                 OnValueUpDown(tb, key);
             }
             catch (Exception ex)
