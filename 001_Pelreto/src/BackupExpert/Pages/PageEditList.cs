@@ -159,7 +159,7 @@ namespace Pelreto.BackupExpert.Pages
             string itemText = tbNewItemValue.Text;
             // An item may be empty (minimum 0) but no longer than 1048576 characters, the same
             // limit used when importing lines.
-            if (!IsUiTextOk(tbNewItemValue, itemText, 0, 1048576, "Page_List_errListItem")) return;
+            if (!IsUiTextOk(tbNewItemValue, itemText, 0, 1048576, BakExApplication.GetLocStr("Page_List_errListItem"))) return;
 
             // check for too many items
             if (lstItems.Items.Count >= 1048576)
