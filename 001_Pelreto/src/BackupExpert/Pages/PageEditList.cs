@@ -68,6 +68,10 @@ namespace Pelreto.BackupExpert.Pages
         {
             base.OnNavigatedTo(e);
             lstParam = (PreDefList)GetNavParameter(e);
+            // The list is taken as the settings this page loaded hold it: after "No" to the list
+            // page's save prompt an unsaved copy is not there, and the page opens as for a new
+            // list instead of on an object its Save cannot replace.
+            lstParam = SettingsCurrent.TryGetObjectById<PreDefList>(lstParam?.InternalId ?? 0);
             // A new list (no navigation parameter) may always be discarded; an existing one is
             // discarded only as the base page decides.
             canDiscardAlways = lstParam == null;
@@ -155,7 +159,7 @@ namespace Pelreto.BackupExpert.Pages
             string itemText = tbNewItemValue.Text;
             // An item may be empty (minimum 0) but no longer than 1048576 characters, the same
             // limit used when importing lines.
-            if (!IsUiTextOk(tbNewItemValue, itemText, 0, 1048576, "Page_List_errListItem")) return;
+            if (!IsUiTextOk(tbNewItemValue, itemText, 0, 1048576, BakExApplication.GetLocStr("Page_List_errListItem"))) return;
 
             // check for too many items
             if (lstItems.Items.Count >= 1048576)
