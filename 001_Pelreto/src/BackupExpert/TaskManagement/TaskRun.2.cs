@@ -177,13 +177,15 @@ namespace Pelreto.BackupExpert.TaskManagement {
 						rgTargets[i].Init(calcLastForTargets);
 					} catch (Exception ex) {
 						this.CheckLogException(ex);
-						exTrgs[i] = ex;
 						trgsAborted[i] = true;
 						// Exceptions that must not be swallowed, as decided by the interpreter,
-						// end the job; others only disable this target.
-						if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref exTrgs[i])) {
+						// end the job and are not kept as the target's error; others only
+						// disable this target.
+						if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref ex)) {
 							throw;
 						}
+
+						exTrgs[i] = ex;
 					}
 				}
 
@@ -468,11 +470,12 @@ namespace Pelreto.BackupExpert.TaskManagement {
 						rgTargets[i].FinalizeRun();
 					} catch (Exception ex) {
 						this.CheckLogException(ex);
-						exTrgs[i] = ex;
 						trgsAborted[i] = true;
-						if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref exTrgs[i])) {
+						if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref ex)) {
 							throw;
 						}
+
+						exTrgs[i] = ex;
 					}
 				}
 
@@ -621,12 +624,14 @@ namespace Pelreto.BackupExpert.TaskManagement {
 			CheckLogException(exToHandle);
 			lTempFailed = checked(lTempFailed + 1);
 			var exTrgOrig = exToHandle;
-			rgExTrgs[iTrg] = exToHandle;
-			if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref rgExTrgs[iTrg])) {
+			// An exception that is rethrown, such as a stop's abort, is not also kept as the
+			// target's error, so the run ends with it alone.
+			if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref exToHandle)) {
 				rgAborted[iTrg] = true;
 				return true;
 			}
 
+			rgExTrgs[iTrg] = exToHandle;
 			exLogged = exTrgOrig;
 			this.Log?.AddError(string.Format(BakExApplication.GetLocStr("TaskMgr_errSrcFileException"), rgExTrgs[iTrg].GetType().Name, rgExTrgs[iTrg].Message));
 			if (checked(countFailed + 1) > this.BakTask.MaxFailCount) {
