@@ -52,7 +52,10 @@ namespace Pelreto.BackupExpert.Pages
             this.tbKeySecret.PasswordChanged += this.Content_Changed;
             this.cmbBucket.SelectionChanged += this.Content_Changed;
             // A name typed into either editable box raises no SelectionChanged, so the text change
-            // of its edit box marks the entry changed as well.
+            // of its edit box marks the entry changed as well. Their templates are applied first,
+            // because applying one copies the loaded text into the edit box.
+            this.cmbBucket.ApplyTemplate();
+            this.cmbRegion.ApplyTemplate();
             this.cmbBucket.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler(this.Content_Changed));
             this.cmbRegion.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler(this.Content_Changed));
             // A region change reloads the bucket list. The finally block still marks the content
