@@ -478,8 +478,10 @@ namespace Pelreto.BackupExpert.Pages
 
                     settingsToSet = parentPage.SettingsCurrent;
                     // Duplicate is only called when the source item has a settings object;
-                    // otherwise sObj is null and only the control is copied.
-                    SettingsNamedObject sObj = srcItem.OriginalObject?.Duplicate(parentPage.SettingsCurrent.UniqueIdManager, name);
+                    // otherwise sObj is null and only the control is copied. The object is taken
+                    // as the settings now hold it, so a change made there since the list was
+                    // filled (such as a deleted task's run-task action) does not come back.
+                    SettingsNamedObject sObj = (parentPage.SettingsCurrent.TryGetObjectById<SettingsNamedObject>(srcItem.OriginalObject?.InternalId ?? 0) ?? srcItem.OriginalObject)?.Duplicate(parentPage.SettingsCurrent.UniqueIdManager, name);
                     // The control goes in right after the source, and the same index is used for
                     // the settings insert, so the list and the settings keep the same order.
                     int insertIndex = this.DuplicateItem(sendingItem, sObj, name);
