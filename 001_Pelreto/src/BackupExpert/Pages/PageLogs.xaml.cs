@@ -75,7 +75,10 @@ namespace Pelreto.BackupExpert.Pages
 				return;
 			try
 			{
-				// No lock: the task manager or a running task may still be writing the file.
+				// No lock: the task manager or a running task may still be writing the file. The
+				// task manager's buffered lines are written out first.
+				if (!IsForTask)
+					TaskManager.FlushLog();
 				using (Stream stm = ((PelretoFileInfo)item.Tag).OpenStreamForReading(null, false))
 				using (StreamReader rd = new StreamReader(stm, Encoding.UTF8, true))
 				{
