@@ -550,9 +550,12 @@ public partial class MainWindow: Pages.BakExWindow
 		}
 
 	/// <summary>Shows a task notification in the balloon of the "sys tray icon" (nothing when
-	/// there is no icon or no text).</summary>
+	/// there is no text); with no icon, one is created first, forced.</summary>
 	internal void ShowSysTrayBalloon(string text, bool success)
 		{
+		if(this.systrayAgent == null && !string.IsNullOrEmpty(text))
+			_ShowSysTrayAgent((this.mainFrame?.Content as Pages.BakExPage)?.SettingsOriginal, true);
+
 		if(this.systrayAgent != null && !string.IsNullOrEmpty(text))
 			this.systrayAgent.ShowBalloonTip(10000, string.Empty, text, success ? syswf::ToolTipIcon.Info : syswf::ToolTipIcon.Error);
 		}
