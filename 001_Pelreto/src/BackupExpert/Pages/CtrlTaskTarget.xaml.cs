@@ -264,13 +264,10 @@ namespace Pelreto.BackupExpert.Pages
             this.cmbEncAlgorithm.SelectedIndex = source.cmbEncAlgorithm.SelectedIndex;
             this.cmbHashAlgorithm.SelectedIndex = source.cmbHashAlgorithm.SelectedIndex;
 
-            this.tbTargetPathFolder.Text = source.tbTargetPathFolder.Text;
-            this.tbTargetPathFile.Text = source.tbTargetPathFile.Text;
-            this.tbTargetPathCc.Text = source.tbTargetPathCc.Text;
-            this.tbTargetPathBcc.Text = source.tbTargetPathBcc.Text;
-
-            this.cbSingleFile.SafeSetChecked(source.cbSingleFile.SafeGetChecked(false));
+            // Compression before single file, whose check it changes, and the four paths after the
+            // check boxes, whose handlers move the file name into the folder.
             this.cbCompressedByBakEx.SafeSetChecked(source.cbCompressedByBakEx.SafeGetChecked(false));
+            this.cbSingleFile.SafeSetChecked(source.cbSingleFile.SafeGetChecked(false));
             this.cbUpdateMode.SafeSetChecked(source.cbUpdateMode.SafeGetChecked(false));
             this.cbEncryptedByBakEx.SafeSetChecked(source.cbEncryptedByBakEx.SafeGetChecked(false));
             this.cbEncryptedByTheOs.SafeSetChecked(source.cbEncryptedByTheOs.SafeGetChecked(false));
@@ -282,6 +279,11 @@ namespace Pelreto.BackupExpert.Pages
             this.ctrlOverwritePolicy.OverwritePolicy = source.ctrlOverwritePolicy.OverwritePolicy;
             this.cbDeleteNotInSource.SafeSetChecked(source.cbDeleteNotInSource.SafeGetChecked(false));
             this.cbWipeoutBeforeBackup.SafeSetChecked(source.cbWipeoutBeforeBackup.SafeGetChecked(false));
+
+            this.tbTargetPathFolder.Text = source.tbTargetPathFolder.Text;
+            this.tbTargetPathFile.Text = source.tbTargetPathFile.Text;
+            this.tbTargetPathCc.Text = source.tbTargetPathCc.Text;
+            this.tbTargetPathBcc.Text = source.tbTargetPathBcc.Text;
 
             this.bakDetailsFiles.CopyData(source.bakDetailsFiles);
             this.bakDetailsFolders.CopyData(source.bakDetailsFolders);
