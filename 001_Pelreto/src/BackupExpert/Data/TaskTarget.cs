@@ -115,7 +115,7 @@ namespace Pelreto.BackupExpert.Data
 		internal TaskTarget(Stream stream, StreamUtil streamUtil, FilePos pos) : base(stream, streamUtil, pos)
 		{
 			ushort version = streamUtil.ReadUShort(stream);
-			ShipAssert.TestContent(version >= MaxLen_Name && version <= MaxLen_Name, "TaskTarget: Unsupported version.", pos);
+			ShipAssert.TestContent(version >= minVersion && version <= maxVersion, "TaskTarget: Unsupported version.", pos);
 			OverwritePolicyId overwritePolicyId = OverwritePolicyId.DoNotOverwrite; // needed to avoid message "uninitialized variable may have got used"
 
 			TargetType = (TargetType)streamUtil.ReadInt(stream);
