@@ -660,7 +660,7 @@ namespace Pelreto.BackupExpert.Pages
             btnCollapse.Visibility = Visibility.Hidden;
             btnExpand.Visibility = Visibility.Visible;
             btnFloating.Visibility = Visibility.Visible;
-            ctrlMenuLeft.Visibility = Visibility.Hidden;
+            ctrlMenuLeft.Visibility = Visibility.Collapsed;
             BakExPage_SizeChanged(null, null);
             appSettings.WriteProperty<int>(prop_leftMenuState, 0,false);
         }
@@ -1008,6 +1008,11 @@ namespace Pelreto.BackupExpert.Pages
                 && SettingsProvider.UpdateAndSaveSettings(settingsCurrent, null))
             {
                 settingsOriginal = settingsCurrent;
+            }
+            else
+            {
+                UpdateChangedStateAndButtons();
+                return false;
             }
 
             UpdateChangedStateAndButtons();
