@@ -362,7 +362,7 @@ namespace Pelreto.BackupExpert.Pages
 					{
 						cmbLevel.SelectedItem = itemLevelBasic;
 					}
-					else if (value.HasAllFlags(BackupFlagId.All_PropsAuto & ~(trigger)) && !isBackupAction)
+					else if (value.HasAllFlags(BackupFlagId.All_PropsAuto & ~(trigger | (mode != Mode.BackupRestore ? BackupFlagId.RawEncData : 0))) && !isBackupAction)
 					{
 						cmbLevel.SelectedItem = itemLevelFull;
 					}
@@ -453,7 +453,15 @@ namespace Pelreto.BackupExpert.Pages
 			cbTimes_Accessed.SafeSetChecked(original.cbTimes_Accessed.SafeGetChecked());
 			cbTimes_Written.SafeSetChecked(original.cbTimes_Written.SafeGetChecked());
 
-			cmbLevel.SelectedIndex = original.cmbLevel.SelectedIndex;
+			try
+			{
+				isInFlagsSetter = true;
+				cmbLevel.SelectedIndex = original.cmbLevel.SelectedIndex;
+			}
+			finally
+			{
+				isInFlagsSetter = false;
+			}
 		}
 
 		//==============================================================================================
@@ -735,8 +743,8 @@ namespace Pelreto.BackupExpert.Pages
 			{
 				pnlCustom.Visibility = Visibility.Visible;
 
-				// When the BackupFlags setter chose Custom, it has already loaded the checkboxes,
-				// and reloading defaults would overwrite them.
+				// When the BackupFlags setter or CopyData chose Custom, the checkboxes are already
+				// loaded, and reloading defaults would overwrite them.
 				if (!isInFlagsSetter)
 				{
 					// A paired folder control starts Custom from the pair's current flags.
