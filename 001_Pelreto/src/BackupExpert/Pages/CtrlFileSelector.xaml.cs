@@ -195,6 +195,7 @@ namespace Pelreto.BackupExpert.Pages
             UiObjectWrapper<Type> wrpChosenCmbItem = this.cmbItemWin_Path;
             if (folderValue == null)
             {
+                this.cmbType.SelectedItem = wrpChosenCmbItem;
                 this.tbFolder.Text = strFolder ?? string.Empty;
                 this.tbFile.Text = strFile ?? string.Empty;
             }
@@ -360,6 +361,7 @@ namespace Pelreto.BackupExpert.Pages
                 {
                     return;
                 }
+                this.isFolderOnly = value;
 
                 this.pnlFile.IsEnabled = !value;
                 this.lblFile.IsEnabled = !value;
@@ -415,7 +417,7 @@ namespace Pelreto.BackupExpert.Pages
             {
                 ShipAssert.TestCode(this.isInitialized,
                                     "ACDX");
-                SetPaths(value, this.FileText);
+                SetPaths(value, (this.IsOneLine || this.isFolderOnly) ? null : this.FileText);
             }
         }
 
