@@ -440,11 +440,11 @@ namespace Pelreto.BackupExpert.Pages
         {
             ShipAssert.TestCode(contentToInsert != null, "AASE");
 
-            // Reassigning the same inner element is a no-op. This is why FixContent does not
-            // rebuild after a BottomButtons change unless contentInner changed.
-            if (contentInner == contentToInsert)
+            // Reassigning the same inner element rebuilds the frame. The element is detached from
+            // the old frame first, because it can have only one logical parent.
+            if (contentInner == contentToInsert && LogicalTreeHelper.GetParent(contentToInsert) is Panel oldPanel)
             {
-                return;
+                oldPanel.Children.Remove(contentToInsert);
             }
 
             // outer (border) -> stack vertical (inner button stacks -> content) -> grid (button stack left + right)
