@@ -33,6 +33,8 @@ namespace Pelreto.BackupExpert.Pages
 
 		private readonly Dictionary<string, Point> dicMouseClicks = new Dictionary<string, Point>(17, StringComparer.Ordinal);
 
+		private const string NoValueYet = "\0";
+
 
 		public CtrlTask()
 		{
@@ -68,8 +70,8 @@ namespace Pelreto.BackupExpert.Pages
 		{
 			this.ShipAssertInitializeCalledCorrectly(typeof(Data.BackupTask));
 
-			// OriginalObject may be null here; each row then stays empty, but the Enabled checks
-			// further down dereference it without a guard.
+			// OriginalObject may be null here; each row then stays empty, and the Enabled checks
+			// further down treat it as not enabled.
 			var bakTask = (Data.BackupTask)this.OriginalObject;
 			var settings = this.ParentList.ParentPage.SettingsCurrent;
 
@@ -207,8 +209,8 @@ namespace Pelreto.BackupExpert.Pages
 
 			if (bakTask != null)
 			{
-				string strEnc = null;
-				string strHash = null;
+				string strEnc = NoValueYet;
+				string strHash = NoValueYet;
 
 				for (var i = 0; i < bakTask.Targets.Length; ++i)
 				{
@@ -254,6 +256,9 @@ namespace Pelreto.BackupExpert.Pages
 						AssignMultipleStringValue(ref strHash, null);
 					}
 				}
+
+				if (string.Equals(strEnc, NoValueYet, StringComparison.Ordinal)) { strEnc = null; }
+				if (string.Equals(strHash, NoValueYet, StringComparison.Ordinal)) { strHash = null; }
 
 				// Three cases follow: a non-empty strEnc means one algorithm on every target,
 				// empty means targets disagree, and null means no target reported an algorithm.
@@ -387,9 +392,9 @@ namespace Pelreto.BackupExpert.Pages
 			// Remaining UI init.
 			// ------------------------------------------------------------
 
-			this.pnlImages.Opacity = bakTask.Enabled == true ? 1 : 0.25;
+			this.pnlImages.Opacity = bakTask?.Enabled == true ? 1 : 0.25;
 
-			if (bakTask.Enabled == false)
+			if (bakTask?.Enabled == false)
 			{
 				this.TryEnableButton(ButtonIds.Start, false);
 				this.TryEnableButton(ButtonIds.Pause, false);
@@ -400,14 +405,14 @@ namespace Pelreto.BackupExpert.Pages
 
 
 		/// <summary>
-		/// Folds one value per target into a single summary. Null means no value seen yet, and a
-		/// null current value adopts the new one. After that, any differing value turns it into an
+		/// Folds one value per target into a single summary. NoValueYet means no value seen yet, and
+		/// then the new one is adopted, null included. After that, any differing value turns it into an
 		/// empty string, and empty then stays empty. The caller reads a non-empty result as "all
 		/// alike", empty as "targets differ" and null as "none".
 		/// </summary>
 		private static void AssignMultipleStringValue(ref string strValuePrev, string strValueNew)
 		{
-			if (strValuePrev == null)
+			if (string.Equals(strValuePrev, NoValueYet, StringComparison.Ordinal))
 			{
 				strValuePrev = strValueNew;
 				return;
