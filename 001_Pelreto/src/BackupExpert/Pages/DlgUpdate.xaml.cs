@@ -134,7 +134,15 @@ namespace Pelreto.BackupExpert.Pages {
                 System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(sfd.FileName, sb.ToString().Trim());
                 psi.UseShellExecute = elevated;
                 psi.Verb = elevated ? "runas" : "open";
-                using(var proc = System.Diagnostics.Process.Start(psi)) {
+                try {
+                    using(var proc = System.Diagnostics.Process.Start(psi)) {
+                    }
+                } catch (Exception exc) {
+                    if (Pelreto.Shared.Util.DoesInterpretedExceptionHaveToBeReThrown(ref exc)) {
+                        throw;
+                    }
+                    UiUtil.MsgBoxException(this, exc);
+                    return;
                 }
             }
             this.DialogResult = launch;
