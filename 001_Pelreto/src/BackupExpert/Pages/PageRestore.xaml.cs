@@ -149,8 +149,9 @@ namespace Pelreto.BackupExpert.Pages {
 
 		private void Page_Unloaded(object sender, RoutedEventArgs e) {
 			// This runs from both Unloaded and OnNavigatedFrom; after the first run the panels are
-			// disposed and null, so settings are written only once.
-			if (this.filesLeft != null || this.filesRight != null) {
+			// disposed and null, so settings are written only once. Without history lists the page
+			// never read its settings, so there is nothing to write back.
+			if ((this.filesLeft != null || this.filesRight != null) && this.histLeft != null && this.histRight != null) {
 				Mutex mutex = null;
 				try {
 					mutex = LocalSettings.TryLockMutex();
