@@ -17,9 +17,9 @@ namespace Pelreto.BackupExpert.Pages
     public sealed partial class CtrlTaskAction : CtrlItemBase
     {
         /// <summary>
-        /// Upper bound for the typed max run time, in whatever unit is selected. TimeSpan.FromDays
-        /// with this value would exceed TimeSpan.MaxValue and throw, so the unit conversion below
-        /// can still fail for large day or hour values that pass this check.
+        /// Upper bound for the typed max run time, in whatever unit is selected. The converted time
+        /// is checked again below against TaskAction.MaxDays_MaxRunTime, which large minute, hour or
+        /// day values pass this check but exceed.
         /// </summary>
         private const double maxRunTimeValue = 2e9;
 
@@ -408,22 +408,35 @@ namespace Pelreto.BackupExpert.Pages
                     return null;
                 }
 
-                switch (punit)
+                try
                 {
-                    case TaskAction.PostUnit.Second:
-                        maxRunTimeObj = TimeSpan.FromSeconds(maxRunTimeD);
-                        break;
-                    case TaskAction.PostUnit.Minute:
-                        maxRunTimeObj = TimeSpan.FromMinutes(maxRunTimeD);
-                        break;
-                    case TaskAction.PostUnit.Hour:
-                        maxRunTimeObj = TimeSpan.FromHours(maxRunTimeD);
-                        break;
-                    case TaskAction.PostUnit.Day:
-                        maxRunTimeObj = TimeSpan.FromDays(maxRunTimeD);
-                        break;
-                    default:
-                        throw new CodeException("AASQ");
+                    switch (punit)
+                    {
+                        case TaskAction.PostUnit.Second:
+                            maxRunTimeObj = TimeSpan.FromSeconds(maxRunTimeD);
+                            break;
+                        case TaskAction.PostUnit.Minute:
+                            maxRunTimeObj = TimeSpan.FromMinutes(maxRunTimeD);
+                            break;
+                        case TaskAction.PostUnit.Hour:
+                            maxRunTimeObj = TimeSpan.FromHours(maxRunTimeD);
+                            break;
+                        case TaskAction.PostUnit.Day:
+                            maxRunTimeObj = TimeSpan.FromDays(maxRunTimeD);
+                            break;
+                        default:
+                            throw new CodeException("AASQ");
+                    }
+                }
+                catch (OverflowException)
+                {
+                    maxRunTimeObj = TimeSpan.MaxValue;
+                }
+                if (maxRunTimeObj > TimeSpan.FromDays(TaskAction.MaxDays_MaxRunTime))
+                {
+                    UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Ctrl_TaskAction_errInvalidMaxRunTimeDetails"), BakExApplication.GetLocStr("Ctrl_TaskAction_errInvalidMaxRunTime"));
+                    BakExPage.SetCtrlFocus(dlgShowTab, this.tbMaxRunTime, true);
+                    return null;
                 }
             }
 
