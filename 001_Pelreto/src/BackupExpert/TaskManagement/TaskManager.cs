@@ -263,10 +263,13 @@ namespace Pelreto.BackupExpert.TaskManagement
             for (int i= lstTasks.Count - 1; i >= 0; --i)
             {
               if (!lstTasks[i].Thread.IsAlive)
+              {
+                dicTasks.Remove(lstTasks[i].TaskRun.BakTask.InternalId);
                 lstTasks.RemoveAt(i);
+              }
             }
-            // Only finished threads are removed here. dicTasks is left as it is because every
-            // lookup first checks stopping.
+            // Only finished threads are removed here, from both lstTasks and dicTasks, so the two
+            // keep holding the same pairs.
             if (lstTasks == null || lstTasks.Count <= 0)
               break;
           }
