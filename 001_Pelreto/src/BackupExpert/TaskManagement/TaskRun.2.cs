@@ -276,7 +276,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
 
 								// True only for the last item of the last source, which lets
 								// targets finish their output after it.
-								bool myIsLastOne = checked(i + 1) >= BakTask.Sources.Length && !(checked(j + 1) < list.Count);
+								bool myIsLastOne = !(checked(j + 1) < list.Count) && !lstMyData.Skip(checked(i + 1)).Any(t => t.Items.Count > 0);
 								Stream srcStream = null;
 								Exception exMulti = null;
 								try {
@@ -425,7 +425,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
 									Util.SafeDispose(ref srcStream);
 								}
 
-								if (this.BakTask.DeleteAfterBackup) {
+								if (this.BakTask.DeleteAfterBackup && exMulti == null) {
 									(lstFilesToDel ??= new List<PelretoItemInfo>(1024)).Add(item);
 								}
 
