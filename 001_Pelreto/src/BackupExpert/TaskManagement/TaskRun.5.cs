@@ -574,9 +574,10 @@ namespace Pelreto.BackupExpert.TaskManagement
                         if (srcFlags.HasFlag_EmptyWhenMissing)
                         {
                             // origAsFo is set when the item is a bak folder with a placeholder.
-                            // Otherwise the placeholder is dstFi's own path.
+                            // Otherwise the placeholder is destName under the parent folder.
                             PelretoFolderInfo actualDstFolder =
-                                new PelretoFolderInfo(origAsFo.FullPath ?? dstFi.FullPath);
+                                new PelretoFolderInfo(origAsFo.FullPath ??
+                                    dstFo.CreateFolderInfo(destName).FullPath);
 
                             MarkAsExisting(actualDstFolder);
                             actualDstFolder.Create();
