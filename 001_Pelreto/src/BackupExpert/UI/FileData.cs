@@ -64,7 +64,7 @@ internal class FileData : INotifyPropertyChanged {
 		FullPath = pathUtil.SafeFastTrimSepEnd(_fullPath);
 		// If no separator is found, the index is clamped so the whole path becomes the name. For
 		// example, "a/b/c.txt" gives "c.txt".
-		Name = pathUtil.SafeFastTrimSepEnd(_fullPath.Substring(Math.Max(-1, pathUtil.GetIndexOfLastSeparator(_fullPath)) + 1));
+		Name = pathUtil.SafeFastTrimSepEnd(FullPath.Substring(Math.Max(-1, pathUtil.GetIndexOfLastSeparator(FullPath)) + 1));
 		SubPath = ExtractSubPath(FullPath, pathUtil.SafeFastTrimSepEnd(_parent), Name, pathUtil);
 		// A null size shows as "----" through PropSize. An empty string shows as a blank cell,
 		// which marks files whose details are not yet known.
