@@ -272,6 +272,8 @@ namespace Pelreto.BackupExpert.UI
 					}
 					catch (Exception ex)
 					{
+						if (!object.ReferenceEquals(this.fileStream, fileStream))
+							Util.VerySafeDispose(ref this.fileStream);
 						this.path = oldPath; // restore state
 						this.subPath = oldSubPath;
 						this.fileStream = fileStream;
