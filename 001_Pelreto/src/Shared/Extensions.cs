@@ -237,7 +237,7 @@ namespace Pelreto.Shared
 
 		internal static int LastIndexOf(this System.Text.StringBuilder strb, char chr, int iStart, int iCount)
 		{
-			int iStop = Math.Max(0, iStart - iCount);
+			int iStop = Math.Max(0, iStart - iCount + 1);
 			for (int i = iStart; i >= iStop; i--)
 				if (strb[i] == chr)
 					return i;
