@@ -557,6 +557,7 @@ namespace Pelreto.Shared.FileSystem
             {
                 // Trailing whitespace is dropped before the start of the path is classified.
                 path = path.TrimEnd();
+                if (path.Length == 0) { return null; }
                 // A run of three leading backslashes, or a doubled backslash anywhere after index
                 // 0, is rejected. This leaves only the leading "\\" of network and device paths as
                 // a doubled separator.
