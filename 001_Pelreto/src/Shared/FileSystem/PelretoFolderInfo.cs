@@ -152,7 +152,7 @@ namespace Pelreto.Shared.FileSystem
                             // The target is computed inside the retried delegate so each attempt
                             // re-checks what occupies the new path.
                             string fullNewPath = PathUtils.Windows.PermissiveSafeConcat(Path.GetDirectoryName(thisFullPath), newName);
-                            if (Directory.Exists(fullNewPath))
+                            if (Directory.Exists(fullNewPath) && !string.Equals(fullNewPath, thisFullPath, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (!canOverwrite)
                                     return;
