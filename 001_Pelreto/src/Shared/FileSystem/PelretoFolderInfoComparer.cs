@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Pelreto.Shared.FileSystem
 {
     /// <summary>
-    /// Equality uses the Windows path comparer while the hash is the plain string hash of FullPath;
+    /// Equality and the hash both use the Windows path comparer on FullPath;
     /// a null FullPath makes GetHashCode throw.
     /// </summary>
     internal sealed class PelretoFolderInfoComparer: IEqualityComparer<PelretoFolderInfo>
@@ -20,7 +20,7 @@ namespace Pelreto.Shared.FileSystem
 
         int IEqualityComparer<PelretoFolderInfo>.GetHashCode(PelretoFolderInfo f)
         {
-            return f.FullPath.GetHashCode();
+            return PathUtils.WindowsComparer.GetHashCode(f.FullPath);
         }
 
 
