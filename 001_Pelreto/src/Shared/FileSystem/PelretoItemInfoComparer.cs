@@ -5,8 +5,7 @@ using System.Collections.Generic;
 namespace Pelreto.Shared.FileSystem
 {
     /// <summary>
-    /// Equality uses the Windows path comparer, but the hash is the raw string hash, so paths
-    /// differing only in case may land in different buckets.
+    /// Equality and hashing both use the Windows path comparer.
     /// </summary>
     internal sealed class PelretoItemInfoComparer: IEqualityComparer<PelretoItemInfo>
     {
@@ -20,7 +19,7 @@ namespace Pelreto.Shared.FileSystem
 
         int IEqualityComparer<PelretoItemInfo>.GetHashCode(PelretoItemInfo f)
         {
-            return f.FullPath.GetHashCode();
+            return PathUtils.WindowsComparer.GetHashCode(f.FullPath);
         }
 
 
