@@ -673,6 +673,8 @@ namespace Pelreto.Shared.FileSystem
                                 exGlobal = exT2;
                         }
                     }
+                    else if (exGlobal == null)
+                        exGlobal = ex;
                 }
                 else
                 {
