@@ -58,6 +58,7 @@ namespace Pelreto.Shared {
     private volatile FlagIds flagIds;
     private volatile uint counter;
     private volatile int inTempToken;
+    private readonly object flagLock = new object();
 
     private readonly Func<Exception, Exception, object, bool> dlgExHandler;
     private long exceptionCount;
@@ -98,7 +99,7 @@ namespace Pelreto.Shared {
 
     internal void SetStop() {
       // Clearing Pause as well lets a paused worker leave its wait loop and abort.
-      this.flagIds=(this.flagIds|FlagIds.Stop)&(~FlagIds.Pause);
+      lock(this.flagLock) { this.flagIds=(this.flagIds|FlagIds.Stop)&(~FlagIds.Pause); }
     }
 
     internal void SetPause() {
@@ -106,7 +107,7 @@ namespace Pelreto.Shared {
       if(_curFlags.ShouldStop || _curFlags.ShouldPause) {
         return;
       }
-      this.flagIds|=FlagIds.Pause;
+      lock(this.flagLock) { this.flagIds|=FlagIds.Pause; }
     }
 
     internal void SetResume() {
@@ -114,7 +115,7 @@ namespace Pelreto.Shared {
       if(_curFlags.ShouldStop || !_curFlags.ShouldPause) {
         return;
       }
-      this.flagIds&=(~FlagIds.Pause);
+      lock(this.flagLock) { this.flagIds&=(~FlagIds.Pause); }
     }
 
     internal void SetSlow() {
@@ -122,7 +123,7 @@ namespace Pelreto.Shared {
       if(_curFlags.ShouldStop || _curFlags.ShouldSlow) {
         return;
       }
-      this.flagIds|=FlagIds.Slow;
+      lock(this.flagLock) { this.flagIds|=FlagIds.Slow; }
     }
 
     private void SetToken(CancellationToken _token) {
@@ -133,17 +134,19 @@ namespace Pelreto.Shared {
       }
       // The token is written before the flag, so a reader that sees Token also finds the token.
       this.token=_token;
-      this.flagIds|=FlagIds.Token;
+      lock(this.flagLock) { this.flagIds|=FlagIds.Token; }
     }
 
     internal void DoWithToken(CancellationToken _token, Action _action) {
       CancellationToken _savedToken = default(CancellationToken);
+      bool _entered = false;
       try {
         // Allows one DoWithToken at a time per controller, whether nested or concurrent; any
         // second entrant gets CodeException. The finally always decrements the counter.
         if(Interlocked.Increment(ref this.inTempToken)!=1) {
           throw new CodeException("ABTL");
         }
+        _entered=true;
         _savedToken=this.token;
         this.SetToken(_token);
         // Checking before and after the action raises stop or cancellation at both edges of the
@@ -153,7 +156,11 @@ namespace Pelreto.Shared {
         this.CheckFlow();
       } finally {
         try {
-          this.SetToken(_savedToken);
+          // A refused entrant set no token, so it leaves the running caller's token in place.
+          if(_entered) {
+            lock(this.flagLock) { this.flagIds&=(~FlagIds.Token); }
+            this.token=_savedToken;
+          }
         } finally {
           Interlocked.Decrement(ref this.inTempToken);
         }
@@ -162,10 +169,12 @@ namespace Pelreto.Shared {
 
     internal T DoWithToken<T>(CancellationToken _token, Func<T> _func) {
       CancellationToken _savedToken = default(CancellationToken);
+      bool _entered = false;
       try {
         if(Interlocked.Increment(ref this.inTempToken)!=1) {
           throw new CodeException("ABTK");
         }
+        _entered=true;
         _savedToken=this.token;
         this.SetToken(_token);
         this.CheckFlow();
@@ -174,7 +183,11 @@ namespace Pelreto.Shared {
         return _result;
       } finally {
         try {
-          this.SetToken(_savedToken);
+          // A refused entrant set no token, so it leaves the running caller's token in place.
+          if(_entered) {
+            lock(this.flagLock) { this.flagIds&=(~FlagIds.Token); }
+            this.token=_savedToken;
+          }
         } finally {
           Interlocked.Decrement(ref this.inTempToken);
         }
