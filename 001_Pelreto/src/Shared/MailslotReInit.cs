@@ -41,7 +41,7 @@ namespace Pelreto.Shared
                     handle = Win32.CreateFileW(
                         Name,
                         Win32.EFileAccess.Write,
-                        FileShare.None,
+                        FileShare.Read,
                         IntPtr.Zero,
                         FileMode.Open,
                         FileAttributes.Normal,
