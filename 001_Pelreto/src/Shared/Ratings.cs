@@ -140,14 +140,20 @@ namespace Pelreto.Shared
             // A license stopping before year 2900, or no license (treated as year 2000), picks the
             // ultimate edition product id.
             bool isUltimateEd = ((lic?.UtcStop.Year) ?? 2000) < 2900;
-            var startInfo = new ProcessStartInfo();
-            startInfo.FileName = "ms-windows-store://review/?ProductId=" + BakExAppBuild.GetStoreProductId(isUltimateEd);
-            startInfo.UseShellExecute = true;
-            startInfo.Verb = "open";
-            Process.Start(startInfo)?.Dispose();
-            // The store page counts as rated once the launch returns without throwing; whether the
-            // user reviews is not known.
-            aborted = true;
+            try
+            {
+                var startInfo = new ProcessStartInfo();
+                startInfo.FileName = "ms-windows-store://review/?ProductId=" + BakExAppBuild.GetStoreProductId(isUltimateEd);
+                startInfo.UseShellExecute = true;
+                startInfo.Verb = "open";
+                Process.Start(startInfo)?.Dispose();
+                // The store page counts as rated once the launch returns without throwing; whether the
+                // user reviews is not known.
+                aborted = true;
+            }
+            catch (Exception exc) when (!Util.DoesInterpretedExceptionHaveToBeReThrown(ref exc))
+            {
+            }
             try
             {
                 mtx = LockRoamingSettingsMutex();
