@@ -361,7 +361,7 @@ namespace Pelreto.Shared.Streaming
                     // the header with the placeholder still at 0.
                     StoreHash(hash, buffHeader, buffHeader.Length - 8);
 
-                    if (lengthFile < 0)
+                    if (lengthFile < 0 || !flags.HasFlag_FileContents)
                     {
                         if (flags.HasFlag_Types_Folder)
                             lengthFile = 0;
