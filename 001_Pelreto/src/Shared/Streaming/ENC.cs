@@ -570,27 +570,35 @@ namespace Pelreto.Shared.Streaming
                         // Compare hash
                         if (!dontCheckSignature)
                         {
-                            var rgbyHash = hash.SafeGetHash();
-                            ShipAssert.TestCode(rgbyHash.Length == GetHashSize(hashing), "AALT");
-                            var src = csEnc ?? baseStream;
-                            for (int i = 0; i < rgbyHash.Length; ++i)
-                                if (rgbyHash[i] != u.ReadByte(src))
-                                    throw new UserException(
-                                        StringLoader.GetString("Shared_EncStream_InvalidSignature",
-                                                               "Signature is invalid (usually this is caused by an invalid password)."),
-                                        pos);
-                            position += rgbyHash.Length;
-
-                            // Skip the tail of the whole block which is the trailing padding.
-                            if (csEnc != null)
+                            try
                             {
-                                int encBlockSize = GetEncBlockSize(encryption);
-                                int skipEnc = unchecked((encBlockSize - (int)(position % encBlockSize)) % encBlockSize);
-                                for (int i = 0; i < skipEnc; ++i)
+                                var rgbyHash = hash.SafeGetHash();
+                                ShipAssert.TestCode(rgbyHash.Length == GetHashSize(hashing), "AALT");
+                                var src = csEnc ?? baseStream;
+                                for (int i = 0; i < rgbyHash.Length; ++i)
+                                    if (rgbyHash[i] != u.ReadByte(src))
+                                        throw new UserException(
+                                            StringLoader.GetString("Shared_EncStream_InvalidSignature",
+                                                                   "Signature is invalid (usually this is caused by an invalid password)."),
+                                            pos);
+                                position += rgbyHash.Length;
+
+                                // Skip the tail of the whole block which is the trailing padding.
+                                if (csEnc != null)
                                 {
-                                    csEnc.ReadByte();
-                                    position += 1;
+                                    int encBlockSize = GetEncBlockSize(encryption);
+                                    int skipEnc = unchecked((encBlockSize - (int)(position % encBlockSize)) % encBlockSize);
+                                    for (int i = 0; i < skipEnc; ++i)
+                                    {
+                                        csEnc.ReadByte();
+                                        position += 1;
+                                    }
                                 }
+                            }
+                            catch (Exception exCheck)
+                            {
+                                if (exFirst == null)
+                                    exFirst = exCheck;
                             }
                         }
                     }
