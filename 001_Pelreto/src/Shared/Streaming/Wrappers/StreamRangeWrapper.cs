@@ -33,7 +33,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
         private readonly long rangeOffset;
         /// <summary>
         /// Length of range
-        /// <para>On construction, this value is set to provided "range length". If range length is negative, it gets replaced with internal stream's length. Hence:
+        /// <para>On construction, this value is set to provided "range length". If range length is negative, it gets replaced with internal stream's length minus the range offset. Hence:
         /// <para>If range is not provided (i.e. range length input is negative), this value equals the length of internal stream.</para>
         /// <para>If range length is provided, this value equals the provided length.</para></para>
         /// </summary>
@@ -66,11 +66,11 @@ namespace Pelreto.Shared.Streaming.Wrappers
             stream = _stream;
             leaveOpen = _leaveOpen;
 
-            // Example: offset 100 with length -1 on a 1000-byte stream gives length 1000, so the
-            // range end is 1100, past the inner stream's end.
+            // Example: offset 100 with length -1 on a 1000-byte stream gives length 900, so the
+            // range end is 1000, the inner stream's end.
             if (_rangeOffset >= 0 && _rangeLength < 0)
             {
-                _rangeLength = _stream.Length; // set range length for the first time
+                _rangeLength = _stream.Length - _rangeOffset; // set range length for the first time
             }
 
             // A range exists whenever the length is non-negative, including a zero-length range.
