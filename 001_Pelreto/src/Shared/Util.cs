@@ -87,8 +87,8 @@ namespace Pelreto.Shared
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		internal static void EmptyStringIfTooLong(ref string str, int maxLength)
 		{
-			// Inclusive: a string whose length equals maxLength is already cleared.
-			if (str != null && str.Length >= maxLength)
+			// Exclusive: a string whose length equals maxLength is kept.
+			if (str != null && str.Length > maxLength)
 			{
 				str = string.Empty;
 			}
