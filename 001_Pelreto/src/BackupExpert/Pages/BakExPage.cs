@@ -740,12 +740,30 @@ namespace Pelreto.BackupExpert.Pages
         private void BtnContact_Click(object sender, RoutedEventArgs e)
         {
             System.Diagnostics.ProcessStartInfo processStartInfo = new System.Diagnostics.ProcessStartInfo { FileName = "https://www.vendor.example/contact.html?lang=" + (UiUtil.GetSafeWebsiteLanguage()), UseShellExecute = true, Verb = "open" };
-            System.Diagnostics.Process.Start(processStartInfo)?.Dispose();
+            try
+            {
+                System.Diagnostics.Process.Start(processStartInfo)?.Dispose();
+            }
+            catch (Exception ex)
+            {
+                if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref ex))
+                    throw;
+                UiUtil.MsgBoxException(UiUtil.GetWindow(this), ex);
+            }
         }
         private void BtnForum_Click(object sender, RoutedEventArgs e)
         {
             System.Diagnostics.ProcessStartInfo processStartInfo = new System.Diagnostics.ProcessStartInfo { FileName = "https://forum.vendor.example", UseShellExecute = true, Verb = "open" };
-            System.Diagnostics.Process.Start(processStartInfo)?.Dispose();
+            try
+            {
+                System.Diagnostics.Process.Start(processStartInfo)?.Dispose();
+            }
+            catch (Exception ex)
+            {
+                if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref ex))
+                    throw;
+                UiUtil.MsgBoxException(UiUtil.GetWindow(this), ex);
+            }
         }
         private void BtnDiscard_Click(object sender, RoutedEventArgs e)
         {
