@@ -167,7 +167,7 @@ namespace Pelreto.Shared.FileSystem
 							return;
 						Win32Path.ForceDeleteDirectory(newFullPath, true);
 					}
-					else if (File.Exists(newFullPath))
+					else if (File.Exists(newFullPath) && !string.Equals(newFullPath, thisFullPath, StringComparison.OrdinalIgnoreCase))
 					{
 						if (!canOverwrite)
 							return;
