@@ -67,7 +67,7 @@ namespace Pelreto.Shared {
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static void EmptyStringIfTooLong(ref string str, int maxLength) {
-      if (str != null && str.Length >= maxLength) str = string.Empty;
+      if (str != null && str.Length > maxLength) str = string.Empty;
     }
 
     internal static bool IsStrLenBetween(string strToCheck, int inclusiveMinLength, int inclusiveMaxLength) {
