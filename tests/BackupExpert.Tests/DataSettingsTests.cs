@@ -86,6 +86,8 @@ namespace Pelreto.BackupExpert.Tests
     public void SettingsSavedAndReadBackEqual()
     {
       var settings = BuildSettings();
+      // A description of the longest allowed length is kept on load.
+      settings = settings.AddList(new PreDefList(settings.UniqueIdManager, "Long", new string('d', SettingsNamedObject.MaxLen_Description), new RoArr<string>(new[] { "c" })));
       var su = new StreamUtil();
       var ms = new MemoryStream();
       settings.Save(ms, su);
@@ -95,6 +97,7 @@ namespace Pelreto.BackupExpert.Tests
 
       Assert.Equal(ms.Length, ms.Position);
       AssertSameSettings(settings, loaded);
+      Assert.True(settings.Lists[1].Equals(loaded.Lists[1]));
       Assert.Equal(2, loaded.Tasks[0].Timing.Intervals.Length);
       Assert.True(loaded.TasksByUid.ContainsKey(settings.Tasks[0].TaskUid));
     }

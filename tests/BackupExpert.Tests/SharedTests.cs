@@ -56,9 +56,11 @@ namespace Pelreto.BackupExpert.Tests
 
 			Assert.Throws<UserException>(() =>
 			{
-				using (EncStream dec = EncStream.OpenForRead(null, ms, FilePos.None, true, "Secret", 1, 2, 3, 4))
+				using (EncStream dec = EncStream.OpenForRead(null, ms, FilePos.None, false, "Secret", 1, 2, 3, 4))
 					ReadExactly(dec, data.Length);
 			});
+			// The refused stream still closes the file it was given.
+			Assert.False(ms.CanRead);
 		}
 
 		//~ EncRndStream -------------------------------------------------------------------------
@@ -163,6 +165,7 @@ namespace Pelreto.BackupExpert.Tests
 		public void PathUtil_RelativeWindowsPath_WithoutCurrentDirectory_GivesNull()
 		{
 			Assert.Null(PathUtils.Windows.GetAbsolutePath(@"a\b", false));
+			Assert.Null(PathUtils.Windows.GetAbsolutePath("   ", false));
 		}
 	}
 }

@@ -21,6 +21,10 @@ namespace Pelreto.BackupExpert.Tests
             Assert.Equal("report.txt", row.PropName);
             Assert.Equal("1,024", row.PropSize);
             Assert.False(row.IsFolder);
+
+            // A folder entry ends with a separator and is named by its last segment.
+            var folder = new FileData(@"C:\backup\set.zip", "docs/sub/", string.Empty, true);
+            Assert.Equal("sub", folder.Name);
         }
 
         [Fact]
