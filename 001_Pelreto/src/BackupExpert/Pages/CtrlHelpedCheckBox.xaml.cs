@@ -23,13 +23,13 @@ namespace Pelreto.BackupExpert.Pages
         internal CtrlHyperlinkButton Lnk
             { [MethodImpl(MethodImplOptions.AggressiveInlining)] get { return lnkHelp; } }
 
-        private string db;
+        private string helpId;
         public event RoutedEventHandler HelpClick;
         public event RoutedEventHandler Checked;
         public event RoutedEventHandler Unchecked, Indeterminate;
 
         public string HelpId
-            { [MethodImpl(MethodImplOptions.AggressiveInlining)]  get { return db; } [MethodImpl(MethodImplOptions.AggressiveInlining)]  set { db = value; } }
+            { [MethodImpl(MethodImplOptions.AggressiveInlining)]  get { return helpId; } [MethodImpl(MethodImplOptions.AggressiveInlining)]  set { helpId = value; } }
         public bool IsThreeState
             { [MethodImpl(MethodImplOptions.AggressiveInlining)] get { return cb.IsThreeState; } [MethodImpl(MethodImplOptions.AggressiveInlining)] set { cb.IsThreeState = value; } }
         public bool? IsChecked

@@ -17,14 +17,14 @@ namespace Pelreto.BackupExpert.Pages
             { [MethodImpl(MethodImplOptions.AggressiveInlining)] get { return tbMainText; } }
 
         /// <summary>
-        /// strDefault and tbTarget drive the Default and Copy buttons; dc holds the help id.
+        /// strDefault and tbTarget drive the Default and Copy buttons; helpId backs HelpId.
         /// </summary>
-        private string strDefault; private TextBox tbTarget; private string dc;
+        private string strDefault; private TextBox tbTarget; private string helpId;
 
         public event RoutedEventHandler HelpClick;
 
         public string HelpId
-            { [MethodImpl(MethodImplOptions.AggressiveInlining)] get { return dc; } [MethodImpl(MethodImplOptions.AggressiveInlining)] set { dc = value; } }
+            { [MethodImpl(MethodImplOptions.AggressiveInlining)] get { return helpId; } [MethodImpl(MethodImplOptions.AggressiveInlining)] set { helpId = value; } }
         public string Text
             { [MethodImpl(MethodImplOptions.AggressiveInlining)] get { return tbMainText.Text; } [MethodImpl(MethodImplOptions.AggressiveInlining)] set { tbMainText.Text = BakExAppBuild.FixAppString(value, false); } }
         /// <summary>
