@@ -46,8 +46,8 @@ namespace Pelreto.BackupExpert.Pages {
                 return;
             }
             try {
-                CtrlAzureStorage sndr = (CtrlAzureStorage)sender;
-                sndr.TestCurrentAzureStorage();
+                CtrlAzureStorage azureStorageCtrl = (CtrlAzureStorage)sender;
+                azureStorageCtrl.TestCurrentAzureStorage();
                 UiUtil.MsgBoxOk(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_AzureStorages_msgConnectionOk_Content"), BakExApplication.GetLocStr("Page_AzureStorages_msgConnectionOk_Title"));
             } catch (Exception exc) {
                 if (Pelreto.Shared.Util.DoesInterpretedExceptionHaveToBeReThrown(ref exc)) {
@@ -61,27 +61,27 @@ namespace Pelreto.BackupExpert.Pages {
             if (CtrlItemBase.CheckIsEventHandledAndSetIfNot(e)) {
                 return;
             }
-            CtrlAzureStorage sndr = (CtrlAzureStorage)sender;
+            CtrlAzureStorage azureStorageCtrl = (CtrlAzureStorage)sender;
             Settings sett_rev = this.SettingsCurrent;
-            if (sndr.OriginalObject != null) {
+            if (azureStorageCtrl.OriginalObject != null) {
                 ulong object_id = 0;
-                int cnt_usage = sett_rev.GetDbObjectUseCount(sndr.OriginalObject.InternalId, out object_id);
+                int cnt_usage = sett_rev.GetDbObjectUseCount(azureStorageCtrl.OriginalObject.InternalId, out object_id);
                 if (cnt_usage > 0) {
                     if (!UiUtil.MsgBoxYesNo(UiUtil.GetWindow(this), string.Format(BakExApplication.GetLocStr("Page_AzureStorages_msgUsed_Content"), cnt_usage.ToString("N0", System.Globalization.CultureInfo.CurrentUICulture)), BakExApplication.GetLocStr("Page_AzureStorages_msgUsed_Title"))) {
                         return;
                     } else {
                         List<BackupTask> tasks = new List<BackupTask>(sett_rev.Tasks);
                         for (int i = 0; i < tasks.Count; ++i) {
-                            tasks[i] = tasks[i].ClearDbObjectIdIfUsed(sndr.OriginalObject);
+                            tasks[i] = tasks[i].ClearDbObjectIdIfUsed(azureStorageCtrl.OriginalObject);
                         }
                         sett_rev = sett_rev.SetAllTasks(tasks);
                     }
                 }
             }
-            this.lstStorage.RemoveItem(sndr);
-            if (sndr.OriginalObject != null) {
-                if (sett_rev.AllObjectsById.ContainsKey(sndr.OriginalObject.InternalId)) {
-                    SettingsCurrent = sett_rev.DeleteAzureStorageById(sndr.OriginalObject.InternalId);
+            this.lstStorage.RemoveItem(azureStorageCtrl);
+            if (azureStorageCtrl.OriginalObject != null) {
+                if (sett_rev.AllObjectsById.ContainsKey(azureStorageCtrl.OriginalObject.InternalId)) {
+                    SettingsCurrent = sett_rev.DeleteAzureStorageById(azureStorageCtrl.OriginalObject.InternalId);
                 }
             }
         }

@@ -44,27 +44,27 @@ namespace Pelreto.BackupExpert.Pages {
             if (CtrlItemBase.CheckIsEventHandledAndSetIfNot(e)) {
                 return;
             }
-            CtrlEmailAccount sndr = (CtrlEmailAccount)sender;
+            CtrlEmailAccount emailAccountCtrl = (CtrlEmailAccount)sender;
             Settings sett_rev = this.SettingsCurrent;
-            if (sndr.OriginalObject != null) {
+            if (emailAccountCtrl.OriginalObject != null) {
                 ulong object_id = 0;
-                int cnt_usage = sett_rev.GetDbObjectUseCount(sndr.OriginalObject.InternalId, out object_id);
+                int cnt_usage = sett_rev.GetDbObjectUseCount(emailAccountCtrl.OriginalObject.InternalId, out object_id);
                 if (cnt_usage > 0) {
                     if (!UiUtil.MsgBoxYesNo(UiUtil.GetWindow(this), string.Format(BakExApplication.GetLocStr("Page_Emails_msgUsed_Content"), cnt_usage.ToString("N0", System.Globalization.CultureInfo.CurrentUICulture)), BakExApplication.GetLocStr("Page_Emails_msgUsed_Title"))) {
                         return;
                     } else {
                         List<BackupTask> tasks = new List<BackupTask>(sett_rev.Tasks);
                         for (int i = 0; i < tasks.Count; ++i) {
-                            tasks[i] = tasks[i].ClearDbObjectIdIfUsed(sndr.OriginalObject);
+                            tasks[i] = tasks[i].ClearDbObjectIdIfUsed(emailAccountCtrl.OriginalObject);
                         }
                         sett_rev = sett_rev.SetAllTasks(tasks);
                     }
                 }
             }
-            this.lstEmails.RemoveItem(sndr);
-            if (sndr.OriginalObject != null) {
-                if (sett_rev.AllObjectsById.ContainsKey(sndr.OriginalObject.InternalId)) {
-                    SettingsCurrent = sett_rev.DeleteEmailAccountById(sndr.OriginalObject.InternalId);
+            this.lstEmails.RemoveItem(emailAccountCtrl);
+            if (emailAccountCtrl.OriginalObject != null) {
+                if (sett_rev.AllObjectsById.ContainsKey(emailAccountCtrl.OriginalObject.InternalId)) {
+                    SettingsCurrent = sett_rev.DeleteEmailAccountById(emailAccountCtrl.OriginalObject.InternalId);
                 }
             }
         }

@@ -46,8 +46,8 @@ namespace Pelreto.BackupExpert.Pages {
                 return;
             }
             try {
-                CtrlFtpConnection sndr = (CtrlFtpConnection)sender;
-                sndr.TestCurrentFtpConnection();
+                CtrlFtpConnection ftpConnectionCtrl = (CtrlFtpConnection)sender;
+                ftpConnectionCtrl.TestCurrentFtpConnection();
                 UiUtil.MsgBoxOk(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_Ftps_msgConnectionOk_Content"), BakExApplication.GetLocStr("Page_Ftps_msgConnectionOk_Title"));
             } catch (Exception exc) {
                 if (Pelreto.Shared.Util.DoesInterpretedExceptionHaveToBeReThrown(ref exc)) {
@@ -61,27 +61,27 @@ namespace Pelreto.BackupExpert.Pages {
             if (CtrlItemBase.CheckIsEventHandledAndSetIfNot(e)) {
                 return;
             }
-            CtrlFtpConnection sndr = (CtrlFtpConnection)sender;
+            CtrlFtpConnection ftpConnectionCtrl = (CtrlFtpConnection)sender;
             Settings sett_rev = this.SettingsCurrent;
-            if (sndr.OriginalObject != null) {
+            if (ftpConnectionCtrl.OriginalObject != null) {
                 ulong object_id = 0;
-                int cnt_usage = sett_rev.GetDbObjectUseCount(sndr.OriginalObject.InternalId, out object_id);
+                int cnt_usage = sett_rev.GetDbObjectUseCount(ftpConnectionCtrl.OriginalObject.InternalId, out object_id);
                 if (cnt_usage > 0) {
                     if (!UiUtil.MsgBoxYesNo(UiUtil.GetWindow(this), string.Format(BakExApplication.GetLocStr("Page_Ftps_msgUsed_Content"), cnt_usage.ToString("N0", System.Globalization.CultureInfo.CurrentUICulture)), BakExApplication.GetLocStr("Page_Ftps_msgUsed_Title"))) {
                         return;
                     } else {
                         List<BackupTask> tasks = new List<BackupTask>(sett_rev.Tasks);
                         for (int i = 0; i < tasks.Count; ++i) {
-                            tasks[i] = tasks[i].ClearDbObjectIdIfUsed(sndr.OriginalObject);
+                            tasks[i] = tasks[i].ClearDbObjectIdIfUsed(ftpConnectionCtrl.OriginalObject);
                         }
                         sett_rev = sett_rev.SetAllTasks(tasks);
                     }
                 }
             }
-            this.lstFtps.RemoveItem(sndr);
-            if (sndr.OriginalObject != null) {
-                if (sett_rev.AllObjectsById.ContainsKey(sndr.OriginalObject.InternalId)) {
-                    SettingsCurrent = sett_rev.DeleteFtpConnectionById(sndr.OriginalObject.InternalId);
+            this.lstFtps.RemoveItem(ftpConnectionCtrl);
+            if (ftpConnectionCtrl.OriginalObject != null) {
+                if (sett_rev.AllObjectsById.ContainsKey(ftpConnectionCtrl.OriginalObject.InternalId)) {
+                    SettingsCurrent = sett_rev.DeleteFtpConnectionById(ftpConnectionCtrl.OriginalObject.InternalId);
                 }
             }
         }

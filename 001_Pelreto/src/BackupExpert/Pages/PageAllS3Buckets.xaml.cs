@@ -46,8 +46,8 @@ namespace Pelreto.BackupExpert.Pages {
                 return;
             }
             try {
-                CtrlS3Bucket sndr = (CtrlS3Bucket)sender;
-                sndr.TestCurrentS3Bucket();
+                CtrlS3Bucket s3BucketCtrl = (CtrlS3Bucket)sender;
+                s3BucketCtrl.TestCurrentS3Bucket();
                 UiUtil.MsgBoxOk(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_S3Buckets_msgConnectionOk_Content"), BakExApplication.GetLocStr("Page_S3Buckets_msgConnectionOk_Title"));
             } catch (Exception exc) {
                 if (Pelreto.Shared.Util.DoesInterpretedExceptionHaveToBeReThrown(ref exc)) {
@@ -61,27 +61,27 @@ namespace Pelreto.BackupExpert.Pages {
             if (CtrlItemBase.CheckIsEventHandledAndSetIfNot(e)) {
                 return;
             }
-            CtrlS3Bucket sndr = (CtrlS3Bucket)sender;
+            CtrlS3Bucket s3BucketCtrl = (CtrlS3Bucket)sender;
             Settings sett_rev = this.SettingsCurrent;
-            if (sndr.OriginalObject != null) {
+            if (s3BucketCtrl.OriginalObject != null) {
                 ulong object_id = 0;
-                int cnt_usage = sett_rev.GetDbObjectUseCount(sndr.OriginalObject.InternalId, out object_id);
+                int cnt_usage = sett_rev.GetDbObjectUseCount(s3BucketCtrl.OriginalObject.InternalId, out object_id);
                 if (cnt_usage > 0) {
                     if (!UiUtil.MsgBoxYesNo(UiUtil.GetWindow(this), string.Format(BakExApplication.GetLocStr("Page_S3Buckets_msgUsed_Content"), cnt_usage.ToString("N0", System.Globalization.CultureInfo.CurrentUICulture)), BakExApplication.GetLocStr("Page_S3Buckets_msgUsed_Title"))) {
                         return;
                     } else {
                         List<BackupTask> tasks = new List<BackupTask>(sett_rev.Tasks);
                         for (int i = 0; i < tasks.Count; ++i) {
-                            tasks[i] = tasks[i].ClearDbObjectIdIfUsed(sndr.OriginalObject);
+                            tasks[i] = tasks[i].ClearDbObjectIdIfUsed(s3BucketCtrl.OriginalObject);
                         }
                         sett_rev = sett_rev.SetAllTasks(tasks);
                     }
                 }
             }
-            this.lstBuckets.RemoveItem(sndr);
-            if (sndr.OriginalObject != null) {
-                if (sett_rev.AllObjectsById.ContainsKey(sndr.OriginalObject.InternalId)) {
-                    SettingsCurrent = sett_rev.DeleteAwsS3BucketById(sndr.OriginalObject.InternalId);
+            this.lstBuckets.RemoveItem(s3BucketCtrl);
+            if (s3BucketCtrl.OriginalObject != null) {
+                if (sett_rev.AllObjectsById.ContainsKey(s3BucketCtrl.OriginalObject.InternalId)) {
+                    SettingsCurrent = sett_rev.DeleteAwsS3BucketById(s3BucketCtrl.OriginalObject.InternalId);
                 }
             }
         }
