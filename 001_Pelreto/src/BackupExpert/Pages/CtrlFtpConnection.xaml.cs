@@ -79,11 +79,11 @@ namespace Pelreto.BackupExpert.Pages {
       bool ssl = this.cbSsl.SafeGetChecked();
       bool bCase = this.cbIsCaseSensitive.SafeGetChecked();
       bool backSlash = this.cbAcceptsBackSlashToo.SafeGetChecked();
-      DateTimePair udp = DateTimePair.Now;
+      DateTimePair now = DateTimePair.Now;
       // The server text is resolved for path placeholders against the current time and settings
       // before the URI is built. The port uses int.Parse with the current culture, so non-numeric
       // text throws here instead of showing the message box used when saving.
-      FtpWebRequest request = (FtpWebRequest)WebRequest.Create(FtpConnection.BuildUri(tbServer.Text.ResolveSingleWildPath(udp, DriveScanner.BuildLazyResult(0), this.ParentList.ParentPage.SettingsCurrent, FilePos.None), int.Parse(tbPort.Text), null, ssl, bCase, backSlash));
+      FtpWebRequest request = (FtpWebRequest)WebRequest.Create(FtpConnection.BuildUri(tbServer.Text.ResolveSingleWildPath(now, DriveScanner.BuildLazyResult(0), this.ParentList.ParentPage.SettingsCurrent, FilePos.None), int.Parse(tbPort.Text), null, ssl, bCase, backSlash));
       request.Credentials = new NetworkCredential(tbUsername.Text, tbPassword.Password);
       // NLST only lists the remote directory, so a successful response shows that host,
       // credentials and transfer options work without changing anything on the server.

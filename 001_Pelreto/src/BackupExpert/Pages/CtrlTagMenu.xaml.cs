@@ -160,13 +160,13 @@ namespace Pelreto.BackupExpert.Pages
             itemTags_Lists.Items.Add(miListZws);
             // Without a BakExPage ancestor or current settings, only the entry above appears under
             // Lists.
-            var sttngs = (UiUtil.GetPage(this) as BakExPage)?.SettingsCurrent;
-            if (sttngs != null)
+            var settings = (UiUtil.GetPage(this) as BakExPage)?.SettingsCurrent;
+            if (settings != null)
             {
-                var lsts = sttngs.Lists;
-                for (int i = 0; i < lsts.SafeLength; ++i)
+                var lists = settings.Lists;
+                for (int i = 0; i < lists.SafeLength; ++i)
                 {
-                    PreDefList lst = lsts[i];
+                    PreDefList lst = lists[i];
                     var miList = new MenuItem();
                     // A null list still gets an entry, with an empty name between the opening and
                     // the closing '>'. These items set only Header, so the click handler inserts

@@ -91,11 +91,11 @@ namespace Pelreto.BackupExpert.Pages
             // task. When the parent page is not a PageEditTask, or it has no task yet, the id is 0
             // and every task is listed.
             ulong taskInternalId = ((this.ParentList.ParentPage as PageEditTask)?.TaskParam?.InternalId) ?? 0;
-            Settings us = this.ParentList.ParentPage.SettingsCurrent;
-            List<UiItemWrapper<BackupTask>> lst = new List<UiItemWrapper<BackupTask>>(us.Tasks.Length);
-            for (int i = 0; i < us.Tasks.Length; i++)
+            Settings settings = this.ParentList.ParentPage.SettingsCurrent;
+            List<UiItemWrapper<BackupTask>> lst = new List<UiItemWrapper<BackupTask>>(settings.Tasks.Length);
+            for (int i = 0; i < settings.Tasks.Length; i++)
             {
-                BackupTask isTask = us.Tasks[i];
+                BackupTask isTask = settings.Tasks[i];
                 if (isTask.InternalId != taskInternalId)
                 {
                     lst.Add(new UiItemWrapper<BackupTask>(isTask));
@@ -370,11 +370,11 @@ namespace Pelreto.BackupExpert.Pages
 
             // A command is only required for Exe and File actions; for Task actions the command
             // field may be empty.
-            int oilTag = (actType == TaskAction.ActType.Task) ? 0 : 1;
+            int minCommandLength = (actType == TaskAction.ActType.Task) ? 0 : 1;
             // The checks run left to right and stop at the first failure, so focus and the error
             // go to the first bad field. Limits are 16384 characters for the command, 262144 for
             // arguments and environment variables, and 1024 for user name and password.
-            if ((!BakExPage.IsUiTextOk(this.tbCommand, command, oilTag, 16384, this.txtCommand, dlgShowTab)) ||
+            if ((!BakExPage.IsUiTextOk(this.tbCommand, command, minCommandLength, 16384, this.txtCommand, dlgShowTab)) ||
                 (!BakExPage.IsUiTextOk(this.tbArguments, arguments, 0, 262144, this.txtArguments, dlgShowTab))  ||
                 (!BakExPage.IsUiTextOk(this.tbEnvVariables, envVariables, 0, 262144, this.txtEnvVariables, dlgShowTab)) ||
                 (!BakExPage.IsUiTextOk(this.tbUserName, userName, 0, 1024, this.txtUserName, dlgShowTab)) ||

@@ -155,9 +155,9 @@ namespace Pelreto.BackupExpert.Pages {
         }
 
         internal static bool CheckForUpdates(bool silentIfUpToDate, bool forceCheck, bool forceNoCache) {
-            Pelreto.Shared.RoArr<BakExWeb.UpdateInfo> ufos = default;
+            Pelreto.Shared.RoArr<BakExWeb.UpdateInfo> updateInfos = default;
             try {
-                ufos = BakExWeb.CheckForUpdates(true, true, silentIfUpToDate, forceCheck, forceNoCache);
+                updateInfos = BakExWeb.CheckForUpdates(true, true, silentIfUpToDate, forceCheck, forceNoCache);
             } catch (Exception exc) {
                 if (Pelreto.Shared.Util.DoesInterpretedExceptionHaveToBeReThrown(ref exc)) {
                     throw;
@@ -167,9 +167,9 @@ namespace Pelreto.BackupExpert.Pages {
                 }
                 return false;
             }
-            if (ufos.SafeLength > 0) {
+            if (updateInfos.SafeLength > 0) {
                 var cd = new DlgUpdate();
-                cd.SetData(ufos);
+                cd.SetData(updateInfos);
                 return UiUtil.ShowDialog(UiUtil.GetActiveWindow(), cd);
             }
             if (!silentIfUpToDate) {

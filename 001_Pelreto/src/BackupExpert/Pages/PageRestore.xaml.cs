@@ -197,13 +197,13 @@ namespace Pelreto.BackupExpert.Pages {
 			margThis.Right += margRight.Left + margRight.Right;
 			margThis.Top += Math.Max(margLeft.Top, margRight.Top);
 			margThis.Bottom += Math.Max(margLeft.Top, margRight.Top);
-			Thickness  btdrLstFilesLeft = this.lstFilesLeft.BorderThickness;;
+			Thickness  borderLstFilesLeft = this.lstFilesLeft.BorderThickness;
 
 			// Each pane gets half the width, rounded down to whole units, minus half of the outer
 			// margins. For width 1001 and margins of 20, that is 250 * 2 - 10 = 490.
 			Double width = (Int32)(size.Width * 0.25) * 2.0d - (Int32)((margThis.Left + margThis.Right) * 0.5);
 			Double height  = size.Height - this.lblTextLeft.ActualHeight - this.pnlCtrlLeft.ActualHeight
-				- this.pnlBottom.ActualHeight - margThis.Top - margThis.Bottom - btdrLstFilesLeft.Top - btdrLstFilesLeft.Bottom;
+				- this.pnlBottom.ActualHeight - margThis.Top - margThis.Bottom - borderLstFilesLeft.Top - borderLstFilesLeft.Bottom;
 			width = Math.Max(10.0d, width);
 			height = Math.Max(10.0d, height);
 			Double cmbWidthLeft = width - this.btnBrowseLeft.ActualWidth - this.btnExploreLeft.ActualWidth;
