@@ -123,11 +123,11 @@ namespace Pelreto.BackupExpert.Pages
             // and cleared for the hosted service; the password is required for both types.
             if (!BakExPage.IsUiTextOk(tbName, checkName, 1, 256, lblName)
                 || !BakExPage.IsUiTextOk(tbDescription, checkDescription, 0, 1024, lblDescription)
-                || (isSmtp && !BakExPage.IsUiTextOk(tbServer, checkServer, 1, 4096, lblServer))
-                || (isSmtp && !BakExPage.IsUiTextOk(tbUsername, checkUsername, 0, 4096, lblUsername))
-                || !BakExPage.IsUiTextOk(tbUserEmail, checkUserEmail, 1, 4096, lblUserEmail)
-                || !BakExPage.IsUiTextOk(tbUserDisplayName, checkUserDisplayName, 1, 1024, lblUserDisplayName)
-                || !BakExPage.IsUiTextOk(tbPassword, checkPassword, 1, 4096, lblPassword))
+                || (isSmtp && !BakExPage.IsUiTextOk(tbServer, checkServer, 1, EmailAccount.MaxLen_Server, lblServer))
+                || (isSmtp && !BakExPage.IsUiTextOk(tbUsername, checkUsername, 0, EmailAccount.MaxLen_Username, lblUsername))
+                || !BakExPage.IsUiTextOk(tbUserEmail, checkUserEmail, 1, EmailAccount.MaxLen_UserEmail, lblUserEmail)
+                || !BakExPage.IsUiTextOk(tbUserDisplayName, checkUserDisplayName, 1, EmailAccount.MaxLen_UserDisplayName, lblUserDisplayName)
+                || !BakExPage.IsUiTextOk(tbPassword, checkPassword, 1, EmailAccount.MaxLen_Password, lblPassword))
             {
                 return null;
             }

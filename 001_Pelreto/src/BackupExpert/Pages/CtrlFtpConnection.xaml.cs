@@ -117,9 +117,9 @@ namespace Pelreto.BackupExpert.Pages {
       }
       if (!BakExPage.IsUiTextOk(tbName, name, 1, 256, lblName, null)
         || !BakExPage.IsUiTextOk(tbDescription, description, 0, 1024, lblDescription, null)
-        || !BakExPage.IsUiTextOk(tbServer, server, 1, 4096, lblServer, null)
-        || !BakExPage.IsUiTextOk(tbUsername, username, 0, 4096, lblUsername, null)
-        || !BakExPage.IsUiTextOk(tbPassword, password, 0, 4096, lblPassword, null))
+        || !BakExPage.IsUiTextOk(tbServer, server, 1, FtpConnection.MaxLen_Server, lblServer, null)
+        || !BakExPage.IsUiTextOk(tbUsername, username, 0, FtpConnection.MaxLen_Username, lblUsername, null)
+        || !BakExPage.IsUiTextOk(tbPassword, password, 0, FtpConnection.MaxLen_Password, lblPassword, null))
         return null;
       if (dicPreviousNames.ContainsKey(name)) {
         UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Ctrl_Ftp_errDuplicateName"), BakExApplication.GetLocStr("Ctrl_Ftp_errInvalidName"));

@@ -107,7 +107,7 @@ namespace Pelreto.BackupExpert.Pages
 
 			// Both fields must hold between 1 and 4096 characters; on failure null is returned and
 			// no entry is created or updated.
-			if (!Pages.BakExPage.IsUiTextOk(this.tbFolderPath, folderPath, 1, 4096, this.txtFolderPath) || !Pages.BakExPage.IsUiTextOk(this.tbFilePattern, filePattern, 1, 4096, this.txtFilePattern))
+			if (!Pages.BakExPage.IsUiTextOk(this.tbFolderPath, folderPath, 1, SourcePath.MaxLen_FolderPath, this.txtFolderPath) || !Pages.BakExPage.IsUiTextOk(this.tbFilePattern, filePattern, 1, SourcePath.MaxLen_FilePattern, this.txtFilePattern))
 			{
 				return null;
 			}

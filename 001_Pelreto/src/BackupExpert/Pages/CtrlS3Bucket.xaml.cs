@@ -27,11 +27,11 @@ namespace Pelreto.BackupExpert.Pages
             UiObjectWrapper<RegionEndpoint> rgEndpoint = null;
             // Every SDK region is listed. The stored bucket's region is matched by its exact,
             // case-sensitive SystemName, not by its display name.
-            foreach (var mEp in RegionEndpoint.EnumerableAllRegions) {
-                var objRe = new UiObjectWrapper<RegionEndpoint>(mEp, mEp.DisplayName);
-                this.cmbRegion.Items.Add(objRe);
-                if (s3Bkt!=null && string.Equals(s3Bkt.RegionName, mEp.SystemName, StringComparison.Ordinal)) {
-                    rgEndpoint = objRe;
+            foreach (var region in RegionEndpoint.EnumerableAllRegions) {
+                var regionItem = new UiObjectWrapper<RegionEndpoint>(region, region.DisplayName);
+                this.cmbRegion.Items.Add(regionItem);
+                if (s3Bkt!=null && string.Equals(s3Bkt.RegionName, region.SystemName, StringComparison.Ordinal)) {
+                    rgEndpoint = regionItem;
                 }
             }
             this.tbName.Text = s3Bkt?.Name ?? string.Empty;
@@ -151,10 +151,10 @@ namespace Pelreto.BackupExpert.Pages
             // here, so an empty region can still be saved.
             if (!BakExPage.IsUiTextOk(this.tbName, strNameTest, 1, 256, this.txtName)
                 || !BakExPage.IsUiTextOk(this.tbDescription, strDescriptionTest, 0, 1024, this.txtDescription)
-                || !BakExPage.IsUiTextOk(this.tbKeyName, strKeyName, 1, 4096, this.txtKeyName)
-                || !BakExPage.IsUiTextOk(this.tbKeySecret, strKeySecret, 1, 4096, this.txtKeySecret)
-                || !BakExPage.IsUiTextOk(this.cmbRegion, strRegion, 0, 1024, this.txtRegion)
-                || !BakExPage.IsUiTextOk(this.cmbBucket, strBucket, 0, 4096, this.txtBucket)
+                || !BakExPage.IsUiTextOk(this.tbKeyName, strKeyName, 1, AwsS3Bucket.MaxLen_KeyName, this.txtKeyName)
+                || !BakExPage.IsUiTextOk(this.tbKeySecret, strKeySecret, 1, AwsS3Bucket.MaxLen_KeySecret, this.txtKeySecret)
+                || !BakExPage.IsUiTextOk(this.cmbRegion, strRegion, 0, AwsS3Bucket.MaxLen_RegionName, this.txtRegion)
+                || !BakExPage.IsUiTextOk(this.cmbBucket, strBucket, 0, AwsS3Bucket.MaxLen_BucketName, this.txtBucket)
                 ) {
                 return null;
             }

@@ -374,11 +374,11 @@ namespace Pelreto.BackupExpert.Pages
             // The checks run left to right and stop at the first failure, so focus and the error
             // go to the first bad field. Limits are 16384 characters for the command, 262144 for
             // arguments and environment variables, and 1024 for user name and password.
-            if ((!BakExPage.IsUiTextOk(this.tbCommand, command, minCommandLength, 16384, this.txtCommand, dlgShowTab)) ||
-                (!BakExPage.IsUiTextOk(this.tbArguments, arguments, 0, 262144, this.txtArguments, dlgShowTab))  ||
-                (!BakExPage.IsUiTextOk(this.tbEnvVariables, envVariables, 0, 262144, this.txtEnvVariables, dlgShowTab)) ||
-                (!BakExPage.IsUiTextOk(this.tbUserName, userName, 0, 1024, this.txtUserName, dlgShowTab)) ||
-                (!BakExPage.IsUiTextOk(this.tbUserPassword, userPassword, 0, 1024, this.txtUserPassword, dlgShowTab)))
+            if ((!BakExPage.IsUiTextOk(this.tbCommand, command, minCommandLength, TaskAction.MaxLen_Command, this.txtCommand, dlgShowTab)) ||
+                (!BakExPage.IsUiTextOk(this.tbArguments, arguments, 0, TaskAction.MaxLen_Arguments, this.txtArguments, dlgShowTab))  ||
+                (!BakExPage.IsUiTextOk(this.tbEnvVariables, envVariables, 0, TaskAction.MaxLen_EnvVariables, this.txtEnvVariables, dlgShowTab)) ||
+                (!BakExPage.IsUiTextOk(this.tbUserName, userName, 0, TaskAction.MaxLen_UserName, this.txtUserName, dlgShowTab)) ||
+                (!BakExPage.IsUiTextOk(this.tbUserPassword, userPassword, 0, TaskAction.MaxLen_UserPassword, this.txtUserPassword, dlgShowTab)))
             {
                 return null;
             }
