@@ -921,8 +921,9 @@ namespace Pelreto.BackupExpert.UI
     {
       String path = tbSource.Text;
 
-      // The direct URL warning is marked as already shown, so this path check never raises it. All
-      // other checks may still fire.
+      // Every check except the direct URL one is marked as already warned, so this check of the raw
+      // text can raise only the URL warning. Callers (DlgRestoreFiles, DlgCopyFiles) run the other
+      // checks on the resolved path, with UiNeeds.PELRETO_UFS_URL as already warned.
       UiNeeds uiNeedsWarned = UiNeeds.ALL.Reset(UiNeedsId.PelretoUfsUrlDirect);
       UiNeeds uiNeedsNext = UiNeeds.ALL;
       BakExPage.UiThreadWarnings.CheckShowNeedsSomething
