@@ -530,17 +530,17 @@ namespace Pelreto.BackupExpert
             for (int i = 0; i < tasks.Count; ++i)
             {
                 var task = tasks[i];
-                var jiShange = new JumpTask();
+                var jumpTask = new JumpTask();
                 var pathOwn = Environment.ProcessPath;
-                jiShange.ApplicationPath = pathOwn;
+                jumpTask.ApplicationPath = pathOwn;
                 // Each entry restarts this executable with /startTask:<uid>, which
                 // ProcessArguments turns into a task start.
-                jiShange.Arguments = ("/startTask:" + task.TaskUid.ToString());
-                jiShange.Title = task.Name;
-                jiShange.WorkingDirectory = Path.GetDirectoryName(pathOwn);
-                jiShange.IconResourcePath = pathOwn;
-                jiShange.Description = string.Format(GetLocStr("App_JumpListDetails"), task.Name);
-                jumpList.JumpItems.Add(jiShange);
+                jumpTask.Arguments = ("/startTask:" + task.TaskUid.ToString());
+                jumpTask.Title = task.Name;
+                jumpTask.WorkingDirectory = Path.GetDirectoryName(pathOwn);
+                jumpTask.IconResourcePath = pathOwn;
+                jumpTask.Description = string.Format(GetLocStr("App_JumpListDetails"), task.Name);
+                jumpList.JumpItems.Add(jumpTask);
             }
 
             // Setting the jump list is tried up to 4 times, waiting 100, 200 and 300 ms between

@@ -446,8 +446,8 @@ namespace Pelreto.Shared
             {
                 return default(T);
             }
-            int Icount = VisualTreeHelper.GetChildrenCount(current);
-            for (int i = 0; i < Icount; i = unchecked(i + 1))
+            int childCount = VisualTreeHelper.GetChildrenCount(current);
+            for (int i = 0; i < childCount; i = unchecked(i + 1))
             {
                 DependencyObject child = VisualTreeHelper.GetChild(current, i);
                 if (child is T)
@@ -497,21 +497,21 @@ namespace Pelreto.Shared
             // See https://developer.microsoft.com/en-us/Office/blogs/localization-and-globalization-in-office-web-add-ins/
             // Note: the highest level of specificity within a partiular culture is controlled by resource file suffixes.
             // Note: There is no CultureInfo.CurrentUICulture at this moment; it's thread-local. Use .DefaultThreadCurrentUICulture instead.
-            int Icount = VisualTreeHelper.GetChildrenCount(current);
-            for (int i = 0; i < Icount; i = unchecked(i + 1))
+            int childCount = VisualTreeHelper.GetChildrenCount(current);
+            for (int i = 0; i < childCount; i = unchecked(i + 1))
             {
                 DependencyObject child = VisualTreeHelper.GetChild(current, i);
                 string uidValue = (child as UIElement)?.Uid;
-                string V = null;
+                string localized = null;
                 if (!String.IsNullOrEmpty(uidValue))
                 {
                     var txt = child as TextBlock;
                     if (txt != null)
                     {
-                        V = rm.GetString(uidValue + ".Text");
-                        if (V != null)
+                        localized = rm.GetString(uidValue + ".Text");
+                        if (localized != null)
                         {
-                            txt.Text = BakExAppBuild.FixAppString(V, false);
+                            txt.Text = BakExAppBuild.FixAppString(localized, false);
                         }
                     }
                     else
@@ -519,10 +519,10 @@ namespace Pelreto.Shared
                         var chk = child as CheckBox;
                         if (chk != null)
                         {
-                            V = rm.GetString(uidValue + ".Content");
-                            if (V != null)
+                            localized = rm.GetString(uidValue + ".Content");
+                            if (localized != null)
                             {
-                                chk.Content = BakExAppBuild.FixAppString(V, false);
+                                chk.Content = BakExAppBuild.FixAppString(localized, false);
                             }
                         }
                         else
@@ -530,43 +530,43 @@ namespace Pelreto.Shared
                             var btn = child as Button;
                             if (btn != null)
                             {
-                                V = rm.GetString(uidValue + ".Content");
-                                if (V != null)
+                                localized = rm.GetString(uidValue + ".Content");
+                                if (localized != null)
                                 {
-                                    btn.Content = BakExAppBuild.FixAppString(V, false);
+                                    btn.Content = BakExAppBuild.FixAppString(localized, false);
                                 }
                             }
                             else
                             {
-                                var ctbt = child as CtrlHelpedTextBlock;
-                                if (ctbt != null)
+                                var helpedTextBlock = child as CtrlHelpedTextBlock;
+                                if (helpedTextBlock != null)
                                 {
-                                    V = rm.GetString(uidValue + ".Text");
-                                    if (V != null)
+                                    localized = rm.GetString(uidValue + ".Text");
+                                    if (localized != null)
                                     {
-                                        ctbt.Text = BakExAppBuild.FixAppString(V, false);
+                                        helpedTextBlock.Text = BakExAppBuild.FixAppString(localized, false);
                                     }
                                 }
                                 else
                                 {
-                                    var ctch = child as CtrlHelpedCheckBox;
-                                    if (ctch != null)
+                                    var helpedCheckBox = child as CtrlHelpedCheckBox;
+                                    if (helpedCheckBox != null)
                                     {
-                                        V = rm.GetString(uidValue + ".CbContent");
-                                        if (V != null)
+                                        localized = rm.GetString(uidValue + ".CbContent");
+                                        if (localized != null)
                                         {
-                                            ctch.CbContent = BakExAppBuild.FixAppString(V, false);
+                                            helpedCheckBox.CbContent = BakExAppBuild.FixAppString(localized, false);
                                         }
                                     }
                                     else
                                     {
-                                        var ctbtn = child as CtrlHyperlinkButton;
-                                        if (ctbtn != null)
+                                        var hyperlinkButton = child as CtrlHyperlinkButton;
+                                        if (hyperlinkButton != null)
                                         {
-                                            V = rm.GetString(uidValue + ".Text");
-                                            if (V != null)
+                                            localized = rm.GetString(uidValue + ".Text");
+                                            if (localized != null)
                                             {
-                                                ctbtn.Text = BakExAppBuild.FixAppString(V, false);
+                                                hyperlinkButton.Text = BakExAppBuild.FixAppString(localized, false);
                                             }
                                         }
                                     }

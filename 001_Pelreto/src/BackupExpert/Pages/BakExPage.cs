@@ -202,7 +202,7 @@ namespace Pelreto.BackupExpert.Pages
                     // The flash strength is |sin³(2π·ii/25)|·100, which gives two pulses over the
                     // 25 steps. For example, ii=0 gives 0, ii=6 gives 99, ii=12 gives 0 and ii=19
                     // gives 99 again. At 40 ms per step the whole effect lasts about one second.
-                    int mix = (int)(Math.Pow(Math.Sin(6.283185307179586 * ((double)ii / cycles)), 3) * 100);
+                    int mix = (int)(Math.Pow(Math.Sin(Math.Tau * ((double)ii / cycles)), 3) * 100);
                     mix = Math.Abs(mix);
                     SetCtrlColors(control, null, null, null,
                         BakExResources.CombineColors(colStart, mix, colEndFore, (100 - mix)),

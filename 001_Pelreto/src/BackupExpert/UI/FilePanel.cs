@@ -1599,20 +1599,20 @@ namespace Pelreto.BackupExpert.UI
 
 		private static bool BinarySearch(IList<FileData> list, string toFind, bool isFullPath, IComparer<string> comparer, out int index)
 		{
-			int num = 0;
-			int num2 = list.Count - 1;
-			while (num <= num2)
+			int low = 0;
+			int high = list.Count - 1;
+			while (low <= high)
 			{
-				int i = (num + num2) / 2;
+				int i = (low + high) / 2;
 				var toCompare = list[i];
 				int result = comparer.Compare(toFind, isFullPath ? toCompare.FullPath : toCompare.Name);
 				if (result < 0)
 				{
-					num2 = i - 1;
+					high = i - 1;
 				}
 				else if (result > 0)
 				{
-					num = i + 1;
+					low = i + 1;
 				}
 				else
 				{
@@ -1620,7 +1620,7 @@ namespace Pelreto.BackupExpert.UI
 					return true;
 				}
 			}
-			index = num;
+			index = low;
 			return false;
 		}
 
