@@ -258,7 +258,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
 						}
 
 						ObserveAndCheckNetworkClients(list);
-						string strBegrSrc = list[0].FullPath.Substring(0, commonPathLen);
+						string strCommonSrcPrefix = list[0].FullPath.Substring(0, commonPathLen);
 
 						for (int j = 0; j < list.Count; j = checked(j + 1)) {
 							Exception exThis = null;
@@ -272,7 +272,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
 								var item = list[j];
 								var flags = item.IsFile ? stored.FlagsFiles : stored.FlagsFolders;
 								var myPath = item.FullPath;
-								ShipAssert.TestCode(item.FullPath.StartsWith(strBegrSrc, pu.Comparison) && (strBegrSrc.Length == 0 || myPath.Length == strBegrSrc.Length || pu.IsSeparator(myPath[strBegrSrc.Length])), "AAGU");
+								ShipAssert.TestCode(item.FullPath.StartsWith(strCommonSrcPrefix, pu.Comparison) && (strCommonSrcPrefix.Length == 0 || myPath.Length == strCommonSrcPrefix.Length || pu.IsSeparator(myPath[strCommonSrcPrefix.Length])), "AAGU");
 
 								// True only for the last item of the last source, which lets
 								// targets finish their output after it.
@@ -521,8 +521,8 @@ namespace Pelreto.BackupExpert.TaskManagement {
 					try {
 						for (int i = 0; i < rgTargets.Length; i = checked(i + 1)) {
 							Exception exFin = null;
-							rgTargets[i].OnFinally1(ref exFin);
-							rgTargets[i].OnFinally2();
+							rgTargets[i].DisposeResources(ref exFin);
+							rgTargets[i].DeleteStagingFiles();
 							if (exFin != null) {
 								lstExTrgOrAll.Add(exFin);
 							}
@@ -584,7 +584,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
 		}
 
 		internal bool ExHandler(Exception exOriginal, Exception exInterpreted, object context) {
-			bool flag = false;
+			bool isLogged = false;
 			if (exOriginal is IOException && Log != null) {
 				var locKey = "TaskMgr_errIoex";
 				if (context == (object)typeof(WildPath) || context == (object)typeof(TaskRun)) {
@@ -592,12 +592,12 @@ namespace Pelreto.BackupExpert.TaskManagement {
 				}
 
 				Log.AddError(BakExApplication.GetLocStr(locKey, exOriginal.GetType().Name, exOriginal.Message));
-				flag = true;
+				isLogged = true;
 			}
 
 			// An IOException already logged under its own message is not logged again unless
 			// interpretation changed it.
-			if (!flag || !object.ReferenceEquals(exOriginal, exInterpreted)) {
+			if (!isLogged || !object.ReferenceEquals(exOriginal, exInterpreted)) {
 				CheckLogException(exInterpreted);
 			}
 

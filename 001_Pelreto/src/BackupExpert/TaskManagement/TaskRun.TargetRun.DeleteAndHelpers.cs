@@ -356,7 +356,7 @@ namespace Pelreto.BackupExpert.TaskManagement
 			{
 				lock(objSync) //Signal A
 				{
-					ShipAssert.TestCode(thread != null && action == null && objSync != (object)this, "ABVK");
+					ShipAssert.TestCode(thread != null && action == null && objSync != this, "ABVK");
 					action = _action; //Signal B
 					exception = null;
 					// Setting null only clears the slot and raises no event; the idle loop picks

@@ -364,7 +364,7 @@ namespace Pelreto.BackupExpert.TaskManagement {
                 // A failed run never leaves a partial archive behind.
                 this.zipFileInfo.TryDelete(null, true);
             }
-            internal void OnFinally1(ref Exception exGlobal) {
+            internal void DisposeResources(ref Exception exGlobal) {
                 // The archive is disposed before the streams it writes to. Each dispose records
                 // its failure in exGlobal instead of throwing, so every resource is still
                 // released.
@@ -380,12 +380,12 @@ namespace Pelreto.BackupExpert.TaskManagement {
                 // Streams handed to mail attachments are disposed here as well.
                 if (this.mailAttachments != null) {
                     for (int i = 0; i < this.mailAttachments.Count; i = checked(i + 1)) {
-                        Stream strn = this.mailAttachments[i];
-                        Util.VerySafeDisposeEx(ref strn, ref exGlobal);
+                        Stream attachmentStream = this.mailAttachments[i];
+                        Util.VerySafeDisposeEx(ref attachmentStream, ref exGlobal);
                     }
                 }
             }
-            internal void OnFinally2() {
+            internal void DeleteStagingFiles() {
                 if (!this.zipFileInfo.IsNull) {
                     // The zip file is kept only as the final result of a file-system target,
                     // unless its deletion was forced. For every other target it was just a staging

@@ -15,7 +15,7 @@ namespace Pelreto.BackupExpert.TaskManagement
         // NOTE: Target strings and objects are in TargetRun class.
 
         /// <summary>
-        /// The run currently in progress.
+        /// The run of the job for one of its targets.
         /// </summary>
         internal partial class TargetRun
         {

@@ -11,7 +11,6 @@ using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 using Pelreto.Shared.FileSystem;
 using Renci.SshNet.Sftp;
-using SD = System.Diagnostics;
 
 #pragma warning disable CA1031 // Do not catch general exception types
 
@@ -471,7 +470,7 @@ namespace Pelreto.BackupExpert.TaskManagement
             private byte[] ReadFileAsByteArray(Stream stream)
             {
                 byte[] rv = null;
-                bool errorThef = false;
+                bool wasTruncated = false;
 
                 long tmpOldPos = -1;
                 bool restore = false;
@@ -496,7 +495,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                     rv = new byte[lng];
                     if (stream.Read(rv, 0, rv.Length) != lng)
                     {
-                        errorThef = true; throw new IOException(); //file was truncated
+                        wasTruncated = true; throw new IOException(); //file was truncated
                     }
                 }
                 catch (Exception exc)
@@ -508,7 +507,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                     // A short read is treated as a truncated file and propagated, instead of being
                     // retried through the chunked reader, which would quietly return the shorter
                     // content.
-                    if (errorThef)
+                    if (wasTruncated)
                         throw;
 
                     // The fallback reader has to start from the position the caller left the
@@ -695,10 +694,10 @@ namespace Pelreto.BackupExpert.TaskManagement
                                             }
 
                                             Uri uri = null;
-                                            string relPathLei = (string.IsNullOrEmpty(folder) ? string.Empty : folder + puTarget.SepMainStr) + lineToProcess; //this is a full path actually
+                                            string fullPath = (string.IsNullOrEmpty(folder) ? string.Empty : folder + puTarget.SepMainStr) + lineToProcess; //this is a full path actually
                                             if (!isStageADone)
                                             {
-                                                uri = Data.FtpConnection.BuildUri(ftpServer, ftpConnection.Port, relPathLei,
+                                                uri = Data.FtpConnection.BuildUri(ftpServer, ftpConnection.Port, fullPath,
                                                     ftpConnection.UseSsl, ftpConnection.IsCaseSensitive, ftpConnection.AcceptsBackSlashToo);
                                             }
 
@@ -803,7 +802,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                                             // ignoreErrors on, so an entry that is really a file
                                             // just yields nothing instead of failing the whole
                                             // listing.
-                                            FtpFileWrapper wrapper = new FtpFileWrapper(relPathLei, isStageADone, isFolder && isStageADone);
+                                            FtpFileWrapper wrapper = new FtpFileWrapper(fullPath, isStageADone, isFolder && isStageADone);
                                             lstResults.Add(wrapper);
                                             if (isFolder)
                                                 AppendFtpFilesAndFolders(lstResults, wrapper.AbsolutePath, useMlsd, !wrapper.IsTypeKnown);
