@@ -138,18 +138,18 @@ namespace Pelreto.BackupExpert.Data
       // Nesting depth of <...> sections; whitespace inside them is kept as is.
       var subst = new StringBuilder(FilePattern.Length + 8);
       var doSubst = false;
-      var cmmnt = 0;
+      var sectionDepth = 0;
       for (int i = 0; i < FilePattern.Length; i++)
       {
         var c = FilePattern[i];
-        if (c == '<') cmmnt++;
-        else if (c == '>') cmmnt--;
-        else if (c == '|' && cmmnt == 0) doSubst = true;
-        if (c == ' ' && cmmnt == 0)
+        if (c == '<') sectionDepth++;
+        else if (c == '>') sectionDepth--;
+        else if (c == '|' && sectionDepth == 0) doSubst = true;
+        if (c == ' ' && sectionDepth == 0)
         {
           subst.Append(Placeholders.space.NoWsInstance);
         }
-        else if (c == '\t' && cmmnt == 0)
+        else if (c == '\t' && sectionDepth == 0)
         {
           subst.Append(Placeholders.tab.NoWsInstance);
         }

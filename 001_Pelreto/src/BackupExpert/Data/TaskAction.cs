@@ -23,9 +23,9 @@ namespace Pelreto.BackupExpert.Data
 
         internal const int MaxLen_Command = 16384;
 
-        internal const int MaxLen_Arguments = 256 * 1024;
+        internal const int MaxLen_Arguments = 256 * KB;
 
-        internal const int MaxLen_EnvVariables = 256 * 1024;
+        internal const int MaxLen_EnvVariables = 256 * KB;
 
         internal const int MaxLen_UserName = 1024;
 

@@ -16,10 +16,10 @@ namespace Pelreto.BackupExpert.Data
 		const ushort minVersion = 0x100;
 		const ushort maxVersion = 0x100;
 
-		internal const int MaxLen_PathFolder = 16 * 1024;
-		internal const int MaxLen_PathFile = 16 * 1024;
-		internal const int MaxLen_PathCc = 16 * 1024;
-		internal const int MaxLen_PathBcc = 16 * 1024;
+		internal const int MaxLen_PathFolder = 16 * Extensions.KB;
+		internal const int MaxLen_PathFile = 16 * Extensions.KB;
+		internal const int MaxLen_PathCc = 16 * Extensions.KB;
+		internal const int MaxLen_PathBcc = 16 * Extensions.KB;
 
 		internal readonly TargetType TargetType;
 		internal readonly string PathFolder, PathFile, PathCc, PathBcc;
@@ -270,11 +270,11 @@ namespace Pelreto.BackupExpert.Data
 
 			if (targetType == TargetType.AzureStorage)
 			{
-				AzureStorage? _azs = settings?.TryGetObjectById<AzureStorage>(dbObjectId);
-				DebugAssert.TestCode(dbObjectId == 0 || settings == null || _azs != null, "ABVZ");
+				AzureStorage? azureStorage = settings?.TryGetObjectById<AzureStorage>(dbObjectId);
+				DebugAssert.TestCode(dbObjectId == 0 || settings == null || azureStorage != null, "ABVZ");
 				// If the storage object cannot be found, the Azure file path rules are used rather
 				// than the blob ones.
-				return (_azs != null && _azs.IsBlob) ? PathUtils.MsAzureBlob : PathUtils.MsAzureFile;
+				return (azureStorage != null && azureStorage.IsBlob) ? PathUtils.MsAzureBlob : PathUtils.MsAzureFile;
 			}
 
 			if (targetType == TargetType.Ftp)

@@ -185,8 +185,8 @@ namespace Pelreto.BackupExpert.TaskManagement
           }
         }
 
-        EventWaitHandle evntstop= eventStop;
-        Util.VerySafeDispose(ref evntstop);
+        EventWaitHandle ewhStopToDispose= eventStop;
+        Util.VerySafeDispose(ref ewhStopToDispose);
         eventStop= null;
 
         // The barriers order the state load against the timing thread, which reads taskMgrState
@@ -245,8 +245,8 @@ namespace Pelreto.BackupExpert.TaskManagement
           thread= null;
         }
 
-        EventWaitHandle evntstop= eventStop;
-        Util.VerySafeDispose(ref evntstop);
+        EventWaitHandle ewhStopToDispose= eventStop;
+        Util.VerySafeDispose(ref ewhStopToDispose);
         eventStop= null;
 
         // The timing state is saved only when it changed.
