@@ -1706,14 +1706,14 @@ namespace Pelreto.Shared {
     		//  If path pattern is empty, but path query isn't, then we implicitly move the colon from the query to the path pattern.
     		if (String.IsNullOrEmpty(pathPattern) && pathQuery.IndexOf(':') >= 0) {
     			bool hadCol = false;
-    			bool lastIfss = false; // Looked For String Start
+    			bool inQuotes = false;
     			int i;
     			for (i = 0; i < pathQuery.Length; ++i) {
     				char c = pathQuery[i];
     				// Whitespace inside double quotes does not end the leading token.
-    				if (c == '\"') { lastIfss = !lastIfss; }
+    				if (c == '\"') { inQuotes = !inQuotes; }
     				else if (c == ':') { hadCol = true; break; }
-    				else if (!lastIfss && Char.IsWhiteSpace(c)) { break; }
+    				else if (!inQuotes && Char.IsWhiteSpace(c)) { break; }
     			}
     			if (i > 0 && !hadCol) {
     				pathPattern = pathQuery.Substring(0,i).TrimEnd(Array.Empty<Char>());

@@ -27,11 +27,11 @@ namespace Pelreto.Shared.FileSystem
 		{
 			// The letters are tried in order from C: to Z:, then A: and B:, so floppy letters come
 			// last; an error on one letter skips to the next unless it must be rethrown.
-			for (var petrol = 0; petrol < "CDEFGHIJKLMNOPQRSTUVWXYZAB".Length; ++petrol)
+			for (var i = 0; i < "CDEFGHIJKLMNOPQRSTUVWXYZAB".Length; ++i)
 			{
 				try
 				{
-					var strLtr = "CDEFGHIJKLMNOPQRSTUVWXYZAB".Substring(petrol, 1) + ':';
+					var strLtr = "CDEFGHIJKLMNOPQRSTUVWXYZAB".Substring(i, 1) + ':';
 					var dfi = new PelretoFolderInfo(strLtr);
 					if (dfi.Exists())
 						return strLtr;

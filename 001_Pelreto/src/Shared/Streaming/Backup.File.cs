@@ -517,7 +517,7 @@ namespace Pelreto.Shared.Streaming
                 _timeLastAccess = reader.ReadLong(memStream);
                 _timeLastWrite = reader.ReadLong(memStream);
                 _attributes = (FileAttributes)reader.ReadInt(memStream);
-                ulong frights = reader.ReadULong(memStream);
+                ulong reserved = reader.ReadULong(memStream);
                 _rightsLength = reader.ReadInt(memStream);
                 _hash = reader.ReadULong(memStream);
 
@@ -525,7 +525,7 @@ namespace Pelreto.Shared.Streaming
                 // exactly one type flag must be set, and rights are present exactly when their
                 // length is > 0. Each time is non-zero exactly when its flag is set, so a flagged
                 // time of 0 is rejected as a corrupt header.
-                if (frights != 0ul || _timeCreated < 0 || _timeLastAccess < 0 || _timeLastWrite < 0 || _rightsLength < 0
+                if (reserved != 0ul || _timeCreated < 0 || _timeLastAccess < 0 || _timeLastWrite < 0 || _rightsLength < 0
                     || !_flags.HasFlag_Types_Any || _flags.HasAllFlags(BackupFlagId.Types_MaskAll)
                     || !Equals(_flags.HasFlag_Rights_Any, (_rightsLength > 0))
                     || !Equals(_flags.HasFlag_Times_Created, (_timeCreated > 0))
