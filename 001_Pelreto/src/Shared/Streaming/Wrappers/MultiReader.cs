@@ -11,14 +11,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
-
-using RefInt = System.Int32;
-using uRefInt = System.UInt32;
-using SRefInt = System.Int32;
-using CCompInt = System.Int32;
-using CRefInt = System.Int32;
-using CSizeInt = System.Int32;
-
 namespace Pelreto.Shared.Streaming.Wrappers
 {
     #region Class: MultiReader:Base
@@ -36,9 +28,9 @@ namespace Pelreto.Shared.Streaming.Wrappers
         private readonly FlowController flowCtrl;
         private readonly ParallelReader[] readers;
         private readonly byte[] buffer;
-        private readonly RefInt ReaderCount;
-        private volatile RefInt inReadData, waitingCount;
-        private volatile uRefInt readCounter;
+        private readonly int ReaderCount;
+        private volatile int inReadData, waitingCount;
+        private volatile uint readCounter;
         #endregion
 
 
@@ -48,8 +40,8 @@ namespace Pelreto.Shared.Streaming.Wrappers
         /// when a source is given, so every reader starts with data available and its length set.
         /// </summary>
         internal MultiReader(
-            FlowController _flowCtrl, Stream _source, bool _leaveOpen, RefInt _readerCount,
-            RefInt _bufferSize = -1)
+            FlowController _flowCtrl, Stream _source, bool _leaveOpen, int _readerCount,
+            int _bufferSize = -1)
         {
             if (_bufferSize <= 0)
                 _bufferSize = 512 * 1024 - 1;
@@ -68,7 +60,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
             this.inReadData = this.waitingCount = 0;
             readCounter = 0;
 
-            for (RefInt iReader = 0; iReader < readers.Length; iReader++)
+            for (int iReader = 0; iReader < readers.Length; iReader++)
                 readers[iReader] = new ParallelReader(_flowCtrl, this);
 
             // Lets a stopping flow controller wake the readers; each reader's CheckFlow sees the
@@ -113,7 +105,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
         {
             ShipAssert.TestCode(inReadData == 0, "ABUU");
 
-            for (RefInt i = 0; i < readers.Length; i++)
+            for (int i = 0; i < readers.Length; i++)
                 readers[i].Reset();
 
             // Closes the old source only when this instance owns it.
@@ -147,7 +139,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
 
             if (readers != null)
             {
-                for (RefInt iReader = 0; iReader < readers.Length; iReader++)
+                for (int iReader = 0; iReader < readers.Length; iReader++)
                 {
                     try
                     {
@@ -170,24 +162,24 @@ namespace Pelreto.Shared.Streaming.Wrappers
 
         #region class-functions used by access-classes only!
         #region AggressiveInlining
-        internal Stream this[RefInt iReader]
+        internal Stream this[int iReader]
         {
             [MethodImplAttribute(MethodImplOptions.AggressiveInlining)]
             get { return readers[iReader]; }
         }
 
         [MethodImplAttribute(MethodImplOptions.AggressiveInlining)]
-        internal Exception GetException(RefInt iReader) => readers[iReader].Exception;
+        internal Exception GetException(int iReader) => readers[iReader].Exception;
 
         [MethodImplAttribute(MethodImplOptions.AggressiveInlining)]
-        internal void SetFaultedIfNotFaulted(RefInt iReader, Exception ex) => readers[iReader].SetFaultedIfNotFaulted(ex);
+        internal void SetFaultedIfNotFaulted(int iReader, Exception ex) => readers[iReader].SetFaultedIfNotFaulted(ex);
 
         /// <summary>
         /// Marks a reader that has neither faulted nor reached the end as faulted, so an unfinished
         /// reader is not taken as complete.
         /// </summary>
         [MethodImplAttribute(MethodImplOptions.AggressiveInlining)]
-        internal void SetFaultedIfNotFinished(RefInt iReader)
+        internal void SetFaultedIfNotFinished(int iReader)
         {
             ParallelReader pr = readers[iReader];
             if (!pr.IsFaulted && !pr.ReachedEos)
@@ -218,7 +210,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
                 // A block is read only once every healthy reader has used up the current buffer
                 // and is waiting, because the shared buffer is overwritten in place; faulted
                 // readers are skipped so they cannot stall the rest.
-                for (RefInt i = 0; i < readers.Length; i++)
+                for (int i = 0; i < readers.Length; i++)
                 {
                     ParallelReader pr = readers[i];
 
@@ -226,7 +218,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
                         return false;
                 }
 
-                RefInt readCount;
+                int readCount;
                 long lenSource;
                 readCount = source.Read(buffer, 0, buffer.Length);
                 lenSource = source.Length;
@@ -239,7 +231,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
 
                 // The buffer contents and length are published before any reader is released, so
                 // no reader copies from a buffer that is still being filled.
-                for (RefInt i = 0; i < readers.Length; i++)
+                for (int i = 0; i < readers.Length; i++)
                 {
                     ParallelReader pr = readers[i];
 
@@ -270,8 +262,8 @@ namespace Pelreto.Shared.Streaming.Wrappers
             private readonly MultiReader parent;
             private EventWaitHandle evHasData;
             private long length, position;
-            private RefInt buffOffset, buffCount;
-            private uRefInt parentCounter;
+            private int buffOffset, buffCount;
+            private uint parentCounter;
             private volatile Exception exFault;
             private volatile bool reachedEos, canProceed, isWaiting;
             private bool wasSizeSet;
@@ -403,7 +395,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
             ////////////////////////////////
             // Called by MultiReader:
 
-            internal void SetCanProceed(RefInt newBuffCount, long newLength)
+            internal void SetCanProceed(int newBuffCount, long newLength)
             {
                 try
                 {
@@ -464,7 +456,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
                 }
             }
 
-            private RefInt MustSync_FastAvailable
+            private int MustSync_FastAvailable
             {
                 [MethodImplAttribute(MethodImplOptions.AggressiveInlining)]
                 get { return buffCount - buffOffset; }
@@ -475,7 +467,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
             /// finds the end of stream or sets this reader to waiting and keeps asking the parent
             /// to read until a new block is released. Zero means end of stream or a fault.
             /// </summary>
-            private RefInt WaitAvailable()
+            private int WaitAvailable()
             {
                 try
                 {
@@ -488,7 +480,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
                         return 0;
                     }
 
-                    RefInt available = MustSync_FastAvailable;
+                    int available = MustSync_FastAvailable;
                     if (available > 0)
                         return available;
 
@@ -504,7 +496,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
                     evHasData.Reset();
                     canProceed = false;
                     isWaiting = true;
-                    uRefInt readDataCount = 0;
+                    uint readDataCount = 0;
 
                     while (true)
                     {
@@ -600,18 +592,18 @@ namespace Pelreto.Shared.Streaming.Wrappers
             /// one runs out. It can return fewer bytes than requested only at the end of the
             /// stream.
             /// </summary>
-            protected override RefInt GuardedRead(byte[] buffer, RefInt offset, RefInt count)
+            protected override int GuardedRead(byte[] buffer, int offset, int count)
             {
                 try
                 {
-                    uRefInt counter = parent.readCounter;
+                    uint counter = parent.readCounter;
                     if (parentCounter != counter)
                     {
                         parentCounter = counter;
                         Thread.MemoryBarrier();
                     }
 
-                    RefInt totalRead = 0;
+                    int totalRead = 0;
 
                     while (count > 0)
                     {
@@ -624,7 +616,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
                         }
 
                         ShipAssert.TestCode(!isWaiting && canProceed, "ABUV");
-                        RefInt available = MustSync_FastAvailable;
+                        int available = MustSync_FastAvailable;
 
                         if (available <= 0)
                             available = WaitAvailable();

@@ -11,14 +11,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
-
-using RefInt = System.Int32;
-using uRefInt = System.UInt32;
-using SRefInt = System.Int32;
-using CCompInt = System.Int32;
-using CRefInt = System.Int32;
-using CSizeInt = System.Int32;
-
 namespace Pelreto.Shared.Streaming.Wrappers
 {
     #region Class: VssDriveStreamWrapper:Base
@@ -69,7 +61,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
                     szDrvToBackup = wchLetter.ToString() + ':' + '\\';
 
                 StringBuilder lpStrBuffer = new StringBuilder(2000);
-                SRefInt hr = Win32Vss.CreatePelretoVssReader(szDrvToBackup, out ptrVss, lpStrBuffer, lpStrBuffer.Capacity);
+                int hr = Win32Vss.CreatePelretoVssReader(szDrvToBackup, out ptrVss, lpStrBuffer, lpStrBuffer.Capacity);
 
                 // A success result without a path or a reader handle is treated as a failure too.
                 if (hr < 0 || lpStrBuffer.Length <= 0 || ptrVss.IsNull())
@@ -238,7 +230,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
         {
             bool ok = base.OnDoDispose(ref exagg);
 
-            SRefInt hr = Win32Vss.DestroyPelretoVssReader_Wrapper(ref ptrVssReader);
+            int hr = Win32Vss.DestroyPelretoVssReader_Wrapper(ref ptrVssReader);
             if (hr < 0)
             {
                 DebugAssert.TestCode(false, "ACAQ");
