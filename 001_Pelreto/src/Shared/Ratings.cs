@@ -63,7 +63,7 @@ namespace Pelreto.Shared
             // age right across a TickCount wrap. A tick value of 0 counts as never checked.
             // Minutes times 600000000 gives ticks, since one minute is 60 seconds times 10,000,000
             // ticks.
-            if (15*60000 >= unchecked(nowMs-msLast) && msLast > 0) return new KeyValuePair<bool, DateTime>(Volatile.Read(ref lastRatingValue), new DateTime((long)Volatile.Read(ref lastRatingTime) * 600000000, DateTimeKind.Utc));
+            if (15*60000 >= unchecked(nowMs-msLast) && msLast > 0) return new KeyValuePair<bool, DateTime>(Volatile.Read(ref lastRatingValue), new DateTime((long)Volatile.Read(ref lastRatingTime) * TimeSpan.TicksPerMinute, DateTimeKind.Utc));
             Mutex mtx = null;
             try
             {
@@ -78,7 +78,7 @@ namespace Pelreto.Shared
                     Volatile.Write(ref lastRatingValue, hasAsked);
                     Volatile.Write(ref lastRatingTime, lastAskMin);
                     Volatile.Write(ref msLastRatingCheck, nowMs);
-                    return new KeyValuePair<bool, DateTime>(hasAsked, new DateTime((long)lastAskMin * 600000000, DateTimeKind.Utc));
+                    return new KeyValuePair<bool, DateTime>(hasAsked, new DateTime((long)lastAskMin * TimeSpan.TicksPerMinute, DateTimeKind.Utc));
                 }
             }
             catch (Exception exc) when (!Util.DoesInterpretedExceptionHaveToBeReThrown(ref exc))
@@ -117,7 +117,7 @@ namespace Pelreto.Shared
                 var appSett = App.AppSettRoaming;
                 hasAsked = appSett.TryReadProperty<bool>(propName_HasRated, false);
                 lastAskMin = appSett.TryReadProperty<uint>(propName_LastAsk, 0);
-                if (lastAskMin != 0) wasAskedBefore = new KeyValuePair<bool, DateTime>(hasAsked, new DateTime((long)lastAskMin * 600000000, DateTimeKind.Utc));
+                if (lastAskMin != 0) wasAskedBefore = new KeyValuePair<bool, DateTime>(hasAsked, new DateTime((long)lastAskMin * TimeSpan.TicksPerMinute, DateTimeKind.Utc));
             }
             catch (Exception exc) when (!Util.DoesInterpretedExceptionHaveToBeReThrown(ref exc))
             {
