@@ -40,14 +40,13 @@ namespace Pelreto.Shared
 		{
 			get
 			{
-				byte[] array = rgbEmpty;
-				if (array == null)
+				byte[] rg = rgbEmpty;
+				if (rg == null)
 				{
-					byte[] array2 = (rgbEmpty = new byte[0]);
-					array = array2;
+					rg = rgbEmpty = new byte[0];
 					Thread.MemoryBarrier();
 				}
-				return array;
+				return rg;
 			}
 		}
 
@@ -58,7 +57,7 @@ namespace Pelreto.Shared
 				FieldInfo fieldInfo = fldHashValue;
 				// fldHashValueSet separates "not looked up yet" from "looked up and not found", so
 				// a missing field is searched for only once.
-				if ((object)fieldInfo == null && !fldHashValueSet)
+				if (fieldInfo == null && !fldHashValueSet)
 				{
 					try
 					{
@@ -99,8 +98,8 @@ namespace Pelreto.Shared
 			ShipAssert.TestCode(inclusiveMinLength >= -1 && inclusiveMaxLength >= inclusiveMinLength, "AAJH");
 			// A null string is given length -1, so a minimum of -1 accepts null and any minimum of
 			// 0 or more rejects it.
-			int num = strToCheck?.Length ?? (-1);
-			return num >= inclusiveMinLength && num <= inclusiveMaxLength;
+			int strLength = strToCheck?.Length ?? (-1);
+			return strLength >= inclusiveMinLength && strLength <= inclusiveMaxLength;
 		}
 
 		internal static void SafeReleaseMutex(ref Mutex mutex)
@@ -231,9 +230,9 @@ namespace Pelreto.Shared
 			List<Exception> list = new List<Exception>(16);
 			// An existing AggregateException is flattened one level, so repeated merges build a
 			// single list instead of nested aggregates.
-			if (exCurrent is AggregateException ex && ex.InnerExceptions != null && ex.InnerExceptions.Count > 0)
+			if (exCurrent is AggregateException aggEx && aggEx.InnerExceptions != null && aggEx.InnerExceptions.Count > 0)
 			{
-				list.AddRange(ex.InnerExceptions);
+				list.AddRange(aggEx.InnerExceptions);
 			}
 			else
 			{
@@ -276,47 +275,47 @@ namespace Pelreto.Shared
 
 		internal static void ReThrowException(Exception exToReThrow)
 		{
-			Exception ex = null;
+			Exception newEx = null;
 			try
 			{
-				Type[] array = exCtorParamTypes;
-				ParameterModifier[] array2 = exCtorParamModifiers;
-				if (array == null || array2 == null)
+				Type[] paramTypes = exCtorParamTypes;
+				ParameterModifier[] paramModifiers = exCtorParamModifiers;
+				if (paramTypes == null || paramModifiers == null)
 				{
-					array = new Type[2]
+					paramTypes = new Type[2]
 					{
 						typeof(string),
 						typeof(Exception)
 					};
-					array2 = new ParameterModifier[1]
+					paramModifiers = new ParameterModifier[1]
 					{
 						new ParameterModifier(2)
 					};
 					// The barrier comes before publishing, so another thread reading either cache
 					// field sees fully built arrays.
 					Thread.MemoryBarrier();
-					exCtorParamTypes = array;
-					exCtorParamModifiers = array2;
+					exCtorParamTypes = paramTypes;
+					exCtorParamModifiers = paramModifiers;
 				}
 				else
 				{
 					Thread.MemoryBarrier();
 				}
-				ConstructorInfo constructor = exToReThrow.GetType().GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, array, array2);
+				ConstructorInfo constructor = exToReThrow.GetType().GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, paramTypes, paramModifiers);
 				if (constructor == null)
 				{
 					throw exToReThrow;
 				}
 				// The copy carries the original as its inner exception, so the original stack
 				// trace is kept while a fresh throw site is recorded.
-				throw ex = (Exception)constructor.Invoke(new object[2] { exToReThrow.Message, exToReThrow });
+				throw newEx = (Exception)constructor.Invoke(new object[2] { exToReThrow.Message, exToReThrow });
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				// Rethrow when the caught exception is the original or the copy built above, or
 				// when a failure inside the reflection step is itself one that must propagate; any
 				// other failure falls through and the original is thrown.
-				if (ex2 == exToReThrow || ex2 == ex || DoesInterpretedExceptionHaveToBeReThrown(ref ex2))
+				if (ex == exToReThrow || ex == newEx || DoesInterpretedExceptionHaveToBeReThrown(ref ex))
 				{
 					throw;
 				}
@@ -340,17 +339,17 @@ namespace Pelreto.Shared
 
 		internal static bool IsExceptionFileAlreadyExists(Exception ex)
 		{
-			if (!(ex is IOException ex2))
+			if (!(ex is IOException ioEx))
 			{
 				return false;
 			}
-			if (!ex2.GetType().Equals(typeof(IOException)))
+			if (!ioEx.GetType().Equals(typeof(IOException)))
 			{
 				return false;
 			}
 			// Only a plain IOException with this exact HResult counts; derived IO exceptions are
 			// excluded by the type check above.
-			if (ex2.HResult != -2147024816)
+			if (ioEx.HResult != -2147024816)
 			{
 				return false;
 			}
@@ -439,29 +438,29 @@ namespace Pelreto.Shared
 
 		internal static ulong CalculateStringHash(string str, int start, int count)
 		{
-			ulong num = 0uL;
-			ulong num2 = 1uL;
+			ulong ret = 0uL;
+			ulong mul = 1uL;
 			// Polynomial hash using powers of 57107, wrapping modulo 2^64. Example: "ab" gives 97
 			// + 98 * 57107 = 5596583. There is no bounds check: start + count past the end throws
 			// IndexOutOfRangeException.
-			for (int num3 = start + count, i = start; i < num3; i++)
+			for (int end = start + count, i = start; i < end; i++)
 			{
-				num += num2 * str[i];
-				num2 *= 57107;
+				ret += mul * str[i];
+				mul *= 57107;
 			}
-			return num;
+			return ret;
 		}
 
 		internal static ulong CalculateStringHash(StringBuilder strb, int start, int count)
 		{
-			ulong num = 0uL;
-			ulong num2 = 1uL;
-			for (int num3 = start + count, i = start; i < num3; i++)
+			ulong ret = 0uL;
+			ulong mul = 1uL;
+			for (int end = start + count, i = start; i < end; i++)
 			{
-				num += num2 * strb[i];
-				num2 *= 57107;
+				ret += mul * strb[i];
+				mul *= 57107;
 			}
-			return num;
+			return ret;
 		}
 
 		internal static int ParseHexChar(this char hexChar)
@@ -569,11 +568,11 @@ namespace Pelreto.Shared
 			// 600000000 ticks make one minute. Example: DateTime(2000,1,1) has 630822816000000000
 			// ticks, which gives 1051371360 minutes. Ticks never exceed long.MaxValue, so the
 			// guard only trips on impossible input.
-			ulong num = checked((ulong)dt.Ticks);
-			ulong num2 = num / 600000000uL;
-			uint num3 = (uint)num2;
-			ShipAssert.TestUser(num <= 9223372036854775807uL && num2 <= 4294967295uL && num2 == num3, "Invalid date.");
-			return num3;
+			ulong totalTicks = checked((ulong)dt.Ticks);
+			ulong totalMinutes = totalTicks / 600000000uL;
+			uint minutes = (uint)totalMinutes;
+			ShipAssert.TestUser(totalTicks <= 9223372036854775807uL && totalMinutes <= 4294967295uL && totalMinutes == minutes, "Invalid date.");
+			return minutes;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -584,13 +583,13 @@ namespace Pelreto.Shared
 
 		internal static uint GetTotalHours(DateTime dt)
 		{
-			ulong num = checked((ulong)dt.Ticks);
+			ulong totalTicks = checked((ulong)dt.Ticks);
 			// 36000000000 ticks make one hour; the result is whole hours since 0001-01-01,
 			// truncated.
-			ulong num2 = num / 36000000000uL;
-			uint num3 = (uint)num2;
-			ShipAssert.TestUser(num <= 9223372036854775807uL && num2 <= 4294967295uL && num2 == num3, "Invalid date.");
-			return num3;
+			ulong totalHours = totalTicks / 36000000000uL;
+			uint hours = (uint)totalHours;
+			ShipAssert.TestUser(totalTicks <= 9223372036854775807uL && totalHours <= 4294967295uL && totalHours == hours, "Invalid date.");
+			return hours;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -691,40 +690,40 @@ namespace Pelreto.Shared
 
 		internal static Exception InterpretException(Exception ex)
 		{
-			string text = null;
+			string resName = null;
 			if (ex is UnauthorizedAccessException)
 			{
-				text = "App_ioex_ERROR_ACCESS_DENIED";
+				resName = "App_ioex_ERROR_ACCESS_DENIED";
 			}
 			else if (ex is PathTooLongException)
 			{
-				text = "App_ioex_PathTooLong";
+				resName = "App_ioex_PathTooLong";
 			}
 			else if (ex is FileNotFoundException)
 			{
-				text = "App_ioex_FileNotFound";
+				resName = "App_ioex_FileNotFound";
 			}
 			else if (ex is DirectoryNotFoundException)
 			{
-				text = "App_ioex_DirectoryNotFound";
+				resName = "App_ioex_DirectoryNotFound";
 			}
 			else if (ex is DriveNotFoundException)
 			{
-				text = "App_ioex_DriveNotFound";
+				resName = "App_ioex_DriveNotFound";
 			}
 			else if (ex is EndOfStreamException)
 			{
-				text = "App_ioex_EndOfStream";
+				resName = "App_ioex_EndOfStream";
 			}
 			else if (ex is FileLoadException)
 			{
-				text = "App_ioex_FileLoad";
+				resName = "App_ioex_FileLoad";
 			}
-			else if (ex is IOException ex2)
+			else if (ex is IOException ioEx)
 			{
-				uint hResult = (uint)ex2.HResult;
+				uint hResult = (uint)ioEx.HResult;
 				// HResults are compared as unsigned so the Win32-derived codes compare as positive
-				// values; an IOException with any other code keeps text null and is returned
+				// values; an IOException with any other code keeps resName null and is returned
 				// unwrapped.
 				if (hResult <= 2147942433u)
 				{
@@ -734,17 +733,17 @@ namespace Pelreto.Shared
 						{
 							if (hResult == 2147942433u)
 							{
-								text = "App_ioex_ERROR_LOCK_VIOLATION";
+								resName = "App_ioex_ERROR_LOCK_VIOLATION";
 							}
 						}
 						else
 						{
-							text = "App_ioex_ERROR_SHARING_VIOLATION";
+							resName = "App_ioex_ERROR_SHARING_VIOLATION";
 						}
 					}
 					else
 					{
-						text = "App_ioex_ERROR_ACCESS_DENIED";
+						resName = "App_ioex_ERROR_ACCESS_DENIED";
 					}
 				}
 				else if (hResult != 2147942439u)
@@ -753,29 +752,29 @@ namespace Pelreto.Shared
 					{
 						if (hResult == 2147942480u)
 						{
-							text = "App_ioex_ERROR_FILE_EXISTS";
+							resName = "App_ioex_ERROR_FILE_EXISTS";
 						}
 						else if (hResult == 2147942512u)
 						{
-							text = "App_ioex_ERROR_DISK_FULL";
+							resName = "App_ioex_ERROR_DISK_FULL";
 						}
 					}
 					else
 					{
-						text = "App_ioex_ERROR_NETWORK_ACCESS_DENIED";
+						resName = "App_ioex_ERROR_NETWORK_ACCESS_DENIED";
 					}
 				}
 				else
 				{
-					text = "App_ioex_ERROR_HANDLE_DISK_FULL";
+					resName = "App_ioex_ERROR_HANDLE_DISK_FULL";
 				}
 			}
-			if (text != null)
+			if (resName != null)
 			{
 				// A blank message falls back to the type name so the wrapped user message is never
 				// empty.
-				string text2 = (string.IsNullOrWhiteSpace(ex.Message) ? ex.GetType().Name : ex.Message);
-				return new UserException(string.Format(StringLoader.GetString("App_ioex_Wrapper"), StringLoader.GetString(text, text2), text2));
+				string origMessage = (string.IsNullOrWhiteSpace(ex.Message) ? ex.GetType().Name : ex.Message);
+				return new UserException(string.Format(StringLoader.GetString("App_ioex_Wrapper"), StringLoader.GetString(resName, origMessage), origMessage));
 			}
 			return ex;
 		}
