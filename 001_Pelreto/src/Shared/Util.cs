@@ -467,15 +467,15 @@ namespace Pelreto.Shared
 		{
 			if (hexChar is >= '0' and <= '9')
 			{
-				return (byte)(hexChar - 48);
+				return (byte)(hexChar - '0');
 			}
 			if (hexChar is >= 'A' and <= 'F')
 			{
-				return (byte)(hexChar - 65 + 10);
+				return (byte)(hexChar - 'A' + 10);
 			}
 			if (hexChar is >= 'a' and <= 'f')
 			{
-				return (byte)(hexChar - 97 + 10);
+				return (byte)(hexChar - 'a' + 10);
 			}
 			return -1;
 		}
@@ -569,9 +569,9 @@ namespace Pelreto.Shared
 			// ticks, which gives 1051371360 minutes. Ticks never exceed long.MaxValue, so the
 			// guard only trips on impossible input.
 			ulong totalTicks = checked((ulong)dt.Ticks);
-			ulong totalMinutes = totalTicks / 600000000uL;
+			ulong totalMinutes = totalTicks / (ulong)TimeSpan.TicksPerMinute;
 			uint minutes = (uint)totalMinutes;
-			ShipAssert.TestUser(totalTicks <= 9223372036854775807uL && totalMinutes <= 4294967295uL && totalMinutes == minutes, "Invalid date.");
+			ShipAssert.TestUser(totalTicks <= (ulong)long.MaxValue && totalMinutes <= uint.MaxValue && totalMinutes == minutes, "Invalid date.");
 			return minutes;
 		}
 
@@ -586,9 +586,9 @@ namespace Pelreto.Shared
 			ulong totalTicks = checked((ulong)dt.Ticks);
 			// 36000000000 ticks make one hour; the result is whole hours since 0001-01-01,
 			// truncated.
-			ulong totalHours = totalTicks / 36000000000uL;
+			ulong totalHours = totalTicks / (ulong)TimeSpan.TicksPerHour;
 			uint hours = (uint)totalHours;
-			ShipAssert.TestUser(totalTicks <= 9223372036854775807uL && totalHours <= 4294967295uL && totalHours == hours, "Invalid date.");
+			ShipAssert.TestUser(totalTicks <= (ulong)long.MaxValue && totalHours <= uint.MaxValue && totalHours == hours, "Invalid date.");
 			return hours;
 		}
 
@@ -729,7 +729,7 @@ namespace Pelreto.Shared
 				{
 					if (hResult != 2147942405u)
 					{
-						if (hResult != 2147942432u)
+						if (hResult != WellKnownHR.ERROR_SHARING_VIOLATION)
 						{
 							if (hResult == 2147942433u)
 							{
@@ -746,15 +746,15 @@ namespace Pelreto.Shared
 						resName = "App_ioex_ERROR_ACCESS_DENIED";
 					}
 				}
-				else if (hResult != 2147942439u)
+				else if (hResult != WellKnownHR.ERROR_HANDLE_DISK_FULL)
 				{
-					if (hResult != 2147942465u)
+					if (hResult != WellKnownHR.ERROR_NETWORK_ACCESS_DENIED)
 					{
-						if (hResult == 2147942480u)
+						if (hResult == WellKnownHR.ERROR_FILE_EXISTS)
 						{
 							resName = "App_ioex_ERROR_FILE_EXISTS";
 						}
-						else if (hResult == 2147942512u)
+						else if (hResult == WellKnownHR.ERROR_DISK_FULL)
 						{
 							resName = "App_ioex_ERROR_DISK_FULL";
 						}
