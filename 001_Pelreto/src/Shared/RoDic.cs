@@ -31,20 +31,20 @@ namespace Pelreto.Shared {
       // With no comparer given, the comparer of a source Dictionary is kept; otherwise the default
       // comparer is used.
       if(_comparer==null) {
-        Dictionary<TKey, TValue> _rod = _itemPairs as Dictionary<TKey, TValue>;
-        if(_rod!=null) {
-          _comparer=_rod.Comparer;
+        Dictionary<TKey, TValue> _srcDic = _itemPairs as Dictionary<TKey, TValue>;
+        if(_srcDic!=null) {
+          _comparer=_srcDic.Comparer;
         }
         if(_comparer==null) {
           _comparer=EqualityComparer<TKey>.Default;
         }
       }
-      IList<KeyValuePair<TKey, TValue>> ilItemPair = _itemPairs as IList<KeyValuePair<TKey, TValue>>;
-      if(ilItemPair!=null) {
-        int _count = ilItemPair.Count;
+      IList<KeyValuePair<TKey, TValue>> _list = _itemPairs as IList<KeyValuePair<TKey, TValue>>;
+      if(_list!=null) {
+        int _count = _list.Count;
         this.dictionary=new Dictionary<TKey, TValue>(Math.Max(_count, 1), _comparer);
         for(int i = 0;i<_count;i=checked(i+1)) {
-          KeyValuePair<TKey, TValue> _itemPair = ilItemPair[i];
+          KeyValuePair<TKey, TValue> _itemPair = _list[i];
           // Add throws on a duplicate key under the chosen comparer, so duplicate input pairs make
           // construction fail.
           this.dictionary.Add(_itemPair.Key, _itemPair.Value);
