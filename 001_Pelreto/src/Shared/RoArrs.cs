@@ -8,6 +8,6 @@ namespace Pelreto.Shared
         /// One shared zero-length instance per T, so empty results need no new allocation.
         /// </summary>
         internal static readonly RoArr<T> Empty = new RoArr<T>(0); // safe since read only
-        internal static readonly object Dummy = (object)default(T);
+        internal static readonly object Dummy = default(T);
     }
 }

@@ -33,8 +33,7 @@ namespace Pelreto.Shared {
     /// Falls back to defaultValue when no loader is set or when the loader returns null.
     /// </summary>
     internal static string GetString(string resName, string defaultValue) {
-      LoadString _loadString = StringLoader.loadString;
-      return _loadString?.Invoke(resName) ?? defaultValue;
+      return StringLoader.loadString?.Invoke(resName) ?? defaultValue;
     }
   }
 }
