@@ -147,8 +147,7 @@ namespace Pelreto.BackupExpert.Data
     protected SettingsNamedObject(Stream stream, StreamUtil streamUtil, FilePos pos)
     {
       var version = streamUtil.ReadUShort(stream);
-      // The header must lie in minVersion..maxVersion. Save writes MaxLen_Name (256), which equals
-      // 0x100 and so passes this check.
+      // The header must lie in minVersion..maxVersion; Save writes maxVersion.
       ShipAssert.TestContent(version >= minVersion && version <= maxVersion, "SettingsNamedObject: Unsupported version.", pos);
       Type = (SettingsNamedObjectType)streamUtil.ReadInt(stream);
       Name = streamUtil.ReadString(stream);
@@ -392,7 +391,7 @@ namespace Pelreto.BackupExpert.Data
     /// </summary>
     internal virtual void Save(Stream stream, StreamUtil streamUtil)
     {
-      streamUtil.WriteUShort(stream, MaxLen_Name);
+      streamUtil.WriteUShort(stream, maxVersion);
       streamUtil.WriteInt(stream, (int)Type);
       streamUtil.WriteString(stream, Name);
       streamUtil.WriteString(stream, Description);

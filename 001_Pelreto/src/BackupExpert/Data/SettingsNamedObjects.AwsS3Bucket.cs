@@ -72,7 +72,7 @@ namespace Pelreto.BackupExpert.Data
 		{
 			// Read
 			ushort version = streamUtil.ReadUShort(stream);
-			ShipAssert.TestContent(version >= SettingsNamedObject.MaxLen_Name && version <= SettingsNamedObject.MaxLen_Name, "AwsS3Bucket: Unsupported version.", pos);
+			ShipAssert.TestContent(version >= minVersion && version <= maxVersion, "AwsS3Bucket: Unsupported version.", pos);
 
 			this.KeyName = streamUtil.ReadString(stream);
 			this.KeySecret = streamUtil.ReadString(stream);
@@ -166,7 +166,7 @@ namespace Pelreto.BackupExpert.Data
 			// Base fields come first, then the version word, matching the stream constructor.
 			base.Save(stream, streamUtil);
 
-			streamUtil.WriteUShort(stream, SettingsNamedObject.MaxLen_Name);
+			streamUtil.WriteUShort(stream, maxVersion);
 
 			streamUtil.WriteString(stream, this.KeyName);
 			streamUtil.WriteString(stream, this.KeySecret);

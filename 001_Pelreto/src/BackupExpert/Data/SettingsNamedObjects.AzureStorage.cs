@@ -74,7 +74,7 @@ namespace Pelreto.BackupExpert.Data
 		{
 			// Read
 			ushort version = streamUtil.ReadUShort(stream);
-			ShipAssert.TestContent(version >= SettingsNamedObject.MaxLen_Name && version <= SettingsNamedObject.MaxLen_Name, "AzureStorage: Unsupported version.", pos);
+			ShipAssert.TestContent(version >= minVersion && version <= maxVersion, "AzureStorage: Unsupported version.", pos);
 
 			this.AccountName = streamUtil.ReadString(stream);
 			this.KeyName = streamUtil.ReadString(stream);
@@ -171,7 +171,7 @@ namespace Pelreto.BackupExpert.Data
 			// reader expects.
 			base.Save(stream, streamUtil);
 
-			streamUtil.WriteUShort(stream, SettingsNamedObject.MaxLen_Name);
+			streamUtil.WriteUShort(stream, maxVersion);
 
 			streamUtil.WriteString(stream, this.AccountName);
 			streamUtil.WriteString(stream, this.KeyName);

@@ -83,7 +83,7 @@ namespace Pelreto.BackupExpert.Data
 		{
 			// Read
 			ushort version = streamUtil.ReadUShort(stream);
-			ShipAssert.TestContent(version >= SettingsNamedObject.MaxLen_Name && version <= SettingsNamedObject.MaxLen_Name, "BackupSource: Unsupported version.", pos);
+			ShipAssert.TestContent(version >= minVersion && version <= maxVersion, "BackupSource: Unsupported version.", pos);
 
 			this.IsCaseSensitive = streamUtil.ReadBool(stream);
 			this.PersonalData = streamUtil.ReadBool(stream);
@@ -249,7 +249,7 @@ namespace Pelreto.BackupExpert.Data
 			// stream constructor reads them.
 			base.Save(stream, streamUtil);
 
-			streamUtil.WriteUShort(stream, SettingsNamedObject.MaxLen_Name);
+			streamUtil.WriteUShort(stream, maxVersion);
 
 			streamUtil.WriteBool(stream, this.IsCaseSensitive);
 			streamUtil.WriteBool(stream, this.PersonalData);

@@ -89,7 +89,7 @@ namespace Pelreto.BackupExpert.Data
 		{
 			// Read
 			ushort version = streamUtil.ReadUShort(stream);
-			ShipAssert.TestContent(version >= SettingsNamedObject.MaxLen_Name && version <= maxVersion, "SftpServer: Unsupported version.", pos);
+			ShipAssert.TestContent(version >= minVersion && version <= maxVersion, "SftpServer: Unsupported version.", pos);
 
 			this.ServerUrl = streamUtil.ReadString(stream);
 			this.ServerPort = streamUtil.ReadInt(stream);

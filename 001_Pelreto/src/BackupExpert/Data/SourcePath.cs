@@ -115,7 +115,7 @@ namespace Pelreto.BackupExpert.Data
     {
       base.Save(stream, streamUtil);
       // Writes 256 (0x100) as this class's header, the value the reader accepts.
-      streamUtil.WriteUShort(stream, MaxLen_Name);
+      streamUtil.WriteUShort(stream, maxVersion);
       streamUtil.WriteString(stream, FolderPath);
       streamUtil.WriteString(stream, FilePattern);
       streamUtil.WriteBool(stream, Subfolders);
