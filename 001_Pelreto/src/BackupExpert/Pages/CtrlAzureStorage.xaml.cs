@@ -92,8 +92,8 @@ namespace Pelreto.BackupExpert.Pages
                 return null;
             }
             // The key name is optional: without one the account key alone signs the requests.
-            if (!BakExPage.IsUiTextOk(this.tbName, strNameTest, 1, 256, this.txtName)
-                || !BakExPage.IsUiTextOk(this.tbDescription, strDescriptionTest, 0, 1024, this.txtDescription)
+            if (!BakExPage.IsUiTextOk(this.tbName, strNameTest, 1, SettingsNamedObject.MaxLen_Name, this.txtName)
+                || !BakExPage.IsUiTextOk(this.tbDescription, strDescriptionTest, 0, SettingsNamedObject.MaxLen_Description, this.txtDescription)
                 || !BakExPage.IsUiTextOk(this.tbAccountName, strAccountName, 1, AzureStorage.MaxLen_AccountName, this.txtAccountName)
                 || !BakExPage.IsUiTextOk(this.tbKeyName, strKeyName, 0, AzureStorage.MaxLen_KeyName, this.txtKeyName)
                 || !BakExPage.IsUiTextOk(this.tbKeyValue, strKeyValue, 1, AzureStorage.MaxLen_KeyValue, this.txtKeyValue)

@@ -121,8 +121,8 @@ namespace Pelreto.BackupExpert.Pages
             var isSmtp = (accType == EmailAccount.AccountType.SMTP);
             // Server and username are only checked for SMTP, because those fields are collapsed
             // and cleared for the hosted service; the password is required for both types.
-            if (!BakExPage.IsUiTextOk(tbName, checkName, 1, 256, lblName)
-                || !BakExPage.IsUiTextOk(tbDescription, checkDescription, 0, 1024, lblDescription)
+            if (!BakExPage.IsUiTextOk(tbName, checkName, 1, SettingsNamedObject.MaxLen_Name, lblName)
+                || !BakExPage.IsUiTextOk(tbDescription, checkDescription, 0, SettingsNamedObject.MaxLen_Description, lblDescription)
                 || (isSmtp && !BakExPage.IsUiTextOk(tbServer, checkServer, 1, EmailAccount.MaxLen_Server, lblServer))
                 || (isSmtp && !BakExPage.IsUiTextOk(tbUsername, checkUsername, 0, EmailAccount.MaxLen_Username, lblUsername))
                 || !BakExPage.IsUiTextOk(tbUserEmail, checkUserEmail, 1, EmailAccount.MaxLen_UserEmail, lblUserEmail)

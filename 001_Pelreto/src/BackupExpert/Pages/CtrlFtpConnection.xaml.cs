@@ -115,8 +115,8 @@ namespace Pelreto.BackupExpert.Pages {
         BakExPage.SetCtrlFocus(this.tbName);
         return null;
       }
-      if (!BakExPage.IsUiTextOk(tbName, name, 1, 256, lblName, null)
-        || !BakExPage.IsUiTextOk(tbDescription, description, 0, 1024, lblDescription, null)
+      if (!BakExPage.IsUiTextOk(tbName, name, 1, SettingsNamedObject.MaxLen_Name, lblName, null)
+        || !BakExPage.IsUiTextOk(tbDescription, description, 0, SettingsNamedObject.MaxLen_Description, lblDescription, null)
         || !BakExPage.IsUiTextOk(tbServer, server, 1, FtpConnection.MaxLen_Server, lblServer, null)
         || !BakExPage.IsUiTextOk(tbUsername, username, 0, FtpConnection.MaxLen_Username, lblUsername, null)
         || !BakExPage.IsUiTextOk(tbPassword, password, 0, FtpConnection.MaxLen_Password, lblPassword, null))

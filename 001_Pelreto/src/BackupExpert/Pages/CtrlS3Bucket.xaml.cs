@@ -149,8 +149,8 @@ namespace Pelreto.BackupExpert.Pages
             }
             // Key name and secret must be at least 1 character. Region and bucket may be empty
             // here, so an empty region can still be saved.
-            if (!BakExPage.IsUiTextOk(this.tbName, strNameTest, 1, 256, this.txtName)
-                || !BakExPage.IsUiTextOk(this.tbDescription, strDescriptionTest, 0, 1024, this.txtDescription)
+            if (!BakExPage.IsUiTextOk(this.tbName, strNameTest, 1, SettingsNamedObject.MaxLen_Name, this.txtName)
+                || !BakExPage.IsUiTextOk(this.tbDescription, strDescriptionTest, 0, SettingsNamedObject.MaxLen_Description, this.txtDescription)
                 || !BakExPage.IsUiTextOk(this.tbKeyName, strKeyName, 1, AwsS3Bucket.MaxLen_KeyName, this.txtKeyName)
                 || !BakExPage.IsUiTextOk(this.tbKeySecret, strKeySecret, 1, AwsS3Bucket.MaxLen_KeySecret, this.txtKeySecret)
                 || !BakExPage.IsUiTextOk(this.cmbRegion, strRegion, 0, AwsS3Bucket.MaxLen_RegionName, this.txtRegion)

@@ -136,8 +136,8 @@ namespace Pelreto.BackupExpert.Pages
                 BakExPage.SetCtrlFocus(this.tbName, true);
                 return null;
             }
-            if (!BakExPage.IsUiTextOk(this.tbName, strNameTest, 1, 256, this.lblName)
-                || !BakExPage.IsUiTextOk(this.tbDescription, strDescriptionTest, 0, 1024, this.lblDescription)
+            if (!BakExPage.IsUiTextOk(this.tbName, strNameTest, 1, SettingsNamedObject.MaxLen_Name, this.lblName)
+                || !BakExPage.IsUiTextOk(this.tbDescription, strDescriptionTest, 0, SettingsNamedObject.MaxLen_Description, this.lblDescription)
                 || !BakExPage.IsUiTextOk(this.tbServerUrl, strServerUrl, 1, SftpServer.MaxLen_ServerUrl, this.lblServerUrl)
                 || !BakExPage.IsUiTextOk(this.tbUserName, strUserName, 1, SftpServer.MaxLen_UserName, this.lblUserName)
                 || !isPrivateKey && !BakExPage.IsUiTextOk(this.tbUserPassword, this.tbUserPassword.Password, 0, SftpServer.MaxLen_UserPassword, this.lblUserPassword)

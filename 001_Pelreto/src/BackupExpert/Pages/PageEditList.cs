@@ -322,8 +322,8 @@ namespace Pelreto.BackupExpert.Pages
                 }
             }
 
-            if (!IsUiTextOk(tbName, name, 1, 256, lblName) ||
-                !IsUiTextOk(tbDescription, desc, 0, 1024, lblDescription)) return false;
+            if (!IsUiTextOk(tbName, name, 1, SettingsNamedObject.MaxLen_Name, lblName) ||
+                !IsUiTextOk(tbDescription, desc, 0, SettingsNamedObject.MaxLen_Description, lblDescription)) return false;
 
             // check for existing name
             Settings settings = SettingsCurrent;

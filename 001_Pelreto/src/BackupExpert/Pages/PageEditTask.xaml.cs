@@ -616,8 +616,8 @@ namespace Pelreto.BackupExpert.Pages {
         return false;
       }
       // The name must be 1 to 256 characters long and the description 0 to 1024.
-      if (!IsUiTextOk(tbName, reNameValue, 1, 256, lblName, dlgTab_General, null) ||
-          !IsUiTextOk(tbDescription, reDescValue, 0, 1024, lblDescription, dlgTab_General, null)) {
+      if (!IsUiTextOk(tbName, reNameValue, 1, SettingsNamedObject.MaxLen_Name, lblName, dlgTab_General, null) ||
+          !IsUiTextOk(tbDescription, reDescValue, 0, SettingsNamedObject.MaxLen_Description, lblDescription, dlgTab_General, null)) {
         return false; 
       }
 
