@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using Pelreto.BackupExpert.Data;
 using Pelreto.Shared;
 
-using Cb = System.Windows.Controls.CheckBox;
-using Rea = System.Windows.RoutedEventArgs;
 using TextBox = System.Windows.Controls.TextBox;
 using Pelreto.Shared.ErrorHandling;
 using System.Runtime.CompilerServices;
@@ -18,7 +16,7 @@ namespace Pelreto.BackupExpert.Pages
         /// Exposes the inner CheckBox so page code can reach properties this wrapper does not
         /// forward.
         /// </summary>
-        internal Cb Cb
+        internal CheckBox Cb
             { [MethodImpl(MethodImplOptions.AggressiveInlining)] get { return cb; } }
         internal CtrlHyperlinkButton Lnk
             { [MethodImpl(MethodImplOptions.AggressiveInlining)] get { return lnkHelp; } }
@@ -80,18 +78,18 @@ namespace Pelreto.BackupExpert.Pages
         /// Re-raises the inner CheckBox events with this control as sender, so handlers see the
         /// wrapper.
         /// </summary>
-        private void CB_Checked(object sender, Rea args)
+        private void CB_Checked(object sender, RoutedEventArgs args)
             { Checked?.Invoke(this, args); }
-        private void CB_Unchecked(object sender, Rea args)
+        private void CB_Unchecked(object sender, RoutedEventArgs args)
             { Unchecked?.Invoke(this, args); }
-        private void CB_Indeterminate(object sender, Rea args)
+        private void CB_Indeterminate(object sender, RoutedEventArgs args)
             { Indeterminate?.Invoke(this, args); }
 
         /// <summary>
         /// Subscribers are told first, then the help dialog opens for HelpId, or for Uid when
         /// HelpId is null or empty; with neither, no dialog opens.
         /// </summary>
-        private void HelpLink_Click(object sender, Rea args)
+        private void HelpLink_Click(object sender, RoutedEventArgs args)
         {
             HelpClick?.Invoke(this, args);
             string id = HelpId;

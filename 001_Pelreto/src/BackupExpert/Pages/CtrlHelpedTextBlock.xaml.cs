@@ -6,14 +6,13 @@ using Pelreto.BackupExpert.Data;
 using Pelreto.Shared;
 using Pelreto.Shared.ErrorHandling;
 
-using Tb = System.Windows.Controls.TextBlock;
 using System.Runtime.CompilerServices;
 
 namespace Pelreto.BackupExpert.Pages
 {
     public sealed partial class CtrlHelpedTextBlock
     {
-        internal Tb TbMainText
+        internal TextBlock TbMainText
             { [MethodImpl(MethodImplOptions.AggressiveInlining)] get { return tbMainText; } }
 
         /// <summary>

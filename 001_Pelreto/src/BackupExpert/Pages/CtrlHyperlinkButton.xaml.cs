@@ -5,9 +5,6 @@ using System.Windows.Media;
 
 using Pelreto.Shared;
 
-using Tb = System.Windows.Controls.TextBlock;
-using Rea = System.Windows.RoutedEventArgs;
-using Hl = System.Windows.Documents.Hyperlink;
 using System.Runtime.CompilerServices;
 
 namespace Pelreto.BackupExpert.Pages
@@ -55,7 +52,7 @@ namespace Pelreto.BackupExpert.Pages
         /// <summary>
         /// Click is raised only while enabled, with this control as sender.
         /// </summary>
-        private void Hyperlink_Click(object sender, Rea args)
+        private void Hyperlink_Click(object sender, RoutedEventArgs args)
         {
             if (Click != null && IsEnabled)
                 Click(this, args);
