@@ -214,8 +214,8 @@ namespace Pelreto.BackupExpert.Pages
             else
             {
                 //  <simple> - check values. 
-                if (!BakExPage.IsUiTextOk(tbFolderPath, fp, 1, 4096, txtFolderPath, dlgShowTab, null)
-                    || !BakExPage.IsUiTextOk(tbFilePattern, fi, 0, 4096, txtFilePattern, dlgShowTab, null))
+                if (!BakExPage.IsUiTextOk(tbFolderPath, fp, 1, SourcePath.MaxLen_FolderPath, txtFolderPath, dlgShowTab, null)
+                    || !BakExPage.IsUiTextOk(tbFilePattern, fi, 0, SourcePath.MaxLen_FilePattern, txtFilePattern, dlgShowTab, null))
                 {
                     return null;
                 }

@@ -407,13 +407,13 @@ namespace Pelreto.BackupExpert.Pages
             // The checks run in order and stop at the first failure, so only one error is shown at
             // a time.
             if (!BakExPage.IsUiTextOk(tbTargetPathFolder, uipPathFolder, pathFolderOptions, 
-                    16384, lblTargetPathFolder, dlgShowTab, null)
+                    TaskTarget.MaxLen_PathFolder, lblTargetPathFolder, dlgShowTab, null)
                || !BakExPage.IsUiTextOk(tbTargetPathFile, uipPathFile, pathFileOptions, 
-                    16384, lblTargetPathFile, dlgShowTab, null)
+                    TaskTarget.MaxLen_PathFile, lblTargetPathFile, dlgShowTab, null)
                || !BakExPage.IsUiTextOk(tbTargetPathCc, uipPathCc, 0,
-                    16384, lblTargetPathCc, dlgShowTab, null)
+                    TaskTarget.MaxLen_PathCc, lblTargetPathCc, dlgShowTab, null)
                || !BakExPage.IsUiTextOk(tbTargetPathBcc, uipPathBcc, 0,
-                    16384, lblTargetPathBcc, dlgShowTab, null))
+                    TaskTarget.MaxLen_PathBcc, lblTargetPathBcc, dlgShowTab, null))
             {
                 return null;
             }
