@@ -399,16 +399,16 @@ namespace Pelreto.BackupExpert.Pages
             string uipPathBcc = this.tbTargetPathBcc.Text;
 
             const bool sysRootSep = false;
-            // Folder paths get option 1 only for file-system targets, and file names get option 1
-            // only when BakEx zips. Both values are passed as option flags to IsUiTextOk, and each
+            // The folder path must be non-empty only for file-system targets, and the file name
+            // only when BakEx zips. Both values are minimum lengths for IsUiTextOk, and each
             // field is limited to 16384 characters.
-            int pathFolderOptions = targetType == TargetType.FileSystem ? 1 : 0;
-            int pathFileOptions = uipUseZip ? 1 : 0;
+            int minPathFolderLength = targetType == TargetType.FileSystem ? 1 : 0;
+            int minPathFileLength = uipUseZip ? 1 : 0;
             // The checks run in order and stop at the first failure, so only one error is shown at
             // a time.
-            if (!BakExPage.IsUiTextOk(tbTargetPathFolder, uipPathFolder, pathFolderOptions, 
+            if (!BakExPage.IsUiTextOk(tbTargetPathFolder, uipPathFolder, minPathFolderLength, 
                     TaskTarget.MaxLen_PathFolder, lblTargetPathFolder, dlgShowTab, null)
-               || !BakExPage.IsUiTextOk(tbTargetPathFile, uipPathFile, pathFileOptions, 
+               || !BakExPage.IsUiTextOk(tbTargetPathFile, uipPathFile, minPathFileLength, 
                     TaskTarget.MaxLen_PathFile, lblTargetPathFile, dlgShowTab, null)
                || !BakExPage.IsUiTextOk(tbTargetPathCc, uipPathCc, 0,
                     TaskTarget.MaxLen_PathCc, lblTargetPathCc, dlgShowTab, null)
@@ -642,7 +642,7 @@ namespace Pelreto.BackupExpert.Pages
                 }
                 else
                 {
-                    Settings origSetup = this.ParentList.ParentPage.SettingsCurrent;
+                    Settings settings = this.ParentList.ParentPage.SettingsCurrent;
                     TaskTarget origTarget = (TaskTarget)this.OriginalObject;
                     // The connection picked before the refill below is selected again after it.
                     IUiItemWrapper<SettingsNamedObject> pickedItem = (IUiItemWrapper<SettingsNamedObject>)this.cmbTargetId.SelectedItem;
@@ -681,11 +681,11 @@ namespace Pelreto.BackupExpert.Pages
                         // is selected again below, ahead of it. Otherwise nothing is selected and
                         // saving fails with the type's error.
                         this.cmbTargetId.Items.Clear();
-                        for (int i = 0; i < origSetup.FtpConnections.Length; i++)
+                        for (int i = 0; i < settings.FtpConnections.Length; i++)
                         {
-                            FtpConnection settings = origSetup.FtpConnections[i];
-                            this.cmbTargetId.Items.Add(new UiItemWrapper<FtpConnection>(settings));
-                            if (origTarget != null && origTarget.TargetType == TargetType.Ftp && origTarget.DbObjectId == settings.InternalId)
+                            FtpConnection connection = settings.FtpConnections[i];
+                            this.cmbTargetId.Items.Add(new UiItemWrapper<FtpConnection>(connection));
+                            if (origTarget != null && origTarget.TargetType == TargetType.Ftp && origTarget.DbObjectId == connection.InternalId)
                             {
                                 this.cmbTargetId.SelectedIndex = this.cmbTargetId.Items.Count - 1;
                             }
@@ -703,11 +703,11 @@ namespace Pelreto.BackupExpert.Pages
                         emailTarget = false;
 
                         this.cmbTargetId.Items.Clear();
-                        for (int i = 0; i < origSetup.AwsS3Buckets.Length; i++)
+                        for (int i = 0; i < settings.AwsS3Buckets.Length; i++)
                         {
-                            AwsS3Bucket settings = origSetup.AwsS3Buckets[i];
-                            this.cmbTargetId.Items.Add(new UiItemWrapper<AwsS3Bucket>(settings));
-                            if (origTarget != null && origTarget.TargetType == TargetType.AwsS3Bucket && origTarget.DbObjectId == settings.InternalId)
+                            AwsS3Bucket bucket = settings.AwsS3Buckets[i];
+                            this.cmbTargetId.Items.Add(new UiItemWrapper<AwsS3Bucket>(bucket));
+                            if (origTarget != null && origTarget.TargetType == TargetType.AwsS3Bucket && origTarget.DbObjectId == bucket.InternalId)
                             {
                                 this.cmbTargetId.SelectedIndex = this.cmbTargetId.Items.Count - 1;
                             }
@@ -725,11 +725,11 @@ namespace Pelreto.BackupExpert.Pages
                         emailTarget = false;
 
                         this.cmbTargetId.Items.Clear();
-                        for (int i = 0; i < origSetup.AzureStorages.Length; i++)
+                        for (int i = 0; i < settings.AzureStorages.Length; i++)
                         {
-                            AzureStorage settings = origSetup.AzureStorages[i];
-                            this.cmbTargetId.Items.Add(new UiItemWrapper<AzureStorage>(settings));
-                            if (origTarget != null && origTarget.TargetType == TargetType.AzureStorage && origTarget.DbObjectId == settings.InternalId)
+                            AzureStorage storage = settings.AzureStorages[i];
+                            this.cmbTargetId.Items.Add(new UiItemWrapper<AzureStorage>(storage));
+                            if (origTarget != null && origTarget.TargetType == TargetType.AzureStorage && origTarget.DbObjectId == storage.InternalId)
                             {
                                 this.cmbTargetId.SelectedIndex = this.cmbTargetId.Items.Count - 1;
                             }
@@ -747,11 +747,11 @@ namespace Pelreto.BackupExpert.Pages
                         emailTarget = false;
 
                         this.cmbTargetId.Items.Clear();
-                        for (int i = 0; i < origSetup.SftpServers.Length; i++)
+                        for (int i = 0; i < settings.SftpServers.Length; i++)
                         {
-                            SftpServer settings = origSetup.SftpServers[i];
-                            this.cmbTargetId.Items.Add(new UiItemWrapper<SftpServer>(settings));
-                            if (origTarget != null && origTarget.TargetType == TargetType.SftpServer && origTarget.DbObjectId == settings.InternalId)
+                            SftpServer server = settings.SftpServers[i];
+                            this.cmbTargetId.Items.Add(new UiItemWrapper<SftpServer>(server));
+                            if (origTarget != null && origTarget.TargetType == TargetType.SftpServer && origTarget.DbObjectId == server.InternalId)
                             {
                                 this.cmbTargetId.SelectedIndex = this.cmbTargetId.Items.Count - 1;
                             }
@@ -772,11 +772,11 @@ namespace Pelreto.BackupExpert.Pages
                         emailTarget = true;
 
                         this.cmbTargetId.Items.Clear();
-                        for (int i = 0; i < origSetup.EmailAccounts.Length; i++)
+                        for (int i = 0; i < settings.EmailAccounts.Length; i++)
                         {
-                            EmailAccount settings = origSetup.EmailAccounts[i];
-                            this.cmbTargetId.Items.Add(new UiItemWrapper<EmailAccount>(settings));
-                            if (origTarget != null && origTarget.TargetType == TargetType.Email && origTarget.DbObjectId == settings.InternalId)
+                            EmailAccount account = settings.EmailAccounts[i];
+                            this.cmbTargetId.Items.Add(new UiItemWrapper<EmailAccount>(account));
+                            if (origTarget != null && origTarget.TargetType == TargetType.Email && origTarget.DbObjectId == account.InternalId)
                             {
                                 this.cmbTargetId.SelectedIndex = this.cmbTargetId.Items.Count - 1;
                             }
