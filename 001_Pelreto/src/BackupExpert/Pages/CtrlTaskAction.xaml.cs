@@ -95,10 +95,10 @@ namespace Pelreto.BackupExpert.Pages
             List<UiItemWrapper<BackupTask>> lst = new List<UiItemWrapper<BackupTask>>(settings.Tasks.Length);
             for (int i = 0; i < settings.Tasks.Length; i++)
             {
-                BackupTask isTask = settings.Tasks[i];
-                if (isTask.InternalId != taskInternalId)
+                BackupTask task = settings.Tasks[i];
+                if (task.InternalId != taskInternalId)
                 {
-                    lst.Add(new UiItemWrapper<BackupTask>(isTask));
+                    lst.Add(new UiItemWrapper<BackupTask>(task));
                 }
             }
             // Tasks are sorted by name ignoring case, so list indexes do not follow the order in
@@ -108,9 +108,9 @@ namespace Pelreto.BackupExpert.Pages
             cmbTask.Items.Clear();
             for (int i = 0; i < lst.Count; i++)
             {
-                UiItemWrapper<BackupTask> isUiTask = lst[i];
-                cmbTask.Items.Add(isUiTask);
-                if ((taskAction != null) && (taskAction.TaskId == isUiTask.Value.InternalId))
+                UiItemWrapper<BackupTask> taskItem = lst[i];
+                cmbTask.Items.Add(taskItem);
+                if ((taskAction != null) && (taskAction.TaskId == taskItem.Value.InternalId))
                 {
                     ix = i;
                 }

@@ -193,11 +193,11 @@ namespace Pelreto.BackupExpert.Pages
             var isComplex = cbComplex.SafeGetChecked(false);
 
             //  fix, do not allow trailing separator for complex or simple path
-            string fp = (isComplex ? null : tbFolderPath.Text) ?? string.Empty;
-            string fi = (isComplex ? null : tbFilePattern.Text) ?? string.Empty;
+            string folderPath = (isComplex ? null : tbFolderPath.Text) ?? string.Empty;
+            string filePattern = (isComplex ? null : tbFilePattern.Text) ?? string.Empty;
             // Only the folder path loses its trailing separator. The file pattern is passed on as
             // typed.
-            fp = PathUtils.Windows.FastTrimSepEnd(fp);
+            folderPath = PathUtils.Windows.FastTrimSepEnd(folderPath);
 
             //  check UI
             var complexItem = isComplex ? ((UiItemWrapper<BackupSource>)cmbSources.SelectedItem) : null;
@@ -214,8 +214,8 @@ namespace Pelreto.BackupExpert.Pages
             else
             {
                 //  <simple> - check values. 
-                if (!BakExPage.IsUiTextOk(tbFolderPath, fp, 1, SourcePath.MaxLen_FolderPath, txtFolderPath, dlgShowTab, null)
-                    || !BakExPage.IsUiTextOk(tbFilePattern, fi, 0, SourcePath.MaxLen_FilePattern, txtFilePattern, dlgShowTab, null))
+                if (!BakExPage.IsUiTextOk(tbFolderPath, folderPath, 1, SourcePath.MaxLen_FolderPath, txtFolderPath, dlgShowTab, null)
+                    || !BakExPage.IsUiTextOk(tbFilePattern, filePattern, 0, SourcePath.MaxLen_FilePattern, txtFilePattern, dlgShowTab, null))
                 {
                     return null;
                 }
@@ -236,8 +236,8 @@ namespace Pelreto.BackupExpert.Pages
                 // build just one path
                 var simplePathItem = new SourcePath(
                     ((BakExPage)UiUtil.GetPage(this)).SettingsCurrent.UniqueIdManager,
-                    fp,
-                    fi,
+                    folderPath,
+                    filePattern,
                     cbSubfolders.SafeGetChecked(false),
                     true,
                     false,
@@ -254,10 +254,10 @@ namespace Pelreto.BackupExpert.Pages
             }
 
             //  common options
-            var tempFolder = tbSubfolder.Text;
+            var subfolder = tbSubfolder.Text;
             // The subfolder is checked in both modes, and only after the mode checks above. An
             // empty text passes here only if IsSubfolderValid accepts it.
-            if (!BackupTask.Source.IsSubfolderValid(tempFolder))
+            if (!BackupTask.Source.IsSubfolderValid(subfolder))
             {
                 UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Ctrl_TaskSource_errInvalidSubfolderDetails"), BakExApplication.GetLocStr("Ctrl_TaskSource_errInvalidSubfolder"));
                 BakExPage.SetCtrlFocus(tbSubfolder, true);
@@ -270,7 +270,7 @@ namespace Pelreto.BackupExpert.Pages
                 ((BakExPage)UiUtil.GetPage(this)).SettingsCurrent.UniqueIdManager,
                 isComplex ? complexItem.Value.InternalId : 0,
                 isComplex ? null : simpleBackupSource,
-                tempFolder);
+                subfolder);
         }
 
         internal void SetNeedsSubfolder(bool needsSubfolder)
