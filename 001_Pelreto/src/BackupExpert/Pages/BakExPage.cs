@@ -548,11 +548,11 @@ namespace Pelreto.BackupExpert.Pages
             for (int ii = 0; ii < count; ii++)
             {
                 CtrlItemBase cb = itemList.GetItem(ii);
-                bool expanded = false;
+                bool isCompact = false;
                 // Items with no stored entry keep their current mode. The stored value is the
                 // item's IsCompactMode at the time it was saved.
-                if (cb?.OriginalObject != null && prevPageData.DicCompact.TryGetValue(cb.OriginalObject.InternalId, out expanded))
-                    cb.SetCompactMode(expanded);
+                if (cb?.OriginalObject != null && prevPageData.DicCompact.TryGetValue(cb.OriginalObject.InternalId, out isCompact))
+                    cb.SetCompactMode(isCompact);
             }
             if (restoreScrollPosition && scrollViewer != null)
             {

@@ -25,11 +25,11 @@ namespace Pelreto.BackupExpert.Pages
             // The assert runs before the cast, so a wrong item type is reported instead of failing
             // in the cast.
             ShipAssertInitializeCalledCorrectly(typeof(BackupSource));
-            BackupSource backupType = (BackupSource)OriginalObject;
-            txtName.Text = backupType != null ? backupType.Name : string.Empty;
+            BackupSource backupSource = (BackupSource)OriginalObject;
+            txtName.Text = backupSource != null ? backupSource.Name : string.Empty;
             // With no source attached, both fields show empty text rather than text left from an
             // earlier item, so a reused control never displays stale data.
-            txtDetails.Text = backupType != null ? backupType.Description : string.Empty;
+            txtDetails.Text = backupSource != null ? backupSource.Description : string.Empty;
         }
 
         protected override void CopyData(CtrlItemBase originalItemCtrl, string newName)

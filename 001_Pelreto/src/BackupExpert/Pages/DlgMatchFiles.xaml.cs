@@ -413,11 +413,11 @@ namespace Pelreto.BackupExpert.Pages
         private void BtnImportBrowse_Click(object sender, RoutedEventArgs e)
         {
             var dlg = new Microsoft.Win32.OpenFileDialog();
-            var fileToSave = tbImportFile.Text;
-            if (string.IsNullOrEmpty(fileToSave)) fileToSave = "exported.bakex-settings";
+            var fileToOpen = tbImportFile.Text;
+            if (string.IsNullOrEmpty(fileToOpen)) fileToOpen = "exported.bakex-settings";
 
             dlg.DefaultExt     = ".bakex-settings";
-            dlg.FileName       = fileToSave;
+            dlg.FileName       = fileToOpen;
             dlg.CheckPathExists    = true;
             dlg.CheckFileExists    = true;
             dlg.Multiselect        = false;

@@ -30,17 +30,17 @@ namespace Pelreto.BackupExpert.Pages {
             this.updates = _updates;
             this.cmbUpdates.Items.Clear();
             if (this.updates.Length > 0) {
-                int idx_preview = -1;
+                int idx_release = -1;
                 for (int i = 0; i < this.updates.Length; ++i) {
                     if (!this.updates[i].Is_Removed) {
                         this.cmbUpdates.Items.Add(this.updates[i]);
                         if (!this.updates[i].Is_Preview) {
-                            idx_preview = this.cmbUpdates.Items.Count - 1;
+                            idx_release = this.cmbUpdates.Items.Count - 1;
                         }
                     }
                 }
-                if (idx_preview >= 0) {
-                    this.cmbUpdates.SelectedIndex = idx_preview;
+                if (idx_release >= 0) {
+                    this.cmbUpdates.SelectedIndex = idx_release;
                 } else {
                     if (this.cmbUpdates.Items.Count > 0) {
                         this.cmbUpdates.SelectedIndex = (this.cmbUpdates.Items.Count - 1);
@@ -100,15 +100,15 @@ namespace Pelreto.BackupExpert.Pages {
                 return;
             }
             if(launch) {
-                bool elevated = !Pelreto.Shared.Win32.IsUserElevated();
+                bool runElevated = !Pelreto.Shared.Win32.IsUserElevated();
                 string currFile = this.GetType().Assembly.Location;
-                if(elevated) {
+                if(runElevated) {
                     if(!Pelreto.Shared.FileSystem.PathUtils.Windows.HasParentFolder(currFile, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles))) {
                         try {
                             using (RegistryKey myRegKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\SoldaVex Server", RegistryKeyPermissionCheck.ReadWriteSubTree)) {
                                 if (myRegKey?.GetValue("InstallLocation", RegistryValueOptions.DoNotExpandEnvironmentNames) is string key_location) {
                                     if (Pelreto.Shared.FileSystem.PathUtils.Windows.HasParentFolder(currFile, key_location)) {
-                                        elevated = false;
+                                        runElevated = false;
                                     }
                                 }
                             }
@@ -132,8 +132,8 @@ namespace Pelreto.BackupExpert.Pages {
                     sb.Append("/woSettings ");
                 }
                 System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(sfd.FileName, sb.ToString().Trim());
-                psi.UseShellExecute = elevated;
-                psi.Verb = elevated ? "runas" : "open";
+                psi.UseShellExecute = runElevated;
+                psi.Verb = runElevated ? "runas" : "open";
                 try {
                     using(var proc = System.Diagnostics.Process.Start(psi)) {
                     }
