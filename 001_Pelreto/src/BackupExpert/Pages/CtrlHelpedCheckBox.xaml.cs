@@ -49,10 +49,10 @@ namespace Pelreto.BackupExpert.Pages
 
             IsEnabledChanged += CtrlHelpedCheckBox_IsEnabledChanged;
             UpdateForegroundBrush();
-            Settings z = (BakExApplication.SettingsProvider.Settings);
+            Settings settings = BakExApplication.SettingsProvider.Settings;
             // With no settings loaded the help link stays visible; only an explicit ShowHelpLink
             // of false hides it.
-            lnkHelp.Visibility = z == null || z.ShowHelpLink ? Visibility.Visible : Visibility.Collapsed;
+            lnkHelp.Visibility = settings == null || settings.ShowHelpLink ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void CtrlHelpedCheckBox_IsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)

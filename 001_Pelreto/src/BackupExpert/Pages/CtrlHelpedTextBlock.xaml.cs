@@ -54,12 +54,12 @@ namespace Pelreto.BackupExpert.Pages
             // Copies the alignment as it stands at construction only.
             tbMainText.HorizontalAlignment = HorizontalAlignment;
 
-            IsEnabledChanged += CtrlHyperlinkButton_IsEnabledChanged;
+            IsEnabledChanged += CtrlHelpedTextBlock_IsEnabledChanged;
             UpdateForegroundBrush();
             tbReqLeft.Foreground = tbReqRight.Foreground = (Brush)BakExResources.Get( BakExResourceId.Brush_Fore_Error);
-            Settings z = (BakExApplication.SettingsProvider.Settings);
+            Settings settings = BakExApplication.SettingsProvider.Settings;
             // With no settings loaded the help link stays visible.
-            btnHelp.Visibility = z == null || z.ShowHelpLink ? Visibility.Visible : Visibility.Collapsed;
+            btnHelp.Visibility = settings == null || settings.ShowHelpLink ? Visibility.Visible : Visibility.Collapsed;
         }
         /// <summary>
         /// Unlike the Default property this leaves the Default button's visibility unchanged, so
@@ -73,7 +73,7 @@ namespace Pelreto.BackupExpert.Pages
         internal Visibility HelpLinkVisibility
             { get { return btnHelp.Visibility; } set { ShipAssert.TestCode( value == Visibility.Visible || value == Visibility.Collapsed, "AASB"); btnHelp.Visibility = value; } }
 
-        private void CtrlHyperlinkButton_IsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void CtrlHelpedTextBlock_IsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)
             { UpdateForegroundBrush(); }
 
         /// <summary>
