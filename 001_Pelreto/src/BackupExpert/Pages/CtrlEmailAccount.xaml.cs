@@ -33,18 +33,18 @@ namespace Pelreto.BackupExpert.Pages
         protected override void Initialize()
         {
             ShipAssertInitializeCalledCorrectly(typeof(EmailAccount));
-            var t = (EmailAccount)OriginalObject;
-            tbName.Text = ((t != null) ? t.Name : (string)string.Empty);
-            tbDescription.Text = ((t != null) ? t.Description : (string)string.Empty);
-            tbServer.Text = ((t != null) ? t.Server : (string)string.Empty);
+            var account = (EmailAccount)OriginalObject;
+            tbName.Text = ((account != null) ? account.Name : string.Empty);
+            tbDescription.Text = ((account != null) ? account.Description : string.Empty);
+            tbServer.Text = ((account != null) ? account.Server : string.Empty);
             // A new account starts with port 587 and SSL on, the same defaults used when switching
             // away from SMTP.
-            tbPort.Text = ((t != null) ? t.Port.ToStringInvariant() : (string)"587");
-            tbUsername.Text = ((t != null) ? t.Username : (string)string.Empty);
-            tbPassword.Password = ((t != null) ? t.Password : (string)string.Empty);
-            tbUserEmail.Text = ((t != null) ? t.UserEmail : (string)string.Empty);
-            tbUserDisplayName.Text = ((t != null) ? t.UserDisplayName : (string)string.Empty);
-            cbSsl.SafeSetChecked((t != null) ? t.UseSsl : true);
+            tbPort.Text = ((account != null) ? account.Port.ToStringInvariant() : "587");
+            tbUsername.Text = ((account != null) ? account.Username : string.Empty);
+            tbPassword.Password = ((account != null) ? account.Password : string.Empty);
+            tbUserEmail.Text = ((account != null) ? account.UserEmail : string.Empty);
+            tbUserDisplayName.Text = ((account != null) ? account.UserDisplayName : string.Empty);
+            cbSsl.SafeSetChecked((account != null) ? account.UseSsl : true);
 
             // Handlers are attached only after the fields are filled, so loading the stored values
             // does not mark the editor as changed.
@@ -61,26 +61,26 @@ namespace Pelreto.BackupExpert.Pages
             // Set after the handlers are attached, so that for a hosted-service account the SMTP
             // fields are collapsed and reset; for SMTP the selection equals the constructor's
             // default and no event fires.
-            cmbAccType.SelectedItem = ((t != null) && t.IsSpecial_SendGrid) ? itemTypeSendGrid : itemTypeSmtp;
+            cmbAccType.SelectedItem = ((account != null) && account.IsSpecial_SendGrid) ? itemTypeSendGrid : itemTypeSmtp;
         }
 
         protected override void CopyData(CtrlItemBase originalItemCtrl, string newName)
         {
             // copy UI data from the other control
             ShipAssertCopyDataCalledCorrectly(originalItemCtrl, typeof(CtrlEmailAccount));
-            var s = (CtrlEmailAccount)originalItemCtrl;
+            var original = (CtrlEmailAccount)originalItemCtrl;
             // The copy gets the caller's new name, since reusing the source name would fail the
             // duplicate-name check.
             tbName.Text = newName;
-            tbDescription.Text = s.tbDescription.Text;
-            tbServer.Text = s.tbServer.Text;
-            tbPort.Text = s.tbPort.Text;
-            tbUsername.Text = s.tbUsername.Text;
-            tbPassword.Password = s.tbPassword.Password;
-            tbUserEmail.Text = s.tbUserEmail.Text;
-            tbUserDisplayName.Text = s.tbUserDisplayName.Text;
-            cmbAccType.SelectedItem = s.cmbAccType.SelectedItem;
-            cbSsl.SafeSetChecked(s.cbSsl.SafeGetChecked(false));
+            tbDescription.Text = original.tbDescription.Text;
+            tbServer.Text = original.tbServer.Text;
+            tbPort.Text = original.tbPort.Text;
+            tbUsername.Text = original.tbUsername.Text;
+            tbPassword.Password = original.tbPassword.Password;
+            tbUserEmail.Text = original.tbUserEmail.Text;
+            tbUserDisplayName.Text = original.tbUserDisplayName.Text;
+            cmbAccType.SelectedItem = original.cmbAccType.SelectedItem;
+            cbSsl.SafeSetChecked(original.cbSsl.SafeGetChecked(false));
         }
 
         internal override string CurrentNameInEditor

@@ -206,46 +206,46 @@ namespace Pelreto.BackupExpert.Pages
         {
             try
             {
-                string tmp1 = tb.Text;
+                string oldText = tb.Text;
 
-                if (!byte.TryParse(tmp1, NumberStyles.Integer, CultureInfo.InvariantCulture, out byte tmp2))
+                if (!byte.TryParse(oldText, NumberStyles.Integer, CultureInfo.InvariantCulture, out byte value))
                 {
-                    tmp2 = 0;
+                    value = 0;
                 }
 
                 if (key == Key.Up)
                 {
-                    tmp2++;
+                    value++;
                 }
                 else if (key == Key.Down)
                 {
                     // The byte wraps below zero, so Down from 0 gives 255, which the clamp below
                     // turns into the maximum. For example, 24-hour hours go from 0 to 23 and
                     // minutes from 0 to 59, wrapping to the top.
-                    tmp2--;
+                    value--;
                 }
 
                 if (tb == tbHours)
                 {
                     // The hour is clamped to 1 to 12 in 12-hour mode and to 0 to 23 in 24-hour
                     // mode. Down from 1 in 12-hour mode wraps to 255 and lands on 12.
-                    tmp2 = Math.Min(tmp2, isAmPm ? (byte)12 : (byte)23);
-                    tmp2 = Math.Max(tmp2, isAmPm ? (byte)1 : (byte)0);
+                    value = Math.Min(value, isAmPm ? (byte)12 : (byte)23);
+                    value = Math.Max(value, isAmPm ? (byte)1 : (byte)0);
                 }
                 else if (tb == tbMinutes)
                 {
                     // Minutes only need an upper clamp, because wrapping below 0 already lands at
                     // 255.
-                    tmp2 = Math.Min(tmp2, (byte)59);
+                    value = Math.Min(value, (byte)59);
                 }
 
-                string tmp3 = tmp2.ToStringInvariant();
+                string newText = value.ToStringInvariant();
 
                 // The box is only written when the text differs, so no extra TextChanged and
                 // SelectedTimeChanged events fire.
-                if (!string.Equals(tmp1, tmp3, StringComparison.Ordinal))
+                if (!string.Equals(oldText, newText, StringComparison.Ordinal))
                 {
-                    tb.Text = tmp3;
+                    tb.Text = newText;
                 }
             }
             catch (Exception ex)
@@ -369,18 +369,18 @@ namespace Pelreto.BackupExpert.Pages
         /// </summary>
         private void OnLostFocus(TextBox tb, int minValue, int maxValue)
         {
-            string tmp1 = tb.Text;
-            int tmp2 = 0;
+            string text = tb.Text;
+            int value = 0;
             const NumberStyles style = NumberStyles.Integer;
-            if (!int.TryParse(tmp1, style, CultureInfo.InvariantCulture, out tmp2) || tmp2 < minValue || tmp2 > maxValue)
+            if (!int.TryParse(text, style, CultureInfo.InvariantCulture, out value) || value < minValue || value > maxValue)
             {
                 tb.Text = "00";
                 return;
             }
 
-            if (tmp1.Length < 2)
+            if (text.Length < 2)
             {
-                tb.Text = "0" + tmp1;
+                tb.Text = "0" + text;
             }
         }
     }
