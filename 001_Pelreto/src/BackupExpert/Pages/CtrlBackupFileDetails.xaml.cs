@@ -341,8 +341,8 @@ namespace Pelreto.BackupExpert.Pages
 					// above". Then no file format and no raw data gives Basic. Then all auto
 					// properties except hidden ones gives Full. Anything else is Custom.
 					var	isCtrlPair = !isForFiles && ctrlPair != null;
-					BackupFlags	prev = isCtrlPair ? ctrlPair.BackupFlags : new BackupFlags();
-					var		trigger =	BackupFlagId.ExcludeSubTypes |
+					BackupFlags	pairFlags = isCtrlPair ? ctrlPair.BackupFlags : new BackupFlags();
+					var		skipFlags =	BackupFlagId.ExcludeSubTypes |
 										(cbFileContents.Visibility != Visibility.Visible ? BackupFlagId.FileContents : 0) |
 										(cbEmptyWhenMissing.Visibility != Visibility.Visible ? BackupFlagId.EmptyWhenMissing : 0) |
 										(cbRawEncData.Visibility != Visibility.Visible ? BackupFlagId.RawEncData : 0);
@@ -350,11 +350,11 @@ namespace Pelreto.BackupExpert.Pages
 					// value falls through to Custom.
 					var		isBackupAction = mode != Mode.BackupRestore && value.HasAnyFlags(BackupFlagId.RawEncData);
 
-					if (isCtrlPair && !(value.HasFlag_UseBakFileFormat || prev.HasFlag_UseBakFileFormat))
+					if (isCtrlPair && !(value.HasFlag_UseBakFileFormat || pairFlags.HasFlag_UseBakFileFormat))
 					{
 						cmbLevel.SelectedItem = itemLevelAsAbove;
 					}
-					else if (isCtrlPair && cmbLevel.Items.Count >= 4 && prev.ResetFlags(trigger) == value.ResetFlags(trigger))
+					else if (isCtrlPair && cmbLevel.Items.Count >= 4 && pairFlags.ResetFlags(skipFlags) == value.ResetFlags(skipFlags))
 					{
 						cmbLevel.SelectedItem = itemLevelAsAbove;
 					}
@@ -362,7 +362,7 @@ namespace Pelreto.BackupExpert.Pages
 					{
 						cmbLevel.SelectedItem = itemLevelBasic;
 					}
-					else if (value.HasAllFlags(BackupFlagId.All_PropsAuto & ~(trigger | (mode != Mode.BackupRestore ? BackupFlagId.RawEncData : 0))) && !isBackupAction)
+					else if (value.HasAllFlags(BackupFlagId.All_PropsAuto & ~(skipFlags | (mode != Mode.BackupRestore ? BackupFlagId.RawEncData : 0))) && !isBackupAction)
 					{
 						cmbLevel.SelectedItem = itemLevelFull;
 					}
