@@ -231,7 +231,7 @@ namespace Pelreto.BackupExpert.Pages
             {
                 BakExThemeId themeId = BakExResources.GetLoadedThemeId();
                 // Only these two themes are supported. Any other theme throws.
-                if (themeId == BakExThemeId._MINIMUM)
+                if (themeId == BakExThemeId.FixedBlackOnWhite)
                     return (Brush)BakExResources.Get(BakExResourceId.Brush_Fore_Window);
                 else if (themeId == BakExThemeId.FixedWhiteOnBlack)
                     return (Brush)BakExResources.Get(BakExResourceId.Brush_Back_Window);
@@ -1083,22 +1083,21 @@ namespace Pelreto.BackupExpert.Pages
             double topHeight = (brdMenuTop.Visibility == Visibility.Visible) ? brdMenuTop.ActualHeight : 0;
             double contentWidth = contentOuter.ActualWidth - leftWidth;
             double contentHeight = pnlMainBody.ActualHeight - topHeight;
-            double dblFix;
             if (scrollViewer != null)
             {
                 // Sizes of zero or less, as before the first layout, are skipped so that the
                 // previous size stays in place.
                 if (contentWidth > 0)
-                    scrollViewer.Width = scrollViewer.MinWidth = scrollViewer.MaxWidth = dblFix = contentWidth;
+                    scrollViewer.Width = scrollViewer.MinWidth = scrollViewer.MaxWidth = contentWidth;
                 if (contentHeight > 0)
-                    scrollViewer.Height = scrollViewer.MinHeight = scrollViewer.MaxHeight = dblFix = contentHeight;
+                    scrollViewer.Height = scrollViewer.MinHeight = scrollViewer.MaxHeight = contentHeight;
             }
             else
             {
                 if (contentWidth > 0)
-                    contentInner.Width = contentInner.MinWidth = contentInner.MaxWidth = dblFix = contentWidth;
+                    contentInner.Width = contentInner.MinWidth = contentInner.MaxWidth = contentWidth;
                 if (contentHeight > 0)
-                    contentInner.Height = contentInner.MinHeight = contentInner.MaxHeight = dblFix = contentHeight;
+                    contentInner.Height = contentInner.MinHeight = contentInner.MaxHeight = contentHeight;
             }
             // The returned size can be zero or negative when layout has not happened yet.
             return new Size(contentWidth, contentHeight);

@@ -129,7 +129,7 @@ namespace Pelreto.BackupExpert.Pages
             var strRegion = this.GetSelectedRegion();
             var strBucket = this.GetSelectedBucket();
             using (var s3 = new AmazonS3Client(this.tbKeyName.Text, this.tbKeySecret.Password, RegionEndpoint.GetBySystemName(strRegion))) {
-                var lstS3Buckets = s3.ListObjectsV2Async(new ListObjectsV2Request() { BucketName = strBucket, MaxKeys = 1 }).GetAwaiter().GetResult();
+                s3.ListObjectsV2Async(new ListObjectsV2Request() { BucketName = strBucket, MaxKeys = 1 }).GetAwaiter().GetResult();
             }
         }
         internal AwsS3Bucket TryBuildCurrentS3Bucket(Dictionary<string, bool> dicPreviousNames)

@@ -46,8 +46,8 @@ namespace Pelreto.BackupExpert.Pages
         {
             if (fileTask != null)
             {
-                pbarCurrent.Value = (double)fileTask.ProgressCurrent;
-                pbarTotal.Value = (double)fileTask.ProgressTotal;
+                pbarCurrent.Value = fileTask.ProgressCurrent;
+                pbarTotal.Value = fileTask.ProgressTotal;
                 if (!fileTask.IsCompleted)
                 {
                     return;
