@@ -169,7 +169,7 @@ namespace Pelreto.BackupExpert.Pages
                 ctrlHeader.NormalizeClicked += this.BtnNormalize_Click;
                 ctrlHeader.CloseClicked += this.BtnClose_Click;
 
-                Grid contentOuter = new Grid()
+                Grid grid = new Grid()
                 {
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                     VerticalAlignment = System.Windows.VerticalAlignment.Stretch
@@ -181,18 +181,18 @@ namespace Pelreto.BackupExpert.Pages
                 // 1.25 it takes 67.5 device-independent units.
                 row0.Height = new GridLength(54);
                 row1.Height = new GridLength(1, GridUnitType.Star);
-                contentOuter.RowDefinitions.Add(row0);
-                contentOuter.RowDefinitions.Add(row1);
+                grid.RowDefinitions.Add(row0);
+                grid.RowDefinitions.Add(row1);
 
-                contentOuter.Children.Add(this.ctrlHeader);
-                contentOuter.Children.Add(contentToInsert);
+                grid.Children.Add(this.ctrlHeader);
+                grid.Children.Add(contentToInsert);
 
                 // A null UiScaleFactor means no scaling, i.e. 1.0. The zero center keeps the
                 // layout anchored at the top-left.
                 ScaleTransform scaler = new ScaleTransform() { CenterX = 0.0, CenterY = 0.0, ScaleX = (BakExPage.UiScaleFactor ?? 1), ScaleY = (BakExPage.UiScaleFactor ?? 1) };
 
                 DockPanel outer = new DockPanel();
-                outer.Children.Add(contentOuter);
+                outer.Children.Add(grid);
                 // LayoutTransform, unlike RenderTransform, makes the window's layout measure the
                 // scaled size.
                 outer.SetValue(LayoutTransformProperty, scaler);
