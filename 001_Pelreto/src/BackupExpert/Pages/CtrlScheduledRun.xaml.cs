@@ -189,8 +189,8 @@ namespace Pelreto.BackupExpert.Pages
             this.cmbDaySelection.Items.Add(new UiObjectWrapper<DaySelection>(DaySelection.DaysOfMonth, BakExApplication.GetLocStr("Ctrl_ScheduledRun_DaySel_DaysOfMonth")));
             this.cmbDaySelection.Items.Add(new UiObjectWrapper<DaySelection>(DaySelection.DaysOfYear, BakExApplication.GetLocStr("Ctrl_ScheduledRun_DaySel_DaysOfYear")));
 
-            // Index 0 means a single run and index 1 means repeating. Line 216 depends on this
-            // order.
+            // Index 0 means a single run and index 1 means repeating. Selecting by the stored
+            // duration below depends on this order.
             this.cmbIntervalSelection.Items.Add(new UiObjectWrapper<bool>(false, BakExApplication.GetLocStr("Ctrl_ScheduledRun_IntSel_Once")));
             this.cmbIntervalSelection.Items.Add(new UiObjectWrapper<bool>(true, BakExApplication.GetLocStr("Ctrl_ScheduledRun_IntSel_Interval")));
 

@@ -119,7 +119,7 @@ namespace Pelreto.BackupExpert.Pages
 		private BakExPage parentPage;
 
 		/// <summary>
-		/// The public fields behind these getters can be written directly by other code in the
+		/// The internal fields behind these getters can be written directly by other code in the
 		/// assembly.
 		/// </summary>
 		internal string Password => password;
