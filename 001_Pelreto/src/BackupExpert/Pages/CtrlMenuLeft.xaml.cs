@@ -119,16 +119,16 @@ namespace Pelreto.BackupExpert.Pages
         {
             // This is true when the target is the parent's runtime type or a type derived from it,
             // so a page subclass does not highlight its base type's item.
-            bool bEnabled = target != null && pageParent.GetType().IsAssignableFrom(target);
-            if (bEnabled) {
+            bool isCurrentPage = target != null && pageParent.GetType().IsAssignableFrom(target);
+            if (isCurrentPage) {
                 var pgl = pageParent as PageLogs;
                 if (pgl != null) {
                     // Both log items share the PageLogs target, so without this check both would
                     // be highlighted. Task logs select brdLogsTask; app logs select brdLogsApp.
-                    bEnabled = ((pgl.IsForTask && ReferenceEquals(border, this.brdLogsTask)) || ((!pgl.IsForTask) && ReferenceEquals(border, this.brdLogsApp)));
+                    isCurrentPage = ((pgl.IsForTask && ReferenceEquals(border, this.brdLogsTask)) || ((!pgl.IsForTask) && ReferenceEquals(border, this.brdLogsApp)));
                 }
             }
-            if (bEnabled) {
+            if (isCurrentPage) {
                 border.Background = (Brush)BakExResources.Get(BakExResourceId.Brush_Back_HeaderSelect);
                 border.Visibility = Visibility.Visible;
                 // Only hyperlink items are made bold; plain TextBlock items just get the
