@@ -308,9 +308,9 @@ namespace Pelreto.BackupExpert.UI
 							{
 								PathUtils.Windows.ExtractParentFromAbsolutePath(newPath, out upperPath, out upperFileName);
 							}
-							catch (Exception udd)
+							catch (Exception exParent)
 							{
-								if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref udd))
+								if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref exParent))
 									throw;
 
 								upperPath = null;
@@ -874,9 +874,9 @@ namespace Pelreto.BackupExpert.UI
 						PathUtils.Windows.ExtractParentFromAbsolutePath(this.path, out upperPath, out upperFileName);
 						canGoUpOneLevel = PathUtils.Windows.IsAbsolutePath(upperPath) && new PelretoFolderInfo(upperPath).Exists();
 					}
-					catch (Exception udd)
+					catch (Exception ex)
 					{
-						if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref udd))
+						if (Util.DoesInterpretedExceptionHaveToBeReThrown(ref ex))
 							throw;
 					}
 

@@ -200,7 +200,7 @@ namespace Pelreto.BackupExpert.UI
     /// <summary>
     /// Swaps the two values.
     /// </summary>
-    internal static void cw(ref Boolean b1, ref Boolean b2)
+    internal static void Swap(ref Boolean b1, ref Boolean b2)
     { Boolean tmp = b1; b1 = b2; b2 = tmp; }
 
 
@@ -820,11 +820,11 @@ namespace Pelreto.BackupExpert.UI
           // applies.
           if (!isTarget)
           {
-            cw(ref lgBasic0, ref lgBasic1);
-            cw(ref vss0, ref vss1);
-            cw(ref lgExtra0, ref lgExtra1);
-            cw(ref phvol0, ref phvol1);
-            cw(ref phdrv0, ref phdrv1);
+            Swap(ref lgBasic0, ref lgBasic1);
+            Swap(ref vss0, ref vss1);
+            Swap(ref lgExtra0, ref lgExtra1);
+            Swap(ref phvol0, ref phvol1);
+            Swap(ref phdrv0, ref phdrv1);
           }
 
           // Warns when a shadow copy is on the "1" side, or when the two sides name different
