@@ -225,26 +225,26 @@ namespace Pelreto.BackupExpert.Pages
             try
             {
                 var bakTask = (BackupTask)((CtrlTask)sender).OriginalObject;
-                var l = new List<KeyValuePair<string, string>>(16384);
-                var l2 = new List<KeyValuePair<string, string>?>(16384);
+                var allItems = new List<KeyValuePair<string, string>>(16384);
+                var shownItems = new List<KeyValuePair<string, string>?>(16384);
                 for (int i1 = 0; i1 < bakTask.Sources.Length; i1++)
                 {
                     BackupTask.Source src = bakTask.Sources[i1];
                     BackupSource bakSource = src.TryGetBackupSource(SettingsCurrent);
-                    var l1 = TaskRun.PreProcessSource(SettingsCurrent, bakTask, bakSource, DateTimePair.Now);
-                    for (int i2 = 0; i2 < l1.Count; i2++)
+                    var simItems = TaskRun.PreProcessSource(SettingsCurrent, bakTask, bakSource, DateTimePair.Now);
+                    for (int i2 = 0; i2 < simItems.Count; i2++)
                     {
-                        KeyValuePair<string, string> kvp = new KeyValuePair<string, string>(src.Subfolder, l1[i2].FullPath);
-                        l.Add(kvp);
+                        KeyValuePair<string, string> kvp = new KeyValuePair<string, string>(src.Subfolder, simItems[i2].FullPath);
+                        allItems.Add(kvp);
                         // All source files are counted, but at most MaxSimResults are kept for the
                         // dialog; the flag passed to SetData tells whether the list was cut short.
-                        if (l2.Count < MaxSimResults)
-                            l2.Add(kvp);
+                        if (shownItems.Count < MaxSimResults)
+                            shownItems.Add(kvp);
                     }
                 }
                 RestorePointer();
                 var dlg = new DlgTaskSimResults();
-                dlg.SetData(l2, l.Count != l2.Count);
+                dlg.SetData(shownItems, allItems.Count != shownItems.Count);
                 UiUtil.ShowDialog(UiUtil.GetWindow(this), dlg);
             }
             catch (Exception ex)

@@ -1178,7 +1178,7 @@ namespace Pelreto.BackupExpert.Pages {
 			// Capacity is a guess of 192 characters per item; a null list gives capacity 0, though
 			// the loop below still reads Count.
 			StringBuilder    sb = new StringBuilder(checked(lstrItems.SafeCount() * 192));
-			Int32    num = 0;
+			Int32    writtenCount = 0;
 			for (Int32 idx = 0; idx < lstrItems.Count; idx = checked(idx + 1)) {
 				String item = lstrItems[idx];
 				// An item containing the separator '>' is skipped, since it would split into
@@ -1190,10 +1190,10 @@ namespace Pelreto.BackupExpert.Pages {
 						sb.Append(PageRestore.HistoryItemSeparator);
 					}
 					sb.Append(item);
-					num = checked(num + 1);
+					writtenCount = checked(writtenCount + 1);
 					// At most MaxLen_History valid items are written; invalid ones do not count
 					// toward the limit.
-					if (num >= PageRestore.MaxLen_History) {
+					if (writtenCount >= PageRestore.MaxLen_History) {
 						break;
 					}
 				}

@@ -62,12 +62,12 @@ internal sealed class TaskManagerState
 
     internal void Reset()
     {
-        int fltCount = (lastCheck.Count + lastRun.Count);
+        int entryCount = (lastCheck.Count + lastRun.Count);
         lastCheck.Clear();
         lastRun.Clear();
         // Clearing an already empty state leaves the dirty flag alone; clearing any entry marks it
         // dirty.
-        isDirty |= (fltCount > 0);
+        isDirty |= (entryCount > 0);
     }
 
     internal void Load(Stream stream, StreamUtil streamUtil)

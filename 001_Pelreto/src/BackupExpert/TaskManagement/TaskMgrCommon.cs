@@ -37,8 +37,8 @@ internal struct TaskMgrLogEntry
         int endHash = TaskManager.CheckLogLineHash(strLine, LogHashOpen, LogHashClose);
         // The first 26 characters hold the type letter, a space and the timestamp, so the details
         // text starts here and the hash must close after it.
-        int fltOffs = 26;
-        if (endHash < fltOffs)
+        int offsDetails = 26;
+        if (endHash < offsDetails)
         {
             throw new ContentException(BakExApplication.GetLocStr("Log_errInvalidEntryHash"), pos);
         }
@@ -73,7 +73,7 @@ internal struct TaskMgrLogEntry
         }
 
         //Task
-        int startTaskPos = fltOffs;
+        int startTaskPos = offsDetails;
         int       offsTaskStr = -1;
         BackupTask task       = null;
         string     details    = strLine.Substring(startTaskPos, endHash - startTaskPos);
@@ -100,9 +100,9 @@ internal struct TaskMgrLogEntry
                     text = BakExApplication.GetLocStr("Log_warnTaskIdNotFound");
                 }
 
-                var fltText = details.Substring(0, offsTaskStr);
-                var fltRem  = details.Substring(endTaskPos + LogTaskClose.Length);
-                details = string.Concat(fltText, text, fltRem);
+                var strBefore = details.Substring(0, offsTaskStr);
+                var strAfter  = details.Substring(endTaskPos + LogTaskClose.Length);
+                details = string.Concat(strBefore, text, strAfter);
                 continue;
             }
 
