@@ -1395,25 +1395,25 @@ public sealed partial class PageSettings : BakExPage
     }
 
     //-- Temp folder
-    var path2 = tbTempFolderPath.Text;
+    var path_temp_folder = tbTempFolderPath.Text;
 
     // The temp folder must have at least one character, while the log paths below allow zero,
     // because an empty log path stands for the default folder.
-    if (!IsUiTextOk(tbTempFolderPath, path2, 1, 4096, lblTempFolderPath))
+    if (!IsUiTextOk(tbTempFolderPath, path_temp_folder, 1, 4096, lblTempFolderPath))
     {
       return false;
     }
-    else if (string.Equals(path2, strAppLocalFolder, StringComparison.InvariantCultureIgnoreCase))
+    else if (string.Equals(path_temp_folder, strAppLocalFolder, StringComparison.InvariantCultureIgnoreCase))
     {
-      path2 = string.Empty;
+      path_temp_folder = string.Empty;
     }
     else
     {
       // Relative input is resolved first, and only a path that is absolute at file level is
       // accepted afterwards.
-      path2 = PathUtils.Windows.GetAbsolutePath(path2, false);
+      path_temp_folder = PathUtils.Windows.GetAbsolutePath(path_temp_folder, false);
 
-      if (!Win32Path.IsAbsolutePath_FileLevel(path2))
+      if (!Win32Path.IsAbsolutePath_FileLevel(path_temp_folder))
       {
         UiUtil.MsgBoxError(UiUtil.GetWindow(this), BakExApplication.GetLocStr("Page_Settings_errNeedsAbsolutePathContent"), BakExApplication.GetLocStr("Page_Settings_errNeedsAbsolutePathTitle"));
         SetCtrlFocus(tbTempFolderPath, true);
@@ -1528,7 +1528,7 @@ public sealed partial class PageSettings : BakExPage
                         doRemindBackupDue,
                         personalDataEncryption,
                         lang.LangName,
-                        path2,
+                        path_temp_folder,
                         path_log_manager_path,
                         path_log_run_path,
                         TimeSpan.FromDays(logTaskMgrKeep),

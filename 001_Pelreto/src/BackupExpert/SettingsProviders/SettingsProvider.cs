@@ -83,10 +83,10 @@ namespace Pelreto.BackupExpert.SettingsProviders
 		/// </summary>
 		internal Settings GetWithLockWhenChanged (ref Settings settingsOld)
 		{
-			var _ = Settings;
-			if (!ReferenceEquals (_, settingsOld))
-				_ = settingsOld = Settings_Locked;
-			return _;
+			var current = Settings;
+			if (!ReferenceEquals (current, settingsOld))
+				current = settingsOld = Settings_Locked;
+			return current;
 		}
 
 		protected void GetData_Locked (out Settings _settings, out byte[] _rgSettKey, out byte[] _rgSettIV)
