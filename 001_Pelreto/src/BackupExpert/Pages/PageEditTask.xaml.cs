@@ -707,8 +707,8 @@ namespace Pelreto.BackupExpert.Pages {
         }
       }
 
-      uint flagRetry = 1000 + 3000; // four seconds "first time" wait, then 30 seconds each retry...
-      uint flagJitter = 30000;
+      uint msKeepTryingFile = BackupTask.Default_RetryFile; // retries wait at most four seconds per file, 30 seconds in total
+      uint msKeepTryingTotal = BackupTask.Default_RetryTotal;
 
       // The count is parsed with the same culture that Page_Loaded uses to format it with "N0".
       // NumberStyles.Number accepts the group separators, so text like "10,000" round-trips.
@@ -759,7 +759,7 @@ namespace Pelreto.BackupExpert.Pages {
         // Undo/Redo aware...
         var taskNew = taskParam.SetData(
           reNameValue, reDescValue, enumDnt,
-          flagRetry, flagJitter, maxFail, enabled,
+          msKeepTryingFile, msKeepTryingTotal, maxFail, enabled,
           inJumpList, deleteAfterBackup, accurateProgress,
           newScheduleData, newNotifOnStart, newNotifOnError, new RoArr<string>(reJumpCat),
           new RoArr<BackupTask.Source>(arrSrc),
@@ -787,7 +787,7 @@ namespace Pelreto.BackupExpert.Pages {
           newTask = new BackupTask(
             settingsTmp.UniqueIdManager,
             reNameValue, reDescValue, enumDnt,
-            flagRetry, flagJitter, maxFail, enabled,
+            msKeepTryingFile, msKeepTryingTotal, maxFail, enabled,
             inJumpList, deleteAfterBackup, accurateProgress,
             newScheduleData, newNotifOnStart, newNotifOnError, new RoArr<string>(reJumpCat),
             new RoArr<BackupTask.Source>(arrSrc),
