@@ -359,7 +359,7 @@ namespace Pelreto.BackupExpert.Data
                 {
                     // A referenced source has no embedded object. Ids below 1024 are rejected, so
                     // 1..1023 are never valid here.
-                    ShipAssert.TestCode(BkSource == null && SourceId >= 1024, "AAOI");
+                    ShipAssert.TestCode(BkSource == null && SourceId >= IdManager.MinInternalId, "AAOI");
                 }
 
                 ShipAssert.TestCode(IsSubfolderValid(Subfolder), "AAAZ");

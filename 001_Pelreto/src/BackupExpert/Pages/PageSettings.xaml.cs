@@ -1399,7 +1399,7 @@ public sealed partial class PageSettings : BakExPage
 
     // The temp folder must have at least one character, while the log paths below allow zero,
     // because an empty log path stands for the default folder.
-    if (!IsUiTextOk(tbTempFolderPath, path_temp_folder, 1, 4096, lblTempFolderPath))
+    if (!IsUiTextOk(tbTempFolderPath, path_temp_folder, 1, Settings.MaxLen_TempFolderPath, lblTempFolderPath))
     {
       return false;
     }
@@ -1431,14 +1431,14 @@ public sealed partial class PageSettings : BakExPage
 
     //-- Log folders
 
-    uint logTaskMgrKeep = 2u;
+    uint logTaskMgrKeep = Settings.defaultLogKeepDays;
     string path_log_manager_path = null;
 
     if (cbTaskMgrLog.SafeGetChecked(false))
     {
       path_log_manager_path = tbTaskMgrLogPath.Text;
 
-      if (!IsUiTextOk(tbTaskMgrLogPath, path_log_manager_path, 0, 4096, cbTaskMgrLog))
+      if (!IsUiTextOk(tbTaskMgrLogPath, path_log_manager_path, 0, Settings.MaxLen_TaskMgrLogPath, cbTaskMgrLog))
       {
         return false;
       }
@@ -1469,14 +1469,14 @@ public sealed partial class PageSettings : BakExPage
       }
     }
 
-    uint logTaskRunKeep = 2u;
+    uint logTaskRunKeep = Settings.defaultLogKeepDays;
     string path_log_run_path = null;
 
     if (cbTaskRunLog.SafeGetChecked(false))
     {
       path_log_run_path = tbTaskRunLogPath.Text;
 
-      if (!IsUiTextOk(tbTaskRunLogPath, path_log_run_path, 0, 4096, cbTaskRunLog))
+      if (!IsUiTextOk(tbTaskRunLogPath, path_log_run_path, 0, Settings.MaxLen_TaskRunLogPath, cbTaskRunLog))
       {
         return false;
       }

@@ -86,7 +86,7 @@ internal struct TaskMgrLogEntry
             int endTaskPos = details.IndexOf(LogTaskClose, offsTaskStr + 1);
             if ((settings is not null)
                     && (offsTaskStr >= 0)
-                    && (endTaskPos == (offsTaskStr + LogTaskOpen.Length + 64))
+                    && (endTaskPos == (offsTaskStr + LogTaskOpen.Length + BackupTask.Uid.LengthAsString))
                )
             {
                 var uidTask = new BackupTask.Uid(details, offsTaskStr + LogTaskOpen.Length);
