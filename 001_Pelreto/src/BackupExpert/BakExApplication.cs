@@ -234,26 +234,26 @@ namespace Pelreto.BackupExpert
                 }
             }
 
-            var fiApp = default(PelretoFolderInfo);
+            var diApp = default(PelretoFolderInfo);
             if (string.IsNullOrEmpty(path))
             {
-                fiApp = GetDefaultAppFolderInfo(folder);
+                diApp = GetDefaultAppFolderInfo(folder);
             }
             else
             {
                 path = PathUtils.Windows.GetAbsolutePath(path, false);
                 ShipAssert.TestCode(Win32Path.IsAbsolutePath_FileLevel(path), "AANO");
-                fiApp = new PelretoFolderInfo(path);
+                diApp = new PelretoFolderInfo(path);
             }
 
             // Creation is attempted silently; only mustExist turns a still missing folder into a
             // UserException.
-            if (!fiApp.IsNull && !fiApp.Exists())
-                fiApp.TryCreate();
-            if (mustExist && !fiApp.Exists())
+            if (!diApp.IsNull && !diApp.Exists())
+                diApp.TryCreate();
+            if (mustExist && !diApp.Exists())
                 throw new UserException(GetLocStr(errResName));
 
-            return fiApp;
+            return diApp;
         }
 
         internal static PelretoFolderInfo GetDefaultAppFolderInfo(BakExAppFolder folder)
@@ -268,8 +268,7 @@ namespace Pelreto.BackupExpert
             else
                 throw new CodeException("AANN");
 
-            var fi = GetLocalAppFolderInfo().CreateFolderInfo(path);
-            return fi;
+            return GetLocalAppFolderInfo().CreateFolderInfo(path);
         }
 
         /// <summary>

@@ -161,7 +161,7 @@ namespace Pelreto.BackupExpert.TaskManagement
 
         // -------------------------------------- //
 
-        long maxTimeMs = checked((action.MaxRunTime.Ticks + 5000L/*round up ms*/) / (long)TimeSpan.TicksPerMillisecond);
+        long maxTimeMs = checked((action.MaxRunTime.Ticks + 5000L/*round up ms*/) / TimeSpan.TicksPerMillisecond);
         // Zero means not started yet. The timer starts on the first poll, so startup time is not
         // counted.
         long actionStartMs = 0;

@@ -634,7 +634,7 @@ namespace Pelreto.BackupExpert.UI
 
 							// A freshly opened archive with no sub path shows its root, stored
 							// under the empty key.
-							this.subPath = this.subPath ?? (string)string.Empty;
+							this.subPath = this.subPath ?? string.Empty;
 							RoArr<FileData> results = default;
 							if (!this.dicArchiveTree.TryGetValue(this.subPath, out results) || results.IsNull)
 								throw new UserException(BakExApplication.GetLocStr("Page_Restore_errInvalidPath"));
@@ -771,7 +771,7 @@ namespace Pelreto.BackupExpert.UI
 								encStream.Dispose();
 						}
 
-						newFileCreated = targetFile ?? (string)string.Empty;
+						newFileCreated = targetFile ?? string.Empty;
 					}
 					else
 					{
@@ -846,7 +846,7 @@ namespace Pelreto.BackupExpert.UI
 							// === closing ===
 							fsTarget = null;
 
-							newFileCreated = targetFile ?? (string)string.Empty;
+							newFileCreated = targetFile ?? string.Empty;
 						}
 						catch (Exception ex)
 						{
