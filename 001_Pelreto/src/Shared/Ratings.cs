@@ -69,16 +69,16 @@ namespace Pelreto.Shared
             {
                 mtx = LockRoamingSettingsMutex();
                 var appSett = App.AppSettRoaming;
-                var hasAsked = appSett.TryReadProperty<bool>(propName_HasRated, false);
+                var hasRated = appSett.TryReadProperty<bool>(propName_HasRated, false);
                 var lastAskMin = appSett.TryReadProperty<uint>(propName_LastAsk, 0);
                 // A stored time of 0 means no ask was ever recorded, so the fallback below caches
                 // "not rated" instead.
                 if (lastAskMin != 0)
                 {
-                    Volatile.Write(ref lastRatingValue, hasAsked);
+                    Volatile.Write(ref lastRatingValue, hasRated);
                     Volatile.Write(ref lastRatingTime, lastAskMin);
                     Volatile.Write(ref msLastRatingCheck, nowMs);
-                    return new KeyValuePair<bool, DateTime>(hasAsked, new DateTime((long)lastAskMin * TimeSpan.TicksPerMinute, DateTimeKind.Utc));
+                    return new KeyValuePair<bool, DateTime>(hasRated, new DateTime((long)lastAskMin * TimeSpan.TicksPerMinute, DateTimeKind.Utc));
                 }
             }
             catch (Exception exc) when (!Util.DoesInterpretedExceptionHaveToBeReThrown(ref exc))
@@ -111,13 +111,13 @@ namespace Pelreto.Shared
             Mutex mtx = null;
             try
             {
-                bool hasAsked;
+                bool hasRated;
                 uint lastAskMin;
                 mtx = LockRoamingSettingsMutex();
                 var appSett = App.AppSettRoaming;
-                hasAsked = appSett.TryReadProperty<bool>(propName_HasRated, false);
+                hasRated = appSett.TryReadProperty<bool>(propName_HasRated, false);
                 lastAskMin = appSett.TryReadProperty<uint>(propName_LastAsk, 0);
-                if (lastAskMin != 0) wasAskedBefore = new KeyValuePair<bool, DateTime>(hasAsked, new DateTime((long)lastAskMin * TimeSpan.TicksPerMinute, DateTimeKind.Utc));
+                if (lastAskMin != 0) wasAskedBefore = new KeyValuePair<bool, DateTime>(hasRated, new DateTime((long)lastAskMin * TimeSpan.TicksPerMinute, DateTimeKind.Utc));
             }
             catch (Exception exc) when (!Util.DoesInterpretedExceptionHaveToBeReThrown(ref exc))
             {
@@ -135,7 +135,7 @@ namespace Pelreto.Shared
                 askedAlready = true;
                 if (!UiUtil.MsgBoxYesNo(owner, askFirstContent, "SoldaVex Server")) return false;
             }
-            var aborted = false;
+            var storeOpened = false;
             var lic = BakExLicensing.GetCurrent();
             // A license stopping before year 2900, or no license (treated as year 2000), picks the
             // ultimate edition product id.
@@ -149,7 +149,7 @@ namespace Pelreto.Shared
                 Process.Start(startInfo)?.Dispose();
                 // The store page counts as rated once the launch returns without throwing; whether the
                 // user reviews is not known.
-                aborted = true;
+                storeOpened = true;
             }
             catch (Exception exc) when (!Util.DoesInterpretedExceptionHaveToBeReThrown(ref exc))
             {
@@ -158,7 +158,7 @@ namespace Pelreto.Shared
             {
                 mtx = LockRoamingSettingsMutex();
                 var appSett = App.AppSettRoaming;
-                appSett.WriteProperty<bool>(propName_HasRated, aborted, false);
+                appSett.WriteProperty<bool>(propName_HasRated, storeOpened, false);
                 // The time is stored in whole UTC minutes, matching the reads that multiply by
                 // 600000000 ticks.
                 appSett.WriteProperty<uint>(propName_LastAsk, Util.GetTotalMinutesUtcNow(), true);
@@ -170,8 +170,8 @@ namespace Pelreto.Shared
             {
                 Util.SafeReleaseMutex(ref mtx);
             }
-            if (aborted) UiUtil.MsgBoxOk(owner, thankYouContent, thankYouTitle);
-            return aborted;
+            if (storeOpened) UiUtil.MsgBoxOk(owner, thankYouContent, thankYouTitle);
+            return storeOpened;
         }
         #endregion
     }

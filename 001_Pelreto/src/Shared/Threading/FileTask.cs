@@ -104,7 +104,7 @@ namespace Pelreto.Shared.Threading
     /// This table maps a managed thread id to the tick count of its last update and the exception
     /// it threw, which is null while the thread is still running.
     /// </summary>
-    private static readonly Dictionary<int, (int msTimeOut, Exception ex)> dicGuardExByThreadId = new Dictionary<int, (int msTimeOut, Exception ex)>(511);
+    private static readonly Dictionary<int, (int msLastUpdate, Exception ex)> dicGuardExByThreadId = new Dictionary<int, (int msLastUpdate, Exception ex)>(511);
 
     private static void FilterOutOldGuardedExceptions()
     {
@@ -116,27 +116,27 @@ namespace Pelreto.Shared.Threading
         if (nCount <= 500)
           return;
 
-        uint seconds = 0;
+        uint msMaxAge = 0;
         if (nCount <= 1000)
-          seconds = 7 * 24 * 60 * 60 * 1000;
+          msMaxAge = 7 * 24 * 60 * 60 * 1000;
         else if (nCount <= 10000)
-          seconds = 2 * 24 * 60 * 60 * 1000;
+          msMaxAge = 2 * 24 * 60 * 60 * 1000;
         else if (nCount <= 100000)
-          seconds = 4 * 60 * 60 * 1000;
+          msMaxAge = 4 * 60 * 60 * 1000;
         else
-          seconds = 1 * 60 * 60 * 1000;
+          msMaxAge = 1 * 60 * 60 * 1000;
 
         int currentTickCount = Environment.TickCount;
         List<int> idsThreads = null;
 
         // Loop: under ordinary conditions is should not be more than 50-100 threads in the list at the same time, but the `FilterOutOldGuardedExceptions' filters it anyway periodically.
-        foreach (KeyValuePair<int, (int msTimeOut, Exception ex)> kvp in dicGuardExByThreadId)
+        foreach (KeyValuePair<int, (int msLastUpdate, Exception ex)> kvp in dicGuardExByThreadId)
         {
           // The subtraction is unchecked, so the age stays correct across a TickCount wrap. An
           // entry whose tick is in the future gives a difference near uint.MaxValue, which the
           // upper bound excludes.
-          uint diff = unchecked((uint)(currentTickCount - kvp.Value.msTimeOut));
-          if (diff >= seconds && diff <= 4294667295)
+          uint diff = unchecked((uint)(currentTickCount - kvp.Value.msLastUpdate));
+          if (diff >= msMaxAge && diff <= 4294667295)
           {
             if (idsThreads == null)
               idsThreads = new List<int>(2 + nCount / 2);
@@ -221,7 +221,7 @@ namespace Pelreto.Shared.Threading
 
       lock (objGuardSync)
       {
-        (int msTimeOut, Exception ex) val = default;
+        (int msLastUpdate, Exception ex) val = default;
 
         // Thread ids can be reused, so a later guarded thread with the same id overwrites this
         // entry.
