@@ -28,7 +28,7 @@ namespace Pelreto.Shared.FileSystem
 		{
 			// Checks that the id is in the range 0 to 4, so an id cast from an out-of-range number
 			// fails here.
-			ShipAssert.TestCode(((short)_id >= 0) && ((short)_id <= 4), "ABSM");
+			ShipAssert.TestCode((_id >= OverwritePolicyId._MINIMUM) && (_id <= OverwritePolicyId._MAXIMUM), "ABSM");
 			Id = _id;
 		}
 
@@ -41,7 +41,7 @@ namespace Pelreto.Shared.FileSystem
 		/// True for every id except DoNotOverwrite, so it relies on the ids being numbered 1 to 4
 		/// with no gaps.
 		/// </summary>
-		internal bool IsOverwrite_Any_Any { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => ((short)Id >= 1) && ((short)Id <= 4); }
+		internal bool IsOverwrite_Any_Any { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => (Id >= OverwritePolicyId._MIN_OVER_ANY_ANY) && (Id <= OverwritePolicyId._MAX_OVER_ANY_ANY); }
 		internal bool IsOverwrite_Any_Wr { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => (Id == OverwritePolicyId.Overwrite_Older_Wr) || (Id == OverwritePolicyId.Overwrite_All_Wr); }
 		internal bool IsOverwrite_Any_All { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => (Id == OverwritePolicyId.Overwrite_Older_All) || (Id == OverwritePolicyId.Overwrite_All_All); }
 		internal bool IsOverwrite_Older_Any { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => (Id == OverwritePolicyId.Overwrite_Older_Wr) || (Id == OverwritePolicyId.Overwrite_Older_All); }
