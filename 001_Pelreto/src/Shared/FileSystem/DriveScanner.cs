@@ -58,7 +58,7 @@ namespace Pelreto.Shared.FileSystem
 				DebugAssert.TestCode(strComputer.SafeLength() > 0, "ACAV");
 			}
 
-			var dicCompClone = new Dictionary<int, PhysicalDrive>(11);
+			var dicPhysicalDrivesClone = new Dictionary<int, PhysicalDrive>(11);
 			var dicLogicalVolumesClone = new Dictionary<char, LogicalVolume>(17, Win32Path.DriveLetterEqComparer);
 			var comparer = PathUtils.WindowsComparer;
 			var dicLabelsClone = new Dictionary<string, PelretoFolderInfo>(32, comparer);
@@ -182,12 +182,12 @@ namespace Pelreto.Shared.FileSystem
 			// query throws.
 			var netCon = CimSession.Create(strComputer);
 			try {
-				var partitions = netCon.QueryInstances("root/cimv2", "WQL", "SELECT * FROM Win32_LogicalDisk");
+				var logicalDisks = netCon.QueryInstances("root/cimv2", "WQL", "SELECT * FROM Win32_LogicalDisk");
 				var diskPartitions = netCon.QueryInstances("root/cimv2", "WQL", "SELECT * FROM Win32_DiskPartition");
 				var diskDrives = netCon.QueryInstances("root/cimv2", "WQL", "SELECT * FROM Win32_DiskDrive");
-				var moreProps = netCon.QueryInstances("root/cimv2", "WQL", "SELECT * FROM Win32_LogicalDiskToPartition");
+				var logicalDisksToPartitions = netCon.QueryInstances("root/cimv2", "WQL", "SELECT * FROM Win32_LogicalDiskToPartition");
 
-				var dicGeneric = new Dictionary<int, List<string>>(17);
+				var dicVolumesByDisk = new Dictionary<int, List<string>>(17);
 				var dicLogicalWithDiskIndices = new Dictionary<string, List<int>>(17, comparer); // DevId to physical disks' Indices
 				var dicLogicalLengths = new Dictionary<string, long>(17, comparer); // DevId to summed length
 
@@ -204,7 +204,7 @@ namespace Pelreto.Shared.FileSystem
 					dicDiskPartsClone[info.Key] = info;
 				}
 
-				foreach (var partitionToDisk in moreProps)
+				foreach (var partitionToDisk in logicalDisksToPartitions)
 				{
 					var props = partitionToDisk.CimInstanceProperties;
 					var partitionInst = props["Antecedent"]?.Value as CimInstance;
@@ -231,14 +231,14 @@ namespace Pelreto.Shared.FileSystem
 							dicLogicalWithDiskIndices
 								.GetOrCreateValue(strDevIdVol)
 								.Add(dp.Drive);
-							dicGeneric
+							dicVolumesByDisk
 								.GetOrCreateValue(dp.Drive)
 								.Add(strDevIdVol);
 						}
 					}
 				}
 
-				foreach (var volume in partitions)
+				foreach (var volume in logicalDisks)
 				{
 					var props = volume.CimInstanceProperties;
 					long size = Convert.ToInt64(props["Size"]?.Value ?? 0L, CultureInfo.InvariantCulture);
@@ -264,17 +264,17 @@ namespace Pelreto.Shared.FileSystem
 					}
 				}
 
-				foreach (var comp in diskDrives)
+				foreach (var diskDrive in diskDrives)
 				{
-					var props = comp.CimInstanceProperties;
+					var props = diskDrive.CimInstanceProperties;
 
 					int index = Convert.ToInt32(props["Index"]?.Value ?? -1, CultureInfo.InvariantCulture);
 					long size = Convert.ToInt64(props["Size"]?.Value ?? 0L, CultureInfo.InvariantCulture); // Can be zero.
 					string strName = props["Model"]?.Value?.ToString() ?? string.Empty;
 
-					var list = dicGeneric.TryGetValue(index, null);
+					var list = dicVolumesByDisk.TryGetValue(index, null);
 					var info = new PhysicalDrive(index, size, strName, list == null ? RoArrs<string>.Empty : new RoArr<string>(list));
-					dicCompClone[info.Index] = info;
+					dicPhysicalDrivesClone[info.Index] = info;
 				}
 			}
 			finally {
@@ -282,7 +282,7 @@ namespace Pelreto.Shared.FileSystem
 			}
 
 			return new DrvResult(
-				new RoDic<int, PhysicalDrive>(dicCompClone),
+				new RoDic<int, PhysicalDrive>(dicPhysicalDrivesClone),
 				new RoDic<char, LogicalVolume>(dicLogicalVolumesClone),
 				new RoDic<string, PelretoFolderInfo>(dicLabelsClone),
 				new RoDic<string, PelretoFolderInfo>(dicRootsClone)
@@ -422,12 +422,12 @@ namespace Pelreto.Shared.FileSystem
 										// in folders are skipped.
 										if (sbLetter.Length == (2 + 0) || sbLetter[2] == '\\')
 										{
-											var strLetter = sbLetter[0];
-											if (Win32Path.IsVolumeLetter(strLetter))
+											var chLetter = sbLetter[0];
+											if (Win32Path.IsVolumeLetter(chLetter))
 											{
 												// A later path for the same shadow name overwrites
 												// the earlier one.
-												dicLettersClone[sbShadowName.ToString()] = (dateTime, Char.ToUpperInvariant(strLetter));
+												dicLettersClone[sbShadowName.ToString()] = (dateTime, Char.ToUpperInvariant(chLetter));
 											}
 										}
 									}
