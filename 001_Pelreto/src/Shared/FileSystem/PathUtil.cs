@@ -722,29 +722,29 @@ namespace Pelreto.Shared.FileSystem
             // becomes "a\c".
             while (iStart >= -1)
             {
-                int idxBackHost = this.HasSepSlash_Back ? path.IndexOf(@"\..", iStart + 1, StringComparison.Ordinal) : -1, idxFwdHost = this.HasSepSlash_Forward ? path.IndexOf(@"/..", iStart + 1, StringComparison.Ordinal) : -1;
-                int hostDownTokIdx;
-                if (idxBackHost >= 0 && idxFwdHost >= 0) { hostDownTokIdx = Math.Min(idxBackHost, idxFwdHost); }
-                else { hostDownTokIdx = Math.Max(idxBackHost, idxFwdHost); }
-                iStart = hostDownTokIdx;
-                if (hostDownTokIdx < 0) { break; }
+                int idxBackDotDot = this.HasSepSlash_Back ? path.IndexOf(@"\..", iStart + 1, StringComparison.Ordinal) : -1, idxFwdDotDot = this.HasSepSlash_Forward ? path.IndexOf(@"/..", iStart + 1, StringComparison.Ordinal) : -1;
+                int idxDotDot;
+                if (idxBackDotDot >= 0 && idxFwdDotDot >= 0) { idxDotDot = Math.Min(idxBackDotDot, idxFwdDotDot); }
+                else { idxDotDot = Math.Max(idxBackDotDot, idxFwdDotDot); }
+                iStart = idxDotDot;
+                if (idxDotDot < 0) { break; }
                 // A ".." at the very start has no parent to consume.
-                if (hostDownTokIdx == 0) { return null; }
+                if (idxDotDot == 0) { return null; }
                 // Only a whole ".." segment counts, so "\..x" is left as a name.
-                if (hostDownTokIdx + 3 >= path.Length || this.IsSeparator(path[hostDownTokIdx + 3]))
+                if (idxDotDot + 3 >= path.Length || this.IsSeparator(path[idxDotDot + 3]))
                 {
-                    int idxHostUp = path.LastIndexOfAny(this.GetSepArray(), hostDownTokIdx - 1);
+                    int idxParentSep = path.LastIndexOfAny(this.GetSepArray(), idxDotDot - 1);
                     // On a network path the first segment has no separator before it once "\\" is
                     // stripped. Here the segment is removed together with the separator after it
                     // (offset 4 instead of 3).
-                    if (idxHostUp < 0 && isNetworkPath) { idxHostUp = -1; }
-                    else if (idxHostUp <= 0) { return null; }
-                    int posDownTok = hostDownTokIdx + ((idxHostUp > 0) ? 3 : 4);
-                    path = ((idxHostUp > 0) ? path.Substring(0, idxHostUp) : string.Empty) + ((posDownTok < path.Length) ? path.Substring(posDownTok) : string.Empty);
+                    if (idxParentSep < 0 && isNetworkPath) { idxParentSep = -1; }
+                    else if (idxParentSep <= 0) { return null; }
+                    int idxAfterDotDot = idxDotDot + ((idxParentSep > 0) ? 3 : 4);
+                    path = ((idxParentSep > 0) ? path.Substring(0, idxParentSep) : string.Empty) + ((idxAfterDotDot < path.Length) ? path.Substring(idxAfterDotDot) : string.Empty);
                     // Consuming everything, e.g. "a\..", leaves no valid absolute path.
                     if (string.IsNullOrEmpty(path)) { return null; }
 
-                    iStart = idxHostUp - 1;
+                    iStart = idxParentSep - 1;
                 }
             }
 

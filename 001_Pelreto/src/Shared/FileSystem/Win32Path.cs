@@ -328,11 +328,11 @@ namespace Pelreto.Shared.FileSystem
                 if (!allowNetworkPath)
                     return '\0';
 
-                int indexRuleStart = indexStart;
+                int indexServerStart = indexStart;
                 while (indexStart < path.Length && !util.IsSeparator(path[indexStart]))
                     indexStart++;
 
-                networkPath = util.FastTrimSep(path.Substring(indexRuleStart, indexStart - indexRuleStart));
+                networkPath = util.FastTrimSep(path.Substring(indexServerStart, indexStart - indexServerStart));
                 // Steps past the separator that ends the server segment, so the letter is the next
                 // character.
                 indexStart++;
