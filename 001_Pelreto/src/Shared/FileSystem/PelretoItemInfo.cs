@@ -328,8 +328,8 @@ namespace Pelreto.Shared.FileSystem
 
             var flagIds = FlagIds.NONE;
 
-            // The tests run in order and the first match wins. Each branch encodes a Details value
-            // by OR-ing single Details bits.
+            // The tests run in order and the first match wins. Each branch sets the Details value
+            // of its path form.
             if (Win32Path.IsAbsolutePath_Local(_fullPath))
             {
                 flagIds |= FlagIds.Location_Local | FlagIds.Details_Local_Classic;
@@ -344,8 +344,7 @@ namespace Pelreto.Shared.FileSystem
             }
             else if (Win32Path.IsAbsolutePath_Volume_Logical_Extra(_fullPath))
             {
-                // 0x10000 | 0x20000 = 0x30000, which is Details_Local_LogicalVolExtra.
-                flagIds |= FlagIds.Location_Local | FlagIds.Details_Local_Classic | FlagIds.Details_Local_LogicalVolBasic;
+                flagIds |= FlagIds.Location_Local | FlagIds.Details_Local_LogicalVolExtra;
             }
             else if (Win32Path.IsAbsolutePath_Volume_Vss_NoOldShadow_Local(_fullPath))
             {
@@ -357,19 +356,16 @@ namespace Pelreto.Shared.FileSystem
             }
             else if (Win32Path.IsAbsolutePath_Volume_Vss_NoOldShadow_Network(_fullPath))
             {
-                // 0x10000 | 0x20000 | 0x40000 = 0x70000, which is Details_Netwk_LogicalVolVss.
-                // That is the only Details value the constructor accepts with Location_Network.
-                flagIds |= FlagIds.Location_Network | FlagIds.Details_Local_Classic | FlagIds.Details_Local_LogicalVolBasic | FlagIds.Details_Local_LogicalVolVss;
+                // The only Details value the constructor accepts with Location_Network.
+                flagIds |= FlagIds.Location_Network | FlagIds.Details_Netwk_LogicalVolVss;
             }
             else if (Win32Path.IsAbsolutePath_Volume_Physical(_fullPath))
             {
-                // 0x10000 | 0x40000 = 0x50000, which is Details_Local_PhysicalVolume.
-                flagIds |= FlagIds.Location_Local | FlagIds.Details_Local_Classic | FlagIds.Details_Local_LogicalVolVss;
+                flagIds |= FlagIds.Location_Local | FlagIds.Details_Local_PhysicalVolume;
             }
             else if (Win32Path.IsAbsolutePath_Drive_Physical(_fullPath))
             {
-                // 0x20000 | 0x40000 = 0x60000, which is Details_Local_PhysicalDrive.
-                flagIds |= FlagIds.Location_Local | FlagIds.Details_Local_LogicalVolBasic | FlagIds.Details_Local_LogicalVolVss;
+                flagIds |= FlagIds.Location_Local | FlagIds.Details_Local_PhysicalDrive;
             }
             else
                 // All cases are covered ..
