@@ -319,7 +319,7 @@ namespace Pelreto.Shared.Streaming
                 pos = _pos;
                 if (readMode)
                 {
-                    ShipAssert.TestCode(_encryptionType == 0 && _hashingType == Hashing._INVALID, "AALZ");
+                    ShipAssert.TestCode(_encryptionType == Encryption._INVALID && _hashingType == Hashing._INVALID, "AALZ");
                     // Check header
                     if (u.ReadByte(baseStream) != Header0 ||
                         u.ReadByte(baseStream) != Header1 ||
@@ -873,7 +873,7 @@ namespace Pelreto.Shared.Streaming
             // - Wrapping around at the end of the ring buffer
             // - After the writer has stopped, reads all remaining bytes until the buffer is empty.
             bool bExitWhenDataEmpties = false;
-            int rread = 0;            
+            int totalRead = 0;            
             int idxLRead = idxRead;
             while (count > 0)
             {
@@ -902,35 +902,35 @@ namespace Pelreto.Shared.Streaming
                 }
 
                 // Copy up to the writer, or up to the end of the buffer if the data wraps around.
-                int wlnr = (idxLWrite > idxLRead ? idxLWrite : buffSize) - idxLRead;
-                ShipAssert.TestCode(wlnr > 0 && wlnr < buffSize, "ACCD");
-                wlnr = Math.Min(wlnr, count);
+                int cnt = (idxLWrite > idxLRead ? idxLWrite : buffSize) - idxLRead;
+                ShipAssert.TestCode(cnt > 0 && cnt < buffSize, "ACCD");
+                cnt = Math.Min(cnt, count);
 
                 // Memory barriers around the copy so that the indices and data are not cached.
                 System.Threading.Thread.MemoryBarrier();
-                Buffer.BlockCopy(rgBuffer, idxLRead, buffer, offset, wlnr);
+                Buffer.BlockCopy(rgBuffer, idxLRead, buffer, offset, cnt);
                 System.Threading.Thread.MemoryBarrier();
 
                 // Increase read HW pointer
-                idxLRead = (idxLRead + wlnr) % buffSize;
+                idxLRead = (idxLRead + cnt) % buffSize;
 
                 // Update local data
-                rread += wlnr;
-                offset += wlnr;
-                count -= wlnr;
-                CountRead += wlnr;
+                totalRead += cnt;
+                offset += cnt;
+                count -= cnt;
+                CountRead += cnt;
 
                 // Volatile
                 idxRead = idxLRead;
             }
             ShipAssert.TestCode(count >= 0, "ACCC");
-            return rread;
+            return totalRead;
         }
 
         protected override void GuardedWrite(byte[] buffer, int offset, int count)
         {
             bool bExceptionDataNotStored = false;
-            int tw = 0;
+            int totalWritten = 0;
             int idxLWrite = idxWrite;
             while (count > 0)
             {
@@ -940,12 +940,12 @@ namespace Pelreto.Shared.Streaming
 
                 // For the writer, the buffer's effective length is decremented by 1,
                 // so that a full buffer can be told apart from an empty one.
-                int rlnw = unchecked((idxLRead > 0 ? idxLRead : buffSize) - 1);
+                int idxWriteLimit = unchecked((idxLRead > 0 ? idxLRead : buffSize) - 1);
 
                 // Have caught up with the reader, see if the reader is done. If yes, throw
                 // (unlike Read(), which exits the loop), since not all data could be delivered.
                 // Else busy-wait.
-                if (idxLWrite == rlnw)
+                if (idxLWrite == idxWriteLimit)
                 {
                     if (stoppedReading)
                     {
@@ -963,8 +963,8 @@ namespace Pelreto.Shared.Streaming
                 }
 
                 // Copy up to the reader, or up to the end of the buffer if the data wraps around.
-                int cnt = rlnw > idxLWrite ?
-                                      rlnw :     // The data will fit in one BlockCopy
+                int cnt = idxWriteLimit > idxLWrite ?
+                                      idxWriteLimit : // The data will fit in one BlockCopy
                                       buffSize;  // Will require wrapping the buffer
                 cnt -= idxLWrite;                   // The data will fit in the available room
                 ShipAssert.TestCode(cnt > 0 && cnt < buffSize, "ACCA");
@@ -979,7 +979,7 @@ namespace Pelreto.Shared.Streaming
                 idxLWrite = unchecked((idxLWrite + cnt) % buffSize);
 
                 // Update local data
-                tw += cnt;
+                totalWritten += cnt;
                 offset += cnt;
                 count -= cnt;
                 CountWrite += cnt;
