@@ -385,24 +385,23 @@ namespace Pelreto.Shared.FileSystem
 			if (encryptedByTheOs)
 				options |= FileOptions.Encrypted;
 
-			Stream stream = null, ret = null;
+			Stream stream = null, streamToDispose = null;
 			try
 			{
-				FileStream fileStream;
-				// ret holds the stream until the wrapper is built and is then cleared, so the
-				// finally block disposes the FileStream only if something throws before the
+				// streamToDispose holds the stream until the wrapper is built and is then cleared,
+				// so the finally block disposes the FileStream only if something throws before the
 				// return.
-				ret = stream = fileStream = new FileStream(path, fileMode, access, fileShare, 65536, options);
+				streamToDispose = stream = new FileStream(path, fileMode, access, fileShare, 65536, options);
 
 				if (flowCtrl != null)
 					stream = new DefaultStreamWrapper(flowCtrl, stream, stream.CanSeek, false);
 
-				ret = null;
+				streamToDispose = null;
 				return stream;
 			}
 			finally
 			{
-				Util.VerySafeDispose(ref ret);
+				Util.VerySafeDispose(ref streamToDispose);
 			}
 		}
 

@@ -781,7 +781,7 @@ namespace Pelreto.Shared.Streaming
         {
             ShipAssert.TestCode(forRead && offset >= 0 && count >= 0 && !(offset + count > buffer.Length), "ABCI");
             if (count <= 0) return 0;
-            int output = offset;
+            int offsetStart = offset;
 
             int toRead = Math.Min(count, LeftInBufferHeader);
             if (toRead > 0)
@@ -790,7 +790,7 @@ namespace Pelreto.Shared.Streaming
                 offset += toRead;
                 count -= toRead;
                 IncrementPosition(toRead);
-                if (count <= 0) return (offset - output);
+                if (count <= 0) return (offset - offsetStart);
             }
 
             toRead = Math.Min(count, LeftInBufferRights);
@@ -800,12 +800,12 @@ namespace Pelreto.Shared.Streaming
                 offset += toRead;
                 count -= toRead;
                 IncrementPosition(toRead);
-                if (count <= 0) return (offset - output);
+                if (count <= 0) return (offset - offsetStart);
             }
 
             // Folders and items without contents end after the rights.
             if (!flags.HasFlag_FileContents || flags.HasFlag_Types_Folder)
-                return (offset - output);
+                return (offset - offsetStart);
 
             ShipAssert.TestCode(LeftInBufferHeader == 0 && LeftInBufferRights == 0, "ABCH");
             int handledByStream = 0;
@@ -853,7 +853,7 @@ namespace Pelreto.Shared.Streaming
             }
             offset += handledByStream;
 
-            return (offset - output);
+            return (offset - offsetStart);
         }
 
         /// <summary>

@@ -101,11 +101,11 @@ namespace Pelreto.Shared.Streaming.Wrappers
             {
                 string networkPath = null;
                 char ch = Win32Path.GetAbsoluteVolumePathLetter_NoOldShadow(path, out networkPath);
-                bool isVssOldShadowCopy = Win32Path.IsAbsolutePath_Volume_Vss_NoOldShadow_Local(path) || Win32Path.IsAbsolutePath_Volume_Vss_NoOldShadow_Network(path);
+                bool isVssNoOldShadow = Win32Path.IsAbsolutePath_Volume_Vss_NoOldShadow_Local(path) || Win32Path.IsAbsolutePath_Volume_Vss_NoOldShadow_Network(path);
 
                 // A path that names a volume letter asks for a new shadow copy. A path that names
                 // an existing copy is looked up in the scan to find its letter.
-                if (Win32Path.IsVolumeLetter(ch) && isVssOldShadowCopy)
+                if (Win32Path.IsVolumeLetter(ch) && isVssNoOldShadow)
                 {
                     // Create new VSS copy from the volume letter:
                     Exception exVss = null; 
@@ -130,7 +130,7 @@ namespace Pelreto.Shared.Streaming.Wrappers
                             throw exVss;
                     }
                 }
-                else if (!Win32Path.IsVolumeLetter(ch) && !isVssOldShadowCopy)
+                else if (!Win32Path.IsVolumeLetter(ch) && !isVssNoOldShadow)
                 {
                     // Look up the volume letter of an existing VSS copy by its path:
                     DriveScanner.VssResult vssInfo = flowCtrl?.LazyDrives?.Get()?.VssCopies?.Get();
