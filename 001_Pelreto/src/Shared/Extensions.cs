@@ -47,14 +47,14 @@ namespace Pelreto.Shared
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		internal static int SafeLength(this string str)
 		{
-			if (str == (string)null)
+			if (str == null)
 				return 0;
 			return str.Length;
 		}
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		internal static int SafeLength(this System.Text.StringBuilder strb)
 		{
-			if (strb == (System.Text.StringBuilder)null)
+			if (strb == null)
 				return 0;
 			return strb.Length;
 		}
@@ -716,7 +716,7 @@ namespace Pelreto.Shared
 		internal static bool IsNull(this IntPtr intPtr)
 		{
 			// Compares through Int64, so the same check works for 32-bit and 64-bit pointers.
-			return intPtr.ToInt64() == (Int64)0;
+			return intPtr.ToInt64() == 0;
 		}
 	#endregion
 	#region SafeGetHash
@@ -727,9 +727,9 @@ namespace Pelreto.Shared
 				// When the algorithm's stored hash value is still null, it has not been finalized.
 				// An empty final block completes it so Hash can be read.
 				FieldInfo fldInfo = Util.FldHashValue;
-				if (fldInfo != (FieldInfo)null)
+				if (fldInfo != null)
 				{
-					if (fldInfo.GetValue(hash) == (Object)null)
+					if (fldInfo.GetValue(hash) == null)
 					{
 						hash.TransformFinalBlock(Util.RgbEmpty, 0, 0);
 					}
@@ -762,26 +762,26 @@ namespace Pelreto.Shared
 		{
 			// A missing char maps to str.Length instead of -1, so the result can be used directly
 			// as an end index or a Substring length.
-			int index = (int)str.IndexOf(wch);
-			return index >= (int)0 ? index : str.Length;
+			int index = str.IndexOf(wch);
+			return index >= 0 ? index : str.Length;
 		}
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		internal static int OverflowIndexOf(this string str, char wch, int start)
 		{
-			int index = (int)str.IndexOf(wch, start);
-			return index >= (int)0 ? index : str.Length;
+			int index = str.IndexOf(wch, start);
+			return index >= 0 ? index : str.Length;
 		}
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		internal static int OverflowIndexOf(this string str, string substr, StringComparison cmp)
 		{
-			int index = (int)str.IndexOf(substr, cmp);
-			return index >= (int)0 ? index : str.Length;
+			int index = str.IndexOf(substr, cmp);
+			return index >= 0 ? index : str.Length;
 		}
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
 		internal static int OverflowIndexOf(this string str, string substr, int start, StringComparison cmp)
 		{
-			int index = (int)str.IndexOf(substr, start, cmp);
-			return index >= (int)0 ? index : str.Length;
+			int index = str.IndexOf(substr, start, cmp);
+			return index >= 0 ? index : str.Length;
 		}
 	#endregion
 	#region FileAttributes

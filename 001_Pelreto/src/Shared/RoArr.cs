@@ -116,7 +116,7 @@ namespace Pelreto.Shared
 		public RoArr(int iLength)
 		{
 			if (iLength == 0) {
-				m_array = RoArrs<T>.Empty.m_array ?? (m_array = new T[0]);
+				m_array = RoArrs<T>.Empty.m_array ?? new T[0];
 			} else {
 				m_array = new T[iLength];
 			}

@@ -349,7 +349,7 @@ namespace Pelreto.Shared
 			}
 			// Only a plain IOException with this exact HResult counts; derived IO exceptions are
 			// excluded by the type check above.
-			if (ioEx.HResult != -2147024816)
+			if ((uint)ioEx.HResult != WellKnownHR.ERROR_FILE_EXISTS)
 			{
 				return false;
 			}
