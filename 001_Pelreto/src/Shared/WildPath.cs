@@ -571,13 +571,13 @@ namespace Pelreto.Shared {
 										}
 										// The unit letter is case-insensitive, so 'm' and 'M' both
 										// mean minutes. Months and years cannot be expressed.
-										char dayMonthYear = placeholderValue.Last();
-										if (dayMonthYear == 'w' || dayMonthYear == 'W') { timeOffset = TimeSpan.FromDays(doubleValue * 7); }
-										else if (dayMonthYear == 'd' || dayMonthYear == 'D') { timeOffset = TimeSpan.FromDays(doubleValue); }
-										else if (dayMonthYear == 'h' || dayMonthYear == 'H') { timeOffset = TimeSpan.FromHours(doubleValue); }
-										else if (dayMonthYear == 'm' || dayMonthYear == 'M') { timeOffset = TimeSpan.FromMinutes(doubleValue); }
-										else if (dayMonthYear == 's' || dayMonthYear == 'S') { timeOffset = TimeSpan.FromSeconds(doubleValue); }
-										else if (dayMonthYear == 'f' || dayMonthYear == 'F') { timeOffset = TimeSpan.FromMilliseconds(doubleValue); }
+										char unit = placeholderValue.Last();
+										if (unit == 'w' || unit == 'W') { timeOffset = TimeSpan.FromDays(doubleValue * 7); }
+										else if (unit == 'd' || unit == 'D') { timeOffset = TimeSpan.FromDays(doubleValue); }
+										else if (unit == 'h' || unit == 'H') { timeOffset = TimeSpan.FromHours(doubleValue); }
+										else if (unit == 'm' || unit == 'M') { timeOffset = TimeSpan.FromMinutes(doubleValue); }
+										else if (unit == 's' || unit == 'S') { timeOffset = TimeSpan.FromSeconds(doubleValue); }
+										else if (unit == 'f' || unit == 'F') { timeOffset = TimeSpan.FromMilliseconds(doubleValue); }
 										else { throw new UserException(BakExApplication.GetLocStr("WildPath_errTagNeedsValue"), ph.NoWsInstance, pos); }
 										// The sign is mandatory. "3d" fails here with the same
 										// error as a malformed number.
@@ -1085,12 +1085,12 @@ namespace Pelreto.Shared {
 			bool hasStar = false, hasQuest = false, hasColon = false;
 			// Treats "C:" as a drive root, but only as the first local segment. Elsewhere a colon
 			// means a search query.
-			bool hasLog = !isNetworkPath && folderCurrent.IsNull && strFolderPattern.Length == 2 && strFolderPattern[1] == ':' && Win32Path.IsVolumeLetter(strFolderPattern[0]);
+			bool isDriveRoot = !isNetworkPath && folderCurrent.IsNull && strFolderPattern.Length == 2 && strFolderPattern[1] == ':' && Win32Path.IsVolumeLetter(strFolderPattern[0]);
 			hasStar = strFolderPattern.IndexOf('*') >= 0;
 			hasQuest = strFolderPattern.IndexOf('?') >= 0;
 			hasColon = strFolderPattern.IndexOf(':') >= 0;
-			if ((!hasStar && !hasQuest && !hasColon) || hasLog) {
-				if (!pathUtil.IsPathSegmentValid(strFolderPattern, hasLog, false)) {
+			if ((!hasStar && !hasQuest && !hasColon) || isDriveRoot) {
+				if (!pathUtil.IsPathSegmentValid(strFolderPattern, isDriveRoot, false)) {
 					throw new UserException(BakExApplication.GetLocStr("TaskMgr_errInvalidPathSegment"), strFolderPattern);
 				}
 
@@ -1281,8 +1281,7 @@ namespace Pelreto.Shared {
 			if (!(includeSubFolders && !isFullPath)) { return iCount; }
 			foreach (PelretoFolderInfo dirInfo in folderCurrent.GetFoldersInfo(false)) {
 				if (flowCtrl != null) { flowCtrl.CheckFlow(); }
-				PathUtil pathUtilT = pathUtil;
-				await QueryFilesAsync(flowCtrl, pathUtilT, dirInfo, includeSubFolders, emptyFoldersToo, strFilePattern, lstResults, dicFolders);
+				await QueryFilesAsync(flowCtrl, pathUtil, dirInfo, includeSubFolders, emptyFoldersToo, strFilePattern, lstResults, dicFolders);
 			}
 			return iCount;
 		}
@@ -1641,9 +1640,9 @@ namespace Pelreto.Shared {
 						// and are left out. Trailing separators are ignored when measuring.
 						if (commonPathLen > 0) { //  Check here if we should exclude folders whose full path is the common path.
 							string p = kv.Key.FullPath;
-							int lastPath;
-							for (lastPath = 0; lastPath < p.Length && pathUtil.IsSeparator(p[p.Length-1-lastPath]); ++lastPath) {}
-							if ((p.Length - lastPath) <= commonPathLen) { continue; }
+							int trailingSeps;
+							for (trailingSeps = 0; trailingSeps < p.Length && pathUtil.IsSeparator(p[p.Length-1-trailingSeps]); ++trailingSeps) {}
+							if ((p.Length - trailingSeps) <= commonPathLen) { continue; }
 						}
 						lstResults.Add(kv.Key.AsItem);
 					}
