@@ -47,9 +47,9 @@ namespace Pelreto.BackupExpert.TaskManagement
                 // These are the target's per-type flags, picked by the source kind. They are kept
                 // apart from srcFlags so later checks can tell a source-side bak format from a
                 // target-side one.
-                var srcFlag710 = srcInfo.IsFile ? TaskTarget.FlagsFiles :
+                var targetFlagsSrc = srcInfo.IsFile ? TaskTarget.FlagsFiles :
                     TaskTarget.FlagsFolders;
-                var dstFlag710 = TaskTarget.FlagsFiles;
+                var targetFlagsDst = TaskTarget.FlagsFiles;
 
                 if (srcFlags.HasFlag_UseBakFileFormat)
                 {
@@ -60,15 +60,15 @@ namespace Pelreto.BackupExpert.TaskManagement
                         BackupFlagId.Types_Folder);
                 }
 
-                if (srcFlag710.HasFlag_UseBakFileFormat)
+                if (targetFlagsSrc.HasFlag_UseBakFileFormat)
                 {
-                    srcFlag710 = srcFlag710.ResetFlags(BackupFlagId.Types_MaskAll).SetFlags(
+                    targetFlagsSrc = targetFlagsSrc.ResetFlags(BackupFlagId.Types_MaskAll).SetFlags(
                         srcInfo.IsFile ? BackupFlagId.Types_File : BackupFlagId.Types_Folder);
                 }
 
-                if (dstFlag710.HasFlag_UseBakFileFormat)
+                if (targetFlagsDst.HasFlag_UseBakFileFormat)
                 {
-                    dstFlag710 = dstFlag710.ResetFlags(BackupFlagId.Types_MaskAll).SetFlags(
+                    targetFlagsDst = targetFlagsDst.ResetFlags(BackupFlagId.Types_MaskAll).SetFlags(
                         BackupFlagId.Types_File);
                 }
 
@@ -138,7 +138,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                             "Licensing_errCanSrcBakFileFormat"));
                     }
                 }
-                else if (srcFlag710.HasFlag_UseBakFileFormat)
+                else if (targetFlagsSrc.HasFlag_UseBakFileFormat)
                 {
                     if (!Parent.License.HasAllPermission(Nmssl.NmsslPermissionId.Trg_BakFileFormat))
                     {
@@ -200,14 +200,14 @@ namespace Pelreto.BackupExpert.TaskManagement
                 string destName = null, destPath = null;
                 // True when the destination name is the user's fixed target file name. Such a name
                 // must not be changed by the separator conversion below.
-                bool dstNameFixedBy700 = false;
+                bool dstNameFixed = false;
 
                 if (Win32Path.IsAbsolutePath_FileLevel(fullPath))
                 {
                     if (IsTargetSingleFile && !IsTargetCompressedByBakEx)
                     {
                         destName = TargetFile;
-                        dstNameFixedBy700 = true;
+                        dstNameFixed = true;
                     }
 
                     else
@@ -221,7 +221,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                     // the common source root, not just the name.
                     if (IsTargetCompressedByBakEx || !IsTargetSingleFile)
                     {
-                        dstNameFixedBy700 = false;
+                        dstNameFixed = false;
                         destPath = srcInfo.FullPath.Substring(iCommonPathLen);
 
                         destPath = srcPathUtil.FastTrimSepStart(destPath);
@@ -251,7 +251,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                     if (IsTargetSingleFile && !IsTargetCompressedByBakEx)
                     {
                         destPath = destName = TargetFile;
-                        dstNameFixedBy700 = true;
+                        dstNameFixed = true;
                     }
 
                     else
@@ -268,7 +268,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                     if (IsTargetSingleFile && !IsTargetCompressedByBakEx)
                     {
                         destPath = destName = TargetFile;
-                        dstNameFixedBy700 = true;
+                        dstNameFixed = true;
                     }
 
                     else
@@ -292,7 +292,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                  * otherwise it would be fooled and see destPath that is
                  * already fixed to Unix.
                  */
-                if (!IsTargetCompressedByBakEx && !dstNameFixedBy700)
+                if (!IsTargetCompressedByBakEx && !dstNameFixed)
                 {
                     // This runs only after all Win32 path tests above, because those need Windows
                     // separators. destName was set earlier from the Windows form.
@@ -637,8 +637,8 @@ namespace Pelreto.BackupExpert.TaskManagement
                             // encrypted attribute asked for, makes the raw file get created
                             // encrypted too. Encryption must be set at creation time.
                             if (!encrypted && !TaskTarget.CompressedByTheOs &&
-                                srcFlag710.HasFlag_UseBakFileFormat &&
-                                srcFlag710.HasAllFlags(BackupFlagId.Attr_Encrypted))
+                                targetFlagsSrc.HasFlag_UseBakFileFormat &&
+                                targetFlagsSrc.HasAllFlags(BackupFlagId.Attr_Encrypted))
                             {
                                 var attrs = Win32Path.GetAttributes(srcInfo.FullPath,
                                     srcInfo.IsFolder, out _);
@@ -666,7 +666,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                                     && NeedsFileSystemProperties(false))
                                 {
                                     Win32Path.CheckAndApplyFileSystemProperties(
-                                        srcInfo.FullPath, dstFi.FullPath, dstFlag710,
+                                        srcInfo.FullPath, dstFi.FullPath, targetFlagsDst,
                                         srcInfo.IsFolder/*isFolder*/, true/*doVerify*/,
                                         TaskTarget.EncryptedByTheOs, TaskTarget.CompressedByTheOs);
                                 }
@@ -699,7 +699,7 @@ namespace Pelreto.BackupExpert.TaskManagement
                         && NeedsFileSystemProperties(false))
                     {
                         Win32Path.CheckAndApplyFileSystemProperties(
-                            srcInfo.FullPath, dstFi.FullPath, dstFlag710,
+                            srcInfo.FullPath, dstFi.FullPath, targetFlagsDst,
                             srcInfo.IsFolder/*isFolder*/, false/*doVerify*/,
                             TaskTarget.EncryptedByTheOs, TaskTarget.CompressedByTheOs);
                     }
