@@ -676,7 +676,7 @@ namespace Pelreto.BackupExpert.Pages
         {
             int index = this.pnlItems.Children.IndexOf(item);
 
-            if (index >= 0)
+            if (index > 0)
             {
                 UIElement uiEl = this.pnlItems.Children[index];
 
