@@ -186,15 +186,14 @@ namespace Pelreto.BackupExpert.Pages
         }
 
         /// <summary>
-        /// Up and Down are marked handled so the TextBox does not also move the caret; other keys
-        /// pass through after OnValueUpDown, which leaves their value unchanged.
+        /// Up and Down step the value and are marked handled so the TextBox does not also move the
+        /// caret; other keys pass through with the text untouched.
         /// </summary>
         private void OnKeyDown(object sender, KeyEventArgs args)
         {
-            OnValueUpDown((TextBox)sender, args.Key);
-
             if (args.Key == Key.Up || args.Key == Key.Down)
             {
+                OnValueUpDown((TextBox)sender, args.Key);
                 args.Handled = true;
             }
         }
