@@ -186,16 +186,17 @@ namespace Pelreto.BackupExpert.TaskManagement
 
                     // Missing parent folders are created first. Each level carries its path
                     // string, so the walk starts with a null parent.
-                    GetTargetParentFolder(trgSubPath, null, CreateSftpFolder);
+                    object sftpParentFolder = GetTargetParentFolder(trgSubPath, null, CreateSftpFolder);
 
                     string finalName = puTarget.GetLastSegmentFromSubPath(trgSubPath);
 
                     if (isFolder)
                     {
                         ShipAssert.TestCode(srcStream == null, "ABSU");
-                        // With no parent, CreateSftpFolder treats finalName as a path from the
-                        // target root.
-                        CreateSftpFolder(null, finalName);
+                        // The folder is made under its parent's path; a folder in the target
+                        // root has no parent, and CreateSftpFolder then takes finalName from the
+                        // root.
+                        CreateSftpFolder(sftpParentFolder, finalName);
                     }
                     else
                     {
