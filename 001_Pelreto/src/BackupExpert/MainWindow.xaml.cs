@@ -738,11 +738,12 @@ public partial class MainWindow: Pages.BakExWindow
 				//-
 				// (close visible & invisible windows)
 
-				var appTopLevelWindows = wndApp.Windows;
-
-				// The count is read once at the start, because closing windows can change the
+				// The windows are copied first, because closing one removes it from the
 				// collection.
-				for(int i = 0, n = appTopLevelWindows.Count; i < n; ++i)
+				var appTopLevelWindows = new Window[wndApp.Windows.Count];
+				wndApp.Windows.CopyTo(appTopLevelWindows, 0);
+
+				for(int i = 0, n = appTopLevelWindows.Length; i < n; ++i)
 					SafeForceCloseWindow(appTopLevelWindows[i]);
 
 
